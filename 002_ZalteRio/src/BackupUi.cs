@@ -297,7 +297,7 @@ namespace ZalteRio {
         }
 
         /// <summary>Saves a report as an Excel workbook, or as CSV or JSON.</summary>
-        public static void SaveFile(IWin32Window owner, string title, string name, List<TaxSection> sections, bool excel) {
+        public static void SaveFile(IWin32Window owner, string title, string name, List<TaxSection> sections, bool excel = true) {
             using (var dlg = new SaveFileDialog()) {
                 dlg.FileName = name + (excel ? ".xlsx" : ".csv");
                 dlg.Filter = excel ? "Excel|*.xlsx" : "CSV|*.csv|JSON|*.json";

@@ -14,7 +14,7 @@ namespace ZalteRio
         public string Result;
 
         // Shows on owner's screen; returns null if cancelled, otherwise amount in major units.
-        public static decimal? Ask(IWin32Window owner, string title, string subtitle, bool decimals, decimal[] quick, decimal exact)
+        public static decimal? Ask(IWin32Window owner, string title, string subtitle, bool decimals, decimal[] quick = null, decimal exact = 0)
         {
             string txt = AskText(owner, title, subtitle, decimals, quick, false, exact);
             // Empty input parses as 0 because Accept returns "0" for it.

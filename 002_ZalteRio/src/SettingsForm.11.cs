@@ -242,8 +242,6 @@ namespace ZalteRio
 
         private static readonly string[] PoleCmds = { "epson", "aedex", "plain", "led" };
 
-        private delegate string TestAction();
-
         // A code reader types the code and ends it with Enter; the box keeps that key for itself
         private sealed class ScannerInputBox : TextBox
         {
