@@ -29,6 +29,7 @@ namespace ZalteRio
             c.Qty = qty;
             c.Label = l.Label;
             c.Discount = discount;
+            c.PromoOff = qty == l.Qty ? l.PromoOff : (l.Qty != 0 ? Money.Round(l.PromoOff * qty / l.Qty) : 0m);
             c.Modifiers = l.Modifiers;
             c.Unit = l.Unit;
             c.Promo = l.Promo;

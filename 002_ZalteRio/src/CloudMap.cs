@@ -40,7 +40,6 @@ namespace ZalteRio
             new Field("Cost", "cost", Unit.Money),
             new Field("Unit", "unit", Unit.Text),
             new Field("ByWeight", "by_weight", Unit.Bool),
-            new Field("Fractional", "fractional", Unit.Bool),
             new Field("Barcode", "barcode", Unit.Text),
             new Field("PackBarcode", "pack_barcode", Unit.Text),
             new Field("UnitsPerPack", "units_per_pack", Unit.Qty),

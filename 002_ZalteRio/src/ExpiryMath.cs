@@ -81,7 +81,8 @@ namespace ZalteRio
             {
                 decimal before;
                 ahead.TryGetValue(l.ProductId, out before);
-                ahead[l.ProductId] = before + l.Qty;
+                // An expired batch is not sold any more, so it does not stand before the younger ones.
+                if (!l.Expired(today)) ahead[l.ProductId] = before + l.Qty;
                 if (!l.HasExpiry) continue;
                 Product p;
                 if (!byId.TryGetValue(l.ProductId, out p)) continue;

@@ -50,20 +50,4 @@ namespace ZalteRio
 
         public static readonly RandomNumberGenerator Random = RandomNumberGenerator.Create();
     }
-
-    /// <summary>The time the logic reads.</summary>
-    public interface IClock
-    {
-        DateTime Now { get; }
-        DateTime Today { get; }
-        DateTimeOffset NowOffset { get; }
-    }
-
-    /// <summary>The computer's own clock.</summary>
-    public sealed class SystemClock : IClock
-    {
-        public DateTime Now { get { return DateTime.Now; } }
-        public DateTime Today { get { return DateTime.Today; } }
-        public DateTimeOffset NowOffset { get { return DateTimeOffset.Now; } }
-    }
 }

@@ -19,5 +19,11 @@ namespace ZalteRio
             this[key] = value;
             return this;
         }
+
+        /// <summary>The object as compact JSON text.</summary>
+        public override string ToString()
+        {
+            return JsonText.Write(this);
+        }
     }
 }

@@ -34,16 +34,20 @@ namespace ZalteRio
             return b;
         }
 
-        /// <summary>Every customer with the balance the ledger gives them set on it.</summary>
+        /// <summary>Every customer with the balance the ledger gives them set on it, and their
+        /// last activity (the time of their latest line; MinValue when they have none).</summary>
         public static List<Customer> CustomersWithBalances(IEnumerable<Customer> customers, IEnumerable<CreditEntry> all)
         {
             Dictionary<string, decimal> bal = new Dictionary<string, decimal>(StringComparer.Ordinal);
+            Dictionary<string, DateTime> last = new Dictionary<string, DateTime>(StringComparer.Ordinal);
             if (all != null)
                 foreach (CreditEntry e in all)
                 {
                     if (e == null) continue;
                     decimal b; bal.TryGetValue(e.CustomerId ?? "", out b);
                     bal[e.CustomerId ?? ""] = b + e.Signed;
+                    DateTime t;
+                    if (!last.TryGetValue(e.CustomerId ?? "", out t) || e.Time > t) last[e.CustomerId ?? ""] = e.Time;
                 }
             List<Customer> list = new List<Customer>();
             if (customers == null) return list;
@@ -52,6 +56,8 @@ namespace ZalteRio
                 if (c == null) continue;
                 decimal b; bal.TryGetValue(c.Id ?? "", out b);
                 c.Balance = b;
+                DateTime t;
+                c.LastActivity = last.TryGetValue(c.Id ?? "", out t) ? t : DateTime.MinValue;
                 list.Add(c);
             }
             return list;

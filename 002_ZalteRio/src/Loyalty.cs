@@ -358,6 +358,7 @@ namespace ZalteRio
             c.Max = MaxRedeem(rules, balance, total);
             if (rules == null || !rules.On) c.Reason = "off";
             else if (!member) c.Reason = "no_member";
+            else if (tender == "CREDIT") c.Reason = "credit";
             else if (points <= 0) c.Reason = "zero";
             else if (points < rules.MinRedeem) c.Reason = "min";
             else if (points > balance) c.Reason = "balance";
@@ -374,6 +375,7 @@ namespace ZalteRio
             {
                 case "off": return L.T("pts_err_off");
                 case "no_member": return L.T("pts_err_no_member");
+                case "credit": return L.T("pts_err_credit");
                 case "zero": return L.T("pts_err_zero");
                 case "min": return L.T("pts_err_min", Pts(rules != null ? rules.MinRedeem : 0));
                 case "balance": return L.T("pts_err_balance", Pts(c.Points), Pts(c.Balance));

@@ -20,12 +20,10 @@ namespace ZalteRio
             return BigMsg.Confirm(owner, text);
         }
 
-        /// <summary>Sets and saves mode=local and stops the live link (the bundle cache is written
-        /// on the way out). Takes effect at the next start.</summary>
+        /// <summary>Sets and saves mode=local. It takes effect at the next start: the running
+        /// session stays a cloud one until then (its link and cache close with it).</summary>
         public static void ToLocal()
         {
-            try { if (CloudLink.Api != null) CloudLink.Stop(); }
-            catch (Exception ex) { Store.Log(ex); }
             if (Store.Settings == null) return;
             Store.Settings.Set(CloudLink.ModeKey, "local");
             try { Store.Settings.Save(); }

@@ -12,7 +12,7 @@ namespace ZalteRio
 
         /// <summary>Grants money_reports to each cashier that holds reports, sets the
         /// <c>money_right_migrated</c> flag (the caller saves the settings) and returns how
-        /// many accounts were granted it.</summary>
+        /// many accounts were granted it. Administrators hold every right already.</summary>
         public static int Migrate(List<User> users, SettingsStore settings)
         {
             int granted = 0;
@@ -20,44 +20,19 @@ namespace ZalteRio
             {
                 foreach (User u in users)
                 {
-                    // Administrators hold every right already.
                     if (u == null || u.IsAdmin) continue;
-                    if (!Holds(u.Perms, "reports") || Holds(u.Perms, "money_reports")) continue;
-                    u.Perms = Grant(u.Perms, "money_reports");
+                    if (!Perms.Can(u, "reports") || Perms.Can(u, "money_reports")) continue;
+                    Dictionary<string, bool> d = new Dictionary<string, bool>(StringComparer.Ordinal);
+                    foreach (string key in Perms.DesktopRights) d[key] = Perms.Can(u, key);
+                    // Rights this till does not list are carried over as the account holds them.
+                    Perms.KeepHidden(d, u);
+                    d["money_reports"] = true;
+                    u.Perms = Perms.Encode(d);
                     granted++;
                 }
             }
             if (settings != null) settings.Set(Flag, true);
             return granted;
-        }
-
-        /// <summary>Whether a list of rights holds one: "+right" or "right" grants it,
-        /// "-right" takes it away, and a right not named keeps its default.</summary>
-        public static bool Holds(string perms, string right)
-        {
-            foreach (string raw in (perms ?? "").Split(','))
-            {
-                string t = raw.Trim();
-                if (t.Length == 0) continue;
-                if (t == "-" + right) return false;
-                if (t == "+" + right || t == right) return true;
-            }
-            return Perms.Default(right);
-        }
-
-        /// <summary>The list with the right granted: any "-right" is dropped, and "+right"
-        /// is added unless the right is on by default.</summary>
-        public static string Grant(string perms, string right)
-        {
-            List<string> keep = new List<string>();
-            foreach (string raw in (perms ?? "").Split(','))
-            {
-                string t = raw.Trim();
-                if (t.Length == 0 || t == "-" + right || t == "+" + right || t == right) continue;
-                keep.Add(t);
-            }
-            if (!Perms.Default(right)) keep.Add("+" + right);
-            return string.Join(",", keep.ToArray());
         }
     }
 }

@@ -13,12 +13,12 @@ namespace ZalteRio
         {
             new[] { "shop", "\u2302" }, new[] { "look", "\u25D0" }, new[] { "sell", "\u25A4" },
             new[] { "alert", "\u26A0" }, new[] { "update", "\u27F3" }, new[] { "tills", "\u21C4" },
-            new[] { "printer", "\u2399" }, new[] { "drawer", "\u229F" }, new[] { "money", "\u00A4" },
+            new[] { "printer", "\u2630" }, new[] { "drawer", "\u229F" }, new[] { "money", "\u00A4" },
             new[] { "scale", "\u2696" }, new[] { "web", "\u2295" }, new[] { "mail", "\u2709" },
-            new[] { "lock", "\u26BF" }, new[] { "cloud", "\u2601" }, new[] { "star", "\u2605" },
+            new[] { "lock", "\u26B7" }, new[] { "cloud", "\u2601" }, new[] { "star", "\u2605" },
             new[] { "tax", "%" }, new[] { "kitchen", "\u2668" }, new[] { "table", "\u25A6" },
             new[] { "people", "\u263A" }, new[] { "stock", "\u25A3" }, new[] { "support", "\u260E" },
-            new[] { "device", "\u2328" }, new[] { "time", "\u23F2" }, new[] { "card", "\u25AD" },
+            new[] { "device", "\u2328" }, new[] { "time", "\u25F7" }, new[] { "card", "\u25AD" },
             new[] { "gear", "\u2699" }
         };
 

@@ -4,7 +4,7 @@ namespace ZalteRio
     public sealed class PointsCheck
     {
         public bool Ok;
-        /// <summary>"" when Ok; else "off", "no_member", "zero", "min", "balance" or "max".</summary>
+        /// <summary>"" when Ok; else "off", "no_member", "credit", "zero", "min", "balance" or "max".</summary>
         public string Reason = "";
         public long Points;
         public long Balance;

@@ -774,8 +774,8 @@ namespace ZalteRio
                     Store.DeleteProducts(doomed, "products: bulk delete");
                     keep = null;
                     break;
-                case BulkForm.Barcodes: GiveBarcodes(); return;
-                case BulkForm.Edit:
+                case BulkForm.GenBarcodes: GiveBarcodes(); return;
+                case BulkForm.EditSel:
                     if (picked.Count < 2) { EditProduct(keep); return; }
                     EditMany();
                     return;        // EditMany saves by itself

@@ -91,7 +91,7 @@ namespace ZalteRio
             return r;
         }
 
-        private static string Json_(string s) { return Json.Q(s); }
+        private static string Json_(string s) { return ZalteRio.Json.Q(s); }
 
         private static bool CsrfOk(Dictionary<string, string> headers)
         {

@@ -312,6 +312,7 @@ namespace ZalteRio
             Dictionary<string, Dictionary<string, string>> bases = new Dictionary<string, Dictionary<string, string>>(StringComparer.Ordinal);
             List<object> rows = JsonText.Arr(cat, "products");
             List<KeyValuePair<Product, decimal>> stocks = new List<KeyValuePair<Product, decimal>>();
+            List<KeyValuePair<Product, string>> pics = new List<KeyValuePair<Product, string>>();
             _store.Locked(delegate
             {
                 HashSet<Product> used = new HashSet<Product>();
@@ -341,7 +342,9 @@ namespace ZalteRio
                     CloudMap.ApplySyncValues(p, vals);
                     if (isNew || !SameMap(before, CloudMap.SyncValues(p))) changed++;
                     string pic = JsonText.Str(row, "pic");
-                    if (pic.Length > 0) vals["pic"] = pic;
+                    if (pic.Length == 0) vals.TryGetValue("pic", out pic);
+                    vals.Remove("pic");
+                    if (!string.IsNullOrEmpty(pic)) pics.Add(new KeyValuePair<Product, string>(p, pic));
                     bases[p.Id] = vals;
                     if (JsonText.Has(row, "stock"))
                         stocks.Add(new KeyValuePair<Product, decimal>(p, Money.FromThousandths(JsonText.Long(row, "stock"))));
@@ -355,7 +358,23 @@ namespace ZalteRio
                 Product p = FindById(b.Key);
                 if (p != null) b.Value["_stock"] = Money.ToThousandths(p.Stock).ToString(CultureInfo.InvariantCulture);
             }
-            // Pictures of the group that this PC lacks are fetched on the next pass.
+            // The group's pictures this PC does not hold yet.
+            foreach (KeyValuePair<Product, string> pic in pics)
+            {
+                Dictionary<string, string> b;
+                bases.TryGetValue(pic.Key.Id, out b);
+                byte[] have = string.IsNullOrEmpty(pic.Key.Image) ? null : _store.ReadPicture(pic.Key.Image);
+                if (have != null && TillSigning.Sha256Hex(have).Substring(0, 32) == pic.Value) { if (b != null) b["pic"] = pic.Value; continue; }
+                try
+                {
+                    byte[] jpeg = GetBytes("/v1/sync/pics/" + Uri.EscapeDataString(pic.Value));
+                    string name = _store.SavePicture(jpeg, "sync-" + pic.Value + ".jpg");
+                    Product target = pic.Key;
+                    _store.Locked(delegate { target.Image = name; _store.SaveProducts(); });
+                    if (b != null) b["pic"] = pic.Value;
+                }
+                catch (CloudException e) { if (e.Network) throw; Store.Log("sync picture: " + e.Code); }
+            }
             SaveBase(bases);
             Put("cursor", JsonText.Long(cat, "head").ToString(CultureInfo.InvariantCulture));
             return changed;
