@@ -160,7 +160,7 @@ namespace ZalteRio
             else { y = n[2]; if (monthFirst) { m = n[0]; day = n[1]; } else { day = n[0]; m = n[1]; } }
             if (y < 100) y += 2000;
             if (y < 2000 || y > 2100 || m < 1 || m > 12 || day < 1 || day > DateTime.DaysInMonth(y, m)) return false;
-            int minutes = 0, seconds = 0;
+            int seconds = 0;
             if (timePart.Length > 0)
             {
                 double tserial;
@@ -182,7 +182,7 @@ namespace ZalteRio
                     seconds = h * 3600 + mi * 60 + se;
                 }
             }
-            at = new DateTime(y, m, day).AddSeconds(minutes * 60 + seconds);
+            at = new DateTime(y, m, day).AddSeconds(seconds);
             return true;
         }
 

@@ -9,9 +9,11 @@ namespace ZalteRio
     public static class HoldRules
     {
         /// <summary>A credit hold of <paramref name="amount"/> (minor units). Without a credit
-        /// book (<paramref name="cr"/> null) or a limit (below zero) it is allowed; otherwise
-        /// the credit book's limit check decides: "ok", "warn" (allowed only when the cashier
-        /// chose to go on, marked Override) or "block".</summary>
+        /// book (<paramref name="cr"/> null) it is allowed. Otherwise the credit book's limit
+        /// check decides against the customer's own limit (<paramref name="limit"/>; below zero
+        /// the shop's limit in <paramref name="cr"/> stands, and only when that is unset too is
+        /// there no limit): "ok", "warn" (allowed only when the cashier chose to go on, marked
+        /// Override) or "block".</summary>
         public static HoldReply Credit(RemSettings cr, long limit, long balance, long held, long amount, bool goOn)
         {
             HoldReply r = new HoldReply();
@@ -19,7 +21,7 @@ namespace ZalteRio
             r.Amount = amount;
             r.Used = balance + held;
             r.Limit = -1;
-            if (cr == null || limit < 0)
+            if (cr == null)
             {
                 r.Allowed = true;
                 r.Verdict = "ok";

@@ -166,6 +166,21 @@ namespace ZalteRio
         static readonly string[] DecKeys = { "hr_ot1", "hr_ot2", "hr_ot_day", "hr_var_pct", "hr_labour_pct" };
         static readonly string[] IntKeys = { "hr_day_basis", "att_dedupe_sec", "att_day_start", "att_future_min", "hr_splh" };
 
+        // the label each setting has on the HR settings form, to say which value was refused
+        static string LabelOf(string key)
+        {
+            switch (key)
+            {
+                case "hr_var_pct": return L.T("hr_var_pct_label");
+                case "hr_labour_pct": return L.T("hr_labour_target");
+                case "hr_splh": return L.T("hr_splh_target");
+                case "att_dedupe_sec": return L.T("att_o_dedupe");
+                case "att_day_start": return L.T("att_o_day_start");
+                case "att_future_min": return L.T("att_o_future");
+                default: return L.T(key);
+            }
+        }
+
         /// <summary>Stores the HR settings form's values after checking each; "" when saved, else
         /// the name of the first value out of range (nothing is stored then).</summary>
         public static string SaveMap(Dictionary<string, string> map)
@@ -175,26 +190,24 @@ namespace ZalteRio
                 string v = (kv.Value ?? "").Trim();
                 if (Array.IndexOf(DecKeys, kv.Key) >= 0)
                 {
-                    if (v.Length == 0 && (kv.Key == "hr_labour_pct")) continue;
+                    if (v.Length == 0 && kv.Key == "hr_labour_pct") continue;
                     decimal d;
-                    if (!decimal.TryParse(v, NumberStyles.Number, CultureInfo.InvariantCulture, out d)) return L.T(kv.Key);
-                    if ((kv.Key == "hr_ot1" || kv.Key == "hr_ot2") && (d < 1m || d > 5m)) return L.T(kv.Key);
-                    if (kv.Key == "hr_ot_day" && (d < 1m || d > 24m)) return L.T(kv.Key);
-                    if ((kv.Key == "hr_var_pct" || kv.Key == "hr_labour_pct") && (d < 0m || d > 100m)) return L.T(kv.Key == "hr_var_pct" ? "hr_var_pct_label" : "hr_labour_target");
+                    if (!decimal.TryParse(v, NumberStyles.Number, CultureInfo.InvariantCulture, out d)) return LabelOf(kv.Key);
+                    if ((kv.Key == "hr_ot1" || kv.Key == "hr_ot2") && (d < 1m || d > 5m)) return LabelOf(kv.Key);
+                    if (kv.Key == "hr_ot_day" && (d < 1m || d > 24m)) return LabelOf(kv.Key);
+                    if ((kv.Key == "hr_var_pct" || kv.Key == "hr_labour_pct") && (d < 0m || d > 100m)) return LabelOf(kv.Key);
                 }
                 else if (Array.IndexOf(IntKeys, kv.Key) >= 0)
                 {
                     long n;
-                    if (!long.TryParse(v, NumberStyles.Integer, CultureInfo.InvariantCulture, out n)) return L.T(kv.Key);
-                    if (kv.Key == "hr_day_basis" && (n < 20 || n > 31)) return L.T("hr_day_basis");
-                    if (kv.Key == "att_dedupe_sec" && (n < 0 || n > 3600)) return L.T("att_o_dedupe");
-                    if (kv.Key == "att_day_start" && (n < 0 || n > 23)) return L.T("att_o_day_start");
-                    if (kv.Key == "att_future_min" && (n < 0 || n > 1440)) return L.T("att_o_future");
-                    if (kv.Key == "hr_splh" && n < 0) return L.T("hr_splh_target");
+                    if (!long.TryParse(v, NumberStyles.Integer, CultureInfo.InvariantCulture, out n)) return LabelOf(kv.Key);
+                    if ((kv.Key == "hr_day_basis" && (n < 20 || n > 31)) || (kv.Key == "att_dedupe_sec" && (n < 0 || n > 3600))
+                        || (kv.Key == "att_day_start" && (n < 0 || n > 23)) || (kv.Key == "att_future_min" && (n < 0 || n > 1440))
+                        || (kv.Key == "hr_splh" && n < 0)) return LabelOf(kv.Key);
                 }
-                else if (kv.Key == "hr_rem_windows" && v.Length > 0 && HrSettings.Windows(v) == null) return L.T("hr_rem_windows");
-                else if (kv.Key == "hr_wps_employer" && v.Length > 0 && (v.Length != 13 || !AllDigits(v))) return L.T("hr_wps_employer");
-                else if (kv.Key == "hr_wps_routing" && v.Length > 0 && (v.Length != 9 || !AllDigits(v))) return L.T("hr_wps_routing");
+                else if (kv.Key == "hr_rem_windows" && v.Length > 0 && HrSettings.Windows(v) == null) return LabelOf(kv.Key);
+                else if (kv.Key == "hr_wps_employer" && v.Length > 0 && (v.Length != 13 || !AllDigits(v))) return LabelOf(kv.Key);
+                else if (kv.Key == "hr_wps_routing" && v.Length > 0 && (v.Length != 9 || !AllDigits(v))) return LabelOf(kv.Key);
             }
             if (Store.CloudMode) throw Store.CloudOnlyWeb("web_only");
             foreach (var kv in map) Store.Settings.Set(kv.Key, (kv.Value ?? "").Trim());
@@ -523,7 +536,7 @@ namespace ZalteRio
                     if (held > 0) lines.Add(L.T("hr_sum_att_unmapped", held));
                 }
                 if (lines.Count == 0) return "";
-                return L.T("hr_nav") + ":\n" + string.Join("\n", lines.ConvertAll(x => "  " + x).ToArray());
+                return "👥 " + L.T("hr_nav") + ": " + string.Join(" · ", lines.ToArray());
             }
             catch (Exception ex) { Store.Log(ex); return ""; }
         }

@@ -141,7 +141,7 @@ namespace ZalteRio
             string rule = get("hr_tip_rule", "hours");
             s.TipRule = rule == "equal" || rule == "points" ? rule : "hours";
             s.TipPoints = Points(get("hr_tip_points", "")) ?? s.TipPoints;
-            s.Letterhead = Letterhead.Read(get("hr_letterhead", ""), get("shop_name", ""), get("shop_phone", ""));
+            s.Letterhead = Letterhead.Read(get("hr_letterhead", ""), get("shop_name", ""), get("shop_address", ""), get("shop_phone", ""));
             s.ReviewScaleText = get("hr_review_scale", "");
             s.LabourPct = Dec(get, "hr_labour_pct", 0m);
             long splh;

@@ -103,7 +103,12 @@ namespace ZalteRio
         {
             ProductIO.Plan plan;
             if ((Kind == ImportFileKind.Own || Kind == ImportFileKind.Backup) && Products != null)
+            {
                 plan = ProductIO.Build(ProductIO.Table(Products), ProductIO.Keys);
+                // Another till's stock counts only for the products new here; the stock of a
+                // product this till already has is its own.
+                foreach (ProductIO.Row row in plan.Rows) if (row.Target != null) row.Values.Remove("stock");
+            }
             else if (Table.Count > 0)
                 plan = ProductIO.Build(Table, ProductIO.GuessMap(Table[0]));
             else plan = new ProductIO.Plan();

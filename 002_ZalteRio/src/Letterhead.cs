@@ -19,16 +19,16 @@ namespace ZalteRio
                 .Set("email", Email).Set("signer", Signer).Set("signer_title", SignerTitle).Set("footer", Footer));
         }
 
-        /// <summary>The stored letterhead; with none, the shop's name and phone from the settings.</summary>
-        public static Letterhead Read(string json, string shopName, string shopPhone)
+        /// <summary>The stored letterhead; with none, the shop's name, address and phone from the settings.</summary>
+        public static Letterhead Read(string json, string shopName, string shopAddress, string shopPhone)
         {
-            var l = new Letterhead { Company = shopName ?? "", Phone = shopPhone ?? "" };
+            var l = new Letterhead { Company = shopName ?? "", Address = shopAddress ?? "", Phone = shopPhone ?? "" };
             if (string.IsNullOrWhiteSpace(json)) return l;
             object o;
             try { o = JsonText.Parse(json); } catch (Exception) { return l; }
             if (o == null) return l;
             l.Company = JsonText.Str(o, "company", l.Company);
-            l.Address = JsonText.Str(o, "address");
+            l.Address = JsonText.Str(o, "address", l.Address);
             l.Phone = JsonText.Str(o, "phone", l.Phone);
             l.Email = JsonText.Str(o, "email");
             l.Signer = JsonText.Str(o, "signer");

@@ -85,7 +85,9 @@ namespace ZalteRio
                 Line c = Get(cashiers, f.Cashiers, who, who);
                 if (s.Kind == "SALE") c.Receipts++;
                 else if (s.Kind == "VOID") c.Receipts--;
-                c.Sales += s.Total;
+                // Like the sales figure, a cashier's sales leave the returns out (they are listed
+                // on their own).
+                if (s.Kind != "RETURN") c.Sales += s.Total;
                 c.Profit += s.Profit;
 
                 decimal[] nets = s.LineNets();

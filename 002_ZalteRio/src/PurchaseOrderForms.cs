@@ -219,7 +219,7 @@ namespace ZalteRio
             if (Store.PurchasingOn && p.HasPack)
             {
                 decimal? b = NumPad.Ask(this, L.T("po_ask_packs", p.Name, p.UnitsPerPack),
-                    existing != null ? L.T("rcv_packs") + ": " + existing.Packs.ToString(Fmt.Inv) : "");
+                    existing != null ? L.T("rcv_packs") + ": " + existing.Packs.ToString(Fmt.Inv) : "", false);
                 if (b == null) return false;
                 // Packs are whole numbers. A typed 2.7 becomes 2, and anything at or below zero
                 // falls through to asking for loose pieces instead.

@@ -545,7 +545,7 @@ namespace ZalteRio
             return l;
         }
 
-        public static Label Wrap(string text, float pt, bool bold)
+        public static Label Wrap(string text, float pt, bool bold = false)
         {
             var l = Ui.WrapLbl(text, pt, bold, ContentAlignment.MiddleCenter);
             l.Dock = DockStyle.Fill;

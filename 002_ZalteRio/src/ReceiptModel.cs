@@ -83,7 +83,7 @@ namespace ZalteRio
             m.Header.Shop = shop.Name ?? "";
             m.Header.Lines.AddRange(LinesOf(shop.Header));
             if (!Fmt.IsBlank(shop.TaxNumber))
-                m.Header.Lines.Add(country.TaxId.Get(w.Arabic) + ": " + Ltr(shop.TaxNumber.Trim(), w));
+                m.Header.Lines.Add((country.TaxId != null ? country.TaxId.Get(w.Arabic) : w.T("inv_vat_no")) + ": " + Ltr(shop.TaxNumber.Trim(), w));
             m.Header.Title = Title(sale, shop, opts, country, w);
 
             // ---- meta

@@ -149,7 +149,8 @@ namespace ZalteRio
                 {
                     string f = Path.Combine(dir, "a.txt");
                     DurableFiles.Write(f, "one");
-                    DurableFiles.Append(f, "\r\ntwo");
+                    // An append after a line left open starts on a line of its own.
+                    DurableFiles.Append(f, "two\r\n");
                     string[] lines = DurableFiles.ReadAllLinesShared(f);
                     Expect(lines.Length == 2 && lines[1] == "two", "write, append, read");
                 }

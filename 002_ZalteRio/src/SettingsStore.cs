@@ -90,8 +90,6 @@ namespace ZalteRio
             }
         }
 
-        public bool GetBool(string key) { return GetBool(key, false); }
-
         /// <summary>A whole number in the invariant format; blank or unreadable gives the default.</summary>
         public int GetInt(string key, int def)
         {
@@ -99,8 +97,6 @@ namespace ZalteRio
             int n;
             return int.TryParse(v, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out n) ? n : def;
         }
-
-        public int GetInt(string key) { return GetInt(key, 0); }
 
         /// <summary>Forgets the key; Save then leaves it out of the file.</summary>
         public void Remove(string key)

@@ -5,7 +5,5 @@ namespace ZalteRio
     {
         public string Id = "";
         public string Name = "";
-        /// <summary>The agent's routing code when it is fixed, else "".</summary>
-        public string Routing = "";
     }
 }

@@ -19,11 +19,5 @@ namespace ZalteRio
             new WpsPreset { Id = "alansari", Name = "Al Ansari Exchange" },
             new WpsPreset { Id = "other", Name = "Other" },
         };
-
-        public static WpsPreset Find(string id)
-        {
-            foreach (WpsPreset p in All) if (p.Id == id) return p;
-            return null;
-        }
     }
 }
