@@ -10,6 +10,10 @@ namespace ZalteRio
     /// </summary>
     public static class Attendance
     {
+        /// <summary>A stretch still open after this many hours is a forgotten clock-out, not a
+        /// shift still running.</summary>
+        public const int OpenHours = 16;
+
         /// <summary>The place-wide settings the timesheet is read with (stf_ot_daily, stf_grace).</summary>
         public class Options
         {
@@ -204,7 +208,7 @@ namespace ZalteRio
                 td.Punches.AddRange(s.Punches);
                 if (s.NoIn) { td.Flag("stf_flag_no_in"); if (td.LastOut < s.End) td.LastOut = s.End; continue; }
                 if (td.FirstIn == DateTime.MinValue || s.Start < td.FirstIn) td.FirstIn = s.Start;
-                bool live = s == last && s.End == DateTime.MinValue && (now - s.Start).TotalHours < 24;
+                bool live = s == last && s.End == DateTime.MinValue && (now - s.Start).TotalHours < OpenHours;
                 if (s.End == DateTime.MinValue && !live) { td.Flag("stf_flag_no_out"); td.Breaks += s.BreakMin; continue; }
                 if (s.End != DateTime.MinValue && td.LastOut < s.End) td.LastOut = s.End;
                 td.Breaks += s.BreakMin;
@@ -240,7 +244,7 @@ namespace ZalteRio
                 ts.Breaks += td.Breaks;
                 if (td.Worked > 0) ts.DaysWorked++;
             }
-            if (last != null && last.End == DateTime.MinValue && !last.NoIn && (now - last.Start).TotalHours < 24)
+            if (last != null && last.End == DateTime.MinValue && !last.NoIn && (now - last.Start).TotalHours < OpenHours)
             {
                 // the state now, for the summary line
                 string state = "in";

@@ -156,6 +156,19 @@ namespace ZalteRio
                 return st;
             }
 
+            // A pasted text that holds a whole code (a message, an e-mail) gives that code.
+            if (!LooksLikeCode(text, template))
+            {
+                string found = Extract(text, format);
+                if (found != null)
+                {
+                    st.Raw = Clean(found, format);
+                    st.Shown = found;
+                    st.Caret = found.Length;
+                    return st;
+                }
+            }
+
             string before = Clean(text.Substring(0, caret), format);
             string all = Clean(text, format);
             int n = before.Length;

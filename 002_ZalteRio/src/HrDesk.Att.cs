@@ -84,7 +84,7 @@ namespace ZalteRio
             Punch last = null;
             foreach (Punch p in punches)
                 if (p.Staff == m.Id && p.Moment <= at && (last == null || p.Moment >= last.Moment)) last = p;
-            return last == null || Attendance.StateAfter(last.Kind) == "" ? "in" : "out";
+            return last == null || Attendance.StateAfter(last.Kind) == "" || (at - last.Moment).TotalHours >= Attendance.OpenHours ? "in" : "out";
         }
 
         /// <summary>Takes raw punches from a device into the clock log. Each is kept in the raw

@@ -272,7 +272,7 @@ namespace ZalteRio
                         if (x.NoIn) { day.Exceptions.Add("hr_x_no_in"); continue; }
                         if (x.End == DateTime.MinValue)
                         {
-                            if ((now - x.Start).TotalHours >= 16) day.Exceptions.Add("hr_x_no_out");
+                            if ((now - x.Start).TotalHours >= Attendance.OpenHours) day.Exceptions.Add("hr_x_no_out");
                             continue;
                         }
                         int a = (int)Math.Round((x.Start - d).TotalMinutes), b = (int)Math.Round((x.End - d).TotalMinutes);

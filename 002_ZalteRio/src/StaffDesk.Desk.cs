@@ -128,7 +128,9 @@ namespace ZalteRio
             lock (Gate) DurableFiles.Append(PunchFile, p.ToLine() + "\r\n");
         }
 
-        /// <summary>Where a person is now: "" off, "in" or "break", and since when (local time).</summary>
+        /// <summary>Where a person is now: "" off, "in" or "break", and since when (local time). A
+        /// stretch left open longer than Attendance.OpenHours counts as off, so the person can
+        /// clock in again the next day (the timesheet flags the missing clock-out).</summary>
         public static string StateOf(StaffMember m, List<Punch> punches, out DateTime since)
         {
             since = DateTime.MinValue;
@@ -141,12 +143,12 @@ namespace ZalteRio
             if (state == "") return "";
             DateTime lastAt = Stamps.Local(TimeZoneInfo.ConvertTime(last.Moment, TimeZoneInfo.Local));
             since = lastAt;
-            if (state == "in")
-            {
-                // "in" counts from the start of the stretch, not from the return from a break
-                foreach (Attendance.Session s in Attendance.Sessions(punches, m.Id))
-                    if (s.End == DateTime.MinValue && !s.NoIn) since = s.Start;
-            }
+            DateTime start = lastAt;
+            foreach (Attendance.Session s in Attendance.Sessions(punches, m.Id))
+                if (s.End == DateTime.MinValue && !s.NoIn) start = s.Start;
+            if ((Host.Clock.Now - start).TotalHours >= Attendance.OpenHours) { since = DateTime.MinValue; return ""; }
+            // "in" counts from the start of the stretch, not from the return from a break
+            if (state == "in") since = start;
             return state;
         }
 
