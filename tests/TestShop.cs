@@ -12,6 +12,8 @@ public static class TestShop
     public static void Fresh()
     {
         Environment.SetEnvironmentVariable(HarnessGuard.Variable, "1");
+        // A new start of the program: switches a test may have set are off again.
+        Receipt.RasterDryRun = false;
         string data = Path.Combine(Store.AppDir, "data");
         if (Directory.Exists(data)) Directory.Delete(data, true);
         Restart();
