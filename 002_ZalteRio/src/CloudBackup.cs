@@ -14,7 +14,7 @@ namespace ZalteRio
     /// the last one back into a folder. The same upload of the products is what lets the shop
     /// take part in the shared catalogue (with the owner's consent).
     ///
-    /// Settings: cloud_backup (off | products | full), cloud_auto, cloud_catalog_out (consent),
+    /// Settings: cloud_backup (off | products | full), cloud_auto, cloud_catalog_out (kept private, i.e. no consent),
     /// cloud_last (moment of the last attempt) and cloud_last_ok.
     /// </summary>
     public static class CloudBackup
@@ -44,8 +44,9 @@ namespace ZalteRio
 
         public static bool Auto { get { return Store.Settings != null && Store.Settings.GetBool("cloud_auto", DefaultAuto); } }
 
-        /// <summary>The owner agreed that the catalogue goes into the shared one.</summary>
-        public static bool Consent { get { return Store.Settings != null && Store.Settings.GetBool("cloud_catalog_out", false); } }
+        /// <summary>The owner agreed that the catalogue goes into the shared one: cloud_catalog_out is the
+        /// "keep my catalogue private" switch, which CatalogAccess.TurnOn clears to share.</summary>
+        public static bool Consent { get { return Store.Settings != null && !Store.Settings.GetBool("cloud_catalog_out", false); } }
 
         /// <summary>A size for people: "850 KB", "12.4 MB".</summary>
         public static string Kb(long bytes)

@@ -238,6 +238,9 @@ namespace ZalteRio
             {
                 _back.Stop();
                 _last = s; _lastHighlight = highlight;
+                // The cart panel is shown before the list is filled: a list that is still hidden has
+                // no room to scroll, and Mono's ListView throws on EnsureVisible there.
+                Show(_cart, "cart");
                 if (highlight < 0 || highlight >= s.Lines.Count) highlight = s.Lines.Count - 1;
                 _lines.BeginUpdate();
                 _lines.Items.Clear();
@@ -259,7 +262,6 @@ namespace ZalteRio
                 if (s.Vat > 0) parts.Add(L.T(s.VatAdded ? "cust_d_vat" : "cust_d_vat_in") + ": " + Fmt.Money(s.Vat));
                 _sub.Text = string.Join("   ·   ", parts.ToArray());
                 _totalValue.Text = Fmt.MoneyCur(s.Total);
-                Show(_cart, "cart");
             }
 
             public void Payment(string title, decimal amount, Image qr, string note)
