@@ -14,6 +14,11 @@ public static class TestShop
         Environment.SetEnvironmentVariable(HarnessGuard.Variable, "1");
         // A new start of the program: switches a test may have set are off again.
         Receipt.RasterDryRun = false;
+        // Tests move the program's clock (Host.Clock) to other dates: the machine's own trial record in
+        // the registry must not take those dates, so the store's licence keeps its trial in the data
+        // folder only (License.NoRegistry, the licence's own switch for this). The trial stays in force.
+        typeof(License).GetField("NoRegistry", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, true);
+        Host.Clock = new SystemClock();
         string data = Path.Combine(Store.AppDir, "data");
         if (Directory.Exists(data)) Directory.Delete(data, true);
         Restart();
