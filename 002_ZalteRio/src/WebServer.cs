@@ -196,6 +196,11 @@ namespace ZalteRio
             int port = s.GetInt("link_port", TillLink.DefaultLinkPort);
             string error;
             X509Certificate2 cert = TillCert.Load(out error);
+            // Where the till cannot make its own (no Windows certificate enrolment, e.g. under
+            // Mono), the certificate configured for the web server serves the link; it is pinned
+            // by its fingerprint all the same.
+            string configured;
+            if (cert == null) cert = Certs.Load(out configured);
             if (cert == null)
             {
                 LinkError = L.T("link_no_cert", error);
