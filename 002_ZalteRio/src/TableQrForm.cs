@@ -96,7 +96,10 @@ namespace ZalteRio
                 if (ex != null)
                 {
                     Store.Log(ex);
-                    BigMsg.Error(this, ex is MenuPublish.MenuServerRefusal ? ex.Message : L.T("dqr_failed", ex.Message), ex);
+                    // The claim's own refusals ("license_required", "claim") are codes, said in words here.
+                    bool coded = ex is InvalidOperationException && (ex.Message == "license_required" || ex.Message == "claim");
+                    BigMsg.Error(this, ex is MenuPublish.MenuServerRefusal ? ex.Message
+                        : coded ? L.T("dqr_err_" + ex.Message) : L.T("dqr_failed", ex.Message), ex);
                 }
                 else Store.Log("menu: published from the table QR cards (" + n + " products)");
                 Fill();
