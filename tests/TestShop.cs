@@ -20,7 +20,12 @@ public static class TestShop
         typeof(License).GetField("NoRegistry", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, true);
         Host.Clock = new SystemClock();
         string data = Path.Combine(Store.AppDir, "data");
-        if (Directory.Exists(data)) Directory.Delete(data, true);
+        // A thread of the test before (a log line, a timer) may still be writing there: try again.
+        for (int i = 0; Directory.Exists(data); i++)
+        {
+            try { Directory.Delete(data, true); }
+            catch (IOException) { if (i == 20) throw; System.Threading.Thread.Sleep(100); }
+        }
         Restart();
     }
 

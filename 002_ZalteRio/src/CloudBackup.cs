@@ -174,7 +174,7 @@ namespace ZalteRio
                 byte[] foot = Encoding.UTF8.GetBytes("\r\n--" + boundary + "--\r\n");
                 ms.Write(foot, 0, foot.Length);
                 int status;
-                byte[] answer = Post(Api + "&op=backup_upload", "multipart/form-data; boundary=" + boundary, ms.ToArray(), 1 << 20, out status);
+                byte[] answer = SettingsMoveLocal.SendBytes(Api + "&op=backup_upload", "multipart/form-data; boundary=" + boundary, ms.ToArray(), 1 << 20, out status);
                 string text = Encoding.UTF8.GetString(answer);
                 if (status != 200 || text.IndexOf("\"ok\":true", StringComparison.Ordinal) < 0)
                     throw new InvalidOperationException("HTTP " + status.ToString(Fmt.Inv) + " " + CatalogNet.JsonError(text, text.Length > 80 ? text.Substring(0, 80) : text));
@@ -197,7 +197,7 @@ namespace ZalteRio
             string req = "{\"code\":" + PhoneHome.Q(code) + ",\"id\":" + PhoneHome.Q(id)
                 + ",\"proof\":" + PhoneHome.Q(LicenseKeys.PortalProof("backup-get", code, id)) + "}";
             int status;
-            byte[] body = Post(Api + "&op=backup_get", "application/json; charset=utf-8", Encoding.UTF8.GetBytes(req), MaxBytes, out status);
+            byte[] body = SettingsMoveLocal.SendBytes(Api + "&op=backup_get", "application/json; charset=utf-8", Encoding.UTF8.GetBytes(req), MaxBytes, out status);
             if (status != 200)
             {
                 string text = Encoding.UTF8.GetString(body);
@@ -297,39 +297,6 @@ namespace ZalteRio
         {
             byte[] b = Encoding.UTF8.GetBytes("--" + boundary + "\r\nContent-Disposition: form-data; name=\"" + name + "\"\r\n\r\n" + (value ?? "") + "\r\n");
             ms.Write(b, 0, b.Length);
-        }
-
-        private static byte[] Post(string url, string contentType, byte[] body, int max, out int status)
-        {
-            WebDiag.EnableTls12();
-            HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
-            req.Method = "POST";
-            req.ContentType = contentType;
-            req.Timeout = 120000;
-            req.ReadWriteTimeout = 120000;
-            req.UserAgent = BrandPack.UserAgent(WebServer.Version);
-            req.ContentLength = body.Length;
-            HttpWebResponse resp;
-            try
-            {
-                using (Stream rs = req.GetRequestStream()) rs.Write(body, 0, body.Length);
-                resp = (HttpWebResponse)req.GetResponse();
-            }
-            catch (WebException ex) { if (ex.Response == null) throw; resp = (HttpWebResponse)ex.Response; }
-            using (resp)
-            using (Stream s = resp.GetResponseStream())
-            using (MemoryStream ms = new MemoryStream())
-            {
-                status = (int)resp.StatusCode;
-                byte[] buf = new byte[64 * 1024];
-                int n;
-                while ((n = s.Read(buf, 0, buf.Length)) > 0)
-                {
-                    if (ms.Length + n > max) throw new WebException("answer too large", WebExceptionStatus.MessageLengthLimitExceeded);
-                    ms.Write(buf, 0, n);
-                }
-                return ms.ToArray();
-            }
         }
     }
 }

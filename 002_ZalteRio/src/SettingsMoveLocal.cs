@@ -249,7 +249,7 @@ namespace ZalteRio
             return Encoding.UTF8.GetString(SendBytes(url, contentType, body, max, out status));
         }
 
-        static byte[] SendBytes(string url, string contentType, byte[] body, int max, out int status)
+        internal static byte[] SendBytes(string url, string contentType, byte[] body, int max, out int status)
         {
             WebDiag.EnableTls12();
             HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
