@@ -565,6 +565,8 @@ namespace ZalteRio
         public static bool OpenLink(IWin32Window owner, string url)
         {
             if (Fmt.IsBlank(url)) return false;
+            // Under the test harness the link counts as opened without starting a browser.
+            if (HarnessGuard.Active) return true;
             // Process.Start opens the link with the system's default handler. A failure is shown
             // and returns false.
             try { Process.Start(url); return true; }
