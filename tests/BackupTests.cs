@@ -6,62 +6,10 @@ using System.Linq;
 using System.Windows.Forms;
 using ZalteRio;
 using Xunit;
+using static TestUi;
 
 public class BackupTests
 {
-    // ---- driving the screens as a cashier would: the modal dialogs an action opens are answered in turn ----
-
-    /// <summary>Runs <paramref name="act"/>; each modal window it opens gets the next step. A window
-    /// no step was written for fails the test with its text.</summary>
-    static void Answer(Action act, params Action<Form>[] steps)
-    {
-        var seen = new HashSet<Form>(Application.OpenForms.Cast<Form>());
-        var answered = new Dictionary<Form, DateTime>();
-        var stray = new List<string>();
-        int next = 0;
-        var t = new Timer { Interval = 60 };
-        t.Tick += (s, e) =>
-        {
-            // A window still open long after its step is stuck: it is closed and reported.
-            foreach (var kv in answered.ToList())
-                if (kv.Key.Visible && DateTime.Now - kv.Value > TimeSpan.FromSeconds(20))
-                { answered.Remove(kv.Key); stray.Add("stuck " + Texts(kv.Key)); kv.Key.DialogResult = DialogResult.Cancel; }
-            Form f = Application.OpenForms.Cast<Form>().LastOrDefault(x => x.Visible && x.Modal && !seen.Contains(x));
-            if (f == null) return;
-            seen.Add(f);
-            answered[f] = DateTime.Now;
-            // The step runs after the tick returns, so a window it opens gets its own tick.
-            if (next < steps.Length)
-            {
-                Action<Form> step = steps[next++];
-                f.BeginInvoke((Action)(() =>
-                {
-                    try { step(f); }
-                    catch (Exception ex) { stray.Add("step failed on " + Texts(f) + ": " + ex.Message); f.DialogResult = DialogResult.Cancel; }
-                }));
-            }
-            else { stray.Add(Texts(f)); f.DialogResult = DialogResult.Cancel; }
-        };
-        t.Start();
-        try { act(); } finally { t.Stop(); t.Dispose(); }
-        Assert.Empty(stray);
-        Assert.Equal(steps.Length, next);
-    }
-
-    static IEnumerable<Control> All(Control root)
-    {
-        foreach (Control c in root.Controls) { yield return c; foreach (Control d in All(c)) yield return d; }
-    }
-
-    static string Texts(Form f) { return f.GetType().Name + ": " + string.Join(" | ", All(f).OfType<Label>().Select(l => l.Text).Where(x => x.Length > 0)); }
-
-    static Button Btn(Control root, string key) { return All(root).OfType<Button>().First(b => b.Text == L.T(key)); }
-
-    static Action<Form> Click(string key, params object[] args)
-    {
-        return f => All(f).OfType<Button>().First(b => b.Text == L.T(key, args)).PerformClick();
-    }
-
     /// <summary>A fresh shop with no backups left from another test.</summary>
     static void FreshShop()
     {
@@ -70,26 +18,11 @@ public class BackupTests
         TestShop.Owner();
     }
 
-    static Product Put(string name, string barcode, decimal price)
-    {
-        var p = new Product { Id = Store.NewProductId(), Name = name, Barcode = barcode, Price = price, Category = "General" };
-        Store.AddInCategory(p);
-        Store.SaveProducts();
-        return p;
-    }
-
     static void Sell(Product p, decimal qty)
     {
         var s = new Sale { ReceiptNo = Store.NextReceiptNo(), Paid = p.Price * qty };
         s.Lines.Add(new SaleLine { ProductId = p.Id, Name = p.Name, Qty = qty, Price = p.Price });
         Store.AppendSale(s);
-    }
-
-    static string TempDir()
-    {
-        string d = Path.Combine(Path.GetTempPath(), "zr-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(d);
-        return d;
     }
 
     [Fact]
@@ -171,15 +104,6 @@ public class BackupTests
         Assert.True(Store.NextReceiptNo() > 2);
     }
 
-    /// <summary>Answers a file dialog with a path (Mono's dialog: the file name box, then Open).</summary>
-    static void PickFile(Form f, string path)
-    {
-        All(f).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
-        All(f).OfType<Button>().First(b => b.Text.Replace("&", "") == "Open").PerformClick();
-    }
-
-    static string Message(Form f) { return string.Join(" ", All(f).OfType<Label>().Select(l => l.Text)); }
-
     [Fact]
     public void ABackupFileIsUnpackedAndRestoredAndADamagedOneRefused()
     {
@@ -190,11 +114,11 @@ public class BackupTests
         // Settings > Backup > restore from a file: picked, unpacked beside the backups, opened in the backup window.
         string said = "";
         Answer(() => RestoreFile.Run(null),
-            f => PickFile(f, file),
+            f => FileAt(f, file),
             f =>
             {
                 Assert.IsType<BackupForm>(f);
-                said = Message(f);
+                said = TextOf(f);
                 Btn(f, "bk_restore").PerformClick();
                 f.Close();
             },
@@ -224,7 +148,7 @@ public class BackupTests
         foreach (string refused in new[] { bad, evil })
         {
             string error = "";
-            Answer(() => RestoreFile.Run(null), f => PickFile(f, refused), f => { error = Message(f); Click("ok")(f); });
+            Answer(() => RestoreFile.Run(null), f => FileAt(f, refused), f => { error = TextOf(f); Click("ok")(f); });
             Assert.Contains(Path.GetFileName(refused), error);
             Assert.Single(Directory.GetDirectories(Store.BackupsDir, "*-File-*"));
         }
@@ -254,11 +178,11 @@ public class BackupTests
         using (var f = new MigrateForm())
         {
             f.Show();
-            Answer(() => Btn(f, "mig_src_file").PerformClick(), d => PickFile(d, file));
+            Answer(() => Btn(f, "mig_src_file").PerformClick(), d => FileAt(d, file));
             Assert.Equal(0, MapBox(f, "Tarif").SelectedIndex);
             Assert.Equal(L.T("mig_f_name"), MapBox(f, "Item name").Text);
             map(f);
-            Answer(() => Btn(f, "mig_import_btn").PerformClick(), Click("yes"), d => { Assert.Contains(L.T("pio_bad_number", 4, L.T("mig_f_price"), "free"), Message(d)); Click("ok")(d); });
+            Answer(() => Btn(f, "mig_import_btn").PerformClick(), Click("yes"), d => { Assert.Contains(L.T("pio_bad_number", 4, L.T("mig_f_price"), "free"), TextOf(d)); Click("ok")(d); });
         }
         Assert.Equal(10.50m, Store.FindByBarcode("6221000000011").Price);
         Assert.Equal(4m, Store.Products.Single(p => p.Name == "Bread").Price);
@@ -268,7 +192,7 @@ public class BackupTests
         using (var f = new MigrateForm())
         {
             f.Show();
-            Answer(() => Btn(f, "mig_src_file").PerformClick(), d => PickFile(d, file));
+            Answer(() => Btn(f, "mig_src_file").PerformClick(), d => FileAt(d, file));
             Assert.Equal(L.T("mig_f_price"), MapBox(f, "Tarif").Text);
         }
         // A workbook through the OLE DB route: there is no Excel driver here, and the screen says so.
@@ -278,14 +202,14 @@ public class BackupTests
         {
             f.Show();
             string said = "";
-            Answer(() => Btn(f, "mig_src_sheet").PerformClick(), d => PickFile(d, xlsx), d => { said = Message(d); Click("ok")(d); });
+            Answer(() => Btn(f, "mig_src_sheet").PerformClick(), d => FileAt(d, xlsx), d => { said = TextOf(d); Click("ok")(d); });
             Assert.Equal(L.T("mig_no_ole"), said.Trim());
             // A database through ODBC: no driver is installed here, and the database screen says so.
             Answer(() => Btn(f, "mig_src_db").PerformClick(), d =>
             {
                 All(d).OfType<RadioButton>().Single(r => r.Text == L.T("mig_db_kind_odbc")).Checked = true;
                 Btn(d, "mig_db_connect").PerformClick();
-                said = Message(d);
+                said = TextOf(d);
                 d.Close();
             });
             Assert.Contains(L.T("mig_db_no_drivers"), said);
@@ -371,7 +295,7 @@ public class BackupTests
                 foreach (ListViewItem it in found.Items) it.Selected = it.Index == mine;
                 Assert.Equal("3", found.Items[mine].SubItems[1].Text);
                 Answer(() => Btn(f, "legacy_import_btn").PerformClick(), Click("yes"),
-                    d => { Assert.Contains(L.T("legacy_done", 1, 1), Message(d)); Click("ok")(d); });
+                    d => { Assert.Contains(L.T("legacy_done", 1, 1), TextOf(d)); Click("ok")(d); });
             }
             Assert.Equal(11m, Store.FindByBarcode("6221000000011").Price);
             Product came = Store.FindByBarcode("6221000000042");

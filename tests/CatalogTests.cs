@@ -4,79 +4,10 @@ using System.Linq;
 using System.Windows.Forms;
 using ZalteRio;
 using Xunit;
+using static TestUi;
 
 public class CatalogTests
 {
-    // ---- driving the screens as a cashier would: the modal dialogs an action opens are answered in turn ----
-
-    /// <summary>Runs <paramref name="act"/>; each modal window it opens gets the next step. A window
-    /// no step was written for fails the test with its text.</summary>
-    static void Answer(Action act, params Action<Form>[] steps)
-    {
-        var seen = new HashSet<Form>(Application.OpenForms.Cast<Form>());
-        var answered = new Dictionary<Form, DateTime>();
-        var stray = new List<string>();
-        int next = 0;
-        var t = new Timer { Interval = 60 };
-        t.Tick += (s, e) =>
-        {
-            // A window still open long after its step is stuck: it is closed and reported.
-            foreach (var kv in answered.ToList())
-                if (kv.Key.Visible && DateTime.Now - kv.Value > TimeSpan.FromSeconds(20))
-                { answered.Remove(kv.Key); stray.Add("stuck " + Texts(kv.Key)); kv.Key.DialogResult = DialogResult.Cancel; }
-            Form f = Application.OpenForms.Cast<Form>().LastOrDefault(x => x.Visible && x.Modal && !seen.Contains(x));
-            if (f == null) return;
-            seen.Add(f);
-            answered[f] = DateTime.Now;
-            // The step runs after the tick returns, so a window it opens gets its own tick.
-            // Windows that do their work and close by themselves (downloads) are left to it.
-            if (f is CatalogDownloadForm || f is CatalogPicturesForm) return;
-            if (next < steps.Length)
-            {
-                Action<Form> step = steps[next++];
-                f.BeginInvoke((Action)(() =>
-                {
-                    try { step(f); }
-                    catch (Exception ex) { stray.Add("step failed on " + Texts(f) + ": " + ex.Message); f.DialogResult = DialogResult.Cancel; }
-                }));
-            }
-            else { stray.Add(Texts(f)); f.DialogResult = DialogResult.Cancel; }
-        };
-        t.Start();
-        try { act(); } finally { t.Stop(); t.Dispose(); }
-        Assert.Empty(stray);
-        Assert.Equal(steps.Length, next);
-    }
-
-    static IEnumerable<Control> All(Control root)
-    {
-        foreach (Control c in root.Controls) { yield return c; foreach (Control d in All(c)) yield return d; }
-    }
-
-    static string Texts(Form f) { return f.GetType().Name + ": " + string.Join(" | ", All(f).OfType<Label>().Select(l => l.Text).Where(x => x.Length > 0)); }
-
-    static Button Btn(Control root, string key) { return All(root).OfType<Button>().First(b => b.Text == L.T(key)); }
-
-    /// <summary>The box on the row the label names (the editors lay out label | field rows).</summary>
-    static T Field<T>(Control root, string key) where T : Control
-    {
-        Label l = All(root).OfType<Label>().First(x => x.Text == L.T(key) && x.Parent is TableLayoutPanel);
-        var t = (TableLayoutPanel)l.Parent;
-        TableLayoutPanelCellPosition at = t.GetPositionFromControl(l);
-        Control c = t.GetControlFromPosition(at.Column + 1, at.Row);
-        return c as T ?? All(c).OfType<T>().First();
-    }
-
-    static Form Shown(Control c)
-    {
-        var f = new Form { Width = 1200, Height = 800 };
-        c.Dock = DockStyle.Fill;
-        f.Controls.Add(c);
-        f.Show();
-        Application.DoEvents();
-        return f;
-    }
-
     [Fact]
     public void ProductAddedInTheEditorIsFoundByBarcode()
     {
@@ -138,19 +69,9 @@ public class CatalogTests
         Assert.Equal("undone", Store.ImportStore().LoadBatches().Single().Status);
     }
 
-    static Product Put(string name, string barcode, decimal price, string category)
-    {
-        var p = new Product { Id = Store.NewProductId(), Name = name, Barcode = barcode, Price = price, Category = category };
-        Store.AddInCategory(p);
-        Store.SaveProducts();
-        return p;
-    }
-
     static string TempFile(string name)
     {
-        string d = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "zr-" + Guid.NewGuid().ToString("N"));
-        System.IO.Directory.CreateDirectory(d);
-        return System.IO.Path.Combine(d, name);
+        return System.IO.Path.Combine(TempDir(), name);
     }
 
     [Fact]
@@ -182,13 +103,6 @@ public class CatalogTests
         ImportFile no = ProductFiles.Inspect(other);
         Assert.False(no.CanImport);
         Assert.NotEqual("", no.Message(false));
-    }
-
-    /// <summary>Answers a file dialog with a path (Mono's dialog: the file name box, then Open).</summary>
-    static void PickFile(Form f, string path)
-    {
-        All(f).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
-        All(f).OfType<Button>().First(b => b.Text.Replace("&", "") == "Open" || b.Text.Replace("&", "") == "Save").PerformClick();
     }
 
     [Fact]
@@ -227,7 +141,7 @@ public class CatalogTests
                     All(f).OfType<DataGridView>().First().Rows.Add("Size", false, "Large", "2.5");
                     Btn(f, "ok").PerformClick();
                 },
-                f => PickFile(f, png));
+                f => FileAt(f, png));
             Assert.Equal(12.75m, tea.Price);
             Assert.Equal(7.5m, tea.Cost);
             Assert.Equal("kg", tea.Unit);
@@ -252,11 +166,6 @@ public class CatalogTests
         Product back = Store.FindByBarcode("6221000000035");
         Assert.False(back.Active);
         Assert.Equal(12.75m, back.Price);
-    }
-
-    static Action<Form> Click(string key, params object[] args)
-    {
-        return f => All(f).OfType<Button>().First(b => b.Text == L.T(key, args)).PerformClick();
     }
 
     [Fact]
@@ -347,14 +256,6 @@ public class CatalogTests
             new CatalogItem { Barcode = "6221000000028", Name = "Milk 1L", NameEn = "Milk 1L", Category = "Dairy" },
             new CatalogItem { Barcode = "6221000000035", Name = "Rice 1kg", NameEn = "Rice 1kg", Category = "Grains" },
         };
-    }
-
-    /// <summary>Waits, answering the window's messages, until the condition holds.</summary>
-    static void Until(Func<bool> done)
-    {
-        DateTime end = DateTime.Now.AddSeconds(20);
-        while (!done() && DateTime.Now < end) { Application.DoEvents(); System.Threading.Thread.Sleep(20); }
-        Assert.True(done());
     }
 
     [Fact]

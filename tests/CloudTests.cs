@@ -2,14 +2,16 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using System.Windows.Forms;
 using ZalteRio;
 using Xunit;
+using static TestUi;
 
-/// <summary>Cloud mode (issue 21) against the cloud stand-ins (stubs/cloud): pairing, the bundle and
-/// sign-in, selling online, selling offline and the replay, a start from the cached bundle, and two
-/// local tills sharing their catalogue through a desktop sync group.</summary>
+/// <summary>Cloud mode (issue 21) against the cloud stand-ins (stubs/cloud): pairing, the switch back
+/// to local mode, the bundle and sign-in, selling, voiding and returning online, customers and their
+/// points, selling offline and the replay, a start from the cached bundle, a server change arriving
+/// on the live feed, the portal's commands, and two local tills sharing their catalogue through a
+/// desktop sync group.</summary>
 public class CloudTests : IDisposable
 {
     readonly CloudStandIn _cloud = new CloudStandIn();
@@ -69,18 +71,6 @@ public class CloudTests : IDisposable
         var s = new Sale { Tender = "CASH", Paid = 50m };
         s.Lines.Add(new SaleLine { ProductId = p.Id, Name = p.Name, Category = p.Category, Qty = qty, Price = p.Price });
         return s;
-    }
-
-    static void Wait(Func<bool> done)
-    {
-        DateTime until = DateTime.Now.AddSeconds(30);
-        while (!done() && DateTime.Now < until) Thread.Sleep(100);
-        Assert.True(done());
-    }
-
-    static IEnumerable<Control> All(Control root)
-    {
-        foreach (Control c in root.Controls) { yield return c; foreach (Control d in All(c)) yield return d; }
     }
 
     [Fact]
@@ -180,9 +170,9 @@ public class CloudTests : IDisposable
 
         _cloud.Start();
         CloudOffline.Replay();
-        Wait(() => CloudOffline.Pending == 0 && !CloudOffline.Replaying);
+        Until(() => CloudOffline.Pending == 0 && !CloudOffline.Replaying);
         // The link is back: the catch-up that follows the replay reads the changes.
-        Wait(() => CloudLink.Online && _cloud.Served("/v1/changes") > 0);
+        Until(() => CloudLink.Online && _cloud.Served("/v1/changes") > 0);
         // The lost sale's key was booked once: its replay is answered with the stored number.
         Assert.Equal(2, _cloud.Booked);
         Assert.Equal(7000, _cloud.StockOf("p1"));
@@ -192,6 +182,159 @@ public class CloudTests : IDisposable
         Assert.Equal(1002, offline.ReceiptNo);
         Assert.Equal("", offline.Provisional);
         Assert.Equal(7m, Store.FindById("p1").Stock);
+    }
+
+    [Fact]
+    public void SwitchBackToLocalModeFromSettingsCloud_TheQueueAndPairingStayOnDisk()
+    {
+        Ready();
+        _cloud.Stop();
+        CloudLink.Sell(TeaSale(1), null);
+        Assert.Equal(1, CloudOffline.Pending);
+        var said = new List<string>();
+        var t = new System.Windows.Forms.Timer { Interval = 100 };
+        t.Tick += (o, e) =>
+        {
+            // The confirmation and the "restart" note: plain message windows, answered with their default.
+            Form box = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Visible && x.GetType() == typeof(Form) && x.AcceptButton != null);
+            if (box == null) return;
+            said.AddRange(All(box).OfType<Label>().Select(l => l.Text));
+            box.AcceptButton.PerformClick();
+        };
+        t.Start();
+        var f = new SettingsForm(SettingsForm.TabCloud);
+        try
+        {
+            f.Show();
+            Application.DoEvents();
+            All(f).OfType<Button>().Single(b => b.Text == CT.T("mode_switch_local")).PerformClick();
+        }
+        finally { t.Stop(); t.Dispose(); f.Dispose(); }
+
+        Assert.Contains(said, x => x.Contains(CT.T("mode_local_pending", 1)));
+        Assert.Contains(CT.T("mode_restart"), said);
+        CloudLink.Stop();
+        CloudLink.Identity = null;
+        CloudLink.Api = null;
+        TestShop.Restart();
+        Assert.False(Store.CloudMode);
+        Assert.True(File.Exists(Path.Combine(Store.DataDir, "cloud.txt")));
+        Assert.True(File.Exists(Path.Combine(Store.DataDir, "queue.tsv")));
+    }
+
+    [Fact]
+    public void VoidAndReturnAgainstTheCloud()
+    {
+        Ready();
+        Sale sold = TeaSale(2), other = TeaSale(3);
+        CloudLink.Sell(sold, null);
+        CloudLink.Sell(other, null);
+        Assert.Equal(5m, Store.FindById("p1").Stock);
+
+        // One tea of the first sale comes back, through the return screen's call.
+        Sale back = Store.ReturnSale(sold, new List<SaleLine> { new SaleLine { ProductId = "p1", Name = "Tea", Qty = 1, Price = 12.5m } }, "CASH");
+        Assert.Equal((1003, "RETURN", 1001, -12.5m), (back.ReceiptNo, back.Kind, back.RefNo, back.Total));
+        Assert.Equal(6m, Store.FindById("p1").Stock);
+        // The server holds what is left to return, and a sale with a return is not voided.
+        CloudException more = Assert.Throws<CloudException>(() => Store.ReturnSale(sold,
+            new List<SaleLine> { new SaleLine { ProductId = "p1", Name = "Tea", Qty = 2, Price = 12.5m } }, "CASH"));
+        Assert.Equal("validation", more.Code);
+        Assert.Equal("has_returns", Assert.Throws<CloudException>(() => Store.VoidSale(sold)).Code);
+
+        Store.VoidSale(other);
+        Assert.Equal(9m, Store.FindById("p1").Stock);
+        Assert.Equal(9000, _cloud.StockOf("p1"));
+        Assert.Equal("already_void", Assert.Throws<CloudException>(() => Store.VoidSale(other)).Code);
+        Assert.True(CloudLink.Online);
+    }
+
+    [Fact]
+    public void CustomersAndLoyaltyPointsLiveOnTheCloud()
+    {
+        // The shop's rule on the server: a point for every 10.00.
+        _cloud.SetSetting("loyalty_enabled", "true");
+        _cloud.SetSetting("loyalty_earn_per", "10");
+        _cloud.SetSetting("loyalty_earn_points", "1");
+        Ready();
+        Customer mona = Store.GetOrCreateCustomer("Mona", "0100111222");
+        Assert.Equal("c1", mona.Id);
+        Assert.Same(mona, Store.GetOrCreateCustomer("Mona", ""));
+
+        Sale s = TeaSale(4);
+        s.CustomerId = mona.Id;
+        s.CustomerName = mona.Name;
+        CloudLink.Sell(s, null);
+        Assert.Equal((5L, 5L), ((long)s.PointsEarned, (long)mona.Points));
+
+        PointsEntry gift = Store.AdjustPoints(mona, -2, "Gift wrap");
+        Assert.Equal(("Gift wrap", "Ann"), (gift.Note, gift.By));
+        Assert.Equal("validation", Assert.Throws<CloudException>(() => Store.AdjustPoints(mona, -4, "Too many")).Code);
+        Assert.Equal(3, mona.Points);
+        Assert.Equal(new[] { "EARN", "ADJUST" }, Store.PointsHistory(mona.Id).Select(e => e.Type));
+        Loyalty.Member m = Store.PointsMembers().Single();
+        Assert.Equal(("c1", 3L, 5L, 2L), (m.Id, (long)m.Balance, (long)m.Earned, (long)m.Redeemed));
+        Assert.Equal(3, _cloud.PointsOf("c1"));
+    }
+
+    [Fact]
+    public void AChangeMadeOnTheServerReachesTheTillThroughTheLiveFeed()
+    {
+        Ready();
+        Until(() => CloudLink.SocketConnected && _cloud.Feeds == 1);
+        _cloud.EditProduct("p1", "Green tea", 1500);
+        Until(() => Store.FindById("p1").Price == 15m);
+        Assert.Equal("Green tea", Store.FindById("p1").Name);
+        // It came on the feed, not from a catch-up read.
+        Assert.Equal(0, _cloud.Served("/v1/changes"));
+    }
+
+    [Fact]
+    public void ThePortalAsksForTheSettingsAndHearsTheAnswer()
+    {
+        TestShop.Fresh();
+        TestShop.Owner();
+        Store.Settings.Set("brand_portal_url", _cloud.Url + "/portal?v=1");
+        Store.Settings.Set("shop_name", "Corner Shop");
+        Store.Settings.Save();
+        string id = _cloud.PortalCommand(License.RequestCode(), "upload_settings");
+
+        PhoneHome.SendAsync("ping");
+        // The command is applied, its result goes up with the follow-up ping and is acknowledged.
+        Until(() => _cloud.PortalState(id) == "applied");
+        Until(() => PortalLink.Pending().Count == 0);
+        SettingsMove.Package sent = SettingsMove.Parse(_cloud.Uploaded(id));
+        Assert.Equal("Corner Shop", sent.SourceShop);
+        Assert.Contains("Owner", sent.Text("users.txt"));
+    }
+
+    [Fact]
+    public void PushProductsPicturesAndSettingsFromTheTill()
+    {
+        Ready();
+        // The product editor saves: a changed price and a new product go up.
+        Store.FindById("p1").Price = 13m;
+        var cake = new Product { Name = "Cake", Category = "Sweets", Price = 30m, Stock = 5m };
+        Store.Products.Add(cake);
+        Store.SaveProducts();
+        Assert.Equal(1300L, _cloud.ProductRow("p1")["price"]);
+        Assert.Equal(("Cake", 5000L), ((string)_cloud.ProductRow(cake.Id)["name"], (long)_cloud.ProductRow(cake.Id)["stock"]));
+
+        // Its picture follows and comes back as the cloud's copy, fetched into the picture cache.
+        Directory.CreateDirectory(Path.Combine(Store.DataDir, "images"));
+        using (var b = new System.Drawing.Bitmap(30, 30)) b.Save(Path.Combine(Store.DataDir, "images", "cake.png"), System.Drawing.Imaging.ImageFormat.Png);
+        cake.Image = "cake.png";
+        CloudLink.NotePicture(cake.Id);
+        Store.SaveProducts();
+        string key = (string)_cloud.ProductRow(cake.Id)["img"];
+        Until(() => cake.Image == CloudLink.PictureName(key));
+
+        // Taken off at the till, deleted at the cloud; shop settings go up when saved.
+        Store.Products.Remove(cake);
+        Store.SaveProducts();
+        Assert.Null(_cloud.ProductRow(cake.Id));
+        Store.Settings.Set("receipt_footer", "Thank you");
+        Store.Settings.Save();
+        Assert.Equal("Thank you", _cloud.Setting("receipt_footer"));
     }
 
     [Fact]

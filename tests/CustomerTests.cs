@@ -5,102 +5,10 @@ using System.Linq;
 using System.Windows.Forms;
 using ZalteRio;
 using Xunit;
+using static TestUi;
 
 public class CustomerTests
 {
-    // ---- driving the screens as a cashier would: the modal dialogs an action opens are answered in turn ----
-
-    /// <summary>Runs <paramref name="act"/>; each modal window it opens gets the next step. A window
-    /// no step was written for fails the test with its text.</summary>
-    static void Answer(Action act, params Action<Form>[] steps)
-    {
-        var seen = new HashSet<Form>(Application.OpenForms.Cast<Form>());
-        var answered = new Dictionary<Form, DateTime>();
-        var stray = new List<string>();
-        int next = 0;
-        var t = new Timer { Interval = 60 };
-        t.Tick += (s, e) =>
-        {
-            // A window still open long after its step is stuck: it is closed and reported.
-            foreach (var kv in answered.ToList())
-                if (kv.Key.Visible && DateTime.Now - kv.Value > TimeSpan.FromSeconds(20))
-                { answered.Remove(kv.Key); stray.Add("stuck " + Texts(kv.Key)); kv.Key.DialogResult = DialogResult.Cancel; }
-            Form f = Application.OpenForms.Cast<Form>().LastOrDefault(x => x.Visible && x.Modal && !seen.Contains(x));
-            if (f == null) return;
-            seen.Add(f);
-            answered[f] = DateTime.Now;
-            // The step runs after the tick returns, so a window it opens gets its own tick.
-            if (next < steps.Length)
-            {
-                Action<Form> step = steps[next++];
-                f.BeginInvoke((Action)(() =>
-                {
-                    try { step(f); }
-                    catch (Exception ex) { stray.Add("step failed on " + Texts(f) + ": " + ex.Message); f.DialogResult = DialogResult.Cancel; }
-                }));
-            }
-            else { stray.Add(Texts(f)); f.DialogResult = DialogResult.Cancel; }
-        };
-        t.Start();
-        try { act(); } finally { t.Stop(); t.Dispose(); }
-        Assert.Empty(stray);
-        Assert.Equal(steps.Length, next);
-    }
-
-    static IEnumerable<Control> All(Control root)
-    {
-        foreach (Control c in root.Controls) { yield return c; foreach (Control d in All(c)) yield return d; }
-    }
-
-    static string Texts(Form f) { return f.GetType().Name + ": " + string.Join(" | ", All(f).OfType<Label>().Select(l => l.Text).Where(x => x.Length > 0)); }
-
-    static Button Btn(Control root, string key) { return All(root).OfType<Button>().First(b => b.Text == L.T(key)); }
-
-    /// <summary>The box on the row the label names (the editors lay out label | field rows).</summary>
-    static T Field<T>(Control root, string key) where T : Control
-    {
-        Label l = All(root).OfType<Label>().First(x => x.Text == L.T(key) && x.Parent is TableLayoutPanel);
-        var t = (TableLayoutPanel)l.Parent;
-        TableLayoutPanelCellPosition at = t.GetPositionFromControl(l);
-        Control c = t.GetControlFromPosition(at.Column + 1, at.Row);
-        return c as T ?? All(c).OfType<T>().First();
-    }
-
-    static Action<Form> Click(string key, params object[] args)
-    {
-        return f => All(f).OfType<Button>().First(b => b.Text == L.T(key, args)).PerformClick();
-    }
-
-    static string Message(Form f) { return string.Join(" ", All(f).OfType<Label>().Select(l => l.Text)); }
-
-    /// <summary>Keys an amount on the number pad and confirms it.</summary>
-    static Action<Form> Pad(string digits)
-    {
-        return f =>
-        {
-            foreach (char c in digits) All(f).OfType<Button>().First(b => b.Text == c.ToString()).PerformClick();
-            Btn(f, "ok").PerformClick();
-        };
-    }
-
-    static Product Put(string name, string barcode, decimal price, string category = "General")
-    {
-        var p = new Product { Id = Store.NewProductId(), Name = name, Barcode = barcode, Price = price, Category = category };
-        Store.AddInCategory(p);
-        Store.SaveProducts();
-        return p;
-    }
-
-    /// <summary>The till, given the whole screen as its maximised window would have.</summary>
-    static MainForm Till()
-    {
-        var till = new MainForm();
-        till.Show();
-        till.Bounds = Screen.PrimaryScreen.WorkingArea;
-        Application.DoEvents();
-        return till;
-    }
-
     /// <summary>A barcode scanned at the till: its digits in the scan box, then Enter.</summary>
     static void Scan(MainForm till, string code)
     {
@@ -267,7 +175,7 @@ public class CustomerTests
                     Btn(c, "stp_adjust").PerformClick();
                     c.Close();
                 },
-                m => { said = Message(m); Click("ok")(m); },
+                m => { said = TextOf(m); Click("ok")(m); },
                 a =>
                 {
                     All(a).OfType<TextBox>().First().Text = "1";
@@ -446,7 +354,7 @@ public class CustomerTests
             Assert.Equal(new[] { Fmt.Money(120m), Fmt.Money(100m) }, balances);
             clients.Items[0].Selected = true;
             string refused = "";
-            Answer(() => TabBtn(f, "delete").PerformClick(), m => { refused = Message(m); Click("ok")(m); });
+            Answer(() => TabBtn(f, "delete").PerformClick(), m => { refused = TextOf(m); Click("ok")(m); });
             Assert.Contains(Fmt.MoneyCur(100m), refused);
             Assert.Single(Store.Customers);
             // The suppliers' tab keeps its own book.

@@ -2,16 +2,10 @@ using System;
 using System.IO;
 using ZalteRio;
 using Xunit;
+using static TestUi;
 
 public class FoundationTests
 {
-    static string NewDir()
-    {
-        string d = Path.Combine(Path.GetTempPath(), "zr-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(d);
-        return d;
-    }
-
     [Fact]
     public void MoneyRoundsHalvesAwayFromZeroInMinorUnits()
     {
@@ -26,7 +20,7 @@ public class FoundationTests
     [Fact]
     public void SettingsFileIsWrittenAndReadBack()
     {
-        string path = Path.Combine(NewDir(), "settings.txt");
+        string path = Path.Combine(TempDir(), "settings.txt");
         var s = new SettingsStore(path);
         s.Set("shop_name", "Corner = shop");
         s.Set("footer", "line one\nline two");
@@ -49,7 +43,7 @@ public class FoundationTests
     [Fact]
     public void DurableWriteSurvivesAnInterruptedOne()
     {
-        string dir = NewDir();
+        string dir = TempDir();
         string path = Path.Combine(dir, "products.txt");
         DurableFiles.Write(path, "old");
         // A write cut while its content was still going to disk leaves a .tmp.part: the file keeps its old content.
@@ -69,7 +63,7 @@ public class FoundationTests
     [Fact]
     public void AppendClosesATornLine()
     {
-        string path = Path.Combine(NewDir(), "credit.tsv");
+        string path = Path.Combine(TempDir(), "credit.tsv");
         File.WriteAllText(path, "a\tb\r\ntorn");
         DurableFiles.Append(path, "c\td\r\n");
         Assert.Equal(new[] { "a\tb", "torn", "c\td" }, DurableFiles.ReadAllLinesShared(path));

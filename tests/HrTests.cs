@@ -8,6 +8,7 @@ using System.Windows.Forms;
 using ZalteRio;
 using Xunit;
 using static StaffTests;
+using static TestUi;
 
 /// <summary>Issue 19: the HR desk's jobs, reached from the staff screen's HR button and driven
 /// through its tabs and dialogs (the screen helpers live in StaffTests).</summary>
@@ -92,17 +93,17 @@ public class HrTests
             Select(hr, x => x is StaffMember m && m.Id == ali.Id);
             Answer(() => Click(hr, L.T("hr_open_file")), file =>
             {
-                Type(file, "hr_f_title", "Waiter");
-                Type(file, "hr_f_basic", "-5");
+                Fill(file, "hr_f_title", "Waiter");
+                Fill(file, "hr_f_basic", "-5");
                 Click(file, L.T("save"));
                 Says(file, L.T("hr_err_amount"));
-                Type(file, "hr_f_basic", "3000");
-                Type(file, "hr_f_housing", "1000");
-                Type(file, "hr_col_iban", "AE07 0331 2345 6789 0123 456");
-                Type(file, "att_col_code", "1001");
+                Fill(file, "hr_f_basic", "3000");
+                Fill(file, "hr_f_housing", "1000");
+                Fill(file, "hr_col_iban", "AE07 0331 2345 6789 0123 456");
+                Fill(file, "att_col_code", "1001");
                 Click(file, L.T("save"));
                 Says(file, L.T("att_err_code_taken"));
-                Type(file, "att_col_code", "0012");
+                Fill(file, "att_col_code", "0012");
                 Click(file, L.T("save"));
             });
             HrEmployee f = HrDesk.FileOf(ali.Id);
@@ -121,7 +122,7 @@ public class HrTests
             {
                 Assert.Equal("Ali", Field<ComboBox>(doc, "hr_col_owner").Text);
                 Choose(Field<ComboBox>(doc, "hr_col_type"), L.T(HrDocTypes.NameKey("passport")));
-                Type(doc, "hr_col_number", "P1234567");
+                Fill(doc, "hr_col_number", "P1234567");
                 Day(Field<DateTimePicker>(doc, "hr_col_expires"), expires);
                 Click(doc, L.T("save"));
             });
@@ -166,7 +167,7 @@ public class HrTests
                 Choose(Field<ComboBox>(form, "hr_col_type"), HrLeave.TypeName(annual, HrDesk.Locale));
                 Day(Field<DateTimePicker>(form, "hr_from"), day);
                 Day(Field<DateTimePicker>(form, "hr_to"), day);
-                Type(form, "hr_reason", "family");
+                Fill(form, "hr_reason", "family");
                 Click(form, L.T("hr_leave_file"));
                 if (expect != null) { Says(form, L.T(expect)); Click(form, L.T("cancel")); }
             });
@@ -213,8 +214,8 @@ public class HrTests
                 Select(run, x => x is PayLine);
                 Answer(() => Click(run, L.T("hr_adj_add_btn")), adj =>
                 {
-                    Type(adj, "hr_adj_label", "Eid bonus");
-                    Type(adj, "hr_col_amount", "500");
+                    Fill(adj, "hr_adj_label", "Eid bonus");
+                    Fill(adj, "hr_col_amount", "500");
                     Click(adj, L.T("hr_adj_add_btn"));
                 });
                 Answer(() => Click(run, L.T("hr_finalise")), Yes, Ok, msg => { Says(msg, L.T("hr_err_not_approved")); Ok(msg); });
@@ -280,13 +281,13 @@ public class HrTests
                 hr.ShowTab(Devices);
                 Answer(() => Click(hr, L.T("att_add_device")), dev =>
                 {
-                    Type(dev, "att_f_name", "Door");
+                    Fill(dev, "att_f_name", "Door");
                     Choose(Field<ComboBox>(dev, "att_f_brand"), "ZKTeco");
                     All(dev).OfType<CheckBox>().First(c => c.Text == L.T("att_f_trusted")).Checked = true;
                     Choose(Field<ComboBox>(dev, "hr_dk_protocol"), L.T("att_br_brand_zk"));
-                    Type(dev, "att_br_host", "127.0.0.1");
-                    Type(dev, "att_br_port", zk.Port.ToString());
-                    Type(dev, "att_br_key", "1111");
+                    Fill(dev, "att_br_host", "127.0.0.1");
+                    Fill(dev, "att_br_port", zk.Port.ToString());
+                    Fill(dev, "att_br_key", "1111");
                     All(dev).OfType<CheckBox>().First(c => c.Text == L.T("att_br_enabled")).Checked = true;
                     Click(dev, L.T("save"));
                 });
@@ -347,7 +348,7 @@ public class HrTests
 
             Answer(() => Click(hr, L.T("att_add_device")), dev =>
             {
-                Type(dev, "att_f_name", "Back door");
+                Fill(dev, "att_f_name", "Back door");
                 Choose(Field<ComboBox>(dev, "att_f_route"), L.T("att_route_file"));
                 All(dev).OfType<CheckBox>().First(c => c.Text == L.T("att_f_trusted")).Checked = true;
                 Click(dev, L.T("save"));
@@ -385,13 +386,13 @@ public class HrTests
             {
                 Answer(() => Click(shifts, L.T("hr_shift_add")), shift =>
                 {
-                    Type(shift, "hr_shift_name", "Day");
-                    Type(shift, "hr_shift_end", "25:00");
+                    Fill(shift, "hr_shift_name", "Day");
+                    Fill(shift, "hr_shift_end", "25:00");
                     Click(shift, L.T("save"));
                     Says(shift, L.T("hr_err_time"));
-                    Type(shift, "hr_shift_start", "09:00");
-                    Type(shift, "hr_shift_end", "17:00");
-                    Type(shift, "hr_shift_break", "60");
+                    Fill(shift, "hr_shift_start", "09:00");
+                    Fill(shift, "hr_shift_end", "17:00");
+                    Fill(shift, "hr_shift_break", "60");
                     Click(shift, L.T("save"));
                 });
                 shifts.Close();
@@ -409,8 +410,8 @@ public class HrTests
             {
                 Choose(Field<ComboBox>(cell, "hr_col_shift"), L.T("hr_dk_own_times"));
                 Choose(Field<ComboBox>(cell, "stf_day"), StaffEditForm.DayName((int)week.AddDays(1).DayOfWeek) + "  " + StaffUi.D(week.AddDays(1)));
-                Type(cell, "hr_shift_start", "12:00");
-                Type(cell, "hr_shift_end", "16:00");
+                Fill(cell, "hr_shift_start", "12:00");
+                Fill(cell, "hr_shift_end", "16:00");
                 Click(cell, L.T("hr_roster_place"));
             });
             Assert.Contains(All(hr).OfType<Label>(), l => l.Visible && l.Text.StartsWith(L.T("hr_roster_conflicts")));
@@ -469,7 +470,7 @@ public class HrTests
                 {
                     Click(why, L.T("save"));
                     Says(why, L.T("hr_err_reason"));
-                    Type(why, "hr_reason", "late punch found");
+                    Fill(why, "hr_reason", "late punch found");
                     Click(why, L.T("save"));
                 });
                 hr.Close();
@@ -497,7 +498,7 @@ public class HrTests
             Answer(() => Click(hr, L.T("hr_letter_write")), letter =>
             {
                 Assert.Equal("Ali", Field<ComboBox>(letter, "hr_col_name").Text);
-                Type(letter, "hr_letter_to", "The Embassy");
+                Fill(letter, "hr_letter_to", "The Embassy");
                 Click(letter, L.T("hr_letter_write"));
             }, Ok, printFailed => Ok(printFailed));
             HrLetterRecord written = HrDesk.Letters().Single();
@@ -508,12 +509,12 @@ public class HrTests
             Answer(() => Click(hr, L.T("add")), asset =>
             {
                 Choose(Field<ComboBox>(asset, "hr_col_type"), L.T("hr_as_phone"));
-                Type(asset, "hr_as_name", "Shop phone");
-                Type(asset, "hr_as_value", "800");
+                Fill(asset, "hr_as_name", "Shop phone");
+                Fill(asset, "hr_as_value", "800");
                 Click(asset, L.T("save"));
             });
             Select(hr, x => x is HrAsset);
-            Answer(() => Click(hr, L.T("hr_as_issue")), issue => { Type(issue, "hr_as_condition", "new"); Click(issue, L.T("hr_as_issue")); });
+            Answer(() => Click(hr, L.T("hr_as_issue")), issue => { Fill(issue, "hr_as_condition", "new"); Click(issue, L.T("hr_as_issue")); });
             HrAsset a = HrDesk.Assets().Single();
             Assert.Equal("issued", a.Status);
             Assert.Equal(ali.Id, a.Staff);
@@ -522,9 +523,9 @@ public class HrTests
             Assert.Single(HrDesk.Assets());
 
             hr.ShowRecords(3);
-            Answer(() => Click(hr, L.T("hr_rv_new")), cycle => { Type(cycle, "hr_rv_name", "Spring review"); Click(cycle, L.T("save")); });
+            Answer(() => Click(hr, L.T("hr_rv_new")), cycle => { Fill(cycle, "hr_rv_name", "Spring review"); Click(cycle, L.T("save")); });
             Select(hr, x => x is ReviewCycle);
-            Answer(() => Click(hr, L.T("hr_rv_add_all")), add => { Type(add, "hr_rv_goals", "serve faster;smile"); Click(add, L.T("hr_rv_add_all")); });
+            Answer(() => Click(hr, L.T("hr_rv_add_all")), add => { Fill(add, "hr_rv_goals", "serve faster;smile"); Click(add, L.T("hr_rv_add_all")); });
             Select(hr, x => x is ReviewEntry);
             Answer(() => Click(hr, L.T("hr_rv_one")), review =>
             {

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Windows.Forms;
 using ZalteRio;
 using Xunit;
+using static TestUi;
 
 /// <summary>Instalments and deposits (issue 13): selling on a plan, the desk, collecting and
 /// rescheduling, deposits with their VAT, the one-time question and the settings screen.</summary>
@@ -12,12 +13,9 @@ public class InstalmentTests
     // A fresh shop with instalments on, the owner signed in, slips rendered without a printer.
     static Customer Shop(bool vat)
     {
-        TestShop.Fresh();
-        TestShop.Owner();
+        ShopPrintingDry();
         Store.Settings.Set("feat_instal", true);
         Store.Settings.Set("ins_markup", true);
-        Store.Settings.Set("printer", "test-queue");
-        Store.Settings.Set("print_mode", "raster");
         if (vat)
         {
             Store.Settings.Set("country", "EG");
@@ -26,7 +24,6 @@ public class InstalmentTests
             Store.Settings.Set("dvt_confirmed", "2024-01-01");
         }
         Store.Settings.Save();
-        Receipt.RasterDryRun = true;
         Store.Products.Add(new Product { Id = "p-tv", Name = "TV", Price = 300m });
         Store.SaveProducts();
         return Store.GetOrCreateCustomer("Omar Said", "01011112222");
@@ -72,13 +69,13 @@ public class InstalmentTests
         using (new Dialogs(f =>
         {
             if (!(f is InsPayForm)) return false;
-            List<Control> all = Flat(f);
+            List<Control> all = All(f).ToList();
             List<TextBox> boxes = Boxes(f);   // down, fixed mark-up, mark-up %
             boxes[0].Text = "60";
             boxes[2].Text = "10";
             all.OfType<NumericUpDown>().First().Value = 3;
             previewRows = all.OfType<ListView>().First().Items.Count;
-            return Click(f, L.T("ins_confirm"));
+            return ClickLater(f, L.T("ins_confirm"));
         }))
             ask = InsPayForm.Ask(null, c, 300m);
 
@@ -145,18 +142,18 @@ public class InstalmentTests
         Assert.True(InsDesk.Dvt.NeedsConfirm);             // deposits were taken before the question
 
         using (var main = new MainForm())
-            Assert.Contains(L.T("ins_btn"), Flat(main).OfType<Button>().Select(x => x.Text).Concat(main.TopMoreTexts()));
+            Assert.Contains(L.T("ins_btn"), All(main).OfType<Button>().Select(x => x.Text).Concat(main.TopMoreTexts()));
 
         int due = -1, plans = -1, deps = -1; string report = "";
         using (new Dialogs(
-            f => Click(f, L.T("dvt_prompt_yes")),
+            f => ClickLater(f, L.T("dvt_prompt_yes")),
             f => { f.DialogResult = DialogResult.OK; return true; },     // "saved"
             f =>
             {
                 if (!(f is InstalmentsForm)) return false;
-                List<ListView> lists = Flat(f).OfType<ListView>().ToList();
+                List<ListView> lists = All(f).OfType<ListView>().ToList();
                 due = lists[0].Items.Count; plans = lists[1].Items.Count; deps = lists[2].Items.Count;
-                report = Flat(f).OfType<TextBox>().First(t => t.Multiline).Text;
+                report = All(f).OfType<TextBox>().First(t => t.Multiline).Text;
                 f.Close();
                 return true;
             }))
@@ -253,12 +250,12 @@ public class InstalmentTests
             f =>
             {
                 if (!(f is InsSettingsForm)) return false;
-                List<Control> all = Flat(f);
+                List<Control> all = All(f).ToList();
                 all.OfType<CheckBox>().First().Checked = false;                 // no mark-up
                 all.OfType<NumericUpDown>().First().Value = 12;
                 all.OfType<ComboBox>().First().SelectedIndex = 1;               // exempt
                 Boxes(f).First().Text = "150";                     // a CBE rate out of range
-                Click(f, L.T("ok"));
+                ClickLater(f, L.T("ok"));
                 return true;
             },
             f => { f.DialogResult = DialogResult.OK; return true; },            // "0–100"
@@ -266,7 +263,7 @@ public class InstalmentTests
             {
                 if (!(f is InsSettingsForm)) return false;
                 Boxes(f).First().Text = "27.25";
-                Click(f, L.T("ok"));
+                ClickLater(f, L.T("ok"));
                 return true;
             },
             f => { f.DialogResult = DialogResult.Yes; return true; }))          // the acknowledgement
@@ -278,63 +275,5 @@ public class InstalmentTests
         Assert.Equal("exempt", pol.MarkupTax);
         Assert.Equal(2725, pol.CbeRateH);
         Assert.StartsWith(Host.Clock.Today.ToString("yyyy-MM-dd") + "|", pol.ExemptAck);
-    }
-
-    // Presses a button once the current timer tick is over, so a window the press opens gets
-    // its own turn.
-    static bool Click(Form f, string text)
-    {
-        Button b = Flat(f).OfType<Button>().FirstOrDefault(x => x.Text == text);
-        if (b == null) return false;
-        f.BeginInvoke((MethodInvoker)b.PerformClick);
-        return true;
-    }
-
-    // The form's own text boxes (not the one inside a number box).
-    static List<TextBox> Boxes(Form f)
-    {
-        return Flat(f).OfType<TextBox>().Where(t => !(t.Parent is UpDownBase)).ToList();
-    }
-
-    static List<Control> Flat(Control root)
-    {
-        var list = new List<Control>();
-        foreach (Control c in root.Controls) { list.Add(c); list.AddRange(Flat(c)); }
-        return list;
-    }
-
-    /// <summary>Answers the modal windows a screen opens, one step each, in order; a window no
-    /// step expects is cancelled and fails the test.</summary>
-    sealed class Dialogs : IDisposable
-    {
-        readonly Timer _t = new Timer { Interval = 100 };
-        readonly Queue<Func<Form, bool>> _steps;
-        Exception _error;
-        int _waited;
-
-        public Dialogs(params Func<Form, bool>[] steps)
-        {
-            _steps = new Queue<Func<Form, bool>>(steps);
-            _t.Tick += delegate
-            {
-                Form top = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible && f.Modal);
-                if (top == null) return;
-                try
-                {
-                    if (_steps.Count == 0) throw new Exception("unexpected window: " + top.Text);
-                    if (_steps.Peek()(top)) { _steps.Dequeue(); _waited = 0; }
-                    else if (++_waited > 100) throw new Exception("window not handled: " + top.Text);
-                }
-                catch (Exception ex) { if (_error == null) _error = ex; top.DialogResult = DialogResult.Cancel; }
-            };
-            _t.Start();
-        }
-
-        public void Dispose()
-        {
-            _t.Stop(); _t.Dispose();
-            if (_error != null) throw new Exception(_error.Message, _error);
-            if (_steps.Count > 0) throw new Exception(_steps.Count + " window(s) never opened");
-        }
     }
 }

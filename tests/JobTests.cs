@@ -8,6 +8,7 @@ using System.Text;
 using System.Windows.Forms;
 using ZalteRio;
 using Xunit;
+using static TestUi;
 
 /// <summary>The jobs desk (issue 12): taking work in, its steps, the estimate, cancelling with the
 /// deposit paid back, collecting at the till as a sale, the desk's papers and its settings.</summary>
@@ -16,14 +17,10 @@ public class JobTests
     // A fresh shop with the jobs desk on, the owner signed in and receipts rendered without a printer.
     static Customer Shop(string template)
     {
-        TestShop.Fresh();
-        TestShop.Owner();
+        ShopPrintingDry();
         Store.Settings.Set("feat_jobs", true);
         Store.Settings.Set("job_template", template);
-        Store.Settings.Set("printer", "test-queue");
-        Store.Settings.Set("print_mode", "raster");
         Store.Settings.Save();
-        Receipt.RasterDryRun = true;
         Store.Products.Add(new Product { Id = "p-shirt", Name = "Shirt", Price = 10m, Category = "Wash" });
         Store.SaveProducts();
         return Store.GetOrCreateCustomer("Mona Ali", "01001234567");
@@ -173,7 +170,7 @@ public class JobTests
 
         var main = new MainForm();
         // The till offers the desk in its top bar and taking in and collecting beside the cart.
-        List<string> buttons = Flat(main).OfType<Button>().Select(x => x.Text).Concat(main.TopMoreTexts()).ToList();
+        List<string> buttons = All(main).OfType<Button>().Select(x => x.Text).Concat(main.TopMoreTexts()).ToList();
         Assert.Contains(L.T("job_nav"), buttons);
         Assert.Contains(L.T("job_new"), buttons);
         Assert.Contains(L.T("job_collect_find"), buttons);
@@ -265,7 +262,7 @@ public class JobTests
         using (var f = new JobSettingsForm())
         {
             f.Show();
-            var all = Flat(f);
+            var all = All(f).ToList();
             var nums = all.OfType<NumericUpDown>().ToList();   // days, express %, warranty
             nums[0].Value = 4; nums[1].Value = 25;
             // The washing step switched off (ironing stays).
@@ -284,7 +281,7 @@ public class JobTests
         using (var f = new JobSettingsForm())
         {
             f.Show();
-            var all = Flat(f);
+            var all = All(f).ToList();
             all.OfType<ComboBox>().First().SelectedIndex = Array.IndexOf(JobKeys.Templates, "repair");
             using (new NoWindows())
                 all.OfType<Button>().First(x => x.Text == L.T("ok")).PerformClick();
@@ -294,38 +291,5 @@ public class JobTests
         Assert.Equal(new[] { "received", "diagnosis", "approval", "repairing", "ready" }, s.Flow.ToArray());
         Assert.Equal(3, s.Days);
         Assert.Equal(25, s.ExpressPct);
-    }
-
-    /// <summary>Fails the test on any message window the code opens (an error shown to the
-    /// cashier) instead of waiting on it.</summary>
-    sealed class NoWindows : IDisposable
-    {
-        readonly Timer _t = new Timer { Interval = 100 };
-        string _seen;
-
-        public NoWindows()
-        {
-            _t.Tick += delegate
-            {
-                Form top = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible && f.Modal);
-                if (top == null) return;
-                _seen = string.Join(" ", Flat(top).OfType<Label>().Select(l => l.Text));
-                top.DialogResult = DialogResult.Cancel;
-            };
-            _t.Start();
-        }
-
-        public void Dispose()
-        {
-            _t.Stop(); _t.Dispose();
-            if (_seen != null) throw new Exception("window shown: " + _seen);
-        }
-    }
-
-    static List<Control> Flat(Control root)
-    {
-        var list = new List<Control>();
-        foreach (Control c in root.Controls) { list.Add(c); list.AddRange(Flat(c)); }
-        return list;
     }
 }

@@ -158,7 +158,7 @@ public class LinkTests : IDisposable
         Answer tea = Call("POST", "/api/checker/lookup", "code=6221000000017", headers: auth);
         Assert.Equal(200, tea.Status);
         Assert.Contains("Tea 100g", tea.Body);
-        Assert.Contains("25", tea.Body);
+        Assert.Equal(Fmt.Money(25m), JsonText.Str(JsonText.Parse(tea.Body), "price"));
         Assert.DoesNotContain("Tea", Call("POST", "/api/checker/lookup", "code=999", headers: auth).Body);
         Assert.True(PriceChecker.Devices()[0].Paired);
     }
@@ -318,6 +318,15 @@ public class LinkTests : IDisposable
         return TillLink.Pending();
     }
 
+    /// <summary>A sale of one tea stored at this till; its receipt number.</summary>
+    static int Sell()
+    {
+        var s = new Sale { Time = DateTime.Now, Cashier = "Owner", ReceiptNo = Store.NextReceiptNo() };
+        s.Lines.Add(new SaleLine { ProductId = "p1", Name = "Tea", Qty = 1, Price = 25m });
+        Store.AppendSale(s);
+        return s.ReceiptNo;
+    }
+
     [Fact]
     public void SecondaryTakesItsNumbersFromTheMainTillAndItsOwnBlockWhenTheMainIsAway()
     {
@@ -330,30 +339,23 @@ public class LinkTests : IDisposable
             Assert.Contains("pong", TillLink.Test());
 
             int first = main.Peek();
-            Func<int> sell = () =>
-            {
-                var s = new Sale { Time = DateTime.Now, Cashier = "Owner", ReceiptNo = Store.NextReceiptNo() };
-                s.Lines.Add(new SaleLine { ProductId = "p1", Name = "Tea", Qty = 1, Price = 25m });
-                Store.AppendSale(s);
-                return s.ReceiptNo;
-            };
-            int no1 = sell();
+            int no1 = Sell();
             Assert.Equal(first, no1);                          // the main till's number
             Assert.Equal(first + 1, main.Peek());
             Assert.Equal(0, Drain());                         // the sale goes up at once
             Assert.Contains(no1 + "@T2", main.Receipts());
 
             main.Stop();                                       // the main till is away
-            int no2 = sell();
+            int no2 = Sell();
             Assert.Equal(2000001, no2);                        // till 2's own offline block
-            Assert.Equal(2000002, sell());
+            Assert.Equal(2000002, Sell());
             Assert.Equal(2, Drain());                         // kept until the main is back
 
             Assert.Equal(mainPort, main.Start(mainPort));
             Assert.Equal(0, Drain());
             Assert.Contains("2000001@T2", main.Receipts());
             Assert.Contains("2000002@T2", main.Receipts());
-            Assert.Equal(first + 1, sell());                   // and numbers come from the main again
+            Assert.Equal(first + 1, Sell());                   // and numbers come from the main again
         }
         finally
         {
@@ -481,19 +483,12 @@ public class LinkTests : IDisposable
         try
         {
             Secondary(mainPort);
-            Func<int> sell = () =>
-            {
-                var s = new Sale { Time = DateTime.Now, Cashier = "Owner", ReceiptNo = Store.NextReceiptNo() };
-                s.Lines.Add(new SaleLine { ProductId = "p1", Name = "Tea", Qty = 1, Price = 25m });
-                Store.AppendSale(s);
-                return s.ReceiptNo;
-            };
-            int before = sell();
+            int before = Sell();
             Assert.Equal(0, Drain());
             System.Threading.Thread.Sleep(1100);               // the backup is named to the second
             string backup = main.Backup();
             System.Threading.Thread.Sleep(1100);
-            int a = sell(), b = sell();
+            int a = Sell(), b = Sell();
             Assert.Equal(0, Drain());
             Assert.Contains(b + "@T2", main.Receipts());
 

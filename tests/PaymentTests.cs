@@ -5,6 +5,7 @@ using System.Threading;
 using System.Windows.Forms;
 using ZalteRio;
 using Xunit;
+using static TestUi;
 
 public class PaymentTests
 {
@@ -65,15 +66,6 @@ public class PaymentTests
         };
         t.Start();
         return t;
-    }
-
-    static IEnumerable<Control> All(Control c)
-    {
-        foreach (Control x in c.Controls)
-        {
-            yield return x;
-            foreach (Control y in All(x)) yield return y;
-        }
     }
 
     [Fact]
@@ -277,5 +269,83 @@ public class PaymentTests
                 Assert.False(DeskPay.TakeQr(null, 15m, "", "").Ok);
         }
         finally { PayQr.Reset(); }
+    }
+
+    [Fact]
+    public void DynamicQrThroughTheCloudApi_PaidOnTheCustomersDisplayOrCancelled()
+    {
+        using (var cloud = new CloudStandIn())
+        {
+            cloud.AddUser("u1", "Ann", "owner", "pw1234");
+            // The provider's keys are kept at the cloud; the till picks the same live provider.
+            cloud.SetSetting("pay_qr_provider", "instapay");
+            cloud.Start();
+            TestShop.Fresh();
+            Store.Settings.Set("mode", "cloud");
+            Store.Settings.Set("cloud_api", cloud.Url);
+            Store.Settings.Save();
+            TestShop.Restart();
+            try
+            {
+                CloudLink.Pair(cloud.Url, cloud.IssueCode(), "Till A");
+                CloudLink.LoadBundle();
+                Session.Current = Store.FindUser("u1");
+                Store.Settings.Set("pay_qr_mode", "live");
+                Store.Settings.Set("pay_qr_provider", "instapay");
+                Store.Settings.Set("feat_cust_display", true);
+                Store.Settings.Set("cust_screen", 1);
+                DeskPay.Restart();
+                CustomerDisplay.Apply();
+                Assert.True(DeskPay.QrLive);
+
+                // The QR shows on the till and on the customer's screen; the customer pays it in the bank's app.
+                bool onDisplay = false;
+                PayTake take;
+                using (Poll(() => Application.OpenForms.OfType<QrPayForm>().Any(f => All(f).OfType<QrBox>().Single().Image != null), () =>
+                {
+                    Form shown = Application.OpenForms.Cast<Form>().Single(x => x.Text == L.T("cust_display_type"));
+                    onDisplay = CustomerDisplay.Mode == "payment" && All(shown).OfType<PictureBox>().Any(b => b.Visible && b.Image != null);
+                    cloud.PayQr(cloud.QrKeys.Single());
+                }))
+                    take = DeskPay.TakeQr(null, 25m, DeskPay.NewSaleKey(), "");
+                Assert.True(onDisplay);
+                Assert.True(take.Ok);
+                SalePayment p = take.Pay.Single();
+                Assert.Equal((SalePayment.Qr, "instapay", 25m), (p.Kind, p.Driver, p.Amount));
+                Assert.StartsWith("CLOUDPAY|", DeskPay.Engine.Journal.Find(take.PayKey).QrPayload);
+                var sale = new Sale { Tender = "CARD" };
+                sale.Pay.AddRange(take.Pay);
+                Assert.Equal("QR · InstaPay", Receipt.Model(sale, false).Find("pay").Label);
+
+                // A second QR the customer never pays: the cashier cancels it and the server holds it cancelled.
+                using (Poll(() => Application.OpenForms.OfType<QrPayForm>().Any(f => All(f).OfType<QrBox>().Single().Image != null), () =>
+                    All(Application.OpenForms.OfType<QrPayForm>().Single()).OfType<Button>().Single(b => b.Text == L.T("pay_qr_cancel")).PerformClick()))
+                    Assert.False(DeskPay.TakeQr(null, 30m, DeskPay.NewSaleKey(), "").Ok);
+                Assert.Equal("cancelled", cloud.QrState(cloud.QrKeys[1]));
+            }
+            finally
+            {
+                CustomerDisplay.CloseDisplay();
+                CloudLink.Stop();
+                CloudLink.Identity = null;
+                CloudLink.Api = null;
+                Session.Current = null;
+                Store.CloudMode = false;
+            }
+        }
+    }
+
+    // Runs an action once, on the window's thread, as soon as a condition holds.
+    static System.Windows.Forms.Timer Poll(Func<bool> ready, Action act)
+    {
+        var t = new System.Windows.Forms.Timer { Interval = 100 };
+        t.Tick += delegate
+        {
+            if (!ready()) return;
+            t.Stop();
+            act();
+        };
+        t.Start();
+        return t;
     }
 }

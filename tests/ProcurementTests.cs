@@ -5,77 +5,13 @@ using System.Linq;
 using System.Windows.Forms;
 using ZalteRio;
 using Xunit;
-using Timer = System.Windows.Forms.Timer;
+using static TestUi;
 
 public class ProcurementTests
 {
-    /// <summary>The dialog answers still waiting when a test ended (it failed): stopped, so they answer nothing of the next test.</summary>
-    static readonly List<Timer> Live = new List<Timer>();
-
-    public ProcurementTests()
-    {
-        foreach (Timer t in Live) t.Stop();
-        Live.Clear();
-    }
+    public ProcurementTests() { StopAnswers(); }
 
     // ── driving the screens ──
-
-    static Button Find(Control root, string text) { return Find(root, b => b.Text == text); }
-
-    static Button Find(Control root, Func<Button, bool> match)
-    {
-        foreach (Control c in root.Controls)
-        {
-            if (c is Button b && b.Visible && match(b)) return b;
-            Button inner = Find(c, match);
-            if (inner != null) return inner;
-        }
-        return null;
-    }
-
-    static IEnumerable<T> All<T>(Control root) where T : Control
-    {
-        foreach (Control c in root.Controls)
-        {
-            if (c is T t) yield return t;
-            foreach (T inner in All<T>(c)) yield return inner;
-        }
-    }
-
-    /// <summary>Answers the dialogs the screens open, in order: each step waits until a form of its type is the
-    /// topmost one open, then acts on it. Each step has its own timer (a timer does not tick again while its own
-    /// handler runs); after 30 s every dialog still open is closed, so a screen waiting for something else fails
-    /// the test instead of hanging it.</summary>
-    static void Answer(params (Type type, Action<Form> act)[] steps)
-    {
-        int done = 0;
-        for (int i = 0; i < steps.Length; i++)
-        {
-            int me = i;
-            Timer t = new Timer { Interval = 40 };
-            Live.Add(t);
-            t.Tick += delegate
-            {
-                if (done != me) return;
-                Form top = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible && f.Modal);
-                if (top == null || top.GetType() != steps[me].type) return;
-                t.Stop(); done++;
-                steps[me].act(top);
-            };
-            t.Start();
-        }
-        DateTime until = DateTime.Now.AddSeconds(30);
-        Timer dog = new Timer { Interval = 500 };
-        Live.Add(dog);
-        dog.Tick += delegate
-        {
-            if (done == steps.Length) { dog.Stop(); return; }
-            if (DateTime.Now < until) return;
-            dog.Stop(); done = -1;
-            foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).Reverse().ToList()) f.Close();
-        };
-        dog.Start();
-    }
 
     /// <summary>Types a number on the number pad and presses OK.</summary>
     static (Type, Action<Form>) Pad(string number)
@@ -441,5 +377,34 @@ public class ProcurementTests
         Assert.Equal("rejected", ProcDesk.Request(big.Id).State);
         Assert.Equal("stale", ProcDesk.Decide(back, "approve", ""));
         Assert.Equal(new[] { "sent", "returned", "resent", "rejected" }, ProcDesk.Request(big.Id).History.Select(e => e.What));
+    }
+
+    [Fact]
+    public void ReorderBuilderMakesThePurchaseOrderAndSendsItOnWhatsApp()
+    {
+        TestShop.Fresh(); TestShop.Owner();
+        Supplier acme = Purchasing();
+        Product beans = Stocked("Beans", 5m, 0m);
+        Store.ReceiveDelivery(beans, 2m, 5m, acme, DateTime.MinValue, "", "", "Owner");   // Acme delivers beans; 2 of par 10 left
+        RstSettings set = RstDesk.Settings();
+        set.Reorder = true;
+        RstDesk.Save(set);
+
+        // The desk's reorder button opens the builder; the user picks Acme's line, makes the orders, sends on WhatsApp.
+        Answer((typeof(RstReorderForm), f =>
+        {
+            All<ListView>(f).Single().Items[0].Selected = true;
+            Find(f, L.T("rst_d_make_pos")).PerformClick();
+            Find(f, L.T("rst_d_whatsapp")).PerformClick();
+            f.Close();
+        }));
+        RstDesk.Buttons(null).Single(b => b.Key == L.T("rst_d_reorder")).Value(null, EventArgs.Empty);
+
+        PurchaseOrder po = Store.LoadPurchaseOrders().Single();
+        Assert.Equal((acme.Id, beans.Id, 8m), (po.SupplierId, po.Lines.Single().ProductId, po.Lines.Single().Qty));
+        Assert.Contains("purchase order " + po.Number + " sent on WhatsApp to Acme", File.ReadAllText(Path.Combine(Store.DataDir, "log.txt")));
+        string link = RstText.WhatsAppLink(acme.Phone, RstText.OrderText(po, Store.Settings.Get("shop_name", Brand.Name), L.Locale), Host.Country);
+        Assert.StartsWith("https://wa.me/", link);
+        Assert.Contains(Uri.EscapeDataString("- Beans: " + RstText.Num(8m)), link);
     }
 }

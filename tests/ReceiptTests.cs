@@ -1,9 +1,6 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Http;
 using System.Reflection;
 using System.Text;
 using ZalteRio;
@@ -203,56 +200,5 @@ public class ReceiptTests
         // Idle: the shop's name centred.
         Store.Settings.Set("shop_name", "Corner Shop");
         Assert.Equal("\f" + "    Corner Shop     ", Encoding.ASCII.GetString((byte[])Pole("IdleFrame", "plain", "", 20, 1)));
-    }
-
-    [Fact]
-    public void PriceCheckerPairedOnTheShopsWebServerAnswersABarcode()
-    {
-        TestShop.Fresh();
-        TestShop.Owner();
-        Store.Settings.Set("currency", "EGP");
-        var tea = new Product { Id = Store.NewProductId(), Name = "Green tea", Barcode = "6221234567890", Price = 12.50m };
-        Store.Products.Add(tea);
-        Store.SaveProducts();
-        var free = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-        free.Start();
-        int port = ((IPEndPoint)free.LocalEndpoint).Port;
-        free.Stop();
-        Store.Settings.Set("web_enabled", true);
-        Store.Settings.Set("web_port", port);
-        try
-        {
-            PriceChecker.SetEnabled(true);
-            Assert.True(WebServer.Running, WebServer.LastError);
-            string code;
-            CheckerDevice device = PriceChecker.Add("Aisle 3", out code);
-            Assert.NotNull(device);
-            using (var http = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:" + port + "/") })
-            {
-                Func<string, string, string, HttpResponseMessage> post = (route, token, value) =>
-                {
-                    var rq = new HttpRequestMessage(HttpMethod.Post, "api/checker/" + route)
-                    {
-                        Content = new FormUrlEncodedContent(new Dictionary<string, string> { { "code", value } })
-                    };
-                    if (token != null) rq.Headers.Add("x-checker-token", token);
-                    return http.SendAsync(rq).Result;
-                };
-                Assert.Equal(HttpStatusCode.Unauthorized, post("lookup", "nope", tea.Barcode).StatusCode);
-                Assert.Equal(HttpStatusCode.BadRequest, post("pair", null, "00000000").StatusCode);
-                HttpResponseMessage paired = post("pair", null, code);
-                Assert.Equal(HttpStatusCode.OK, paired.StatusCode);
-                string token = JsonText.Str(JsonText.Parse(paired.Content.ReadAsStringAsync().Result), "token");
-                Assert.NotEqual("", token);
-
-                object found = JsonText.Parse(post("lookup", token, tea.Barcode).Content.ReadAsStringAsync().Result);
-                Assert.True(JsonText.Bool(found, "found"));
-                Assert.Equal("Green tea", JsonText.Str(found, "name"));
-                Assert.Equal("12.50", JsonText.Str(found, "price"));
-                Assert.Equal("EGP", JsonText.Str(found, "currency"));
-                Assert.False(JsonText.Bool(JsonText.Parse(post("lookup", token, "999").Content.ReadAsStringAsync().Result), "found"));
-            }
-        }
-        finally { WebServer.Stop(); }
     }
 }

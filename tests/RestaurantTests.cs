@@ -5,18 +5,11 @@ using System.Linq;
 using ZalteRio;
 using System.Windows.Forms;
 using Xunit;
-using Timer = System.Windows.Forms.Timer;
+using static TestUi;
 
 public class RestaurantTests
 {
-    /// <summary>The dialog answers still waiting when a test ended (it failed): stopped, so they answer nothing of the next test.</summary>
-    static readonly List<Timer> Live = new List<Timer>();
-
-    public RestaurantTests()
-    {
-        foreach (Timer t in Live) t.Stop();
-        Live.Clear();
-    }
+    public RestaurantTests() { StopAnswers(); }
 
     static Product Dish(string name, decimal price)
     {
@@ -38,54 +31,6 @@ public class RestaurantTests
         var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
         l.Start(); int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port; l.Stop();
         return port;
-    }
-
-    static Button Find(Control root, string text) { return Find(root, b => b.Text == text); }
-
-    static Button Find(Control root, Func<Button, bool> match)
-    {
-        foreach (Control c in root.Controls)
-        {
-            if (c is Button b && b.Visible && match(b)) return b;
-            Button inner = Find(c, match);
-            if (inner != null) return inner;
-        }
-        return null;
-    }
-
-    /// <summary>Answers the dialogs the screens open, in order: each step waits until a form of its type is the
-    /// topmost one open, then acts on it (a step that opens another dialog is answered by the next step). Each step
-    /// has its own timer, since a timer does not tick again while its own handler runs; after 30 s every dialog
-    /// still open is closed, so a screen that waits for something else fails the test instead of hanging it.</summary>
-    static void Answer(params (Type type, Action<Form> act)[] steps)
-    {
-        int done = 0;
-        for (int i = 0; i < steps.Length; i++)
-        {
-            int me = i;
-            Timer t = new Timer { Interval = 40 };
-            Live.Add(t);
-            t.Tick += delegate
-            {
-                if (done != me) return;
-                Form top = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible && f.Modal);
-                if (top == null || (steps[me].type == null ? top.GetType().Assembly == typeof(Store).Assembly : top.GetType() != steps[me].type)) return;
-                t.Stop(); done++;
-                steps[me].act(top);
-            };
-            t.Start();
-        }
-        DateTime until = DateTime.Now.AddSeconds(30);
-        Timer dog = new Timer { Interval = 500 };
-        Live.Add(dog);
-        dog.Tick += delegate
-        {
-            if (done == steps.Length) { dog.Stop(); return; }
-            if (DateTime.Now < until) return;
-            dog.Stop(); done = -1;
-            foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).Reverse().ToList()) f.Close();
-        };
-        dog.Start();
     }
 
     static Button WaitFor(Control root, string text)
@@ -119,15 +64,6 @@ public class RestaurantTests
     static void Set<T>(Form f, string field, Action<T> how)
     {
         how((T)f.GetType().GetField(field, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(f));
-    }
-
-    static IEnumerable<T> All<T>(Control root) where T : Control
-    {
-        foreach (Control c in root.Controls)
-        {
-            if (c is T t) yield return t;
-            foreach (T inner in All<T>(c)) yield return inner;
-        }
     }
 
     static (Type, Action<Form>) PickTable(string label)
@@ -510,5 +446,43 @@ public class RestaurantTests
             Assert.Equal(0, calls);
         }
         finally { menuService.Stop(); }
+    }
+
+    /// <summary>The program's clock stood at an earlier time.</summary>
+    sealed class Earlier : IClock
+    {
+        public DateTimeOffset At;
+        public DateTime Now { get { return At.LocalDateTime; } }
+        public DateTime Today { get { return At.LocalDateTime.Date; } }
+        public DateTimeOffset NowOffset { get { return At; } }
+    }
+
+    [Fact]
+    public void CtrlKStartsTheKitchenInstanceWhichTalksToTheTillsServer()
+    {
+        TestShop.Fresh(); TestShop.Owner(); Kitchen();
+        Product soup = Dish("Soup", 10m);
+        HeldOrder served = WaiterDesk.Send(WaiterDesk.Spots()[0].Label, 2, new List<WaiterLine> { new WaiterLine { P = soup } }, "");
+        HeldOrder cooking = WaiterDesk.Send(WaiterDesk.Spots()[1].Label, 2, new List<WaiterLine> { new WaiterLine { P = soup } }, "");
+        // The first ticket was done a quarter of an hour ago: a kitchen screen clears it from the list.
+        Host.Clock = new Earlier { At = DateTimeOffset.Now.AddMinutes(-15) };
+        Store.SetKitchenStatus(Store.LoadKitchenOrders().Single(k => k.OrderNo == served.No), "DONE");
+        Host.Clock = new SystemClock();
+        KitchenServer server = new KitchenServer();
+        server.Start(FreePort());
+        Store.Settings.Set("kitchen_connect", "network");
+        Store.Settings.Set("kitchen_server_ip", "127.0.0.1");
+        Store.Settings.Set("kitchen_port", server.Port);
+        Store.Settings.Save();
+        // As MainForm.OpenKitchen (Ctrl+K) starts it: the program's own exe with --kitchen (Mono runs it here).
+        System.Diagnostics.Process kds = System.Diagnostics.Process.Start(Path.Combine(Store.AppDir, "ZalteRio.exe"), "--kitchen");
+        try
+        {
+            // It lists the till's tickets over TCP and asks the till to remove the one long done.
+            for (int i = 0; i < 120 && Store.LoadKitchenOrders().Count > 1; i++) System.Threading.Thread.Sleep(500);
+            Assert.Equal(cooking.No, Store.LoadKitchenOrders().Single().OrderNo);
+            Assert.False(kds.HasExited);
+        }
+        finally { if (!kds.HasExited) kds.Kill(); kds.WaitForExit(5000); server.Stop(); }
     }
 }

@@ -6,85 +6,13 @@ using System.Linq;
 using System.Windows.Forms;
 using ZalteRio;
 using Xunit;
+using static TestUi;
 
 /// <summary>Issue 23: the program starts and sells. Program.Main, the main window, the reports and
 /// the return screen run here under Xvfb, driven as a cashier drives them: each window an action
 /// opens is answered as the cashier would.</summary>
 public class SellingTests
 {
-    static IEnumerable<Control> All(Control root)
-    {
-        foreach (Control c in root.Controls) { yield return c; foreach (Control d in All(c)) yield return d; }
-    }
-
-    static string Texts(Form f)
-    {
-        // A message box draws its text itself (Mono keeps it in the form's msgbox_text).
-        var box = f.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
-        return f.GetType().Name + ": " + (box != null ? box.GetValue(f) + " | " : "")
-            + string.Join(" | ", All(f).OfType<Label>().Select(l => l.Text).Where(x => x.Length > 0));
-    }
-
-    static Button Btn(Control root, string key) { return All(root).OfType<Button>().First(b => b.Text == L.T(key) && b.Visible); }
-
-    /// <summary>Runs <paramref name="act"/> and answers each window it opens (a modal one, or the main
-    /// window) with the first handler that matches it, from that window's own loop (a timer does not
-    /// tick again while its handler runs); a modal window none matches is cancelled and fails the
-    /// test. Returns the windows answered, in order.</summary>
-    static List<string> Drive(Action act, params KeyValuePair<Func<Form, bool>, Action<Form>>[] handlers)
-    {
-        var seen = new HashSet<Form>(Application.OpenForms.Cast<Form>());
-        var order = new List<string>();
-        var stray = new List<string>();
-        var t = new Timer { Interval = 60 };
-        t.Tick += (s, e) =>
-        {
-            foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
-            {
-                if (seen.Contains(f) || !f.Visible || !(f.Modal || f is MainForm)) continue;
-                seen.Add(f);
-                var h = handlers.FirstOrDefault(x => x.Key(f));
-                if (h.Value == null) { stray.Add(Texts(f)); f.DialogResult = DialogResult.Cancel; continue; }
-                order.Add(f.GetType().Name);
-                Form target = f;
-                f.BeginInvoke(new Action(() => h.Value(target)));
-            }
-        };
-        t.Start();
-        try { act(); } finally { t.Stop(); t.Dispose(); }
-        Assert.Empty(stray);
-        return order;
-    }
-
-    static KeyValuePair<Func<Form, bool>, Action<Form>> On(Func<Form, bool> match, Action<Form> step)
-    {
-        return new KeyValuePair<Func<Form, bool>, Action<Form>>(match, step);
-    }
-
-    static bool Says(Form f, string key, params object[] args)
-    {
-        string text = L.T(key, args);
-        return All(f).OfType<Label>().Any(l => l.Text.Contains(text));
-    }
-
-    /// <summary>The number pad: the digits pressed, then OK.</summary>
-    static Action<Form> Pad(string digits)
-    {
-        return f =>
-        {
-            foreach (char c in digits) All(f).OfType<Button>().First(b => b.Text == c.ToString()).PerformClick();
-            Btn(f, "ok").PerformClick();
-        };
-    }
-
-    static Product Shelf(string name, decimal price, decimal stock)
-    {
-        var p = new Product { Id = Store.NewProductId(), Name = name, Category = "Drinks", Price = price, Cost = price / 2, Stock = stock, Par = 1m };
-        Store.AddInCategory(p);
-        Store.SaveProducts();
-        return p;
-    }
-
     [Fact]
     public void SelfTestRunsItsChecksAndExitsWithTheirResult()
     {
@@ -127,7 +55,7 @@ public class SellingTests
                 On(f => f is NumPad, Pad("50")),
                 On(f => f.GetType().Name == "ChangeForm", f => { change = Texts(f); Btn(f, "ok").PerformClick(); })));
             Assert.Contains(L.T("change") + "  " + Fmt.MoneyCur(25m), change);
-            Drive(() => Btn(main, "exit").PerformClick(), On(f => Says(f, "confirm_exit"), f => Btn(f, "yes").PerformClick()));
+            Drive(() => Btn(main, "exit").PerformClick(), On(f => HasText(f, "confirm_exit"), f => Btn(f, "yes").PerformClick()));
             Assert.False(main.Visible);
         }
 
@@ -155,8 +83,8 @@ public class SellingTests
                     Btn(f, "return_confirm").PerformClick();
                 }),
                 On(f => f is NumPad, Pad("1")),
-                On(f => Says(f, "return_confirm_msg", Fmt.MoneyCur(12.5m), 1), f => Btn(f, "yes").PerformClick()),
-                On(f => Says(f, "returned_ok", 2, Fmt.MoneyCur(12.5m)), f => Btn(f, "ok").PerformClick())));
+                On(f => HasText(f, "return_confirm_msg", Fmt.MoneyCur(12.5m), 1), f => Btn(f, "yes").PerformClick()),
+                On(f => HasText(f, "returned_ok", 2, Fmt.MoneyCur(12.5m)), f => Btn(f, "ok").PerformClick())));
             Assert.Contains(Fmt.MoneyCur(12.5m), shown);
         }
 
@@ -165,6 +93,51 @@ public class SellingTests
         Assert.Equal(9m, Store.FindById(tea.Id).Stock);
         ShiftSummary day = Shifts.Summarize(null, false);
         Assert.Equal(new object[] { 1, 1, 25m, 12.5m }, new object[] { day.Receipts, day.Returns, day.Sales, day.Refunds });
+    }
+
+    [Fact]
+    public void TheReceiptsTabPrintsTheThermalInvoiceOnTheReceiptPrinterAndTheA4OneOnTheA4Printer()
+    {
+        TestShop.Fresh();
+        TestShop.Owner();
+        Store.Settings.Set("feat_invoice", true);   // Settings → Features → Invoices
+        Store.Settings.Set("invoice_format", "thermal");
+        var sale = new Sale { Time = DateTime.Now, Cashier = "Owner", Tender = "CASH", Paid = 30m };
+        sale.Lines.Add(new SaleLine { ProductId = "x", Name = "Mint tea", Price = 12.5m, Qty = 2m });
+        sale.ReceiptNo = Store.NextReceiptNo();
+        Store.AppendSale(sale);
+        using (var printer = new RawTcpPrinter())
+        {
+            string table = Path.Combine(Store.DataDir, "queues.tsv");
+            File.WriteAllText(table, "Shop receipt\tGeneric / Text Only\t127.0.0.1:" + printer.Port + "\n");
+            Environment.SetEnvironmentVariable("WINSPOOL_QUEUES", table);
+            try
+            {
+                Store.Settings.Set("printer", "Shop receipt");
+                using (var reports = new ReportsForm(ReportsForm.TabReceipts))
+                {
+                    reports.Show();
+                    Application.DoEvents();
+                    All(reports).OfType<ListView>().First(lv => lv.Items.Cast<ListViewItem>().Any(i => i.Tag is Sale)).Items[0].Selected = true;
+                    Btn(reports, "invoice_thermal").PerformClick();
+                    Assert.True(printer.WaitFor(1));
+                    Assert.Equal(Receipt.RasterOfModel(Receipt.Model(sale, true)).Job, printer.Jobs[0]);
+                }
+                // On A4 it goes to the A4 printer (here none is set, and this machine has no queue: the
+                // failure is shown). The A4 page itself: PrintingTests.
+                Store.Settings.Set("invoice_format", "a4");
+                using (var reports = new ReportsForm(ReportsForm.TabReceipts))
+                {
+                    reports.Show();
+                    Application.DoEvents();
+                    All(reports).OfType<ListView>().First(lv => lv.Items.Cast<ListViewItem>().Any(i => i.Tag is Sale)).Items[0].Selected = true;
+                    Drive(() => Btn(reports, "invoice_a4").PerformClick(),
+                        On(f => HasText(f, "print_error", L.T("no_printer")), f => Btn(f, "ok").PerformClick()));
+                }
+                Assert.Single(printer.Jobs);
+            }
+            finally { Environment.SetEnvironmentVariable("WINSPOOL_QUEUES", null); }
+        }
     }
 
     [Fact]
@@ -215,7 +188,7 @@ public class SellingTests
             Assert.Equal("Owner", Session.Name);
             Btn(f, "exit").PerformClick();
         });
-        var yesExit = On(f => Says(f, "confirm_exit"), f => Btn(f, "yes").PerformClick());
+        var yesExit = On(f => HasText(f, "confirm_exit"), f => Btn(f, "yes").PerformClick());
         // Run from under the temp folder (as a test build may be), the program warns first.
         var fromTemp = On(f => Texts(f).Contains("Continue anyway?"),
             f => All(f).OfType<Button>().First(b => b.Text.Replace("&", "") == "Yes").PerformClick());
@@ -237,8 +210,8 @@ public class SellingTests
                     .Invoke(card, new object[] { EventArgs.Empty });
             }),
             On(f => f is PrinterHelpForm, f => f.Close()),
-            On(f => Says(f, "store_type_applied", L.T("store_grocery"), ""), f => Btn(f, "ok").PerformClick()),
-            On(f => Says(f, "catalog_offer"), f => Btn(f, "no").PerformClick()),   // the catalogue offer, with or without a count
+            On(f => HasText(f, "store_type_applied", L.T("store_grocery"), ""), f => Btn(f, "ok").PerformClick()),
+            On(f => HasText(f, "catalog_offer"), f => Btn(f, "no").PerformClick()),   // the catalogue offer, with or without a count
             exit, yesExit);
         first.Remove("MessageBoxForm");
         Assert.Equal(new[] { "ModePickForm", "FirstRunForm", "StoreTypePickForm" }, first.Take(3));

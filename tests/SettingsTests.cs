@@ -5,6 +5,7 @@ using System.Threading;
 using System.Windows.Forms;
 using ZalteRio;
 using Xunit;
+using static TestUi;
 
 /// <summary>
 /// The Settings window (F10 or the settings button, for an administrator): every tab opens on a
@@ -26,54 +27,8 @@ public class SettingsTests : IDisposable
 
     public void Dispose() { Application.ThreadException -= _onFault; }
 
-    /// <summary>Answers message boxes with their default button while a screen is open.</summary>
-    sealed class Driver : IDisposable
-    {
-        readonly System.Windows.Forms.Timer _t = new System.Windows.Forms.Timer { Interval = 150 };
-        readonly HashSet<Form> _busy = new HashSet<Form>();
-        public readonly List<string> Said = new List<string>();
-
-        public Driver(Func<Form, bool> step)
-        {
-            _t.Tick += delegate
-            {
-                Form top = null;
-                foreach (Form f in Application.OpenForms) if (f.Visible) top = f;
-                if (top == null || _busy.Contains(top)) return;
-                _busy.Add(top);
-                top.BeginInvoke((MethodInvoker)delegate
-                {
-                    try
-                    {
-                        if (step(top)) return;
-                        if (top.GetType() == typeof(Form) && top.AcceptButton != null)
-                        {
-                            foreach (Label l in All<Label>(top)) Said.Add(l.Text);
-                            top.AcceptButton.PerformClick();
-                        }
-                    }
-                    catch (Exception) { top.Close(); throw; }
-                    finally { _busy.Remove(top); }
-                });
-            };
-            _t.Start();
-        }
-
-        public void Dispose() { _t.Stop(); _t.Dispose(); }
-    }
-
-    static List<T> All<T>(Control root) where T : Control
-    {
-        var found = new List<T>();
-        foreach (Control c in root.Controls)
-        {
-            if (c is T) found.Add((T)c);
-            found.AddRange(All<T>(c));
-        }
-        return found;
-    }
-
-    /// <summary>The control a settings row shows beside its label.</summary>
+    /// <summary>The control a settings row shows beside its label (a label text may appear twice:
+    /// the row whose cell holds a control).</summary>
     static T Field<T>(Control form, string labelKey) where T : Control
     {
         foreach (Label label in All<Label>(form))
@@ -115,7 +70,7 @@ public class SettingsTests : IDisposable
             { SettingsForm.TabCloud, CT.T("tab_cloud") },
         };
         var titles = new List<string>();
-        using (new Driver(f => false))
+        using (new ScreenDriver(f => false))
         {
             foreach (var kv in expected)
                 using (SettingsForm f = Open(kv.Key))
@@ -144,7 +99,7 @@ public class SettingsTests : IDisposable
     [Fact]
     public void GeneralTabSavesTheShopLanguageLookAndScale()
     {
-        using (new Driver(f => false))
+        using (new ScreenDriver(f => false))
         using (SettingsForm f = Open(SettingsForm.TabGeneral))
         {
             Field<TextBox>(Tabs(f).SelectedTab, "shop_name").Text = "  Corner Shop ";
@@ -164,7 +119,7 @@ public class SettingsTests : IDisposable
         TestShop.Restart();
         Assert.Equal("Corner Shop", Store.Settings.Get("shop_name", ""));
         Assert.True(L.IsArabic);
-        using (new Driver(f => false))
+        using (new ScreenDriver(f => false))
         using (SettingsForm f = Open(SettingsForm.TabGeneral))   // the saved values show again
             Assert.Equal("Corner Shop", Field<TextBox>(Tabs(f).SelectedTab, "shop_name").Text);
         Assert.Empty(_faults);
@@ -185,7 +140,7 @@ public class SettingsTests : IDisposable
         Assert.False(tablesShown());
         foreach (bool on in new[] { true, false })
         {
-            using (new Driver(f => false))
+            using (new ScreenDriver(f => false))
             using (SettingsForm f = Open(SettingsForm.TabFeatures))
             {
                 All<CheckBox>(f).First(c => c.Text == L.T("feat_tables")).Checked = on;
@@ -200,7 +155,7 @@ public class SettingsTests : IDisposable
     [Fact]
     public void TestsTabButtonsRunTheirChecksAndShowTheResult()
     {
-        using (new Driver(f => false))
+        using (new ScreenDriver(f => false))
         using (SettingsForm f = Open(SettingsForm.TabTests))
         {
             TabPage page = Tabs(f).SelectedTab;
@@ -225,7 +180,7 @@ public class SettingsTests : IDisposable
         int tries = 0;
         var names = new List<object>();
         using (var owner = new Form())
-        using (new Driver(f =>
+        using (new ScreenDriver(f =>
         {
             if (!(f is LoginForm)) return false;
             names.AddRange(All<ComboBox>(f)[0].Items.Cast<object>());
@@ -250,7 +205,7 @@ public class SettingsTests : IDisposable
         l.Stop();
         try
         {
-            using (new Driver(f => false))
+            using (new ScreenDriver(f => false))
             using (SettingsForm f = Open(SettingsForm.TabWeb))
             {
                 TabPage page = Tabs(f).SelectedTab;
@@ -264,6 +219,44 @@ public class SettingsTests : IDisposable
                 Assert.Equal("pong " + WebServer.Version, web.DownloadString("http://127.0.0.1:" + port + "/ping"));
         }
         finally { WebServer.Stop(); }
+        Assert.Empty(_faults);
+    }
+
+    [Fact]
+    public void ALockedFeatureShowsTheLicencesMessage()
+    {
+        // On the trial every feature is allowed (License.CurrentTier gives a trial the full package).
+        Func<bool> linkLocked = () =>
+        {
+            using (new ScreenDriver(f => false))
+            using (SettingsForm f = Open(SettingsForm.TabGeneral))
+                return All<Label>(Tabs(f).SelectedTab).Any(l => l.Text == License.LockedText("link"));
+        };
+        Assert.False(linkLocked());
+        // A till paired to the cloud gets what its account allows, and linking tills never is (CloudPlans).
+        using (var cloud = new CloudStandIn())
+        {
+            cloud.AddUser("u1", "Ann", "owner", "pw1234");
+            cloud.Start();
+            try
+            {
+                Store.Settings.Set("mode", "cloud");
+                Store.Settings.Set("cloud_api", cloud.Url);
+                Store.Settings.Save();
+                TestShop.Restart();
+                CloudLink.Pair(cloud.Url, cloud.IssueCode(), "Till A");
+                CloudLink.LoadBundle();
+                Session.Current = Store.FindUser("u1");
+                Assert.False(License.Allows("link"));
+                Assert.True(linkLocked());
+            }
+            finally
+            {
+                CloudLink.Stop();
+                CloudLink.Identity = null; CloudLink.Api = null; CloudLink.State = CloudLink.ConnState.Online;
+                Session.Current = null; Store.CloudMode = false;
+            }
+        }
         Assert.Empty(_faults);
     }
 }

@@ -5,13 +5,14 @@ using System.Linq;
 using System.Windows.Forms;
 using ZalteRio;
 using Xunit;
+using static TestUi;
 
 /// <summary>Issue 18: the staff jobs, driven through the clock, staff, seller and settings
-/// screens as a cashier or a manager uses them. The helpers at the top (answering the dialogs
-/// a click opens, finding a field by its label) serve HrTests too.</summary>
+/// screens as a cashier or a manager uses them (TestUi drives the screens). The helpers at the
+/// top serve HrTests too.</summary>
 public class StaffTests
 {
-    // ---- how a test drives the screens -------------------------------------------------------
+    // ---- the shop ------------------------------------------------------------------------------
 
     /// <summary>A fresh shop with the owner signed in and the staff feature switched on, as
     /// Settings page 5 leaves it.</summary>
@@ -24,147 +25,6 @@ public class StaffTests
         StaffDesk.ClearPick();
         return owner;
     }
-
-    static int _level;
-
-    /// <summary>Runs the click, answering each dialog it opens with the next step, in order (a
-    /// step may itself call Answer for the dialogs it opens). A dialog beyond the steps, or one a
-    /// step leaves open, is closed and fails the test; so does a step that never came or that failed.</summary>
-    internal static void Answer(Action click, params Action<Form>[] steps)
-    {
-        var seen = new HashSet<Form>(Application.OpenForms.Cast<Form>());
-        int at = 0, mine = ++_level;
-        var extra = new List<string>();
-        Exception failed = null;
-        try
-        {
-            using (var timer = new Timer { Interval = 40 })
-            {
-                timer.Tick += (s, e) =>
-                {
-                    if (_level != mine) return;
-                    foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
-                    {
-                        if (seen.Contains(f) || !f.Visible) continue;
-                        seen.Add(f);
-                        if (at >= steps.Length) { extra.Add(f.Text + ": " + string.Join(" | ", All(f).OfType<Label>().Select(l => l.Text))); f.Close(); return; }
-                        // The step runs from the dialog's own message loop, not inside this tick,
-                        // so the timer keeps watching: a dialog the step opens unasked is caught
-                        // too and cannot hang the test.
-                        Action<Form> step = steps[at++];
-                        f.BeginInvoke((Action)(() =>
-                        {
-                            try { step(f); }
-                            catch (Exception ex) { failed = failed ?? ex; if (!f.IsDisposed) f.Close(); return; }
-                            // a step ends its dialog; one it left open would wait for ever
-                            if (!f.IsDisposed && f.Visible && f.DialogResult == DialogResult.None)
-                            { extra.Add("left open: " + f.Text); f.Close(); }
-                        }));
-                        return;
-                    }
-                };
-                timer.Start();
-                click();
-                timer.Stop();
-            }
-        }
-        finally { _level = mine - 1; }
-        if (failed != null) throw new Exception("a dialog step failed: " + failed.Message, failed);
-        Assert.Empty(extra);
-        Assert.Equal(steps.Length, at);
-    }
-
-    internal static IEnumerable<Control> All(Control root)
-    {
-        foreach (Control c in root.Controls)
-        {
-            yield return c;
-            foreach (Control d in All(c)) yield return d;
-        }
-    }
-
-    /// <summary>Clicks the visible, enabled button showing this text.</summary>
-    internal static void Click(Control root, string text)
-    {
-        Button b = All(root).OfType<Button>().FirstOrDefault(x => x.Text == text && x.Visible && x.Enabled);
-        Assert.True(b != null, "no button \"" + text + "\" on " + root.Text);
-        b.PerformClick();
-    }
-
-    internal static bool Shows(Control root, string text)
-    {
-        return All(root).Any(c => c.Visible && c.Text == text);
-    }
-
-    /// <summary>The form shows this text (a message, or the error line of a dialog).</summary>
-    internal static void Says(Control root, string text)
-    {
-        Assert.True(Shows(root, text), "\"" + text + "\" not shown; shown: "
-            + string.Join(" | ", All(root).OfType<Label>().Where(l => l.Visible && l.Text.Length > 0).Select(l => l.Text)));
-    }
-
-    /// <summary>The control that sits n cells to the right of the label with this text.</summary>
-    internal static T Beside<T>(Control form, string labelText, int n = 1) where T : Control
-    {
-        Label label = All(form).OfType<Label>().FirstOrDefault(l => l.Text == labelText && l.Parent is TableLayoutPanel);
-        Assert.True(label != null, "no field \"" + labelText + "\" on " + form.Text);
-        var t = (TableLayoutPanel)label.Parent;
-        TableLayoutPanelCellPosition at = t.GetPositionFromControl(label);
-        return (T)t.GetControlFromPosition(at.Column + n, at.Row);
-    }
-
-    /// <summary>The input beside the label of this text key.</summary>
-    internal static T Field<T>(Control form, string key) where T : Control { return Beside<T>(form, L.T(key)); }
-
-    internal static void Type(Control form, string key, string text) { Field<TextBox>(form, key).Text = text; }
-
-    /// <summary>Picks the entry of the list showing this text.</summary>
-    internal static void Choose(ComboBox box, string shown)
-    {
-        int i = box.Items.Cast<object>().ToList().FindIndex(x => x.ToString() == shown);
-        Assert.True(i >= 0, "no \"" + shown + "\" to pick");
-        box.SelectedIndex = i;
-    }
-
-    /// <summary>Selects the row of a visible list whose record matches.</summary>
-    internal static void Select(Control scope, Func<object, bool> match)
-    {
-        foreach (ListView lv in All(scope).OfType<ListView>().Where(x => x.Visible))
-            foreach (ListViewItem it in lv.Items)
-                if (it.Tag != null && match(it.Tag))
-                {
-                    lv.SelectedItems.Cast<ListViewItem>().ToList().ForEach(x => x.Selected = false);
-                    it.Selected = true;
-                    it.Focused = true;
-                    return;
-                }
-        Assert.Fail("no such row on " + scope.Text);
-    }
-
-    /// <summary>Types the digits on the number pad and presses OK.</summary>
-    internal static void Keys(Form pad, string digits)
-    {
-        foreach (char c in digits) Click(pad, c.ToString());
-        Click(pad, L.T("ok"));
-    }
-
-    /// <summary>Answers a file dialog with this path.</summary>
-    internal static void FileAt(Form dialog, string path)
-    {
-        Label name = All(dialog).OfType<Label>().First(l => l.Text == "File name:");
-        Control box = All(dialog).Where(c => c.GetType() == typeof(ComboBox)).OrderBy(c => Math.Abs(c.Top - name.Top)).First();
-        box.Text = path;
-        Click(dialog, All(dialog).OfType<Button>().Any(b => b.Text == "Save" && b.Visible) ? "Save" : "Open");
-    }
-
-    internal static string NewFile(string ext)
-    {
-        return Path.Combine(Path.GetTempPath(), "zr-" + Guid.NewGuid().ToString("N") + ext);
-    }
-
-    /// <summary>A BigMsg answered yes, or just acknowledged.</summary>
-    internal static void Yes(Form msg) { Click(msg, L.T("yes")); }
-    internal static void Ok(Form msg) { Click(msg, L.T("ok")); }
 
     /// <summary>The clock screen, with a card reader's keystrokes fed to it as the reader types them.</summary>
     sealed class ClockScreen : ClockForm
@@ -222,15 +82,15 @@ public class StaffTests
             clock.Show();
             Func<string, Button> tile = name => All(clock).OfType<Button>().First(b => b.Visible && b.Text.StartsWith(name + "\n"));
 
-            Answer(() => tile("Ali").PerformClick(), pad => Keys(pad, "9999"));
+            Answer(() => tile("Ali").PerformClick(), pad => OnPad(pad, "9999"));
             Says(clock, L.T("stf_pin_wrong"));
             Assert.Empty(PunchesOf(ali));
 
-            Answer(() => tile("Ali").PerformClick(), pad => Keys(pad, "1234"));
+            Answer(() => tile("Ali").PerformClick(), pad => OnPad(pad, "1234"));
             Click(clock, L.T("stf_do_in"));
-            Answer(() => tile("Ali").PerformClick(), pad => Keys(pad, "1234"));
+            Answer(() => tile("Ali").PerformClick(), pad => OnPad(pad, "1234"));
             Click(clock, L.T("stf_do_break"));
-            Answer(() => tile("Ali").PerformClick(), pad => Keys(pad, "1234"));
+            Answer(() => tile("Ali").PerformClick(), pad => OnPad(pad, "1234"));
             Click(clock, L.T("stf_do_out"));
             Assert.Equal(new[] { "in", "break", "out" }, PunchesOf(ali).Select(p => p.Kind));
             Assert.All(PunchesOf(ali), p => Assert.Equal("pin", p.Via));
@@ -242,7 +102,7 @@ public class StaffTests
             Assert.Equal("in", StaffDesk.StateOf(sara, StaffDesk.Punches(), out since));
 
             // Five wrong PINs in a row lock the person out: the pad is not offered again.
-            for (int i = 0; i < 5; i++) Answer(() => tile("Ali").PerformClick(), pad => Keys(pad, "0000"));
+            for (int i = 0; i < 5; i++) Answer(() => tile("Ali").PerformClick(), pad => OnPad(pad, "0000"));
             Answer(() => tile("Ali").PerformClick());
             Says(clock, L.T("stf_locked", 5));
             Assert.Equal(3, PunchesOf(ali).Count);
@@ -262,14 +122,14 @@ public class StaffTests
         {
             Answer(() => Click(staff, L.T("add")), card =>
             {
-                Type(card, "name", "Ali Hassan");
-                Type(card, "role", "waiter");
+                Fill(card, "name", "Ali Hassan");
+                Fill(card, "role", "waiter");
                 Choose(Field<ComboBox>(card, "stf_user"), "Ali");
-                Type(card, "stf_salary", "3000");
-                Type(card, "stf_own_pct", "2.5");
+                Fill(card, "stf_salary", "3000");
+                Fill(card, "stf_own_pct", "2.5");
                 Beside<TextBox>(card, monday, 1).Text = "09:00";
                 Beside<TextBox>(card, monday, 2).Text = "17:00";
-                Answer(() => Click(Field<Control>(card, "stf_pin"), L.T("stf_set")), pad => Keys(pad, "4321"), pad => Keys(pad, "4321"));
+                Answer(() => Click(Field<Control>(card, "stf_pin"), L.T("stf_set")), pad => OnPad(pad, "4321"), pad => OnPad(pad, "4321"));
                 Click(card, L.T("save"));
             });
             StaffMember m = StaffDesk.Load().Single();
@@ -286,7 +146,7 @@ public class StaffTests
             Answer(() => Click(staff, L.T("edit")), card =>
             {
                 Assert.Equal(Fmt.Money(3000m), Field<TextBox>(card, "stf_salary").Text);
-                Type(card, "role", "head waiter");
+                Fill(card, "role", "head waiter");
                 Click(Field<Control>(card, "stf_pin"), L.T("stf_clear"));
                 Click(card, L.T("save"));
             });
@@ -314,7 +174,7 @@ public class StaffTests
             {
                 Click(card, L.T("save"));
                 Says(card, L.T("name_needed"));
-                Type(card, "name", "Omar");
+                Fill(card, "name", "Omar");
                 Choose(Field<ComboBox>(card, "stf_user"), "Ali");
                 Click(card, L.T("save"));
                 Says(card, L.T("stf_err_user_taken", "Ali"));
@@ -325,13 +185,13 @@ public class StaffTests
                 Says(card, L.T("stf_err_schedule", monday));
                 Beside<TextBox>(card, monday, 1).Text = "";
                 Beside<TextBox>(card, monday, 2).Text = "";
-                Type(card, "stf_own_pct", "150");
+                Fill(card, "stf_own_pct", "150");
                 Click(card, L.T("save"));
                 Says(card, L.T("stf_err_pct"));
-                Type(card, "stf_own_pct", "");
-                Answer(() => Click(Field<Control>(card, "stf_pin"), L.T("stf_set")), pad => Keys(pad, "1111"), pad => Keys(pad, "2222"));
+                Fill(card, "stf_own_pct", "");
+                Answer(() => Click(Field<Control>(card, "stf_pin"), L.T("stf_set")), pad => OnPad(pad, "1111"), pad => OnPad(pad, "2222"));
                 Says(card, L.T("stf_pin_differ"));
-                Answer(() => Click(Field<Control>(card, "stf_pin"), L.T("stf_set")), pad => Keys(pad, "12"));
+                Answer(() => Click(Field<Control>(card, "stf_pin"), L.T("stf_set")), pad => OnPad(pad, "12"));
                 Says(card, L.T("stf_pin_rule"));
                 Click(card, L.T("cancel"));
             });
@@ -358,10 +218,10 @@ public class StaffTests
                 Answer(() => Click(staff, L.T("stf_correct")), fix =>
                 {
                     Choose(Field<ComboBox>(fix, "stf_entry"), L.T("stf_kind_p_" + kind));
-                    Type(fix, "stf_time", time);
+                    Fill(fix, "stf_time", time);
                     Click(fix, L.T("stf_fix_add"));
                     Says(fix, L.T("stf_err_reason"));
-                    Type(fix, "stf_reason", reason);
+                    Fill(fix, "stf_reason", reason);
                     Click(fix, L.T("stf_fix_add"));
                 });
             };
@@ -374,8 +234,8 @@ public class StaffTests
             Answer(() => Click(staff, L.T("stf_correct")), fix =>
             {
                 Select(fix, x => x is Punch && ((Punch)x).Kind == "in");
-                Type(fix, "stf_time", "08:30");
-                Type(fix, "stf_reason", "came early");
+                Fill(fix, "stf_time", "08:30");
+                Fill(fix, "stf_reason", "came early");
                 Click(fix, L.T("stf_fix_time"));
             });
             Timesheet ts = StaffDesk.Sheet(ali, null, day, day);
@@ -447,8 +307,8 @@ public class StaffTests
             Action<string, string, Action<Form>> entry = (kind, amount, more) =>
                 Answer(() => Click(staff, L.T("stf_kind_" + kind)), form =>
                 {
-                    Type(form, "stf_amount", amount);
-                    Type(form, "stf_note", kind);
+                    Fill(form, "stf_amount", amount);
+                    Fill(form, "stf_note", kind);
                     if (more != null) more(form);
                     Click(form, L.T("ok"));
                 });
@@ -464,7 +324,7 @@ public class StaffTests
 
             Answer(() => Click(staff, L.T("stf_kind_advance")), form =>
             {
-                Type(form, "stf_amount", "0");
+                Fill(form, "stf_amount", "0");
                 Click(form, L.T("ok"));
                 Says(form, L.T("stf_err_amount"));
                 Click(form, L.T("cancel"));
@@ -473,7 +333,7 @@ public class StaffTests
             Store.Settings.Set("feat_shifts", true);
             Answer(() => Click(staff, L.T("stf_kind_advance")), form =>
             {
-                Type(form, "stf_amount", "5");
+                Fill(form, "stf_amount", "5");
                 Click(form, L.T("ok"));
                 Says(form, L.T("shift_none"));
                 Click(form, L.T("cancel"));
@@ -495,15 +355,15 @@ public class StaffTests
 
         Answer(() => StaffSetupForm.Open(null), setup =>
         {
-            Type(setup, "stf_grace", "500");
+            Fill(setup, "stf_grace", "500");
             Click(setup, L.T("save"));
             Says(setup, L.T("stf_err_grace"));
-            Type(setup, "stf_ot_daily", "9");
-            Type(setup, "stf_grace", "10");
-            Type(setup, "stf_base_pct", "150");
+            Fill(setup, "stf_ot_daily", "9");
+            Fill(setup, "stf_grace", "10");
+            Fill(setup, "stf_base_pct", "150");
             Click(setup, L.T("save"));
             Says(setup, L.T("stf_err_pct"));
-            Type(setup, "stf_base_pct", "2");
+            Fill(setup, "stf_base_pct", "2");
             All(setup).OfType<CheckBox>().First(c => c.Text.StartsWith(L.T("stf_seller_switch"))).Checked = true;
             DataGridView[] grids = All(setup).OfType<DataGridView>().ToArray();
             grids[0].Rows.Add("Drinks", "10");

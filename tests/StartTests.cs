@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Windows.Forms;
 using ZalteRio;
 using Xunit;
+using static TestUi;
 
 /// <summary>
 /// The screens the program shows from its start (Program.Main): the mode pick, the first run, the
@@ -14,67 +15,6 @@ using Xunit;
 /// </summary>
 public class StartTests
 {
-    /// <summary>Acts on the topmost window while a modal screen runs; message boxes are read and
-    /// answered with their default button unless the step handles them.</summary>
-    sealed class Driver : IDisposable
-    {
-        readonly Timer _t = new Timer { Interval = 150 };
-        public readonly List<string> Said = new List<string>();
-
-        Exception _fault;
-        readonly HashSet<Form> _busy = new HashSet<Form>();
-
-        public Driver(Func<Form, bool> step)
-        {
-            _t.Tick += delegate
-            {
-                Form top = null;
-                foreach (Form f in Application.OpenForms) if (f.Visible) top = f;
-                if (top == null || _busy.Contains(top)) return;
-                _busy.Add(top);
-                // Posted, not run in the tick: a step that opens a modal screen must not hold the timer.
-                top.BeginInvoke((MethodInvoker)delegate
-                {
-                    try
-                    {
-                        if (step(top)) return;
-                        if (top.GetType() == typeof(Form) && top.AcceptButton != null)
-                        {
-                            foreach (Label l in All<Label>(top)) Said.Add(l.Text);
-                            top.AcceptButton.PerformClick();
-                        }
-                    }
-                    catch (Exception ex)
-                    {
-                        // A failed step ends the screen, so the test reports it instead of hanging.
-                        if (_fault == null) _fault = ex;
-                        top.Close();
-                    }
-                    finally { _busy.Remove(top); }
-                });
-            };
-            _t.Start();
-        }
-
-        public void Dispose()
-        {
-            _t.Stop();
-            _t.Dispose();
-            if (_fault != null) throw new InvalidOperationException("driver step failed", _fault);
-        }
-    }
-
-    static List<T> All<T>(Control root) where T : Control
-    {
-        var found = new List<T>();
-        foreach (Control c in root.Controls)
-        {
-            if (c is T) found.Add((T)c);
-            found.AddRange(All<T>(c));
-        }
-        return found;
-    }
-
     static Button Btn(Control root, string text)
     {
         foreach (Button b in All<Button>(root)) if (b.Text.StartsWith(text, StringComparison.Ordinal)) return b;
@@ -94,13 +34,13 @@ public class StartTests
         Assert.Equal("", Store.Settings.Get("mode", ""));
 
         string mode;
-        using (new Driver(f => { if (f is ModePickForm) All<Button>(f).First(b => b.Name == "mode_pick_local").PerformClick(); return f is ModePickForm; }))
+        using (new ScreenDriver(f => { if (f is ModePickForm) All<Button>(f).First(b => b.Name == "mode_pick_local").PerformClick(); return f is ModePickForm; }))
             mode = ModePickForm.Run(null);
         Assert.Equal("local", mode);
 
         int tries = 0;
         User owner;
-        using (var d = new Driver(f =>
+        using (var d = new ScreenDriver(f =>
         {
             if (!(f is FirstRunForm)) return false;
             var boxes = All<TextBox>(f);
@@ -120,7 +60,7 @@ public class StartTests
         Assert.True(Store.VerifyPassword(owner, "secret12"));
 
         StoreType cafe = StoreTypes.Find("cafe");
-        using (var d = new Driver(f =>
+        using (var d = new ScreenDriver(f =>
         {
             if (!(f is StoreTypePickForm)) return false;
             foreach (Label l in All<Label>(f)) if (l.Text == cafe.Name) { Click(l); break; }
@@ -150,7 +90,7 @@ public class StartTests
 
         int tries = 0;
         User signed;
-        using (var d = new Driver(f =>
+        using (var d = new ScreenDriver(f =>
         {
             if (!(f is LoginForm)) return false;
             All<ComboBox>(f)[0].SelectedItem = "Sara";
@@ -166,7 +106,7 @@ public class StartTests
         Assert.False(signed.IsAdmin);
 
         bool swiped = false;
-        using (new Driver(f =>
+        using (new ScreenDriver(f =>
         {
             if (!(f is LoginForm)) return false;
             if (!swiped)
@@ -187,7 +127,7 @@ public class StartTests
         sara.Active = false;                              // a deactivated account is not offered
         Store.SaveUsers();
         var offered = new List<object>();
-        using (new Driver(f =>
+        using (new ScreenDriver(f =>
         {
             if (!(f is LoginForm)) return false;
             offered.AddRange(All<ComboBox>(f)[0].Items.Cast<object>());
@@ -210,7 +150,7 @@ public class StartTests
             host.Show();
             ListView list = All<ListView>(panel)[0];
 
-            using (new Driver(f =>
+            using (new ScreenDriver(f =>
             {
                 if (!(f is UserEditForm)) return false;
                 var boxes = All<TextBox>(f);
@@ -229,7 +169,7 @@ public class StartTests
             Assert.False(Perms.Can(added, "products"));
 
             list.Items[1].Selected = true;
-            using (new Driver(f =>
+            using (new ScreenDriver(f =>
             {
                 if (!(f is UserEditForm)) return false;
                 All<TextBox>(f)[0].Text = "Sara K";          // the password boxes left blank keep it
@@ -240,7 +180,7 @@ public class StartTests
             Btn(panel, L.T("active") + " / ").PerformClick();
 
             list.Items[0].Selected = true;                   // the only admin cannot be switched off
-            using (var d = new Driver(f => false))
+            using (var d = new ScreenDriver(f => false))
             {
                 Btn(panel, L.T("active") + " / ").PerformClick();
                 Assert.Equal(new[] { L.T("cant_delete_last_admin") }, d.Said);
@@ -280,19 +220,12 @@ public class StartTests
             Assert.DoesNotContain("F10", All<Label>(sheet).Select(l => l.Text));
     }
 
-    static string Folder()
-    {
-        string d = Path.Combine(Path.GetTempPath(), "zr-feed-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(d);
-        return d;
-    }
-
     [Fact]
     public void UpdateCheckOffersANewerVersionAndInstallsThePendingOneAtStart()
     {
         TestShop.Fresh();
         TestShop.Owner();
-        string folder = Folder(), ran = Path.Combine(folder, "ran.txt");
+        string folder = TempDir(), ran = Path.Combine(folder, "ran.txt");
         // The "setup" records the arguments it was started with.
         File.WriteAllText(Path.Combine(folder, "99.7.1.exe"), "#!/bin/sh\necho \"$@\" > '" + ran + "'\n");
         File.WriteAllText(Path.Combine(folder, "99.7.1.txt"), "Faster receipts");
@@ -308,7 +241,7 @@ public class StartTests
 
             string offered = null;
             using (var owner = new Form())
-            using (new Driver(f =>
+            using (new ScreenDriver(f =>
             {
                 if (!(f is UpdateOfferForm)) return false;
                 offered = All<Label>(f)[0].Text;
@@ -361,7 +294,7 @@ public class StartTests
 
         TestShop.Fresh();
         TestShop.Owner();
-        string folder = Folder();
+        string folder = TempDir();
         File.WriteAllText(Path.Combine(folder, "99.8.exe"), "setup");
         using (var feed = new UpdateFeed(folder) )
         {
@@ -371,7 +304,7 @@ public class StartTests
             Assert.True(info.Newer);
             Assert.Equal("", info.Url);                        // only a notice, nothing to download
             using (var owner = new Form())
-            using (var d = new Driver(f => false))
+            using (var d = new ScreenDriver(f => false))
             {
                 UpdateCheck.Offer(owner, info);
                 Assert.Equal(new[] { L.T("update_available_nourl", "99.8", WebServer.Version, "") }, d.Said);

@@ -5,25 +5,10 @@ using System.Reflection;
 using System.Windows.Forms;
 using ZalteRio;
 using Xunit;
+using static TestUi;
 
 public class StockScreensTests
 {
-    sealed class FixedClock : IClock
-    {
-        public DateTimeOffset At;
-        public DateTime Now { get { return At.LocalDateTime; } }
-        public DateTime Today { get { return At.LocalDateTime.Date; } }
-        public DateTimeOffset NowOffset { get { return At; } }
-    }
-
-    static Product Add(string name, decimal price, decimal par, string barcode = "")
-    {
-        var p = new Product { Id = Store.NewProductId(), Name = name, Category = "Food", Price = price, Par = par, Barcode = barcode };
-        Store.Products.Add(p);
-        Store.SaveProducts();
-        return p;
-    }
-
     static T Field<T>(object o, string name)
     {
         return (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);

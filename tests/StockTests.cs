@@ -4,25 +4,10 @@ using System.IO;
 using System.Linq;
 using ZalteRio;
 using Xunit;
+using static TestUi;
 
 public class StockTests
 {
-    sealed class FixedClock : IClock
-    {
-        public DateTimeOffset At;
-        public DateTime Now { get { return At.LocalDateTime; } }
-        public DateTime Today { get { return At.LocalDateTime.Date; } }
-        public DateTimeOffset NowOffset { get { return At; } }
-    }
-
-    static Product Add(string name, decimal price, decimal par, string barcode = "")
-    {
-        var p = new Product { Id = Store.NewProductId(), Name = name, Category = "Food", Price = price, Par = par, Barcode = barcode };
-        Store.Products.Add(p);
-        Store.SaveProducts();
-        return p;
-    }
-
     // A sale stored the way MainForm.CommitSaleUnder stores it.
     static Sale Sell(Product p, decimal qty, decimal label = 0m)
     {

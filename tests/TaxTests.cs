@@ -7,6 +7,7 @@ using System.Text;
 using System.Windows.Forms;
 using ZalteRio;
 using Xunit;
+using static TestUi;
 
 /// <summary>Tax (issue 15): the tax report for a period and its papers and files, settlements,
 /// and the ETA e-receipts the till queues for each sale.</summary>
@@ -14,14 +15,10 @@ public class TaxTests
 {
     static void Shop()
     {
-        TestShop.Fresh();
-        TestShop.Owner();
+        ShopPrintingDry();
         Store.Settings.Set("country", "EG");
         Store.Settings.Set("vat_percent", "14");
-        Store.Settings.Set("printer", "test-queue");
-        Store.Settings.Set("print_mode", "raster");
         Store.Settings.Save();
-        Receipt.RasterDryRun = true;
         Store.Products.Add(new Product { Id = "p-tea", Name = "Tea", Category = "Drinks", Price = 57m, Barcode = "6221234567891" });
         Store.SaveProducts();
     }
@@ -92,13 +89,13 @@ public class TaxTests
         {
             f.Show();
             f.SetRange(Host.Clock.Today, Host.Clock.Today);
-            Button settle = Flat(f).OfType<Button>().First(b => b.Text == L.T("tax_settle"));
+            Button settle = All(f).OfType<Button>().First(b => b.Text == L.T("tax_settle"));
             using (new Dialogs(
                 d =>
                 {
                     if (!(d is TaxSettleForm)) return false;
                     Boxes(d)[1].Text = "ETA-2024-1";                               // amount, reference, note
-                    return Click(d, L.T("tax_settle_btn"));
+                    return ClickLater(d, L.T("tax_settle_btn"));
                 },
                 d => { d.DialogResult = DialogResult.OK; return true; }))      // "saved"
                 settle.PerformClick();
@@ -112,14 +109,14 @@ public class TaxTests
 
             // The same days again: the screen names the filing it clashes with and saves nothing.
             using (new Dialogs(
-                d => d is TaxSettleForm && Click(d, L.T("tax_settle_btn")),
+                d => d is TaxSettleForm && ClickLater(d, L.T("tax_settle_btn")),
                 d =>
                 {
-                    refused = string.Join(" ", Flat(d).OfType<Label>().Select(l => l.Text));
+                    refused = TextOf(d);
                     d.DialogResult = DialogResult.OK;
                     return true;
                 },
-                d => d is TaxSettleForm && Click(d, L.T("cancel"))))
+                d => d is TaxSettleForm && ClickLater(d, L.T("cancel"))))
                 settle.PerformClick();
             Assert.Single(f.Settlements);
             f.Close();
@@ -142,6 +139,13 @@ public class TaxTests
         Store.Settings.Set("eta_rin", "123456789");
         Store.Settings.Set("eta_pos_serial", "SN-1");
         Store.Settings.Save();
+        // A fresh till holds no token and no count of new quarantined files: forget what an earlier test
+        // left (they live for the process). The minute timers of earlier tests' main windows still tick
+        // here: the send they would start waits its two minutes, as just after a send.
+        var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static;
+        typeof(Eta).GetField("_token", flags).SetValue(null, "");
+        typeof(Eta).GetField("_newQuarantined", flags).SetValue(null, 0);
+        typeof(Eta).GetField("_lastSend", flags).SetValue(null, DateTime.Now);
         Assert.True(Eta.Enabled);
     }
 
@@ -232,58 +236,65 @@ public class TaxTests
         Assert.Equal("no seller registration number", EtaQueueCheck.Problem(JsonText.Write(doc)));
     }
 
-    static bool Click(Form f, string text)
+    // The stand-in authority, and the till pointed at it with the client it knows.
+    static EtaService Authority()
     {
-        Button b = Flat(f).OfType<Button>().FirstOrDefault(x => x.Text == text);
-        if (b == null) return false;
-        f.BeginInvoke((MethodInvoker)b.PerformClick);
-        return true;
+        EtaShop();
+        var eta = new EtaService("till-1", "s3cret", "123456789");
+        Store.Settings.Set("eta_id_url", eta.IdUrl);
+        Store.Settings.Set("eta_api_url", eta.ApiUrl);
+        Store.Settings.Set("eta_client_id", "till-1");
+        Store.Settings.Set("eta_client_secret", Certs.Protect("s3cret"));
+        Store.Settings.Save();
+        return eta;
     }
 
-    static List<TextBox> Boxes(Form f)
+    [Fact]
+    public void SendNowFilesTheQueueAcceptedToSentRejectedWithItsErrorBadFileAside()
     {
-        return Flat(f).OfType<TextBox>().Where(t => !(t.Parent is UpDownBase)).ToList();
-    }
-
-    static List<Control> Flat(Control root)
-    {
-        var list = new List<Control>();
-        foreach (Control c in root.Controls) { list.Add(c); list.AddRange(Flat(c)); }
-        return list;
-    }
-
-    /// <summary>Answers the modal windows a screen opens, one step each, in order; a window no
-    /// step expects is cancelled and fails the test.</summary>
-    sealed class Dialogs : IDisposable
-    {
-        readonly Timer _t = new Timer { Interval = 100 };
-        readonly Queue<Func<Form, bool>> _steps;
-        Exception _error;
-        int _waited;
-
-        public Dialogs(params Func<Form, bool>[] steps)
+        using (var eta = Authority())
         {
-            _steps = new Queue<Func<Form, bool>>(steps);
-            _t.Tick += delegate
+            Sell(57m, 1, 14m);
+            Sell(57m, 2, 14m);
+            Sell(57m, 3, 14m);
+            Sale d = Sell(57m, 4, 14m);
+            // The second is cut short: set aside, so the third names a receipt the authority never had.
+            File.WriteAllText(Queue()[1], File.ReadAllText(Queue()[1]).Substring(0, 200));
+
+            string said = "";
+            using (var f = new SettingsForm(SettingsForm.TabEta))
             {
-                Form top = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible && f.Modal);
-                if (top == null) return;
-                try
-                {
-                    if (_steps.Count == 0) throw new Exception("unexpected window: " + top.Text);
-                    if (_steps.Peek()(top)) { _steps.Dequeue(); _waited = 0; }
-                    else if (++_waited > 100) throw new Exception("window not handled: " + top.Text);
-                }
-                catch (Exception ex) { if (_error == null) _error = ex; top.DialogResult = DialogResult.Cancel; }
-            };
-            _t.Start();
+                f.Show();
+                Application.DoEvents();
+                using (new Dialogs(m => { said = TextOf(m); m.DialogResult = DialogResult.OK; return true; }))
+                    All(All(f).OfType<TabControl>().First().SelectedTab).OfType<Button>().First(b => b.Text == L.T("eta_send_now")).PerformClick();
+                f.Close();
+            }
+            Assert.Contains(L.T("eta_sent_result", 2, 1, 0), said);
+            Assert.Equal(new[] { 0, 2, 1, 1 }, new[] { Eta.Pending(), Eta.Sent(), Eta.Rejected(), Eta.Quarantined() });
+            Assert.Equal(1, Eta.TakeNewQuarantined());                 // what the main screen warns of
+            Assert.Equal(3, eta.Received.Count);
+            string error = File.ReadAllText(Directory.GetFiles(Path.Combine(Store.DataDir, "eta", "rejected"), "*.error.txt").Single());
+            Assert.Contains("was never received", error);
+            Assert.Contains("REJECTED", Eta.RecentLog(5));
+            // A sent receipt's QR still opens its page at the authority.
+            Assert.StartsWith("https://invoicing.eta.gov.eg/receipts/search/" + Eta.LookupUuid(d.ReceiptNo, "SALE") + "/share/", Receipt.Model(d, false).Footer.EtaLink);
         }
+    }
 
-        public void Dispose()
+    [Fact]
+    public void AnEndedTokenIsRenewedOnceAndAWrongSecretGetsNone()
+    {
+        using (var eta = Authority())
         {
-            _t.Stop(); _t.Dispose();
-            if (_error != null) throw new Exception(_error.Message, _error);
-            if (_steps.Count > 0) throw new Exception(_steps.Count + " window(s) never opened");
+            Sell(57m, 1, 14m);
+            Assert.Equal(L.T("eta_sent_result", 1, 0, 0), Eta.SendPending());
+            eta.Revoke();                                        // the authority ends the token early
+            Sell(57m, 2, 14m);
+            Assert.Equal(L.T("eta_sent_result", 1, 0, 0), Eta.SendPending());
+            Assert.Equal(2, eta.Received.Count);
+            Store.Settings.Set("eta_client_secret", Certs.Protect("wrong"));
+            Assert.Contains("invalid_client", Assert.ThrowsAny<Exception>(() => Eta.Token(true)).Message);
         }
     }
 }

@@ -5,86 +5,32 @@ using System.Linq;
 using System.Windows.Forms;
 using ZalteRio;
 using Xunit;
+using static TestUi;
 
 /// <summary>Issue 23: the main window's other jobs, driven through its own buttons as a cashier
 /// drives them (card, on account, hold and resume, void last, reprint, open drawer); each window an
 /// action opens is answered as the cashier would.</summary>
 public class TillTests
 {
-    static IEnumerable<Control> All(Control root)
-    {
-        foreach (Control c in root.Controls) { yield return c; foreach (Control d in All(c)) yield return d; }
-    }
-
-    static string Texts(Form f)
-    {
-        var box = f.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
-        return f.GetType().Name + ": " + (box != null ? box.GetValue(f) + " | " : "")
-            + string.Join(" | ", All(f).OfType<Label>().Select(l => l.Text).Where(x => x.Length > 0));
-    }
-
-    static Button Btn(Control root, string key) { return All(root).OfType<Button>().First(b => b.Text == L.T(key) && b.Visible); }
-
-    /// <summary>As SellingTests.Drive: runs <paramref name="act"/> and answers each modal window it
-    /// opens with the first handler that matches; a modal window none matches fails the test.</summary>
-    static List<string> Drive(Action act, params KeyValuePair<Func<Form, bool>, Action<Form>>[] handlers)
-    {
-        var seen = new HashSet<Form>(Application.OpenForms.Cast<Form>());
-        var order = new List<string>();
-        var stray = new List<string>();
-        var t = new Timer { Interval = 60 };
-        t.Tick += (s, e) =>
-        {
-            foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
-            {
-                if (seen.Contains(f) || !f.Visible || !f.Modal) continue;
-                seen.Add(f);
-                var h = handlers.FirstOrDefault(x => x.Key(f));
-                if (h.Value == null) { stray.Add(Texts(f)); f.DialogResult = DialogResult.Cancel; continue; }
-                order.Add(f.GetType().Name);
-                Form target = f;
-                f.BeginInvoke(new Action(() => h.Value(target)));
-            }
-        };
-        t.Start();
-        try { act(); } finally { t.Stop(); t.Dispose(); }
-        Assert.Empty(stray);
-        return order;
-    }
-
-    static KeyValuePair<Func<Form, bool>, Action<Form>> On(Func<Form, bool> match, Action<Form> step)
-    {
-        return new KeyValuePair<Func<Form, bool>, Action<Form>>(match, step);
-    }
-
-    static bool Says(Form f, string key, params object[] args)
-    {
-        string text = L.T(key, args);
-        return Texts(f).Contains(text);
-    }
-
-    static Action<Form> Pad(string digits)
-    {
-        return f =>
-        {
-            foreach (char c in digits) All(f).OfType<Button>().First(b => b.Text == c.ToString()).PerformClick();
-            Btn(f, "ok").PerformClick();
-        };
-    }
-
-    static Product Shelf(string name, decimal price, decimal stock)
-    {
-        var p = new Product { Id = Store.NewProductId(), Name = name, Category = "Drinks", Price = price, Cost = price / 2, Stock = stock, Par = 1m };
-        Store.AddInCategory(p);
-        Store.SaveProducts();
-        return p;
-    }
-
     static void Shop()
     {
         TestShop.Fresh();
         TestShop.Owner();
         Store.Settings.Set("users_nudge_shown", true);
+    }
+
+    /// <summary>The shop, its cards paid on the simulator terminal (whose window stays up while it talks
+    /// to the bank, long enough to be seen), and the tea on its shelf.</summary>
+    static Product CardShop(bool split = false)
+    {
+        Shop();
+        if (split) Store.Settings.Set("feat_split", true);   // Settings → Features → Split payment
+        Store.Settings.Set("pay_card_driver", "simulator");
+        Store.Settings.Save();
+        DeskPay.Restart();
+        DeskPay.SimDelayMs = 300;
+        DeskPay.Wait = ms => System.Threading.Thread.Sleep(ms);
+        return Shelf("Mint tea", 12.5m, 10m);
     }
 
     static MainForm Till()
@@ -113,13 +59,7 @@ public class TillTests
     [Fact]
     public void CardOnTheSimulatorTerminalPaysTheCartAndVoidLastReversesIt()
     {
-        Shop();
-        Store.Settings.Set("pay_card_driver", "simulator");
-        Store.Settings.Save();
-        DeskPay.Restart();
-        DeskPay.SimDelayMs = 0;
-        DeskPay.Wait = ms => { };
-        Product tea = Shelf("Mint tea", 12.5m, 10m);
+        Product tea = CardShop();
         using (MainForm main = Till())
         {
             Tap(main, tea);
@@ -135,8 +75,8 @@ public class TillTests
 
             // Void last: the cashier says yes; the card is refunded on the terminal, the stock comes back.
             Drive(() => Btn(main, "void_last").PerformClick(),
-                On(f => Says(f, "confirm_void", sale.DisplayNo, Fmt.MoneyCur(25m)), f => Btn(f, "yes").PerformClick()),
-                On(f => Says(f, "pay_refund_through", Fmt.MoneyCur(25m), L.T("pay_prov_simulator")), f => Btn(f, "yes").PerformClick()),
+                On(f => HasText(f, "confirm_void", sale.DisplayNo, Fmt.MoneyCur(25m)), f => Btn(f, "yes").PerformClick()),
+                On(f => HasText(f, "pay_refund_through", Fmt.MoneyCur(25m), L.T("pay_prov_simulator")), f => Btn(f, "yes").PerformClick()),
                 On(f => f is CardTerminalForm, f => { }),
                 On(f => Texts(f).Contains(L.T("pay_refund_done", Fmt.MoneyCur(25m), "\u0001").Split('\u0001')[0]), f => Btn(f, "ok").PerformClick()));
             Assert.Equal(L.T("voided", sale.DisplayNo), Status(main));
@@ -146,6 +86,41 @@ public class TillTests
             // Nothing is left to void.
             Btn(main, "void_last").PerformClick();
             Assert.Equal(L.T("no_last"), Status(main));
+        }
+    }
+
+    [Fact]
+    public void SplitPaymentTakesPartInCashAndTheRestOnTheCard()
+    {
+        Product tea = CardShop(split: true);
+        using (MainForm main = Till())
+        {
+            Tap(main, tea);
+            Tap(main, tea);
+            // 10 in cash; the card box takes the rest, and the terminal charges it.
+            Assert.Equal(new[] { "SplitPayForm", "CardTerminalForm" }, Drive(() => Btn(main, "split_pay").PerformClick(),
+                On(f => f is SplitPayForm, f =>
+                {
+                    All(f).OfType<TextBox>().First().Text = "10";
+                    Assert.Equal(Fmt.Money(15m), All(f).OfType<TextBox>().Last().Text);
+                    Btn(f, "ok").PerformClick();
+                }),
+                On(f => f is CardTerminalForm, f => { })));
+            Sale sale = Store.LoadSales(DateTime.Today, DateTime.Today).Single();
+            Assert.Equal(new object[] { "SPLIT", 25m, 10m, 15m, 1500L },
+                new object[] { sale.Tender, sale.Total, sale.PaidCash, sale.PaidCard, DeskPay.Engine.Journal.All().Single().AmountMinor });
+            Assert.Equal(L.T("split_paid", Fmt.MoneyCur(10m), Fmt.MoneyCur(15m), sale.DisplayNo), Status(main));
+            // More on the card than is owed is refused on the form; cancelled, nothing is sold.
+            Tap(main, tea);
+            Drive(() => Btn(main, "split_pay").PerformClick(),
+                On(f => f is SplitPayForm, f =>
+                {
+                    All(f).OfType<TextBox>().Last().Text = "20";
+                    Btn(f, "ok").PerformClick();
+                    Btn(f, "cancel").PerformClick();
+                }),
+                On(f => HasText(f, "split_card_too_big"), f => Btn(f, "ok").PerformClick()));
+            Assert.Single(Store.LoadSales(DateTime.Today, DateTime.Today));
         }
     }
 

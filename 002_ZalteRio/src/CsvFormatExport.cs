@@ -155,7 +155,11 @@ namespace ZalteRio
 
         static readonly Regex Number = new Regex(@"^-?(0|[1-9][0-9]{0,10})(\.[0-9]+)?$", RegexOptions.CultureInvariant);
 
-        static byte[] Xlsx(List<List<string>> rows, bool rtl)
+        static byte[] Xlsx(List<List<string>> rows, bool rtl) { return Workbook("Sheet1", null, Sheet(rows, rtl)); }
+
+        /// <summary>An xlsx workbook of one worksheet (its xml given) under this name, with the cell
+        /// styles given (null: none).</summary>
+        internal static byte[] Workbook(string sheetName, string styles, string sheet)
         {
             using (var ms = new MemoryStream())
             {
@@ -168,6 +172,7 @@ namespace ZalteRio
                         "<Default Extension=\"xml\" ContentType=\"application/xml\"/>" +
                         "<Override PartName=\"/xl/workbook.xml\" ContentType=\"application/vnd.openxmlformats-officedocument.spreadsheetml.sheet.main+xml\"/>" +
                         "<Override PartName=\"/xl/worksheets/sheet1.xml\" ContentType=\"application/vnd.openxmlformats-officedocument.spreadsheetml.worksheet+xml\"/>" +
+                        (styles == null ? "" : "<Override PartName=\"/xl/styles.xml\" ContentType=\"application/vnd.openxmlformats-officedocument.spreadsheetml.styles+xml\"/>") +
                         "</Types>");
                     Put(zip, "_rels/.rels",
                         "<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?>" +
@@ -177,24 +182,33 @@ namespace ZalteRio
                     Put(zip, "xl/workbook.xml",
                         "<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?>" +
                         "<workbook xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\" xmlns:r=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships\">" +
-                        "<sheets><sheet name=\"Sheet1\" sheetId=\"1\" r:id=\"rId1\"/></sheets></workbook>");
+                        "<sheets><sheet name=\"" + SecurityElement.Escape(sheetName) + "\" sheetId=\"1\" r:id=\"rId1\"/></sheets></workbook>");
                     Put(zip, "xl/_rels/workbook.xml.rels",
                         "<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?>" +
                         "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\">" +
                         "<Relationship Id=\"rId1\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/worksheet\" Target=\"worksheets/sheet1.xml\"/>" +
+                        (styles == null ? "" : "<Relationship Id=\"rId2\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/styles\" Target=\"styles.xml\"/>") +
                         "</Relationships>");
-                    Put(zip, "xl/worksheets/sheet1.xml", Sheet(rows, rtl));
+                    if (styles != null) Put(zip, "xl/styles.xml", styles);
+                    Put(zip, "xl/worksheets/sheet1.xml", sheet);
                 }
                 return ms.ToArray();
             }
         }
 
-        static string Sheet(List<List<string>> rows, bool rtl)
+        /// <summary>The start of a worksheet's xml, right to left when asked.</summary>
+        internal static StringBuilder SheetStart(bool rtl)
         {
             var sb = new StringBuilder();
             sb.Append("<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?>");
             sb.Append("<worksheet xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\">");
             sb.Append("<sheetViews><sheetView workbookViewId=\"0\"").Append(rtl ? " rightToLeft=\"1\"" : "").Append("/></sheetViews>");
+            return sb;
+        }
+
+        static string Sheet(List<List<string>> rows, bool rtl)
+        {
+            StringBuilder sb = SheetStart(rtl);
             sb.Append("<sheetData>");
             for (int r = 0; r < rows.Count; r++)
             {
@@ -207,8 +221,7 @@ namespace ZalteRio
                     if (Number.IsMatch(v.Trim()))
                         sb.Append("<c r=\"").Append(refName).Append("\"><v>").Append(v.Trim()).Append("</v></c>");
                     else
-                        sb.Append("<c r=\"").Append(refName).Append("\" t=\"inlineStr\"><is><t xml:space=\"preserve\">")
-                          .Append(SecurityElement.Escape(Clean(v))).Append("</t></is></c>");
+                        Text(sb, refName, v, 0);
                 }
                 sb.Append("</row>");
             }
@@ -216,15 +229,23 @@ namespace ZalteRio
             return sb.ToString();
         }
 
+        /// <summary>A text cell (style 0: plain); an empty text gives none.</summary>
+        internal static void Text(StringBuilder sb, string at, string text, int style)
+        {
+            if (string.IsNullOrEmpty(text)) return;
+            sb.Append("<c r=\"").Append(at).Append("\" t=\"inlineStr\"").Append(style != 0 ? " s=\"" + style.ToString(CultureInfo.InvariantCulture) + "\"" : "")
+              .Append("><is><t xml:space=\"preserve\">").Append(SecurityElement.Escape(XmlSafe(text))).Append("</t></is></c>");
+        }
+
         /// <summary>Characters XML 1.0 cannot carry are dropped.</summary>
-        static string Clean(string v)
+        static string XmlSafe(string v)
         {
             var sb = new StringBuilder(v.Length);
-            foreach (char ch in v) if (ch == '\t' || ch == '\n' || ch == '\r' || ch >= 0x20) sb.Append(ch);
+            foreach (char ch in v) if (ch == '\t' || ch == '\n' || ch == '\r' || (ch >= 0x20 && ch != '\uFFFE' && ch != '\uFFFF')) sb.Append(ch);
             return sb.ToString();
         }
 
-        static string Column(int i)
+        internal static string Column(int i)
         {
             string s = "";
             i++;

@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Web.Script.Serialization;
 
@@ -17,16 +16,8 @@ namespace ZalteRio
         public static List<DeliveryArea> Parse(string json)
         {
             List<DeliveryArea> list = new List<DeliveryArea>();
-            if (string.IsNullOrWhiteSpace(json)) return list;
-            object root;
-            try { root = new JavaScriptSerializer().DeserializeObject(json); }
-            catch (Exception) { return list; }
-            IEnumerable items = root as IEnumerable;
-            if (items == null || root is string) return list;
-            foreach (object item in items)
+            foreach (IDictionary<string, object> m in Driver.Rows(json))
             {
-                IDictionary<string, object> m = item as IDictionary<string, object>;
-                if (m == null) continue;
                 DeliveryArea a = new DeliveryArea();
                 a.Id = Driver.Str(m, "id");
                 a.Name = Driver.Str(m, "name");

@@ -23,16 +23,8 @@ namespace ZalteRio
         public static List<Driver> Parse(string json)
         {
             List<Driver> list = new List<Driver>();
-            if (string.IsNullOrWhiteSpace(json)) return list;
-            object root;
-            try { root = new JavaScriptSerializer().DeserializeObject(json); }
-            catch (Exception) { return list; }
-            IEnumerable items = root as IEnumerable;
-            if (items == null || root is string) return list;
-            foreach (object item in items)
+            foreach (IDictionary<string, object> m in Rows(json))
             {
-                IDictionary<string, object> m = item as IDictionary<string, object>;
-                if (m == null) continue;
                 Driver d = new Driver();
                 d.Id = Str(m, "id");
                 d.Name = Str(m, "name");
@@ -72,6 +64,24 @@ namespace ZalteRio
             if (drivers == null || string.IsNullOrEmpty(id)) return null;
             foreach (Driver d in drivers) if (d.Id == id) return d;
             return null;
+        }
+
+        /// <summary>The objects of a setting kept as a JSON list; a blank or broken setting gives none.</summary>
+        internal static List<IDictionary<string, object>> Rows(string json)
+        {
+            List<IDictionary<string, object>> rows = new List<IDictionary<string, object>>();
+            if (string.IsNullOrWhiteSpace(json)) return rows;
+            object root;
+            try { root = new JavaScriptSerializer().DeserializeObject(json); }
+            catch (Exception) { return rows; }
+            IEnumerable items = root as IEnumerable;
+            if (items == null || root is string) return rows;
+            foreach (object item in items)
+            {
+                IDictionary<string, object> m = item as IDictionary<string, object>;
+                if (m != null) rows.Add(m);
+            }
+            return rows;
         }
 
         internal static string Str(IDictionary<string, object> m, string key)

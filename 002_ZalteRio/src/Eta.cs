@@ -46,8 +46,8 @@ namespace ZalteRio {
       if (n > 0) Store.SaveProducts();
       return n;
     }
-    static string IdUrl { get { return PreProd ? "https://id.preprod.eta.gov.eg/connect/token" : "https://id.eta.gov.eg/connect/token"; } }
-    static string ApiUrl { get { return PreProd ? "https://api.preprod.invoicing.eta.gov.eg/api/v1/receiptsubmissions" : "https://api.invoicing.eta.gov.eg/api/v1/receiptsubmissions"; } }
+    static string IdUrl { get { string u = Store.Settings.Get("eta_id_url", "").Trim(); return u.Length > 0 ? u : PreProd ? "https://id.preprod.eta.gov.eg/connect/token" : "https://id.eta.gov.eg/connect/token"; } }
+    static string ApiUrl { get { string u = Store.Settings.Get("eta_api_url", "").Trim(); return u.Length > 0 ? u : PreProd ? "https://api.preprod.invoicing.eta.gov.eg/api/v1/receiptsubmissions" : "https://api.invoicing.eta.gov.eg/api/v1/receiptsubmissions"; } }
     static string ShareUrl { get { return PreProd ? "https://preprod.invoicing.eta.gov.eg/receipts/search/" : "https://invoicing.eta.gov.eg/receipts/search/"; } }
 
     static string Dir { get { return Path.Combine(Store.DataDir, "eta"); } }

@@ -881,24 +881,24 @@ namespace ZalteRio
                 StaffMember m = StaffMember.Find(staff, sh.Staff) ?? new StaffMember { Id = sh.Staff, Name = sh.Name };
                 StaffEntry credit = StaffDesk.NewEntry(m, "adjustment", sh.Amount, L.T("hr_tips_title") + " " + x.From + ".." + x.To, false);
                 credit.Id = "tips-" + x.Id + "-" + sh.Staff;
-                if (!StaffDesk.Entries().Exists(e => e.Id == credit.Id))
-                {
-                    string bad = StaffDesk.Post(null, credit);
-                    if (bad.Length > 0) return bad;
-                }
+                string bad = PostOnce(credit);
+                if (bad.Length > 0) return bad;
                 StaffEntry pay = StaffDesk.NewEntry(m, "settle", sh.Amount, L.T("hr_tips_title") + " " + x.From + ".." + x.To, true);
                 pay.Id = "tips-" + x.Id + "-" + sh.Staff + "-paid";
-                if (!StaffDesk.Entries().Exists(e => e.Id == pay.Id))
-                {
-                    string bad = StaffDesk.Post(null, pay);
-                    if (bad.Length > 0) return bad;
-                }
+                bad = PostOnce(pay);
+                if (bad.Length > 0) return bad;
             }
             x.Status = "paid";
             x.PaidIn = "cash";
             SaveList(FTips, all, y => y.ToJson());
             Store.Log("hr: tips pool " + x.From + ".." + x.To + " paid in cash by " + Who);
             return "";
+        }
+
+        // Posts a ledger line once: when a line of its id is booked already, nothing is posted again.
+        static string PostOnce(StaffEntry e)
+        {
+            return StaffDesk.Entries().Exists(y => y.Id == e.Id) ? "" : StaffDesk.Post(null, e);
         }
 
         public static string DeletePool(TipPool p)

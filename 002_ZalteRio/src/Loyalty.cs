@@ -107,7 +107,34 @@ namespace ZalteRio
 
         #region The book
 
-        static string Clean(string s) { return (s ?? "").Replace('\t', ' ').Replace('\r', ' ').Replace('\n', ' '); }
+        internal static string Clean(string s) { return (s ?? "").Replace('\t', ' ').Replace('\r', ' ').Replace('\n', ' '); }
+
+        /// <summary>The end of a book line: its stamp (till, seq, at), each after a tab.</summary>
+        internal static string StampText(Stamp st)
+        {
+            return "\t" + Clean(st.Till) + "\t" + (st.Seq > 0 ? st.Seq.ToString(Inv) : "") + "\t" + Clean(st.At) + "\r\n";
+        }
+
+        /// <summary>The stamp (till, seq, at) a book line keeps from field <paramref name="at"/> on.</summary>
+        internal static Stamp StampAt(string[] f, int at)
+        {
+            long seq;
+            long.TryParse(f[at + 1].Trim(), NumberStyles.Integer, Inv, out seq);
+            return new Stamp { Till = f[at].Trim(), Seq = seq, At = f[at + 2].Trim() };
+        }
+
+        /// <summary>The fields of a book line (time, type, customer id and name, count, ...) and its
+        /// time; null for the header, blank or broken lines.</summary>
+        internal static string[] Fields(string line, out DateTime t)
+        {
+            t = DateTime.MinValue;
+            string ln = (line ?? "").TrimStart('\uFEFF');
+            if (ln.Trim().Length == 0 || ln.StartsWith("#")) return null;
+            string[] f = ln.Split('\t');
+            if (f.Length < 5) return null;
+            if (!DateTime.TryParseExact(f[0].Trim(), new[] { "yyyy-MM-dd HH:mm:ss", "yyyy-MM-dd HH:mm", "yyyy-MM-dd" }, Inv, DateTimeStyles.None, out t)) return null;
+            return f;
+        }
 
         /// <summary>One line of points.tsv: time, type, customer id and name, points, receipt,
         /// note, by, and the stamp (till, seq, at).</summary>
@@ -116,21 +143,16 @@ namespace ZalteRio
             Stamp st = e.Stamp ?? new Stamp();
             return e.Time.ToString("yyyy-MM-dd HH:mm:ss", Inv) + "\t" + Clean(e.Type) + "\t" + Clean(e.CustomerId) + "\t"
                 + Clean(e.CustomerName) + "\t" + e.Points.ToString(Inv) + "\t" + e.ReceiptNo.ToString(Inv) + "\t"
-                + Clean(e.Note) + "\t" + Clean(e.By) + "\t" + Clean(st.Till) + "\t" + (st.Seq > 0 ? st.Seq.ToString(Inv) : "")
-                + "\t" + Clean(st.At) + "\r\n";
+                + Clean(e.Note) + "\t" + Clean(e.By) + StampText(st);
         }
 
         /// <summary>A line of the book; null for the header, blank or broken lines.</summary>
         public static PointsEntry Parse(string line)
         {
-            string ln = (line ?? "").TrimStart('\uFEFF');
-            if (ln.Trim().Length == 0 || ln.StartsWith("#")) return null;
-            string[] f = ln.Split('\t');
-            if (f.Length < 5) return null;
             DateTime t;
-            if (!DateTime.TryParseExact(f[0].Trim(), new[] { "yyyy-MM-dd HH:mm:ss", "yyyy-MM-dd HH:mm", "yyyy-MM-dd" }, Inv, DateTimeStyles.None, out t)) return null;
+            string[] f = Fields(line, out t);
             long pts;
-            if (!long.TryParse(f[4].Trim(), NumberStyles.Integer, Inv, out pts)) return null;
+            if (f == null || !long.TryParse(f[4].Trim(), NumberStyles.Integer, Inv, out pts)) return null;
             PointsEntry e = new PointsEntry();
             e.Time = t;
             e.Type = f[1].Trim();
@@ -141,12 +163,7 @@ namespace ZalteRio
             if (f.Length > 5 && int.TryParse(f[5].Trim(), NumberStyles.Integer, Inv, out no)) e.ReceiptNo = no;
             if (f.Length > 6) e.Note = f[6];
             if (f.Length > 7) e.By = f[7];
-            if (f.Length > 10)
-            {
-                long seq;
-                long.TryParse(f[9].Trim(), NumberStyles.Integer, Inv, out seq);
-                e.Stamp = new Stamp { Till = f[8].Trim(), Seq = seq, At = f[10].Trim() };
-            }
+            if (f.Length > 10) e.Stamp = StampAt(f, 8);
             return e;
         }
 
@@ -181,17 +198,18 @@ namespace ZalteRio
             if (all == null || string.IsNullOrEmpty(customerId)) return list;
             foreach (PointsEntry e in all)
                 if (e != null && e.CustomerId == customerId) list.Add(e);
-            return Sorted(list);
+            return ByTime(list, e => e.Time);
         }
 
-        static List<PointsEntry> Sorted(IEnumerable<PointsEntry> list)
+        /// <summary>A book's lines by time (the book's order kept for equal times).</summary>
+        internal static List<T> ByTime<T>(IEnumerable<T> list, Func<T, DateTime> time) where T : class
         {
-            List<KeyValuePair<int, PointsEntry>> keyed = new List<KeyValuePair<int, PointsEntry>>();
+            List<KeyValuePair<int, T>> keyed = new List<KeyValuePair<int, T>>();
             int i = 0;
-            if (list != null) foreach (PointsEntry e in list) if (e != null) keyed.Add(new KeyValuePair<int, PointsEntry>(i++, e));
-            keyed.Sort((a, b) => { int c = a.Value.Time.CompareTo(b.Value.Time); return c != 0 ? c : a.Key.CompareTo(b.Key); });
-            List<PointsEntry> outl = new List<PointsEntry>();
-            foreach (KeyValuePair<int, PointsEntry> kv in keyed) outl.Add(kv.Value);
+            if (list != null) foreach (T e in list) if (e != null) keyed.Add(new KeyValuePair<int, T>(i++, e));
+            keyed.Sort((a, b) => { int c = time(a.Value).CompareTo(time(b.Value)); return c != 0 ? c : a.Key.CompareTo(b.Key); });
+            List<T> outl = new List<T>();
+            foreach (KeyValuePair<int, T> kv in keyed) outl.Add(kv.Value);
             return outl;
         }
 
@@ -228,7 +246,7 @@ namespace ZalteRio
         {
             List<Batch> batches = new List<Batch>();
             string cid = "", name = "";
-            foreach (PointsEntry e in Sorted(list))
+            foreach (PointsEntry e in ByTime(list, x => x.Time))
             {
                 if (e.Time > now) continue;
                 cid = e.CustomerId; name = e.CustomerName;

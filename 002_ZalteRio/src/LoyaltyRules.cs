@@ -110,7 +110,8 @@ namespace ZalteRio
             return list;
         }
 
-        static bool Bool(string v, bool def)
+        // The readers of a setting's text (StampRules reads its settings with them too).
+        internal static bool Bool(string v, bool def)
         {
             switch ((v ?? "").Trim().ToLowerInvariant())
             {
@@ -120,14 +121,14 @@ namespace ZalteRio
             }
         }
 
-        static int Int(string v, int def)
+        internal static int Int(string v, int def)
         {
             decimal d;
             if (string.IsNullOrEmpty(v) || !decimal.TryParse(v.Trim(), NumberStyles.Number, Inv, out d)) return def;
             return (int)Math.Max(int.MinValue, Math.Min(int.MaxValue, Math.Truncate(d)));
         }
 
-        static decimal Dec(string v, decimal def)
+        internal static decimal Dec(string v, decimal def)
         {
             decimal d;
             if (string.IsNullOrEmpty(v) || !decimal.TryParse(v.Trim().Replace(',', '.'), NumberStyles.Number, Inv, out d)) return def;

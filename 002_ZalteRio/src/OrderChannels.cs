@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Text;
 using System.Web.Script.Serialization;
@@ -55,16 +54,8 @@ namespace ZalteRio
         public static List<OrderChannel> Load(CountryProfile country, string setting)
         {
             List<OrderChannel> list = Defaults(country);
-            if (string.IsNullOrWhiteSpace(setting)) return list;
-            object root;
-            try { root = new JavaScriptSerializer().DeserializeObject(setting); }
-            catch (Exception) { return list; }
-            IEnumerable items = root as IEnumerable;
-            if (items == null || root is string) return list;
-            foreach (object item in items)
+            foreach (IDictionary<string, object> m in Driver.Rows(setting))
             {
-                IDictionary<string, object> m = item as IDictionary<string, object>;
-                if (m == null) continue;
                 string code = Driver.Str(m, "code");
                 if (code.Length == 0) continue;
                 OrderChannel c = Find(list, code);

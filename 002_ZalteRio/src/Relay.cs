@@ -296,7 +296,7 @@ namespace ZalteRio
             DateTime lastPing = DateTime.Now;
             while (_wanted && me == _generation)
             {
-                string frame = ReadFrame(s);
+                string frame = SupportSession.ReadFrame(s);
                 if (frame == null) throw new IOException(L.T("link_relay_closed"));
                 Dictionary<string, object> j = MiniJson.Parse(frame) as Dictionary<string, object>;
                 if (j == null) continue;
@@ -317,29 +317,6 @@ namespace ZalteRio
                     Send("{\"type\":\"ping\"}");
                 }
             }
-        }
-
-        private static string ReadFrame(Stream s)
-        {
-            byte[] lenb = ReadExact(s, 4);
-            if (lenb == null) return null;
-            int n = (lenb[0] << 24) | (lenb[1] << 16) | (lenb[2] << 8) | lenb[3];
-            if (n < 0 || n > 8 * 1024 * 1024) throw new IOException("bad frame length");
-            byte[] body = ReadExact(s, n);
-            return body == null ? null : Encoding.UTF8.GetString(body);
-        }
-
-        private static byte[] ReadExact(Stream s, int len)
-        {
-            byte[] b = new byte[len];
-            int got = 0;
-            while (got < len)
-            {
-                int r = s.Read(b, got, len - got);
-                if (r <= 0) return null;
-                got += r;
-            }
-            return b;
         }
 
         private static void Send(string json)

@@ -222,7 +222,7 @@ namespace ZalteRio
                 Supplier sup = Store.FindSupplier(g.SupplierId);
                 string link = RstText.WhatsAppLink(!Fmt.IsBlank(s.Wa) ? s.Wa : sup != null ? sup.Phone : "", RstText.OrderText(po, shop, lang), Host.Country);
                 if (link.Length == 0) { BigMsg.Info(this, L.T("rst_d_no_phone")); return; }
-                Process.Start(link);
+                if (!HarnessGuard.Active) Process.Start(link);
                 Store.Log("purchase order " + po.Number + " sent on WhatsApp to " + g.SupplierName);
             }
             catch (Exception e) { Store.Log(e); BigMsg.Error(this, e.Message, e); }

@@ -250,18 +250,26 @@ namespace ZalteRio
             return ParseItem(text, out why);
         }
 
-        /// <summary>"cover=21;min=5;max=40;sup=supplierId;skip" - any part may be left out.</summary>
-        static Item ParseItem(string text, out string why)
+        /// <summary>The parts of a "key=value;key;..." text as key (lower case) and value ("" for a bare key).</summary>
+        internal static IEnumerable<string[]> Parts(string text)
         {
-            why = null;
-            Item it = new Item();
             foreach (string raw in (text ?? "").Split(';'))
             {
                 string part = raw.Trim();
                 if (part.Length == 0) continue;
                 int eq = part.IndexOf('=');
-                string k = (eq < 0 ? part : part.Substring(0, eq)).Trim().ToLowerInvariant();
-                string v = eq < 0 ? "" : part.Substring(eq + 1).Trim();
+                yield return new[] { (eq < 0 ? part : part.Substring(0, eq)).Trim().ToLowerInvariant(), eq < 0 ? "" : part.Substring(eq + 1).Trim() };
+            }
+        }
+
+        /// <summary>"cover=21;min=5;max=40;sup=supplierId;skip" - any part may be left out.</summary>
+        static Item ParseItem(string text, out string why)
+        {
+            why = null;
+            Item it = new Item();
+            foreach (string[] kv in Parts(text))
+            {
+                string k = kv[0], v = kv[1];
                 int n;
                 decimal d;
                 switch (k)

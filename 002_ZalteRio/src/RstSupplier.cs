@@ -47,13 +47,9 @@ namespace ZalteRio
         {
             why = null;
             RstSupplier s = new RstSupplier();
-            foreach (string raw in (text ?? "").Split(';'))
+            foreach (string[] kv in RstSettings.Parts(text))
             {
-                string part = raw.Trim();
-                if (part.Length == 0) continue;
-                int eq = part.IndexOf('=');
-                string k = (eq < 0 ? part : part.Substring(0, eq)).Trim().ToLowerInvariant();
-                string v = eq < 0 ? "" : part.Substring(eq + 1).Trim();
+                string k = kv[0], v = kv[1];
                 int n;
                 long m;
                 switch (k)

@@ -65,12 +65,7 @@ namespace ZalteRio
         public static List<ScaleLayout> Parse(string json)
         {
             List<ScaleLayout> list = new List<ScaleLayout>();
-            if (Fmt.IsBlank(json)) return list;
-            List<object> arr;
-            try { arr = JsonText.Parse(json) as List<object>; }
-            catch (FormatException) { return list; }
-            if (arr == null) return list;
-            foreach (object o in arr)
+            foreach (object o in WeighConfig.Arr(json))
             {
                 ScaleLayout l = new ScaleLayout
                 {

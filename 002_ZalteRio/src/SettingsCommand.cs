@@ -1,6 +1,5 @@
 using System;
 using System.Globalization;
-using System.Text;
 
 namespace ZalteRio
 {
@@ -33,15 +32,9 @@ namespace ZalteRio
         /// read or is not a settings command with a usable nonce and package hash.</summary>
         public static Payload Read(string token)
         {
-            string t = TrialExtension.CleanToken(token);
-            if (!t.StartsWith(Prefix, StringComparison.Ordinal)) return null;
-            string[] parts = t.Substring(Prefix.Length).Split('.');
-            if (parts.Length != 2 || parts[0].Length == 0 || parts[1].Length == 0) return null;
             try
             {
-                string b = parts[0].Replace('-', '+').Replace('_', '/');
-                while (b.Length % 4 != 0) b += "=";
-                object o = JsonText.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(b)));
+                object o = TillCommand.Body(token, Prefix);
                 Payload p = new Payload
                 {
                     Command = JsonText.Str(o, "cmd"),

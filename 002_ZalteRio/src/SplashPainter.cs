@@ -79,7 +79,7 @@ namespace ZalteRio
 
             int badge = 84;
             Rectangle mark = new Rectangle((size.Width - badge) / 2, size.Height / 2 - badge - 14 + rise, badge, badge);
-            using (GraphicsPath path = Rounded(mark, 20))
+            using (GraphicsPath path = Ui.RoundRect(mark, 20))
             using (SolidBrush fill = new SolidBrush(Color.FromArgb(alpha, _accent)))
                 g.FillPath(fill, path);
             string name = BrandPack.Name ?? "";
@@ -105,18 +105,6 @@ namespace ZalteRio
                 using (SolidBrush b = new SolidBrush(Color.FromArgb(alpha, c)))
                     g.FillEllipse(b, x0 + i * (d + gap), y, d, d);
             }
-        }
-
-        private static GraphicsPath Rounded(Rectangle r, int radius)
-        {
-            GraphicsPath path = new GraphicsPath();
-            int d = radius * 2;
-            path.AddArc(r.Left, r.Top, d, d, 180, 90);
-            path.AddArc(r.Right - d, r.Top, d, d, 270, 90);
-            path.AddArc(r.Right - d, r.Bottom - d, d, d, 0, 90);
-            path.AddArc(r.Left, r.Bottom - d, d, d, 90, 90);
-            path.CloseFigure();
-            return path;
         }
 
         public void Dispose()

@@ -15,30 +15,23 @@ namespace ZalteRio
 
         #region The book
 
-        static string Clean(string s) { return (s ?? "").Replace('\t', ' ').Replace('\r', ' ').Replace('\n', ' '); }
-
         /// <summary>One line of stamps.tsv: time, kind, customer id and name, count, receipt,
         /// ref, note, by, and the stamp (till, seq, at).</summary>
         public static string Line(StampEntry e)
         {
             Stamp st = e.Stamp ?? new Stamp();
-            return e.Time.ToString("yyyy-MM-dd HH:mm:ss", Inv) + "\t" + Clean(e.Kind) + "\t" + Clean(e.CustomerId) + "\t"
-                + Clean(e.CustomerName) + "\t" + e.Count.ToString(Inv) + "\t" + Clean(e.Receipt) + "\t" + Clean(e.Ref) + "\t"
-                + Clean(e.Note) + "\t" + Clean(e.By) + "\t" + Clean(st.Till) + "\t" + (st.Seq > 0 ? st.Seq.ToString(Inv) : "")
-                + "\t" + Clean(st.At) + "\r\n";
+            return e.Time.ToString("yyyy-MM-dd HH:mm:ss", Inv) + "\t" + Loyalty.Clean(e.Kind) + "\t" + Loyalty.Clean(e.CustomerId) + "\t"
+                + Loyalty.Clean(e.CustomerName) + "\t" + e.Count.ToString(Inv) + "\t" + Loyalty.Clean(e.Receipt) + "\t" + Loyalty.Clean(e.Ref) + "\t"
+                + Loyalty.Clean(e.Note) + "\t" + Loyalty.Clean(e.By) + Loyalty.StampText(st);
         }
 
         /// <summary>A line of the book; null for the header, blank or broken lines.</summary>
         public static StampEntry Parse(string line)
         {
-            string ln = (line ?? "").TrimStart('\uFEFF');
-            if (ln.Trim().Length == 0 || ln.StartsWith("#")) return null;
-            string[] f = ln.Split('\t');
-            if (f.Length < 5) return null;
             DateTime t;
-            if (!DateTime.TryParseExact(f[0].Trim(), new[] { "yyyy-MM-dd HH:mm:ss", "yyyy-MM-dd HH:mm", "yyyy-MM-dd" }, Inv, DateTimeStyles.None, out t)) return null;
+            string[] f = Loyalty.Fields(line, out t);
             int count;
-            if (!int.TryParse(f[4].Trim(), NumberStyles.Integer, Inv, out count)) return null;
+            if (f == null || !int.TryParse(f[4].Trim(), NumberStyles.Integer, Inv, out count)) return null;
             StampEntry e = new StampEntry();
             e.Time = t;
             e.Kind = f[1].Trim();
@@ -49,12 +42,7 @@ namespace ZalteRio
             if (f.Length > 6) e.Ref = f[6].Trim();
             if (f.Length > 7) e.Note = f[7];
             if (f.Length > 8) e.By = f[8];
-            if (f.Length > 11)
-            {
-                long seq;
-                long.TryParse(f[10].Trim(), NumberStyles.Integer, Inv, out seq);
-                e.Stamp = new Stamp { Till = f[9].Trim(), Seq = seq, At = f[11].Trim() };
-            }
+            if (f.Length > 11) e.Stamp = Loyalty.StampAt(f, 9);
             return e;
         }
 
@@ -69,16 +57,7 @@ namespace ZalteRio
         }
 
         /// <summary>The lines by time (the book's order kept for equal times).</summary>
-        public static List<StampEntry> Sorted(IEnumerable<StampEntry> list)
-        {
-            List<KeyValuePair<int, StampEntry>> keyed = new List<KeyValuePair<int, StampEntry>>();
-            int i = 0;
-            if (list != null) foreach (StampEntry e in list) if (e != null) keyed.Add(new KeyValuePair<int, StampEntry>(i++, e));
-            keyed.Sort((a, b) => { int c = a.Value.Time.CompareTo(b.Value.Time); return c != 0 ? c : a.Key.CompareTo(b.Key); });
-            List<StampEntry> outl = new List<StampEntry>();
-            foreach (KeyValuePair<int, StampEntry> kv in keyed) outl.Add(kv.Value);
-            return outl;
-        }
+        public static List<StampEntry> Sorted(IEnumerable<StampEntry> list) { return Loyalty.ByTime(list, e => e.Time); }
 
         /// <summary>What a line means, in the words given (L.For(locale)).</summary>
         public static string Describe(StampEntry e, Func<string, string> words)

@@ -35,14 +35,14 @@ namespace ZalteRio
         {
             StampRules r = new StampRules();
             if (get == null) return r;
-            r.On = Bool(get("stamp_enabled"), false);
-            r.Needed = Math.Max(1, Math.Min(1000, Int(get("stamp_needed"), r.Needed)));
+            r.On = LoyaltyRules.Bool(get("stamp_enabled"), false);
+            r.Needed = Math.Max(1, Math.Min(1000, LoyaltyRules.Int(get("stamp_needed"), r.Needed)));
             r.ItemMode = (get("stamp_earn") ?? "").Trim().ToLowerInvariant() == "item";
-            r.Min = Math.Max(0m, Dec(get("stamp_min"), r.Min));
-            r.Max = Math.Max(0, Math.Min(1000, Int(get("stamp_max"), r.Max)));
+            r.Min = Math.Max(0m, LoyaltyRules.Dec(get("stamp_min"), r.Min));
+            r.Max = Math.Max(0, Math.Min(1000, LoyaltyRules.Int(get("stamp_max"), r.Max)));
             r.Reward = (get("stamp_reward") ?? "").Trim();
-            r.ExpiryDays = Math.Max(0, Math.Min(3650, Int(get("stamp_expiry_days"), r.ExpiryDays)));
-            r.Receipt = Bool(get("stamp_receipt"), r.Receipt);
+            r.ExpiryDays = Math.Max(0, Math.Min(3650, LoyaltyRules.Int(get("stamp_expiry_days"), r.ExpiryDays)));
+            r.Receipt = LoyaltyRules.Bool(get("stamp_receipt"), r.Receipt);
             r.Categories = LoyaltyRules.SplitList(get("stamp_cats"));
             r.Products = LoyaltyRules.SplitList(get("stamp_pids"));
             return r;
@@ -69,30 +69,6 @@ namespace ZalteRio
             v["stamp_cats"] = LoyaltyRules.JoinList(Categories);
             v["stamp_pids"] = LoyaltyRules.JoinList(Products);
             return v;
-        }
-
-        static bool Bool(string v, bool def)
-        {
-            switch ((v ?? "").Trim().ToLowerInvariant())
-            {
-                case "true": case "1": case "yes": case "on": return true;
-                case "false": case "0": case "no": case "off": return false;
-                default: return def;
-            }
-        }
-
-        static int Int(string v, int def)
-        {
-            decimal d;
-            if (string.IsNullOrEmpty(v) || !decimal.TryParse(v.Trim(), NumberStyles.Number, Inv, out d)) return def;
-            return (int)Math.Max(int.MinValue, Math.Min(int.MaxValue, Math.Truncate(d)));
-        }
-
-        static decimal Dec(string v, decimal def)
-        {
-            decimal d;
-            if (string.IsNullOrEmpty(v) || !decimal.TryParse(v.Trim().Replace(',', '.'), NumberStyles.Number, Inv, out d)) return def;
-            return d;
         }
     }
 }

@@ -148,7 +148,7 @@ WebDiag.EnableTls12();
 		/// <summary>إرسال رسالة تلغرام عبر واجهة Bot API (نموذج URL-encoded — دعم عربي تام)</summary>
 		private static void SendTelegram(string token, string chat, string text)
 		{
-			string url = "https://api.telegram.org/bot" + token + "/sendMessage";
+			string url = Store.Settings.Get("telegram_api", "https://api.telegram.org") + "/bot" + token + "/sendMessage";
 			// The whole text is percent-escaped as UTF-8, so Arabic and emoji travel intact in the
 			// form body.
 			string body = "chat_id=" + Uri.EscapeDataString(chat) + "&text=" + Uri.EscapeDataString(text);
@@ -174,7 +174,7 @@ WebDiag.EnableTls12();
 		{
 			who = "";
 WebDiag.EnableTls12();
-			string url = "https://api.telegram.org/bot" + token.Trim() + "/getUpdates?limit=5";
+			string url = Store.Settings.Get("telegram_api", "https://api.telegram.org") + "/bot" + token.Trim() + "/getUpdates?limit=5";
 			HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
 			req.Timeout = 15000;
 			string reply;

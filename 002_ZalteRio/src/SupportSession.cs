@@ -321,7 +321,7 @@ namespace ZalteRio
             _stream = null; _client = null;
         }
 
-        private static string ReadFrame(Stream s)
+        internal static string ReadFrame(Stream s)
         {
             byte[] lenb = ReadExact(s, 4);
             if (lenb == null) return null;

@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
-using System.IO.Compression;
-using System.Security;
 using System.Text;
 
 namespace ZalteRio
@@ -398,39 +395,7 @@ namespace ZalteRio
                 int n = r.Count - (r.Count > 0 && ReferenceEquals(r[0], Bold) ? 1 : 0);
                 if (n > cols) cols = n;
             }
-            using (MemoryStream ms = new MemoryStream())
-            {
-                using (ZipArchive zip = new ZipArchive(ms, ZipArchiveMode.Create, true))
-                {
-                    Put(zip, "[Content_Types].xml",
-                        "<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?>" +
-                        "<Types xmlns=\"http://schemas.openxmlformats.org/package/2006/content-types\">" +
-                        "<Default Extension=\"rels\" ContentType=\"application/vnd.openxmlformats-package.relationships+xml\"/>" +
-                        "<Default Extension=\"xml\" ContentType=\"application/xml\"/>" +
-                        "<Override PartName=\"/xl/workbook.xml\" ContentType=\"application/vnd.openxmlformats-officedocument.spreadsheetml.sheet.main+xml\"/>" +
-                        "<Override PartName=\"/xl/worksheets/sheet1.xml\" ContentType=\"application/vnd.openxmlformats-officedocument.spreadsheetml.worksheet+xml\"/>" +
-                        "<Override PartName=\"/xl/styles.xml\" ContentType=\"application/vnd.openxmlformats-officedocument.spreadsheetml.styles+xml\"/>" +
-                        "</Types>");
-                    Put(zip, "_rels/.rels",
-                        "<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?>" +
-                        "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\">" +
-                        "<Relationship Id=\"rId1\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/officeDocument\" Target=\"xl/workbook.xml\"/>" +
-                        "</Relationships>");
-                    Put(zip, "xl/workbook.xml",
-                        "<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?>" +
-                        "<workbook xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\" xmlns:r=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships\">" +
-                        "<sheets><sheet name=\"" + SecurityElement.Escape(SheetName(title)) + "\" sheetId=\"1\" r:id=\"rId1\"/></sheets></workbook>");
-                    Put(zip, "xl/_rels/workbook.xml.rels",
-                        "<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?>" +
-                        "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\">" +
-                        "<Relationship Id=\"rId1\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/worksheet\" Target=\"worksheets/sheet1.xml\"/>" +
-                        "<Relationship Id=\"rId2\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/styles\" Target=\"styles.xml\"/>" +
-                        "</Relationships>");
-                    Put(zip, "xl/styles.xml", Styles);
-                    Put(zip, "xl/worksheets/sheet1.xml", Sheet(rows, cols, rtl));
-                }
-                return ms.ToArray();
-            }
+            return CsvFormatExport.Workbook(SheetName(title), Styles, Sheet(rows, cols, rtl));
         }
 
         // Cell styles: 0 plain, 1 bold, 2 money, 3 bold money, 4 title, 5 column head.
@@ -457,10 +422,7 @@ namespace ZalteRio
 
         private static string Sheet(List<List<object>> rows, int cols, bool rtl)
         {
-            StringBuilder sb = new StringBuilder();
-            sb.Append("<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?>");
-            sb.Append("<worksheet xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\">");
-            sb.Append("<sheetViews><sheetView workbookViewId=\"0\"").Append(rtl ? " rightToLeft=\"1\"" : "").Append("/></sheetViews>");
+            StringBuilder sb = CsvFormatExport.SheetStart(rtl);
             sb.Append("<cols><col min=\"1\" max=\"1\" width=\"30\" customWidth=\"1\"/>");
             if (cols > 1) sb.Append("<col min=\"2\" max=\"").Append(cols.ToString(Inv)).Append("\" width=\"16\" customWidth=\"1\"/>");
             sb.Append("</cols><sheetData>");
@@ -473,9 +435,9 @@ namespace ZalteRio
                 for (int i = bold ? 1 : 0, c = 0; i < row.Count; i++, c++)
                 {
                     object v = row[i];
-                    string at = Column(c) + rn;
+                    string at = CsvFormatExport.Column(c) + rn;
                     Head h = v as Head;
-                    if (h != null) { Text(sb, at, h.Text, h.Style); continue; }
+                    if (h != null) { CsvFormatExport.Text(sb, at, h.Text, h.Style); continue; }
                     if (v == null) continue;
                     if (v is decimal)
                         sb.Append("<c r=\"").Append(at).Append("\" s=\"").Append(bold ? 3 : 2).Append("\"><v>")
@@ -487,35 +449,12 @@ namespace ZalteRio
                         sb.Append("<c r=\"").Append(at).Append("\"").Append(bold ? " s=\"1\"" : "").Append("><v>")
                           .Append(Convert.ToDouble(v, Inv).ToString("R", Inv)).Append("</v></c>");
                     else
-                        Text(sb, at, Plain(Cell(v)), bold ? SBold : SNormal);
+                        CsvFormatExport.Text(sb, at, Plain(Cell(v)), bold ? SBold : SNormal);
                 }
                 sb.Append("</row>");
             }
             sb.Append("</sheetData></worksheet>");
             return sb.ToString();
-        }
-
-        private static void Text(StringBuilder sb, string at, string text, int style)
-        {
-            if (string.IsNullOrEmpty(text)) return;
-            sb.Append("<c r=\"").Append(at).Append("\" t=\"inlineStr\"").Append(style != 0 ? " s=\"" + style.ToString(Inv) + "\"" : "")
-              .Append("><is><t xml:space=\"preserve\">").Append(SecurityElement.Escape(XmlSafe(text))).Append("</t></is></c>");
-        }
-
-        /// <summary>Characters XML 1.0 cannot carry are dropped.</summary>
-        private static string XmlSafe(string v)
-        {
-            StringBuilder sb = new StringBuilder(v.Length);
-            foreach (char ch in v) if (ch == '\t' || ch == '\n' || ch == '\r' || (ch >= 0x20 && ch != '\uFFFE' && ch != '\uFFFF')) sb.Append(ch);
-            return sb.ToString();
-        }
-
-        private static string Column(int i)
-        {
-            string s = "";
-            i++;
-            while (i > 0) { int m = (i - 1) % 26; s = (char)('A' + m) + s; i = (i - 1) / 26; }
-            return s;
         }
 
         /// <summary>A worksheet name Excel accepts: no []:*?/\ characters, at most 31 long.</summary>
@@ -527,12 +466,6 @@ namespace ZalteRio
             string s = sb.ToString().Trim().Trim('\'').Trim();
             if (s.Length > 31) s = s.Substring(0, 31).Trim();
             return s.Length == 0 ? "Report" : s;
-        }
-
-        private static void Put(ZipArchive zip, string name, string xml)
-        {
-            ZipArchiveEntry e = zip.CreateEntry(name, CompressionLevel.Optimal);
-            using (StreamWriter w = new StreamWriter(e.Open(), new UTF8Encoding(false))) w.Write(xml);
         }
     }
 }

@@ -30,15 +30,9 @@ namespace ZalteRio
         /// <summary>The payload of a token, read without its signature; null when it cannot be read.</summary>
         static Payload Read(string token)
         {
-            string t = TrialExtension.CleanToken(token);
-            if (!t.StartsWith(Prefix, StringComparison.Ordinal)) return null;
-            string[] parts = t.Substring(Prefix.Length).Split('.');
-            if (parts.Length != 2 || parts[0].Length == 0 || parts[1].Length == 0) return null;
             try
             {
-                string b = parts[0].Replace('-', '+').Replace('_', '/');
-                while (b.Length % 4 != 0) b += "=";
-                object o = JsonText.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(b)));
+                object o = Body(token, Prefix);
                 var p = new Payload
                 {
                     Command = JsonText.Str(o, "cmd"),
@@ -49,6 +43,19 @@ namespace ZalteRio
                 return p.Nonce.Length >= 8 && (p.Command == "block" || p.Command == "unblock") ? p : null;
             }
             catch (Exception) { return null; }
+        }
+
+        /// <summary>The JSON a "PREFIX" + base64url(payload) + "." + base64url(signature) token carries, read
+        /// without its signature; null when the token is not shaped so.</summary>
+        internal static object Body(string token, string prefix)
+        {
+            string t = TrialExtension.CleanToken(token);
+            if (!t.StartsWith(prefix, StringComparison.Ordinal)) return null;
+            string[] parts = t.Substring(prefix.Length).Split('.');
+            if (parts.Length != 2 || parts[0].Length == 0 || parts[1].Length == 0) return null;
+            string b = parts[0].Replace('-', '+').Replace('_', '/');
+            while (b.Length % 4 != 0) b += "=";
+            return JsonText.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(b)));
         }
 
         /// <summary>The payload when the vendor signed the token for this request code; never,

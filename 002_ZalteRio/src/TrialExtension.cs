@@ -113,9 +113,7 @@ namespace ZalteRio
             if (!LooksLikeToken(t)) return null;
             try
             {
-                string part = t.Substring(Prefix.Length).Split('.')[0].Replace('-', '+').Replace('_', '/');
-                while (part.Length % 4 != 0) part += "=";
-                object o = JsonText.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(part)));
+                object o = TillCommand.Body(t, Prefix);
                 var p = new Payload
                 {
                     ExtensionId = JsonText.Str(o, "id"),

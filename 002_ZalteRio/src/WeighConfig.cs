@@ -145,7 +145,8 @@ namespace ZalteRio
             return JsonText.Write(arr);
         }
 
-        static List<object> Arr(string json)
+        /// <summary>The JSON list a setting holds; empty when it is blank or unreadable.</summary>
+        internal static List<object> Arr(string json)
         {
             if (Fmt.IsBlank(json)) return new List<object>();
             try { return JsonText.Parse(json) as List<object> ?? new List<object>(); }

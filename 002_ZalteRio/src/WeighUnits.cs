@@ -147,12 +147,7 @@ namespace ZalteRio
         public static List<WeighUnit> Parse(string json)
         {
             List<WeighUnit> list = new List<WeighUnit>();
-            if (Fmt.IsBlank(json)) return list;
-            List<object> arr;
-            try { arr = JsonText.Parse(json) as List<object>; }
-            catch (FormatException) { return list; }
-            if (arr == null) return list;
-            foreach (object o in arr)
+            foreach (object o in WeighConfig.Arr(json))
             {
                 WeighUnit u = new WeighUnit
                 {
