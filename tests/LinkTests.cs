@@ -19,14 +19,7 @@ public class LinkTests : IDisposable
 
     public void Dispose() { WebServer.Stop(); }
 
-    static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int p = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return p;
-    }
+    static int FreePort() { return StandInHttp.FreePort(); }
 
     /// <summary>A shop with the owner, one product and one sale today, its web server on.</summary>
     void Shop()

@@ -26,12 +26,7 @@ public class RestaurantTests
         Store.Settings.Save();
     }
 
-    static int FreePort()
-    {
-        var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        l.Start(); int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port; l.Stop();
-        return port;
-    }
+    static int FreePort() { return StandInHttp.FreePort(); }
 
     static Button WaitFor(Control root, string text)
     {

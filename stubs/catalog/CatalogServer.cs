@@ -7,7 +7,6 @@
 using System;
 using System.Collections.Generic;
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -15,8 +14,7 @@ using ZalteRio;
 
 public sealed class CatalogServer : IDisposable
 {
-    readonly HttpListener _http = new HttpListener();
-    readonly Thread _loop;
+    readonly HttpListener _http;
     readonly object _gate = new object();
     byte[] _pack, _key;
     string _version = "";
@@ -28,15 +26,9 @@ public sealed class CatalogServer : IDisposable
 
     public CatalogServer()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        _http.Prefixes.Add("http://127.0.0.1:" + port + "/");
-        _http.Start();
+        int port = StandInHttp.FreePort();
+        _http = StandInHttp.Listen("http://127.0.0.1:" + port + "/", "catalog stand-in", Serve);
         Url = "http://127.0.0.1:" + port + "/portal/api?brand=test";
-        _loop = new Thread(Loop) { IsBackground = true, Name = "catalog stand-in" };
-        _loop.Start();
     }
 
     /// <summary>Makes a new version of the catalogue, sealed with a fresh key.</summary>
@@ -50,32 +42,20 @@ public sealed class CatalogServer : IDisposable
         lock (_gate) { _pack = pack; _key = key; _version = version; }
     }
 
-    void Loop()
-    {
-        while (_http.IsListening)
-        {
-            HttpListenerContext c;
-            try { c = _http.GetContext(); }
-            catch (Exception) { return; }
-            try { Serve(c); }
-            catch (Exception) { try { c.Response.Abort(); } catch { } }
-        }
-    }
-
     void Serve(HttpListenerContext c)
     {
         string op = c.Request.QueryString["op"] ?? "";
         byte[] pack, key; string version;
         lock (_gate) { pack = _pack; key = _key; version = _version; }
-        if (op == "catalog_check") { Send(c, 200, "application/json", Encoding.UTF8.GetBytes("{\"ok\":true}")); return; }
+        if (op == "catalog_check") { StandInHttp.Send(c, 200, "application/json", "{\"ok\":true}"); return; }
         if ((op == "catalog_pack" || op == "catalog_key") && pack == null)
-        { Json(c, 404, "{\"error\":\"no_catalog\"}"); return; }
+        { StandInHttp.Json(c, 404, "{\"error\":\"no_catalog\"}"); return; }
         if (op == "catalog_pack")
         {
-            if ((c.Request.QueryString["since"] ?? "") == version) { Json(c, 200, "{\"same\":true}"); return; }
+            if ((c.Request.QueryString["since"] ?? "") == version) { StandInHttp.Json(c, 200, "{\"same\":true}"); return; }
             c.Response.Headers["X-Catalog-Version"] = version;
             Interlocked.Increment(ref PacksSent);
-            Send(c, 200, "application/octet-stream", pack);
+            StandInHttp.Send(c, 200, "application/octet-stream", pack);
             return;
         }
         if (op == "catalog_key")
@@ -84,28 +64,11 @@ public sealed class CatalogServer : IDisposable
             byte[] mask = LicenseKeys.CatalogMask(c.Request.QueryString["code"] ?? "", version);
             var hex = new StringBuilder();
             for (int i = 0; i < 32; i++) hex.Append(((byte)(key[i] ^ mask[i])).ToString("x2"));
-            Json(c, 200, "{\"version\":\"" + version + "\",\"key\":\"" + hex + "\"}");
+            StandInHttp.Json(c, 200, "{\"version\":\"" + version + "\",\"key\":\"" + hex + "\"}");
             return;
         }
-        Json(c, 404, "{\"error\":\"unknown_op\"}");
+        StandInHttp.Json(c, 404, "{\"error\":\"unknown_op\"}");
     }
 
-    static void Json(HttpListenerContext c, int status, string body)
-    {
-        Send(c, status, "application/json; charset=utf-8", Encoding.UTF8.GetBytes(body));
-    }
-
-    static void Send(HttpListenerContext c, int status, string type, byte[] body)
-    {
-        c.Response.StatusCode = status;
-        c.Response.ContentType = type;
-        c.Response.ContentLength64 = body.Length;
-        c.Response.OutputStream.Write(body, 0, body.Length);
-        c.Response.OutputStream.Close();
-    }
-
-    public void Dispose()
-    {
-        try { _http.Stop(); _http.Close(); } catch (Exception) { }
-    }
+    public void Dispose() { StandInHttp.Stop(_http); }
 }

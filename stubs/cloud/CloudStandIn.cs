@@ -19,9 +19,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using ZalteRio;
@@ -71,18 +69,9 @@ public sealed partial class CloudStandIn : IDisposable
 
     public CloudStandIn()
     {
-        _port = FreePort();
-        _inner = FreePort();
+        _port = StandInHttp.FreePort();
+        _inner = StandInHttp.FreePort();
         _settings["shop_name"] = "Cloud Shop";
-    }
-
-    static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
     }
 
     public string Url { get { return "http://127.0.0.1:" + _port.ToString(CultureInfo.InvariantCulture); } }
@@ -170,8 +159,7 @@ public sealed partial class CloudStandIn : IDisposable
     {
         string method = c.Request.HttpMethod.ToUpperInvariant();
         string path = c.Request.RawUrl;
-        byte[] body;
-        using (var ms = new MemoryStream()) { c.Request.InputStream.CopyTo(ms); body = ms.ToArray(); }
+        byte[] body = StandInHttp.Bytes(c);
         if (path.StartsWith("/portal?", StringComparison.Ordinal)) { Portal(c, path, body); return; }
         if (method == "GET" && path.StartsWith("/media/", StringComparison.Ordinal)) { Media(c, path); return; }
         object json = null;
@@ -253,15 +241,7 @@ public sealed partial class CloudStandIn : IDisposable
 
     void Answer(HttpListenerContext c, Reply r) { Answer(c, r.Status, r.Body); }
 
-    internal static void Answer(HttpListenerContext c, int status, string body)
-    {
-        byte[] b = Encoding.UTF8.GetBytes(body);
-        c.Response.StatusCode = status;
-        c.Response.ContentType = "application/json; charset=utf-8";
-        c.Response.ContentLength64 = b.Length;
-        c.Response.OutputStream.Write(b, 0, b.Length);
-        c.Response.Close();
-    }
+    internal static void Answer(HttpListenerContext c, int status, string body) { StandInHttp.Json(c, status, body); }
 
     // ------------------------------------------------------------------ signing
 
@@ -713,11 +693,7 @@ public sealed partial class CloudStandIn : IDisposable
         byte[] b;
         lock (_lock) _media.TryGetValue(name, out b);
         if (b == null) { Answer(c, 404, Error("not_found", "No picture " + name + ".")); return; }
-        c.Response.StatusCode = 200;
-        c.Response.ContentType = "image/jpeg";
-        c.Response.ContentLength64 = b.Length;
-        c.Response.OutputStream.Write(b, 0, b.Length);
-        c.Response.Close();
+        StandInHttp.Send(c, 200, "image/jpeg", b);
     }
 
     /// <summary>Shop settings from a manager's till: kept, and sent to the other tills.</summary>

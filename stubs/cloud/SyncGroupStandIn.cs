@@ -10,11 +10,8 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 using ZalteRio;
 
 public sealed class SyncGroupStandIn : IDisposable
@@ -33,48 +30,28 @@ public sealed class SyncGroupStandIn : IDisposable
 
     public SyncGroupStandIn()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        _port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        _port = StandInHttp.FreePort();
     }
 
     public string Url { get { return "http://127.0.0.1:" + _port.ToString(CultureInfo.InvariantCulture); } }
 
     public void Start()
     {
-        var l = new HttpListener();
-        l.Prefixes.Add(Url + "/");
-        l.Start();
-        _listener = l;
-        new Thread(() => Loop(l)) { IsBackground = true, Name = "sync stand-in" }.Start();
+        _listener = StandInHttp.Listen(Url + "/", "sync stand-in", Handle, (c, e) => CloudStandIn.Answer(c, 500, CloudStandIn.Error("server", e.Message)));
     }
 
     public void Dispose()
     {
         HttpListener l = _listener;
         _listener = null;
-        if (l == null) return;
-        try { l.Stop(); l.Close(); } catch (Exception) { }
-    }
-
-    void Loop(HttpListener l)
-    {
-        while (l.IsListening)
-        {
-            HttpListenerContext c;
-            try { c = l.GetContext(); } catch (Exception) { return; }
-            try { Handle(c); }
-            catch (Exception e) { try { CloudStandIn.Answer(c, 500, CloudStandIn.Error("server", e.Message)); } catch (Exception) { } }
-        }
+        StandInHttp.Stop(l);
     }
 
     void Handle(HttpListenerContext c)
     {
         string method = c.Request.HttpMethod.ToUpperInvariant();
         string path = c.Request.RawUrl;
-        byte[] body;
-        using (var ms = new MemoryStream()) { c.Request.InputStream.CopyTo(ms); body = ms.ToArray(); }
+        byte[] body = StandInHttp.Bytes(c);
         object json = body.Length > 0 ? JsonText.Parse(Encoding.UTF8.GetString(body)) : null;
         string route = path, query = "";
         int q = route.IndexOf('?');

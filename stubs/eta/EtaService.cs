@@ -9,18 +9,14 @@
 // every receipt received; Revoke ends the tokens given so far.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
-using System.Threading;
 using ZalteRio;
 
 public sealed class EtaService : IDisposable
 {
-    readonly HttpListener _http = new HttpListener();
-    readonly Thread _loop;
+    readonly HttpListener _http;
     readonly object _gate = new object();
     readonly string _clientId, _secret, _rin;
     readonly HashSet<string> _tokens = new HashSet<string>();
@@ -35,38 +31,18 @@ public sealed class EtaService : IDisposable
     public EtaService(string clientId, string secret, string rin)
     {
         _clientId = clientId; _secret = secret; _rin = rin;
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        string root = "http://127.0.0.1:" + port + "/";
-        _http.Prefixes.Add(root);
-        _http.Start();
+        string root = "http://127.0.0.1:" + StandInHttp.FreePort() + "/";
+        _http = StandInHttp.Listen(root, "eta stand-in", Serve);
         IdUrl = root + "connect/token";
         ApiUrl = root + "api/v1/receiptsubmissions";
-        _loop = new Thread(Loop) { IsBackground = true, Name = "eta stand-in" };
-        _loop.Start();
     }
 
     /// <summary>Ends every token given so far, as the authority may before its time.</summary>
     public void Revoke() { lock (_gate) _tokens.Clear(); }
 
-    void Loop()
-    {
-        while (_http.IsListening)
-        {
-            HttpListenerContext c;
-            try { c = _http.GetContext(); }
-            catch (Exception) { return; }
-            try { Serve(c); }
-            catch (Exception) { try { c.Response.Abort(); } catch { } }
-        }
-    }
-
     void Serve(HttpListenerContext c)
     {
-        string body;
-        using (var r = new StreamReader(c.Request.InputStream, Encoding.UTF8)) body = r.ReadToEnd();
+        string body = StandInHttp.Text(c);
         string path = c.Request.Url.AbsolutePath;
         if (c.Request.HttpMethod != "POST") { Json(c, 405, "{\"error\":\"method_not_allowed\"}"); return; }
         if (path == "/connect/token") { Token(c, body); return; }
@@ -149,18 +125,7 @@ public sealed class EtaService : IDisposable
             return Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes(of + DateTime.UtcNow.Ticks))).Substring(0, 20).Replace('/', 'x').Replace('+', 'y');
     }
 
-    static void Json(HttpListenerContext c, int status, string json)
-    {
-        byte[] b = Encoding.UTF8.GetBytes(json);
-        c.Response.StatusCode = status;
-        c.Response.ContentType = "application/json";
-        c.Response.ContentLength64 = b.Length;
-        c.Response.OutputStream.Write(b, 0, b.Length);
-        c.Response.Close();
-    }
+    static void Json(HttpListenerContext c, int status, string json) { StandInHttp.Send(c, status, "application/json", json); }
 
-    public void Dispose()
-    {
-        try { _http.Stop(); _http.Close(); } catch { }
-    }
+    public void Dispose() { StandInHttp.Stop(_http); }
 }

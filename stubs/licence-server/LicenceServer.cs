@@ -8,52 +8,25 @@
 // {"error":{"code","message_en","message_ar"}}. It listens on 127.0.0.1 on a free port.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Net;
-using System.Net.Sockets;
-using System.Text;
-using System.Threading;
 using ZalteRio;
 
 public sealed class LicenceServer : IDisposable
 {
-    readonly HttpListener _http = new HttpListener();
+    readonly HttpListener _http;
     public readonly string BaseUrl;
     /// <summary>Every request seen: "METHOD path", with the body it carried.</summary>
     public readonly List<KeyValuePair<string, string>> Seen = new List<KeyValuePair<string, string>>();
 
     public LicenceServer()
     {
-        int port = FreePort();
-        BaseUrl = "http://127.0.0.1:" + port;
-        _http.Prefixes.Add(BaseUrl + "/");
-        _http.Start();
-        new Thread(Loop) { IsBackground = true, Name = "licence-server stand-in" }.Start();
-    }
-
-    public static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int p = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return p;
-    }
-
-    void Loop()
-    {
-        while (_http.IsListening)
-        {
-            HttpListenerContext c;
-            try { c = _http.GetContext(); } catch (Exception) { return; }
-            try { Answer(c); } catch (Exception) { try { c.Response.Abort(); } catch (Exception) { } }
-        }
+        BaseUrl = "http://127.0.0.1:" + StandInHttp.FreePort();
+        _http = StandInHttp.Listen(BaseUrl + "/", "licence-server stand-in", Answer);
     }
 
     void Answer(HttpListenerContext c)
     {
-        string body;
-        using (var r = new StreamReader(c.Request.InputStream, Encoding.UTF8)) body = r.ReadToEnd();
+        string body = StandInHttp.Text(c);
         string path = c.Request.Url.AbsolutePath;
         lock (Seen) Seen.Add(new KeyValuePair<string, string>(c.Request.HttpMethod + " " + path, body));
         object o = null;
@@ -92,18 +65,7 @@ public sealed class LicenceServer : IDisposable
         return "{\"error\":{\"code\":" + PhoneHome.Q(code) + ",\"message_en\":" + PhoneHome.Q(en) + ",\"message_ar\":" + PhoneHome.Q(ar) + "}}";
     }
 
-    static void Send(HttpListenerContext c, int status, string json)
-    {
-        byte[] b = Encoding.UTF8.GetBytes(json);
-        c.Response.StatusCode = status;
-        c.Response.ContentType = "application/json; charset=utf-8";
-        c.Response.ContentLength64 = b.Length;
-        c.Response.OutputStream.Write(b, 0, b.Length);
-        c.Response.Close();
-    }
+    static void Send(HttpListenerContext c, int status, string json) { StandInHttp.Json(c, status, json); }
 
-    public void Dispose()
-    {
-        try { _http.Stop(); _http.Close(); } catch (Exception) { }
-    }
+    public void Dispose() { StandInHttp.Stop(_http); }
 }

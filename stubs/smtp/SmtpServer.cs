@@ -30,10 +30,8 @@ public sealed class SmtpServer : IDisposable
 
     public SmtpServer()
     {
-        _listener = new TcpListener(IPAddress.Loopback, 0);
-        _listener.Start();
+        _listener = StandInHttp.Accept("smtp stand-in", Talk);
         Port = ((IPEndPoint)_listener.LocalEndpoint).Port;
-        new Thread(Loop) { IsBackground = true, Name = "smtp stand-in" }.Start();
     }
 
     /// <summary>The messages taken so far, oldest first.</summary>
@@ -44,16 +42,6 @@ public sealed class SmtpServer : IDisposable
     {
         for (int i = 0; i < 200; i++) { lock (_mails) if (_mails.Count >= count) return true; Thread.Sleep(100); }
         return false;
-    }
-
-    void Loop()
-    {
-        while (true)
-        {
-            TcpClient c;
-            try { c = _listener.AcceptTcpClient(); } catch (Exception) { return; }
-            new Thread(() => { try { Talk(c); } catch (Exception) { } finally { c.Close(); } }) { IsBackground = true }.Start();
-        }
     }
 
     void Talk(TcpClient c)

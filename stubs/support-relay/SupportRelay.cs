@@ -13,7 +13,6 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 using ZalteRio;
 
 public sealed class SupportRelay : IDisposable
@@ -31,9 +30,7 @@ public sealed class SupportRelay : IDisposable
 
     public SupportRelay()
     {
-        _listener = new TcpListener(IPAddress.Loopback, 0);
-        _listener.Start();
-        new Thread(Accept) { IsBackground = true, Name = "support-relay stand-in" }.Start();
+        _listener = StandInHttp.Accept("support-relay stand-in", Serve);
     }
 
     public int Port { get { return ((IPEndPoint)_listener.LocalEndpoint).Port; } }
@@ -44,16 +41,6 @@ public sealed class SupportRelay : IDisposable
     public Room Find(string code) { lock (_rooms) { Room r; return _rooms.TryGetValue(code, out r) ? r : null; } }
 
     public void Dispose() { try { _listener.Stop(); } catch (Exception) { } }
-
-    void Accept()
-    {
-        while (true)
-        {
-            TcpClient c;
-            try { c = _listener.AcceptTcpClient(); } catch (Exception) { return; }
-            new Thread(() => { try { Serve(c); } catch (Exception) { } finally { c.Close(); } }) { IsBackground = true }.Start();
-        }
-    }
 
     void Serve(TcpClient c)
     {

@@ -6,12 +6,9 @@
 // (401). It listens on 127.0.0.1 on a free port.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Threading;
 
 public sealed class TelegramBot : IDisposable
 {
@@ -20,7 +17,7 @@ public sealed class TelegramBot : IDisposable
         public string ChatId, Text = "";
     }
 
-    readonly HttpListener _http = new HttpListener();
+    readonly HttpListener _http;
     readonly List<Sent> _sent = new List<Sent>();
     readonly List<string> _updates = new List<string>();
     readonly HashSet<string> _chats = new HashSet<string>();
@@ -30,14 +27,8 @@ public sealed class TelegramBot : IDisposable
     public TelegramBot(string token)
     {
         Token = token;
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        BaseUrl = "http://127.0.0.1:" + port;
-        _http.Prefixes.Add(BaseUrl + "/");
-        _http.Start();
-        new Thread(Loop) { IsBackground = true, Name = "telegram stand-in" }.Start();
+        BaseUrl = "http://127.0.0.1:" + StandInHttp.FreePort();
+        _http = StandInHttp.Listen(BaseUrl + "/", "telegram stand-in", Answer);
     }
 
     /// <summary>The calls kept so far, oldest first.</summary>
@@ -57,16 +48,6 @@ public sealed class TelegramBot : IDisposable
         }
     }
 
-    void Loop()
-    {
-        while (_http.IsListening)
-        {
-            HttpListenerContext c;
-            try { c = _http.GetContext(); } catch (Exception) { return; }
-            try { Answer(c); } catch (Exception) { try { c.Response.Abort(); } catch (Exception) { } }
-        }
-    }
-
     void Answer(HttpListenerContext c)
     {
         Match m = Regex.Match(c.Request.Url.AbsolutePath, "^/bot([^/]+)/([A-Za-z]+)$");
@@ -76,8 +57,7 @@ public sealed class TelegramBot : IDisposable
         Dictionary<string, string> form = new Dictionary<string, string>();
         Sent s = new Sent();
         string type = c.Request.ContentType ?? "";
-        byte[] body;
-        using (var ms = new MemoryStream()) { c.Request.InputStream.CopyTo(ms); body = ms.ToArray(); }
+        byte[] body = StandInHttp.Bytes(c);
         foreach (string kv in (c.Request.Url.Query.TrimStart('?') + "&" + (type.StartsWith("application/x-www-form-urlencoded") ? Encoding.UTF8.GetString(body) : "")).Split('&'))
         {
             int eq = kv.IndexOf('=');
@@ -118,15 +98,7 @@ public sealed class TelegramBot : IDisposable
         return sb.Append('"').ToString();
     }
 
-    static void Reply(HttpListenerContext c, int status, string json)
-    {
-        byte[] data = Encoding.UTF8.GetBytes(json);
-        c.Response.StatusCode = status;
-        c.Response.ContentType = "application/json";
-        c.Response.ContentLength64 = data.Length;
-        c.Response.OutputStream.Write(data, 0, data.Length);
-        c.Response.Close();
-    }
+    static void Reply(HttpListenerContext c, int status, string json) { StandInHttp.Send(c, status, "application/json", json); }
 
-    public void Dispose() { try { _http.Stop(); _http.Close(); } catch (Exception) { } }
+    public void Dispose() { StandInHttp.Stop(_http); }
 }

@@ -7,7 +7,6 @@
 using System;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -15,7 +14,7 @@ using ZalteRio;
 
 public sealed class UpdateFeed : IDisposable
 {
-    readonly HttpListener _http = new HttpListener();
+    readonly HttpListener _http;
     readonly string _folder;
     public readonly string BaseUrl;
     public string PublicBase;
@@ -24,28 +23,12 @@ public sealed class UpdateFeed : IDisposable
     public UpdateFeed(string folder)
     {
         _folder = folder;
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        BaseUrl = "http://127.0.0.1:" + port;
+        BaseUrl = "http://127.0.0.1:" + StandInHttp.FreePort();
         PublicBase = BaseUrl;
-        _http.Prefixes.Add(BaseUrl + "/");
-        _http.Start();
-        new Thread(Loop) { IsBackground = true, Name = "update-feed stand-in" }.Start();
+        _http = StandInHttp.Listen(BaseUrl + "/", "update-feed stand-in", Answer);
     }
 
     public string FeedUrl { get { return BaseUrl + "/version.json"; } }
-
-    void Loop()
-    {
-        while (_http.IsListening)
-        {
-            HttpListenerContext c;
-            try { c = _http.GetContext(); } catch (Exception) { return; }
-            try { Answer(c); } catch (Exception) { try { c.Response.Abort(); } catch (Exception) { } }
-        }
-    }
 
     void Answer(HttpListenerContext c)
     {
@@ -58,7 +41,7 @@ public sealed class UpdateFeed : IDisposable
                 string v = Path.GetFileNameWithoutExtension(f);
                 if (newest == null || UpdateCheck.Newer(v, newest)) newest = v;
             }
-            if (newest == null) { Send(c, 200, "application/json", Encoding.UTF8.GetBytes("{}")); return; }
+            if (newest == null) { StandInHttp.Send(c, 200, "application/json", "{}"); return; }
             string file = Path.Combine(_folder, newest + ".exe");
             string notes = Path.Combine(_folder, newest + ".txt");
             string note = File.Exists(notes) ? File.ReadAllText(notes).Trim() : "";
@@ -67,7 +50,7 @@ public sealed class UpdateFeed : IDisposable
                 + ",\"sha256\":" + PhoneHome.Q(Sha(file))
                 + ",\"size\":" + new FileInfo(file).Length
                 + ",\"notes_en\":" + PhoneHome.Q(note) + ",\"notes_ar\":" + PhoneHome.Q(note) + "}";
-            Send(c, 200, "application/json", Encoding.UTF8.GetBytes(json));
+            StandInHttp.Send(c, 200, "application/json", json);
             return;
         }
         if (path.StartsWith("/files/", StringComparison.Ordinal))
@@ -77,11 +60,11 @@ public sealed class UpdateFeed : IDisposable
             if (name.Length > 0 && File.Exists(file))
             {
                 Interlocked.Increment(ref Downloads);
-                Send(c, 200, "application/octet-stream", File.ReadAllBytes(file));
+                StandInHttp.Send(c, 200, "application/octet-stream", File.ReadAllBytes(file));
                 return;
             }
         }
-        Send(c, 404, "text/plain", Encoding.UTF8.GetBytes("not found"));
+        StandInHttp.Send(c, 404, "text/plain", "not found");
     }
 
     static string Sha(string file)
@@ -95,17 +78,5 @@ public sealed class UpdateFeed : IDisposable
         }
     }
 
-    static void Send(HttpListenerContext c, int status, string type, byte[] body)
-    {
-        c.Response.StatusCode = status;
-        c.Response.ContentType = type;
-        c.Response.ContentLength64 = body.Length;
-        c.Response.OutputStream.Write(body, 0, body.Length);
-        c.Response.Close();
-    }
-
-    public void Dispose()
-    {
-        try { _http.Stop(); _http.Close(); } catch (Exception) { }
-    }
+    public void Dispose() { StandInHttp.Stop(_http); }
 }
