@@ -199,10 +199,7 @@ public class SettingsTests : IDisposable
     [Fact]
     public void WebTabStartsTheTillsWebServerOnItsPort()
     {
-        var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
+        int port = StandInHttp.FreePort();
         try
         {
             using (new ScreenDriver(f => false))

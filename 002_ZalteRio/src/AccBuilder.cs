@@ -156,9 +156,8 @@ namespace ZalteRio
             long given = 0;
             for (int i = 0; i < keys.Count; i++)
             {
-                long part = i == keys.Count - 1 || sum == 0m ? revenue - given
+                long part = i == keys.Count - 1 ? revenue - given : sum == 0m ? 0
                           : (long)Math.Round(revenue * (weights[i] / sum), 0, MidpointRounding.AwayFromZero);
-                if (sum == 0m && i < keys.Count - 1) part = 0;
                 given += part;
                 v.Post(keys[i], part, false, "");
             }

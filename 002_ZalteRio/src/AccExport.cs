@@ -67,18 +67,12 @@ namespace ZalteRio
             return Money.FromMinor(minor).ToString("0.00##", Inv);
         }
 
-        static string Q(string s)
-        {
-            s = SalesExport.Cell(s ?? "");
-            return s.IndexOfAny(new char[] { ',', '"', '\r', '\n' }) < 0 ? s : "\"" + s.Replace("\"", "\"\"") + "\"";
-        }
-
         static void Line(StringBuilder sb, params string[] cells)
         {
             for (int i = 0; i < cells.Length; i++)
             {
                 if (i > 0) sb.Append(',');
-                sb.Append(Q(cells[i]));
+                sb.Append(DeliveryDue.Quote(cells[i]));
             }
             sb.Append("\r\n");
         }

@@ -21,9 +21,7 @@ namespace ZalteRio
         /// <summary>Whether receipts print the second names.</summary>
         public static bool OnReceipt(ISettings s)
         {
-            if (s == null) return false;
-            string v = (s.Get("receipt_alt_name", "false") ?? "").Trim().ToLowerInvariant();
-            return v == "true" || v == "1" || v == "yes" || v == "on";
+            return s != null && s.GetBool("receipt_alt_name", false);
         }
 
         /// <summary>The tile's main text: the second name in "alt" mode (when there is one),

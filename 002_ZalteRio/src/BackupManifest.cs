@@ -64,13 +64,7 @@ namespace ZalteRio
         /// <summary>The lower-case hex SHA-256 of what the stream holds from where it stands.</summary>
         public static string Hash(Stream s)
         {
-            using (SHA256 sha = SHA256.Create())
-            {
-                byte[] h = sha.ComputeHash(s);
-                StringBuilder sb = new StringBuilder(64);
-                foreach (byte b in h) sb.Append(b.ToString("x2", CultureInfo.InvariantCulture));
-                return sb.ToString();
-            }
+            using (SHA256 sha = SHA256.Create()) return TillSigning.Hex(sha.ComputeHash(s));
         }
 
         public static string HashFile(string path)

@@ -28,13 +28,7 @@ namespace ZalteRio
         /// <summary>The EAN-13 check digit of twelve digits.</summary>
         public static int CheckDigit(string twelve)
         {
-            int sum = 0;
-            for (int i = 0; i < 12; i++)
-            {
-                int d = twelve[i] - '0';
-                sum += (i % 2 == 0) ? d : d * 3;
-            }
-            return (10 - sum % 10) % 10;
+            return LabelSymbol.CheckDigit(twelve.Substring(0, 12));
         }
 
         /// <summary>The code for a prefix and a sequence number: "29" and 1 give 2900000000018.</summary>

@@ -308,13 +308,7 @@ namespace ZalteRio
 
         static string Short(string v)
         {
-            using (SHA256 sha = SHA256.Create())
-            {
-                byte[] h = sha.ComputeHash(Encoding.UTF8.GetBytes(v ?? ""));
-                StringBuilder sb = new StringBuilder(16);
-                for (int i = 0; i < 8; i++) sb.Append(h[i].ToString("x2", Fmt.Inv));
-                return sb.ToString();
-            }
+            return CatalogUpdateDesk.Sha(Encoding.UTF8.GetBytes(v ?? "")).Substring(0, 16);
         }
     }
 }

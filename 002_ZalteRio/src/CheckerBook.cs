@@ -151,10 +151,7 @@ namespace ZalteRio
 
         static string NewId()
         {
-            byte[] b = RandomBytes(6);
-            StringBuilder sb = new StringBuilder("chk-");
-            foreach (byte x in b) sb.Append(x.ToString("x2", CultureInfo.InvariantCulture));
-            return sb.ToString();
+            return "chk-" + TillSigning.Hex(RandomBytes(6));
         }
 
         static string NewToken()
@@ -196,13 +193,7 @@ namespace ZalteRio
 
         static string Hash(string s)
         {
-            using (SHA256 sha = SHA256.Create())
-            {
-                byte[] h = sha.ComputeHash(Encoding.UTF8.GetBytes(s));
-                StringBuilder sb = new StringBuilder(64);
-                foreach (byte x in h) sb.Append(x.ToString("x2", CultureInfo.InvariantCulture));
-                return sb.ToString();
-            }
+            return CatalogUpdateDesk.Sha(Encoding.UTF8.GetBytes(s));
         }
 
         static bool Same(string a, string b)

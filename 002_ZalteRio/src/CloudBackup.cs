@@ -161,13 +161,13 @@ namespace ZalteRio
                 string id = TillSigning.Hex(TillSigning.RandomBytes(12));
                 string boundary = "----SolsaTec" + DateTime.Now.Ticks.ToString("x", Fmt.Inv);
                 MemoryStream ms = new MemoryStream();
-                Field(ms, boundary, "code", code);
-                Field(ms, boundary, "id", id);
-                Field(ms, boundary, "proof", LicenseKeys.PortalProof("backup-up", code, id));
-                Field(ms, boundary, "mode", mode);
-                Field(ms, boundary, "catalog", shareCatalogue ? "1" : "0");
-                Field(ms, boundary, "shop", Store.Settings.Get("shop_name", ""));
-                Field(ms, boundary, "version", WebServer.Version);
+                SettingsMoveLocal.Field(ms, boundary, "code", code);
+                SettingsMoveLocal.Field(ms, boundary, "id", id);
+                SettingsMoveLocal.Field(ms, boundary, "proof", LicenseKeys.PortalProof("backup-up", code, id));
+                SettingsMoveLocal.Field(ms, boundary, "mode", mode);
+                SettingsMoveLocal.Field(ms, boundary, "catalog", shareCatalogue ? "1" : "0");
+                SettingsMoveLocal.Field(ms, boundary, "shop", Store.Settings.Get("shop_name", ""));
+                SettingsMoveLocal.Field(ms, boundary, "version", WebServer.Version);
                 byte[] head = Encoding.UTF8.GetBytes("--" + boundary + "\r\nContent-Disposition: form-data; name=\"file\"; filename=\"backup.zip\"\r\nContent-Type: application/zip\r\n\r\n");
                 ms.Write(head, 0, head.Length);
                 ms.Write(pkg, 0, pkg.Length);
@@ -289,14 +289,6 @@ namespace ZalteRio
             if ((DateTime.Now - _lastTick).TotalSeconds < 60) return;
             _lastTick = DateTime.Now;
             RunIfDueAsync("daily");
-        }
-
-        // ------------------------------------------------------------ wire
-
-        private static void Field(MemoryStream ms, string boundary, string name, string value)
-        {
-            byte[] b = Encoding.UTF8.GetBytes("--" + boundary + "\r\nContent-Disposition: form-data; name=\"" + name + "\"\r\n\r\n" + (value ?? "") + "\r\n");
-            ms.Write(b, 0, b.Length);
         }
     }
 }

@@ -142,7 +142,7 @@ namespace ZalteRio
         /// <summary>POST a JSON body (any JsonText-writable object), under a fresh key.</summary>
         public object Post(string path, object body)
         {
-            return Send(Build("POST", path, JsonText.Write(body ?? new JsonObj()), NewKey()));
+            return Write("POST", path, body);
         }
 
         /// <summary>A write under a key the caller chose (a sale key, a payment key), so the

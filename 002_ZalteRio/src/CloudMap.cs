@@ -22,9 +22,11 @@ namespace ZalteRio
 
         private sealed class Field
         {
-            public readonly string Member, Key;
+            public readonly string Key;
             public readonly Unit Unit;
-            public Field(string member, string key, Unit unit) { Member = member; Key = key; Unit = unit; }
+            /// <summary>The Product member, looked up once; null when Product has none.</summary>
+            public readonly MemberInfo Info;
+            public Field(string member, string key, Unit unit) { Key = key; Unit = unit; Info = Member(typeof(Product), member); }
         }
 
         /// <summary>The product's wire fields: member name on Product, JSON key, unit.</summary>
@@ -150,8 +152,8 @@ namespace ZalteRio
         {
             if (from == null || into == null) return;
             if (!string.IsNullOrEmpty(from.Id)) into.Id = from.Id;
-            foreach (Field f in ProductFields) CopyMember(from, into, f.Member);
-            CopyMember(from, into, StockField.Member);
+            foreach (Field f in ProductFields) CopyMember(from, into, f);
+            CopyMember(from, into, StockField);
         }
 
         /// <summary>A feed row applied onto the product the till holds: only the members the row
@@ -162,9 +164,9 @@ namespace ZalteRio
             foreach (Field f in ProductFields)
             {
                 if (f.Key == "image") continue;
-                if (JsonText.Has(item, f.Key)) CopyMember(incoming, old, f.Member);
+                if (JsonText.Has(item, f.Key)) CopyMember(incoming, old, f);
             }
-            if (JsonText.Has(item, StockField.Key)) CopyMember(incoming, old, StockField.Member);
+            if (JsonText.Has(item, StockField.Key)) CopyMember(incoming, old, StockField);
             if (JsonText.Has(item, "img") || JsonText.Has(item, "image")) old.Image = incoming.Image;
         }
 
@@ -542,9 +544,9 @@ namespace ZalteRio
             return f != null ? f.FieldType : ((PropertyInfo)m).PropertyType;
         }
 
-        private static void CopyMember(Product from, Product into, string name)
+        private static void CopyMember(Product from, Product into, Field f)
         {
-            MemberInfo m = Member(typeof(Product), name);
+            MemberInfo m = f.Info;
             if (m == null) return;
             try { SetMember(into, m, CloneValue(GetMember(from, m))); } catch (Exception) { }
         }
@@ -553,7 +555,7 @@ namespace ZalteRio
         private static bool TryWire(Product p, Field f, out object wire)
         {
             wire = null;
-            MemberInfo m = Member(typeof(Product), f.Member);
+            MemberInfo m = f.Info;
             if (m == null) return false;
             object v = GetMember(p, m);
             switch (f.Unit)
@@ -573,7 +575,7 @@ namespace ZalteRio
         /// <summary>Sets a member from its wire value in a row.</summary>
         private static void FromWire(Product p, Field f, object row)
         {
-            MemberInfo m = Member(typeof(Product), f.Member);
+            MemberInfo m = f.Info;
             if (m == null) return;
             Type t = TypeOf(m);
             object v;

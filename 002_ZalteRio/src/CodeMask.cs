@@ -47,12 +47,6 @@ namespace ZalteRio
             return char.ToUpperInvariant(c);
         }
 
-        static bool Accepts(char t, char c)
-        {
-            if (t == '0') return c >= '0' && c <= '9';
-            return (c >= '0' && c <= '9') || (c >= 'A' && c <= 'Z');
-        }
-
         /// <summary>Only the code characters of the text, in order, upper-cased and cut at the
         /// template's length (separators and anything else dropped).</summary>
         public static string Clean(string text, CodeFormat format)
@@ -64,7 +58,7 @@ namespace ZalteRio
             foreach (char raw in text ?? "")
             {
                 char c = Fold(raw);
-                bool ok = digits ? (c >= '0' && c <= '9') : ((c >= '0' && c <= '9') || (c >= 'A' && c <= 'Z'));
+                bool ok = digits ? (c >= '0' && c <= '9') : IsCodeChar(c);
                 if (!ok) continue;
                 if (max > 0 && sb.Length >= max) break;
                 sb.Append(c);
@@ -131,7 +125,7 @@ namespace ZalteRio
             {
                 char c = Fold(raw);
                 if (seps.IndexOf(c) >= 0 || c == ' ') continue;
-                bool ok = DigitsOnly(template) ? (c >= '0' && c <= '9') : ((c >= '0' && c <= '9') || (c >= 'A' && c <= 'Z'));
+                bool ok = DigitsOnly(template) ? (c >= '0' && c <= '9') : IsCodeChar(c);
                 if (!ok) return false;
                 n++;
             }

@@ -96,7 +96,7 @@ namespace ZalteRio
             return sb.ToString();
         }
 
-        static string Quote(string s)
+        internal static string Quote(string s)
         {
             s = SalesExport.Cell(s);
             return s.IndexOfAny(new char[] { ',', '"', '\r', '\n' }) < 0 ? s : "\"" + s.Replace("\"", "\"\"") + "\"";

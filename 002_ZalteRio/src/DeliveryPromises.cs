@@ -126,8 +126,8 @@ namespace ZalteRio
                 DateTime end = DateTime.SpecifyKind(day.Date.AddMinutes(u), DateTimeKind.Unspecified);
                 if (zone.IsInvalidTime(end)) { code = "dlv_due_gap"; detail = until; return null; }
             }
-            p.Time = Hm(f);
-            p.Until = u >= 0 ? Hm(u) : "";
+            p.Time = ScheduleDay.Hm(f);
+            p.Until = ScheduleDay.Hm(u);
             if (zone.IsAmbiguousTime(local))
             {
                 TimeSpan first = TimeSpan.MinValue;
@@ -136,11 +136,6 @@ namespace ZalteRio
                 p.Off = OffText(first);
             }
             return p;
-        }
-
-        static string Hm(int minutes)
-        {
-            return (minutes / 60).ToString("00", CultureInfo.InvariantCulture) + ":" + (minutes % 60).ToString("00", CultureInfo.InvariantCulture);
         }
 
         static string OffText(TimeSpan o)

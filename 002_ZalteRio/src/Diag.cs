@@ -41,13 +41,8 @@ namespace ZalteRio
         public static string SaveTo(string folder, string note)
         {
             if (Fmt.IsBlank(folder)) throw new ArgumentException("no folder for the report");
-            Directory.CreateDirectory(folder);
             string path = Path.Combine(folder, FileName());
-            byte[] zip = Build(note);
-            string tmp = path + ".tmp";
-            File.WriteAllBytes(tmp, zip);
-            if (File.Exists(path)) File.Delete(path);
-            File.Move(tmp, path);
+            DurableFiles.Write(path, Build(note));
             Store.Log("diag: report saved to " + path);
             return path;
         }

@@ -25,8 +25,8 @@ namespace ZalteRio
             return Stamps.TryParseIso(iso, out at) ? Stamps.Local(at) : DateTime.MinValue;
         }
 
-        /// <summary>Every VAT document the deposits and plans call for, oldest first;
-        /// <paramref name="keep"/> (null for all) picks some of them.</summary>
+        /// <summary>Every VAT document the deposits and plans (one line a plan, as InsDesk.Plans
+        /// reads them) call for, oldest first; <paramref name="keep"/> (null for all) picks some of them.</summary>
         public static List<TaxAdvance> Entries(List<DepositState> states, List<InsPlan> plans, Func<TaxAdvance, bool> keep)
         {
             List<TaxAdvance> list = new List<TaxAdvance>();
@@ -60,20 +60,9 @@ namespace ZalteRio
                     }
                 }
             if (plans != null)
-            {
-                // A plan may be listed once per revision; the last line of each plan is what stands.
-                Dictionary<string, InsPlan> last = new Dictionary<string, InsPlan>(StringComparer.Ordinal);
-                List<string> order = new List<string>();
                 foreach (InsPlan p in plans)
                 {
-                    if (p == null || string.IsNullOrEmpty(p.Id)) continue;
-                    if (!last.ContainsKey(p.Id)) order.Add(p.Id);
-                    last[p.Id] = p;
-                }
-                foreach (string id in order)
-                {
-                    InsPlan p = last[id];
-                    if (p.FeeVat <= 0) continue;
+                    if (p == null || p.FeeVat <= 0) continue;
                     TaxAdvance made = new TaxAdvance
                     {
                         Day = Local(p.Made), Kind = "markup", Ref = p.Id, Receipt = p.Receipt ?? "",
@@ -90,7 +79,6 @@ namespace ZalteRio
                             Base = made.Base, Vat = p.FeeVat, Back = true
                         });
                 }
-            }
             if (keep != null) list.RemoveAll(a => !keep(a));
             list.Sort((a, b) => a.Day.CompareTo(b.Day));
             return list;

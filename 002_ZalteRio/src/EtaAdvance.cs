@@ -87,41 +87,13 @@ namespace ZalteRio
             {
                 JsonText.Obj().Set("taxType", "T1").Set("amount", EtaReceipt.N(vat)).Set("subType", "V009").Set("rate", rate)
             };
+            decimal total = EtaReceipt.N(net + vat);
             List<object> items = new List<object>
             {
-                JsonText.Obj()
-                    .Set("internalCode", a.Key)
-                    .Set("description", Fmt.IsBlank(a.Description) ? a.Number : a.Description)
-                    .Set("itemType", "EGS")
-                    .Set("itemCode", code)
-                    .Set("unitType", "EA")
-                    .Set("quantity", 1L)
-                    .Set("unitPrice", net)
-                    .Set("netSale", net)
-                    .Set("totalSale", net)
-                    .Set("total", EtaReceipt.N(net + vat))
-                    .Set("commercialDiscountData", new List<object>())
-                    .Set("itemDiscountData", new List<object>())
-                    .Set("valueDifference", 0L)
-                    .Set("taxableItems", taxes)
+                EtaReceipt.Item(a.Key, Fmt.IsBlank(a.Description) ? a.Number : a.Description, "EGS", code, "EA", 1m, net, net, total, taxes)
             };
-            JsonObj doc = JsonText.Obj()
-                .Set("header", EtaReceipt.Header(issued, a.Number, previous, a.IsReturn ? parent : ""))
-                .Set("documentType", JsonText.Obj().Set("receiptType", EtaReceipt.ReceiptType(st, a.IsReturn)).Set("typeVersion", EtaReceipt.TypeVersion))
-                .Set("seller", EtaReceipt.Seller(st))
-                .Set("buyer", cu != null ? EtaReceipt.Buyer(cu) : EtaReceipt.Buyer(new Customer { Name = a.Name, Phone = a.Phone }))
-                .Set("itemData", items)
-                .Set("totalSales", net)
-                .Set("totalCommercialDiscount", 0L)
-                .Set("totalItemsDiscount", 0L)
-                .Set("extraReceiptDiscountData", new List<object>())
-                .Set("netAmount", net)
-                .Set("feesAmount", 0L)
-                .Set("totalAmount", EtaReceipt.N(net + vat))
-                .Set("taxTotals", EtaReceipt.TaxTotalsOf(vat, 0m))
-                .Set("paymentMethod", a.Tender == "CARD" ? "V" : a.Tender == "CASH" ? "C" : "O")
-                .Set("adjustment", 0L);
-            return EtaReceipt.Finish(doc, EtaReceipt.N(net + vat), issued);
+            return EtaReceipt.Document(issued, a.Number, previous, a.IsReturn ? parent : "", a.IsReturn, st,
+                EtaReceipt.Buyer(cu ?? new Customer { Name = a.Name, Phone = a.Phone }), items, net, total, vat, 0m, a.Tender);
         }
     }
 }

@@ -81,8 +81,6 @@ namespace ZalteRio
 
         internal static decimal N(decimal v) { return decimal.Parse(Num(v), Inv); }
 
-        private static decimal R2(decimal v) { return Math.Round(v, 2, MidpointRounding.AwayFromZero); }
-
         /// <summary>The address of a receipt's public page at the authority (what its QR code
         /// holds): base + uuid + "/share/" + issued + "#Total:" + total + ",IssuerRIN:" + rin.</summary>
         public static string ShareLink(string baseUrl, string uuid, string issued, string total, string rin)
@@ -117,20 +115,20 @@ namespace ZalteRio
             decimal[] ex = s.LinesExVat(s.LineNets());
             decimal goods = 0m;
             int last = -1;
-            for (int i = 0; i < ex.Length; i++) { ex[i] = Math.Abs(R2(ex[i])); goods += ex[i]; if (ex[i] != 0m) last = i; }
+            for (int i = 0; i < ex.Length; i++) { ex[i] = Math.Abs(Money.Round(ex[i])); goods += ex[i]; if (ex[i] != 0m) last = i; }
             decimal svcAll = Math.Abs(s.ServiceExVat), vatAll = Math.Abs(s.Vat);
             decimal svcLeft = svcAll, vatLeft = vatAll;
             string svcRate = s.ServicePercent > 0m ? Num(s.ServicePercent) : "0";
 
             List<object> items = new List<object>();
-            decimal totalSales = 0m, net = 0m, total = 0m, vatSum = 0m, svcSum = 0m;
+            decimal totalSales = 0m, total = 0m, vatSum = 0m, svcSum = 0m;
             for (int i = 0; i < s.Lines.Count; i++)
             {
                 if (last >= 0 && ex[i] == 0m) continue;
                 SaleLine line = s.Lines[i];
                 decimal g = ex.Length > i ? ex[i] : 0m;
-                decimal sv = i == last || last < 0 ? svcLeft : R2(svcAll * g / goods);
-                decimal v = i == last || last < 0 ? vatLeft : R2(vatAll * g / goods);
+                decimal sv = i == last || last < 0 ? svcLeft : Money.Round(svcAll * g / goods);
+                decimal v = i == last || last < 0 ? vatLeft : Money.Round(vatAll * g / goods);
                 svcLeft -= sv; vatLeft -= v;
                 Product p;
                 byId.TryGetValue(line.ProductId ?? "", out p);
@@ -142,42 +140,57 @@ namespace ZalteRio
                 taxes.Add(JsonText.Obj().Set("taxType", "T1").Set("amount", N(v)).Set("subType", "V009").Set("rate", N(rate)));
                 if (sv != 0m) taxes.Add(JsonText.Obj().Set("taxType", "T9").Set("amount", N(sv)).Set("subType", "SC01").Set("rate", decimal.Parse(svcRate, Inv)));
                 decimal lineTotal = N(sale + sv + v);
-                items.Add(JsonText.Obj()
-                    .Set("internalCode", Fmt.IsBlank(line.ProductId) ? "0" : line.ProductId)
-                    .Set("description", Fmt.IsBlank(line.Name) ? code : line.Name)
-                    .Set("itemType", CodeType(code) == "GS1" ? "GS1" : "EGS")
-                    .Set("itemCode", code)
-                    .Set("unitType", UnitType(line.Unit))
-                    .Set("quantity", N(qty))
-                    .Set("unitPrice", unit)
-                    .Set("netSale", sale)
-                    .Set("totalSale", sale)
-                    .Set("total", lineTotal)
-                    .Set("commercialDiscountData", new List<object>())
-                    .Set("itemDiscountData", new List<object>())
-                    .Set("valueDifference", 0L)
-                    .Set("taxableItems", taxes));
-                totalSales += sale; net += sale; total += lineTotal; vatSum += N(v); svcSum += N(sv);
+                items.Add(Item(Fmt.IsBlank(line.ProductId) ? "0" : line.ProductId, Fmt.IsBlank(line.Name) ? code : line.Name,
+                    CodeType(code) == "GS1" ? "GS1" : "EGS", code, UnitType(line.Unit), N(qty), unit, sale, lineTotal, taxes));
+                totalSales += sale; total += lineTotal; vatSum += N(v); svcSum += N(sv);
                 if (i == last || last < 0) break;
             }
+            return Document(issued, number, previous, ret ? parent : "", ret, st, Buyer(cu), items, N(totalSales), N(total), vatSum, svcSum, s.Tender);
+        }
 
+        /// <summary>One line of a document's itemData.</summary>
+        internal static JsonObj Item(string internalCode, string description, string itemType, string code, string unitType,
+            decimal qty, decimal unit, decimal sale, decimal total, List<object> taxes)
+        {
+            return JsonText.Obj()
+                .Set("internalCode", internalCode)
+                .Set("description", description)
+                .Set("itemType", itemType)
+                .Set("itemCode", code)
+                .Set("unitType", unitType)
+                .Set("quantity", qty)
+                .Set("unitPrice", unit)
+                .Set("netSale", sale)
+                .Set("totalSale", sale)
+                .Set("total", total)
+                .Set("commercialDiscountData", new List<object>())
+                .Set("itemDiscountData", new List<object>())
+                .Set("valueDifference", 0L)
+                .Set("taxableItems", taxes);
+        }
+
+        /// <summary>The document around its lines (net sales, total and tax totals as given),
+        /// with its uuid worked out. A return names the document it goes back on.</summary>
+        internal static EtaDocument Document(string issued, string number, string previous, string reference, bool ret, SettingsStore st,
+            JsonObj buyer, List<object> items, decimal net, decimal total, decimal vat, decimal service, string tender)
+        {
             JsonObj doc = JsonText.Obj()
-                .Set("header", Header(issued, number, previous, ret ? parent : ""))
+                .Set("header", Header(issued, number, previous, reference))
                 .Set("documentType", JsonText.Obj().Set("receiptType", ReceiptType(st, ret)).Set("typeVersion", TypeVersion))
                 .Set("seller", Seller(st))
-                .Set("buyer", Buyer(cu))
+                .Set("buyer", buyer)
                 .Set("itemData", items)
-                .Set("totalSales", N(totalSales))
+                .Set("totalSales", net)
                 .Set("totalCommercialDiscount", 0L)
                 .Set("totalItemsDiscount", 0L)
                 .Set("extraReceiptDiscountData", new List<object>())
-                .Set("netAmount", N(net))
+                .Set("netAmount", net)
                 .Set("feesAmount", 0L)
-                .Set("totalAmount", N(total))
-                .Set("taxTotals", TaxTotalsOf(vatSum, svcSum))
-                .Set("paymentMethod", s.Tender == "CASH" ? "C" : s.Tender == "CARD" ? "V" : "O")
+                .Set("totalAmount", total)
+                .Set("taxTotals", TaxTotalsOf(vat, service))
+                .Set("paymentMethod", tender == "CASH" ? "C" : tender == "CARD" ? "V" : "O")
                 .Set("adjustment", 0L);
-            return Finish(doc, N(total), issued);
+            return Finish(doc, total, issued);
         }
 
         private static string UnitType(string unit)

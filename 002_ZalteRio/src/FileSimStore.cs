@@ -19,8 +19,6 @@ namespace ZalteRio
             _path = path ?? "";
         }
 
-        public string Path_ { get { return _path; } }
-
         /// <summary>The state as it is on disk (a new object when there is none).</summary>
         public JsonObj Load()
         {
@@ -34,7 +32,7 @@ namespace ZalteRio
             {
                 JsonObj o = Read();
                 T result = change(o);
-                Write(o);
+                DurableFiles.Write(_path, JsonText.Write(o));
                 return result;
             }
         }
@@ -52,15 +50,6 @@ namespace ZalteRio
                 try { Store.Log("payment simulator: " + Path.GetFileName(_path) + " is unreadable, starting afresh: " + ex.Message); } catch (Exception) { }
                 return new JsonObj();
             }
-        }
-
-        void Write(JsonObj o)
-        {
-            string dir = Path.GetDirectoryName(_path);
-            if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
-            string tmp = _path + ".tmp";
-            File.WriteAllText(tmp, JsonText.Write(o), new UTF8Encoding(false));
-            if (File.Exists(_path)) File.Replace(tmp, _path, null); else File.Move(tmp, _path);
         }
 
         /// <summary>The member as an object, made when missing.</summary>

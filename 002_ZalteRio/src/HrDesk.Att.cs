@@ -16,13 +16,7 @@ namespace ZalteRio
             if (d == null) return "hr_dk_pick";
             if (HrKeys.Cut(d.Name, 60).Length == 0) return "att_err_name";
             if (d.Id.Length == 0) d.Id = Ids.New();
-            lock (Gate)
-            {
-                List<AttDevice> all = Devices();
-                int at = all.FindIndex(x => x.Id == d.Id);
-                if (at >= 0) all[at] = d; else all.Add(d);
-                SaveList(FDevices, all, x => x.ToJson());
-            }
+            Upsert(FDevices, d, AttDevice.FromJson, x => x.Id, x => x.ToJson());
             return "";
         }
 

@@ -13,13 +13,7 @@ namespace ZalteRio
 
         static void SaveRun(HrRun run)
         {
-            lock (Gate)
-            {
-                List<HrRun> all = Runs();
-                int at = all.FindIndex(x => x.Id == run.Id);
-                if (at >= 0) all[at] = run; else all.Add(run);
-                SaveList(FRuns, all, x => x.ToJson());
-            }
+            Upsert(FRuns, run, HrRun.FromJson, x => x.Id, x => x.ToJson());
         }
 
         /// <summary>Starts a draft run for the period and works out every line. A period may not

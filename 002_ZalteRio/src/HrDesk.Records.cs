@@ -163,13 +163,7 @@ namespace ZalteRio
 
         static void SaveChecklist(Checklist c)
         {
-            lock (Gate)
-            {
-                List<Checklist> all = LoadList(FChecklists, Checklist.FromJson);
-                int at = all.FindIndex(x => x.Id == c.Id);
-                if (at >= 0) all[at] = c; else all.Add(c);
-                SaveList(FChecklists, all, x => x.ToJson());
-            }
+            Upsert(FChecklists, c, Checklist.FromJson, x => x.Id, x => x.ToJson());
         }
 
         /// <summary>Starts an onboarding or offboarding list for the person with the usual steps,
@@ -253,13 +247,7 @@ namespace ZalteRio
 
         static void SaveAsset(HrAsset a)
         {
-            lock (Gate)
-            {
-                List<HrAsset> all = Assets();
-                int at = all.FindIndex(x => x.Id == a.Id);
-                if (at >= 0) all[at] = a; else all.Add(a);
-                SaveList(FAssets, all, x => x.ToJson());
-            }
+            Upsert(FAssets, a, HrAsset.FromJson, x => x.Id, x => x.ToJson());
         }
 
         public static string PutAsset(HrAsset a)

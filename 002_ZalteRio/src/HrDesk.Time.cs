@@ -19,13 +19,7 @@ namespace ZalteRio
             if (s.Start < 0 || s.Start >= 1440 || s.End < 0 || s.End >= 1440 || s.Start == s.End) return "hr_err_time";
             if (s.BreakMin < 0 || s.BreakMin >= s.Length) return "hr_err_shift_break";
             if (s.Id.Length == 0) s.Id = Ids.New();
-            lock (Gate)
-            {
-                List<ShiftTemplate> all = Shifts();
-                int at = all.FindIndex(x => x.Id == s.Id);
-                if (at >= 0) all[at] = s; else all.Add(s);
-                SaveList(FShifts, all, x => x.ToJson());
-            }
+            Upsert(FShifts, s, ShiftTemplate.FromJson, x => x.Id, x => x.ToJson());
             return "";
         }
 

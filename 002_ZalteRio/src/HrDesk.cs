@@ -150,6 +150,18 @@ namespace ZalteRio
             }
         }
 
+        /// <summary>Puts the record in its file in place of the one with its id, or at the end.</summary>
+        static void Upsert<T>(string file, T item, Func<object, T> from, Func<T, string> id, Func<T, object> to) where T : class
+        {
+            lock (Gate)
+            {
+                List<T> all = LoadList(file, from);
+                int at = all.FindIndex(x => id(x) == id(item));
+                if (at >= 0) all[at] = item; else all.Add(item);
+                SaveList(file, all, to);
+            }
+        }
+
         static string Short(string id) { return (id ?? "").Length > 8 ? id.Substring(0, 8) : id ?? ""; }
 
         // ---- settings -----------------------------------------------------------------------
@@ -384,13 +396,7 @@ namespace ZalteRio
             DateTime issued = HrKeys.ParseDay(d.Issued), expires = d.ExpiresDay;
             if (issued != DateTime.MinValue && expires != DateTime.MinValue && expires < issued) return "hr_err_doc_dates";
             if (d.Id.Length == 0) d.Id = Ids.New();
-            lock (Gate)
-            {
-                List<HrDocument> all = Docs();
-                int at = all.FindIndex(x => x.Id == d.Id);
-                if (at >= 0) all[at] = d; else all.Add(d);
-                SaveList(FDocs, all, x => x.ToJson());
-            }
+            Upsert(FDocs, d, HrDocument.FromJson, x => x.Id, x => x.ToJson());
             Store.Log("hr: document " + d.Type + " of " + d.Owner + " saved by " + Who);
             return "";
         }

@@ -68,7 +68,7 @@ namespace ZalteRio
             b.Id = JsonText.Str(o, "id");
             if (b.Id.Length == 0) throw new FormatException("import batch without an id");
             b.Kind = JsonText.Str(o, "kind");
-            b.At = Time(JsonText.Str(o, "at"));
+            b.At = Fmt.ParseDate(JsonText.Str(o, "at"));
             b.By = JsonText.Str(o, "by");
             b.FileName = JsonText.Str(o, "file");
             b.FileHash = JsonText.Str(o, "hash");
@@ -79,7 +79,7 @@ namespace ZalteRio
             b.Skipped = JsonText.Int(o, "skipped");
             b.Balances = JsonText.Int(o, "balances");
             b.Owed = Money.FromMinor(JsonText.Long(o, "owed"));
-            b.UndoUntil = Time(JsonText.Str(o, "undo_until"));
+            b.UndoUntil = Fmt.ParseDate(JsonText.Str(o, "undo_until"));
             b.UndoneCount = JsonText.Int(o, "undone");
             b.Kept = List(o, "kept");
             b.AddedIds = List(o, "added_ids");
@@ -94,14 +94,7 @@ namespace ZalteRio
 
         static string Stamp(DateTime t)
         {
-            return t == DateTime.MinValue ? "" : t.ToString("yyyy-MM-dd HH:mm:ss", Fmt.Inv);
-        }
-
-        static DateTime Time(string s)
-        {
-            DateTime t;
-            if (DateTime.TryParseExact(s ?? "", "yyyy-MM-dd HH:mm:ss", Fmt.Inv, System.Globalization.DateTimeStyles.None, out t)) return t;
-            return Fmt.ParseDate(s);
+            return t == DateTime.MinValue ? "" : Fmt.DateTime(t);
         }
 
         static List<object> Texts(List<string> l)

@@ -73,22 +73,8 @@ namespace ZalteRio
         /// country code matches).</summary>
         public static string PhoneKey(string phone)
         {
-            System.Text.StringBuilder sb = new System.Text.StringBuilder();
-            foreach (char ch in phone ?? "")
-            {
-                if (ch >= '0' && ch <= '9') sb.Append(ch);
-                else if (ch >= '\u0660' && ch <= '\u0669') sb.Append((char)('0' + (ch - '\u0660')));
-                else if (ch >= '\u06F0' && ch <= '\u06F9') sb.Append((char)('0' + (ch - '\u06F0')));
-            }
-            string d = sb.ToString();
+            string d = PhoneRules.Digits(phone);
             return d.Length > 9 ? d.Substring(d.Length - 9) : d;
-        }
-
-        public Product ProductById(string id)
-        {
-            if (Fmt.IsBlank(id)) return null;
-            foreach (Product p in Products) if (p.Id == id.Trim()) return p;
-            return null;
         }
 
         public Product ProductByBarcode(string code)
@@ -103,13 +89,6 @@ namespace ZalteRio
             return _productByName.TryGetValue(Norm(name), out p) ? p : null;
         }
 
-        public Customer CustomerById(string id)
-        {
-            if (Fmt.IsBlank(id)) return null;
-            foreach (Customer c in Customers) if (c.Id == id.Trim()) return c;
-            return null;
-        }
-
         public Customer CustomerByPhone(string phone)
         {
             Customer c;
@@ -121,13 +100,6 @@ namespace ZalteRio
         {
             Customer c;
             return _customerByName.TryGetValue(Norm(name), out c) ? c : null;
-        }
-
-        public Supplier SupplierById(string id)
-        {
-            if (Fmt.IsBlank(id)) return null;
-            foreach (Supplier s in Suppliers) if (s.Id == id.Trim()) return s;
-            return null;
         }
 
         public Supplier SupplierByName(string name)

@@ -38,7 +38,7 @@ namespace ZalteRio
         {
             StringBuilder sb = new StringBuilder(kind ?? "");
             foreach (string h in headers) sb.Append('\u001F').Append(ProductIO.Norm(ImpText.Tidy(h)));
-            return kind + ":" + ImpReader.Sha(Encoding.UTF8.GetBytes(sb.ToString())).Substring(0, 16);
+            return kind + ":" + CatalogUpdateDesk.Sha(Encoding.UTF8.GetBytes(sb.ToString())).Substring(0, 16);
         }
 
         public static Profile Get(string id)
@@ -87,7 +87,6 @@ namespace ZalteRio
                               .Append(p.At.ToString("yyyy-MM-dd HH:mm:ss", Fmt.Inv)).Append('\t').Append(string.Join("|", p.Map)).Append("\r\n");
                     sb.Append(s.ProfileId).Append('\t').Append(s.Kind).Append('\t').Append(Tsv.Clean(fileName ?? "")).Append('\t')
                       .Append(at.ToString("yyyy-MM-dd HH:mm:ss", Fmt.Inv)).Append('\t').Append(string.Join("|", map.ToArray())).Append("\r\n");
-                    Directory.CreateDirectory(Store.ImportsDir);
                     Store.WriteAtomic(FilePath, sb.ToString());
                 }
                 catch (Exception e) { Store.Log(e); }

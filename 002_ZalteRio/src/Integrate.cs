@@ -117,13 +117,10 @@ namespace ZalteRio
             return r;
         }
 
-        // Written beside the target first and then moved over it, so a reader never sees half a file.
+        // Written whole (UTF-8 with its mark) and swapped in, so a reader never sees half a file.
         private static void Write(Report r, string path, string csv)
         {
-            string tmp = path + ".part";
-            File.WriteAllText(tmp, csv, new UTF8Encoding(true));
-            if (File.Exists(path)) File.Delete(path);
-            File.Move(tmp, path);
+            Store.WriteAtomic(path, csv);
             r.Files.Add(Path.GetFileName(path));
         }
 

@@ -492,11 +492,7 @@ namespace ZalteRio.Devices
             static string Md5(string s)
             {
                 using (var md5 = MD5.Create())
-                {
-                    var sb = new StringBuilder();
-                    foreach (byte x in md5.ComputeHash(Encoding.UTF8.GetBytes(s))) sb.Append(x.ToString("x2", CultureInfo.InvariantCulture));
-                    return sb.ToString();
-                }
+                    return TillSigning.Hex(md5.ComputeHash(Encoding.UTF8.GetBytes(s)));
             }
 
             static string Part(string header, string name)

@@ -350,8 +350,6 @@ namespace ZalteRio
             }
             try
             {
-                string dir = Path.GetDirectoryName(_path);
-                if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
                 DurableFiles.Write(_path, sb.ToString());
             }
             catch (Exception ex) { Store.Log(ex); }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.Security.Cryptography;
 using System.Text;
 
 namespace ZalteRio
@@ -49,8 +48,7 @@ namespace ZalteRio
                     sb.Append('|').Append(l.ProductId ?? "").Append('*').Append(Money.ToThousandths(l.Qty).ToString(CultureInfo.InvariantCulture))
                       .Append('@').Append(Money.ToMinor(l.Price).ToString(CultureInfo.InvariantCulture))
                       .Append('-').Append(Money.ToMinor(l.Discount).ToString(CultureInfo.InvariantCulture));
-            using (SHA256 sha = SHA256.Create())
-                return TillSigning.Hex(sha.ComputeHash(Encoding.UTF8.GetBytes(sb.ToString()))).Substring(0, 16);
+            return CatalogUpdateDesk.Sha(Encoding.UTF8.GetBytes(sb.ToString())).Substring(0, 16);
         }
 
         /// <summary>Compares this till's fingerprints (key → print) with the main till's

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.Text;
+using System.Linq;
 
 namespace ZalteRio
 {
@@ -71,15 +71,7 @@ namespace ZalteRio
         /// international "00" prefix dropped.</summary>
         public static string NormPhone(string phone)
         {
-            if (string.IsNullOrEmpty(phone)) return "";
-            StringBuilder sb = new StringBuilder();
-            foreach (char c in phone)
-            {
-                if (c >= '0' && c <= '9') sb.Append(c);
-                else if (c >= '\u0660' && c <= '\u0669') sb.Append((char)('0' + (c - '\u0660')));
-                else if (c >= '\u06F0' && c <= '\u06F9') sb.Append((char)('0' + (c - '\u06F0')));
-            }
-            string d = sb.ToString();
+            string d = PhoneRules.Digits(phone);
             if (d.StartsWith("00")) d = d.Substring(2);
             return d;
         }
@@ -204,13 +196,8 @@ namespace ZalteRio
         /// <summary>A book's lines by time (the book's order kept for equal times).</summary>
         internal static List<T> ByTime<T>(IEnumerable<T> list, Func<T, DateTime> time) where T : class
         {
-            List<KeyValuePair<int, T>> keyed = new List<KeyValuePair<int, T>>();
-            int i = 0;
-            if (list != null) foreach (T e in list) if (e != null) keyed.Add(new KeyValuePair<int, T>(i++, e));
-            keyed.Sort((a, b) => { int c = time(a.Value).CompareTo(time(b.Value)); return c != 0 ? c : a.Key.CompareTo(b.Key); });
-            List<T> outl = new List<T>();
-            foreach (KeyValuePair<int, T> kv in keyed) outl.Add(kv.Value);
-            return outl;
+            // OrderBy is a stable sort.
+            return list == null ? new List<T>() : list.Where(e => e != null).OrderBy(time).ToList();
         }
 
         /// <summary>The points the lines add up to.</summary>

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Security.Cryptography;
 using System.Text;
 
 namespace ZalteRio
@@ -85,7 +84,7 @@ namespace ZalteRio
 
         static string Hash(string s)
         {
-            using (SHA256 sha = SHA256.Create()) return TillSigning.Hex(sha.ComputeHash(Encoding.UTF8.GetBytes(s)));
+            return TillSigning.Sha256Hex(Encoding.UTF8.GetBytes(s));
         }
 
         /// <summary>The short hash of one part, as a binding keeps it.</summary>

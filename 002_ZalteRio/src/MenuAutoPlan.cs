@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.Security.Cryptography;
 using System.Text;
 
 namespace ZalteRio
@@ -92,13 +91,7 @@ namespace ZalteRio
                         sb.Append('\n');
                     }
                 }
-            using (SHA256 sha = SHA256.Create())
-            {
-                byte[] hash = sha.ComputeHash(Encoding.UTF8.GetBytes(sb.ToString()));
-                StringBuilder hex = new StringBuilder(hash.Length * 2);
-                foreach (byte b in hash) hex.Append(b.ToString("x2", CultureInfo.InvariantCulture));
-                return hex.ToString();
-            }
+            return TillSigning.Sha256Hex(Encoding.UTF8.GetBytes(sb.ToString()));
         }
     }
 }

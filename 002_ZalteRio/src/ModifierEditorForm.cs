@@ -115,12 +115,11 @@ namespace ZalteRio
             List<string> order = new List<string>();
             Dictionary<string, List<string>> options = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
             Dictionary<string, bool> multi = new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
-            Dictionary<string, string> shown = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             foreach (string[] l in lines)
             {
                 string g = Clean(l[0]), o = Clean(l[2]), price = (l[3] ?? "").Trim();
                 if (g.Length == 0 && o.Length == 0) continue;
-                if (!options.ContainsKey(g)) { order.Add(g); options[g] = new List<string>(); shown[g] = g; multi[g] = false; }
+                if (!options.ContainsKey(g)) { order.Add(g); options[g] = new List<string>(); multi[g] = false; }
                 if (l[1] == "1") multi[g] = true;
                 decimal d;
                 string part = o;
@@ -135,7 +134,7 @@ namespace ZalteRio
             foreach (string g in order)
             {
                 if (sb.Length > 0) sb.Append(';');
-                sb.Append(shown[g]).Append(multi[g] ? "*" : "").Append(':').Append(string.Join("|", options[g].ToArray()));
+                sb.Append(g).Append(multi[g] ? "*" : "").Append(':').Append(string.Join("|", options[g].ToArray()));
             }
             return sb.ToString();
         }

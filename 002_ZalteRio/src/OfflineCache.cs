@@ -16,18 +16,8 @@ namespace ZalteRio
 
         public static void Save(string dataDir, IQueueProtector protector, string json)
         {
-            Directory.CreateDirectory(dataDir);
-            byte[] sealedBytes = (protector ?? new PlainProtector()).Protect(Encoding.UTF8.GetBytes(json ?? ""));
-            string path = Path.Combine(dataDir, FileName);
-            string tmp = path + ".tmp";
-            using (FileStream s = new FileStream(tmp, FileMode.Create, FileAccess.Write, FileShare.None, 4096, FileOptions.WriteThrough))
-            { s.Write(sealedBytes, 0, sealedBytes.Length); s.Flush(true); }
-            if (File.Exists(path))
-            {
-                try { File.Replace(tmp, path, null); return; }
-                catch (Exception) { File.Delete(path); }
-            }
-            File.Move(tmp, path);
+            DurableFiles.Write(Path.Combine(dataDir, FileName),
+                (protector ?? new PlainProtector()).Protect(Encoding.UTF8.GetBytes(json ?? "")));
         }
 
         /// <summary>The cached JSON, or null when there is none or it won't unprotect (logged).</summary>

@@ -19,7 +19,7 @@ namespace ZalteRio
             byte[] s = new byte[SaltBytes];
             using (RandomNumberGenerator rng = RandomNumberGenerator.Create()) rng.GetBytes(s);
             salt = Convert.ToBase64String(s);
-            hash = Convert.ToBase64String(Derive(password ?? "", s, Rounds));
+            hash = Convert.ToBase64String(Derive(password ?? "", s, Rounds, HashBytes));
         }
 
         /// <summary>Whether the password gives the stored hash under the stored salt. An unknown
@@ -37,11 +37,6 @@ namespace ZalteRio
             int diff = got.Length ^ want.Length;
             for (int i = 0; i < want.Length && i < got.Length; i++) diff |= got[i] ^ want[i];
             return diff == 0;
-        }
-
-        static byte[] Derive(string password, byte[] salt, int rounds)
-        {
-            return Derive(password, salt, rounds, HashBytes);
         }
 
         static byte[] Derive(string password, byte[] salt, int rounds, int length)

@@ -115,13 +115,7 @@ namespace ZalteRio
             List<object> list = new List<object>(_entries.Count);
             foreach (PaymentJournalEntry e in _entries) list.Add(e.ToJson());
             byte[] plain = Encoding.UTF8.GetBytes(JsonText.Write(JsonText.Obj().Set("v", 1).Set("entries", list)));
-            byte[] data = _protector.Protect(plain);
-            string dir = System.IO.Path.GetDirectoryName(_path);
-            if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
-            string tmp = _path + ".tmp";
-            File.WriteAllBytes(tmp, data);
-            if (File.Exists(_path)) File.Replace(tmp, _path, null);
-            else File.Move(tmp, _path);
+            DurableFiles.Write(_path, _protector.Protect(plain));
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Text;
 
 namespace ZalteRio
@@ -217,18 +218,10 @@ namespace ZalteRio
             Dictionary<string, int> rank = new Dictionary<string, int>(StringComparer.Ordinal);
             foreach (string c in order) if (c != null && !rank.ContainsKey(c)) rank[c] = rank.Count;
             foreach (string c in cats) if (!rank.ContainsKey(c)) rank[c] = rank.Count;
-            List<KeyValuePair<int, Product>> keyed = new List<KeyValuePair<int, Product>>();
-            for (int i = 0; i < products.Count; i++) keyed.Add(new KeyValuePair<int, Product>(i, products[i]));
-            keyed.Sort((a, b) =>
-            {
-                int ra, rb;
-                if (!rank.TryGetValue(a.Value.Category ?? "", out ra)) ra = -1;
-                if (!rank.TryGetValue(b.Value.Category ?? "", out rb)) rb = -1;
-                int c = ra.CompareTo(rb);
-                return c != 0 ? c : a.Key.CompareTo(b.Key);
-            });
+            // OrderBy is a stable sort: within a category the products keep their order.
+            List<Product> sorted = products.OrderBy(p => { int r; return rank.TryGetValue(p.Category ?? "", out r) ? r : -1; }).ToList();
             products.Clear();
-            foreach (KeyValuePair<int, Product> kv in keyed) products.Add(kv.Value);
+            products.AddRange(sorted);
             Renumber(products);
         }
 
@@ -326,7 +319,7 @@ namespace ZalteRio
             if (c.Length != 13 || !c.StartsWith(pre, StringComparison.Ordinal)) return null;
             foreach (char ch in c) if (ch < '0' || ch > '9') return null;
             if (pre.Length >= 7) return null;
-            if (!CheckDigitOk(c)) return null;
+            if (BarcodeGen.CheckDigit(c) != c[12] - '0') return null;
             string item = c.Substring(pre.Length, 7 - pre.Length);
             int value = int.Parse(c.Substring(7, 5), CultureInfo.InvariantCulture);
             Product p = FindScaleProduct(products, item, pre, c);
@@ -370,17 +363,6 @@ namespace ZalteRio
             return null;
         }
 
-        static bool CheckDigitOk(string c)
-        {
-            int sum = 0;
-            for (int i = 0; i < 12; i++)
-            {
-                int d = c[i] - '0';
-                sum += (i % 2 == 0) ? d : d * 3;
-            }
-            int check = (10 - sum % 10) % 10;
-            return check == c[12] - '0';
-        }
         #endregion
 
         #region Stock and expiry

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Text;
 
 namespace ZalteRio
@@ -71,17 +72,8 @@ namespace ZalteRio
         /// <summary>Oldest change first (the file order keeps entries of the same moment as written).</summary>
         public static List<PromiseAuditEntry> Sorted(IEnumerable<PromiseAuditEntry> entries)
         {
-            List<KeyValuePair<PromiseAuditEntry, int>> list = new List<KeyValuePair<PromiseAuditEntry, int>>();
-            int i = 0;
-            if (entries != null) foreach (PromiseAuditEntry e in entries) if (e != null) list.Add(new KeyValuePair<PromiseAuditEntry, int>(e, i++));
-            list.Sort(delegate(KeyValuePair<PromiseAuditEntry, int> a, KeyValuePair<PromiseAuditEntry, int> b)
-            {
-                int c = a.Key.When.CompareTo(b.Key.When);
-                return c != 0 ? c : a.Value.CompareTo(b.Value);
-            });
-            List<PromiseAuditEntry> result = new List<PromiseAuditEntry>();
-            foreach (KeyValuePair<PromiseAuditEntry, int> kv in list) result.Add(kv.Key);
-            return result;
+            // OrderBy is a stable sort.
+            return entries == null ? new List<PromiseAuditEntry>() : entries.Where(e => e != null).OrderBy(e => e.When).ToList();
         }
 
         /// <summary>The entries of one order: its number, and its own stamp when both sides carry one
@@ -114,17 +106,11 @@ namespace ZalteRio
                 for (int i = 0; i < cells.Length; i++)
                 {
                     if (i > 0) sb.Append(',');
-                    sb.Append(Quote(cells[i]));
+                    sb.Append(DeliveryDue.Quote(cells[i]));
                 }
                 sb.Append("\r\n");
             }
             return sb.ToString();
-        }
-
-        static string Quote(string s)
-        {
-            s = SalesExport.Cell(s ?? "");
-            return s.IndexOfAny(new char[] { ',', '"', '\r', '\n' }) < 0 ? s : "\"" + s.Replace("\"", "\"\"") + "\"";
         }
 
         /// <summary>Adds to <paramref name="into"/> the entries of <paramref name="from"/> it doesn't have yet

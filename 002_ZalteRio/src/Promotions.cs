@@ -18,8 +18,6 @@ namespace ZalteRio
         static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
         const string NameJoin = " + ";
 
-        static decimal R2(decimal v) { return Math.Round(v, 2, MidpointRounding.AwayFromZero); }
-
         #region When a rule applies
 
         static bool OnAt(Promotion p, DateTime now)
@@ -187,7 +185,7 @@ namespace ZalteRio
                 decimal total = 0m;
                 for (int i = 0; i < n; i++)
                 {
-                    save[i] = Math.Max(0m, Math.Min(R2(save[i]), avail(i)));
+                    save[i] = Math.Max(0m, Math.Min(Money.Round(save[i]), avail(i)));
                     total += save[i];
                 }
                 if (p.Cap > 0m && total > p.Cap) total = Scale(save, total, p.Cap);
@@ -220,7 +218,7 @@ namespace ZalteRio
             for (int i = 0; i < save.Length; i++)
             {
                 if (save[i] <= 0m) continue;
-                decimal v = i == last ? left : R2(save[i] * cap / total);
+                decimal v = i == last ? left : Money.Round(save[i] * cap / total);
                 if (v > left) v = left;
                 left -= v;
                 save[i] = v;
@@ -252,7 +250,7 @@ namespace ZalteRio
                         for (int i = 0; i < n; i++)
                         {
                             if (!match[i] || avail(i) <= 0m) continue;
-                            decimal v = i == last ? left : R2(off * avail(i) / all);
+                            decimal v = i == last ? left : Money.Round(off * avail(i) / all);
                             save[i] = v;
                             left -= v;
                         }
@@ -456,7 +454,7 @@ namespace ZalteRio
                 decimal done; before.TryGetValue(rl.ProductId, out done);
                 decimal now; thisTime.TryGetValue(rl.ProductId, out now);
                 decimal from = Math.Min(soldQty, done + now), to = Math.Min(soldQty, done + now + q);
-                decimal share = R2(soldOff * to / soldQty) - R2(soldOff * from / soldQty);
+                decimal share = Money.Round(soldOff * to / soldQty) - Money.Round(soldOff * from / soldQty);
                 thisTime[rl.ProductId] = now + q;
                 if (share <= 0m) continue;
                 rl.PromoOff = -share;
@@ -468,7 +466,7 @@ namespace ZalteRio
                 decimal left = share;
                 for (int k = 0; k < nms.Count; k++)
                 {
-                    decimal part = k == nms.Count - 1 || weight <= 0m ? left : R2(share * HitSaving(original, nms[k]) / weight);
+                    decimal part = k == nms.Count - 1 || weight <= 0m ? left : Money.Round(share * HitSaving(original, nms[k]) / weight);
                     left -= part;
                     decimal have; byName.TryGetValue(nms[k], out have);
                     byName[nms[k]] = have + part;

@@ -4,7 +4,6 @@ using System.IO;
 using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
-using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 
@@ -151,7 +150,7 @@ namespace ZalteRio
         private static string NewToken()
         {
             const string alphabet = "abcdefghjkmnpqrstuvwxyz23456789";
-            byte[] raw = RandomBytes(16);
+            byte[] raw = TillSigning.RandomBytes(16);
             StringBuilder sb = new StringBuilder(16);
             foreach (byte b in raw) sb.Append(alphabet[b % alphabet.Length]);
             return sb.ToString();
@@ -159,17 +158,7 @@ namespace ZalteRio
 
         private static string NewSecret()
         {
-            byte[] raw = RandomBytes(24);
-            StringBuilder sb = new StringBuilder(48);
-            foreach (byte b in raw) sb.Append(b.ToString("x2", Fmt.Inv));
-            return sb.ToString();
-        }
-
-        private static byte[] RandomBytes(int n)
-        {
-            byte[] b = new byte[n];
-            using (RNGCryptoServiceProvider rng = new RNGCryptoServiceProvider()) rng.GetBytes(b);
-            return b;
+            return TillSigning.Hex(TillSigning.RandomBytes(24));
         }
 
         // ------------------------------------------------------------ on and off

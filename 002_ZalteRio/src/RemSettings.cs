@@ -43,9 +43,9 @@ namespace ZalteRio
             s.Block = g("rem_limit_mode") == "block";
             s.Pay = g("rem_pay").Replace("\r", "");
             if (s.Pay.Length > 500) s.Pay = s.Pay.Substring(0, 500);
-            s.Auto = Bool(g("rem_auto"), true);
+            s.Auto = SettingsStore.Bool(g("rem_auto"), true);
             s.Before = Int(g("rem_before"), 3, 0, 60);
-            s.OnDue = Bool(g("rem_on_due"), true);
+            s.OnDue = SettingsStore.Bool(g("rem_on_due"), true);
             s.Every = Int(g("rem_every"), 7, 1, 90);
             s.Max = Int(g("rem_max"), 5, 1, 30);
             s.Min = Math.Max(0, Minor(g("rem_min"), 0));
@@ -133,16 +133,6 @@ namespace ZalteRio
         {
             int n;
             return int.TryParse(v, NumberStyles.None, CultureInfo.InvariantCulture, out n) && n >= lo && n <= hi;
-        }
-
-        static bool Bool(string v, bool def)
-        {
-            switch ((v ?? "").ToLowerInvariant())
-            {
-                case "1": case "true": case "yes": case "on": return true;
-                case "0": case "false": case "no": case "off": return false;
-                default: return def;
-            }
         }
     }
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Text;
 
 namespace ZalteRio
@@ -13,13 +12,7 @@ namespace ZalteRio
         /// does not read as a number counts as 0.</summary>
         public static int Counter(string local, string backup)
         {
-            return Math.Max(Math.Max(Read(local), Read(backup)), 0);
-        }
-
-        static int Read(string text)
-        {
-            int n;
-            return int.TryParse((text ?? "").Trim().TrimStart('\uFEFF'), NumberStyles.Integer, CultureInfo.InvariantCulture, out n) ? n : 0;
+            return Math.Max(Math.Max(ReceiptCounter.Parse(local), ReceiptCounter.Parse(backup)), 0);
         }
 
         /// <summary>

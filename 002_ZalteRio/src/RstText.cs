@@ -126,23 +126,7 @@ namespace ZalteRio
         /// number is too short.</summary>
         public static string WhatsAppLink(string phone, string text, CountryProfile country)
         {
-            string raw = (phone ?? "").Trim();
-            string d = PhoneRules.Digits(raw);
-            if (d.Length == 0) return "";
-            string i;
-            if (raw.StartsWith("+", StringComparison.Ordinal)) i = d;
-            else if (d.StartsWith("00", StringComparison.Ordinal)) i = d.Substring(2);
-            else
-            {
-                string dial = country != null ? (country.DialCode ?? "") : "";
-                int national = country != null ? country.NationalDigits : 0;
-                if (dial.Length == 0 || (d.StartsWith(dial, StringComparison.Ordinal) && d.Length == dial.Length + national)) i = d;
-                else if (d.StartsWith("0", StringComparison.Ordinal)) i = dial + d.TrimStart('0');
-                else if (d.Length == national) i = dial + d;
-                else i = d;
-            }
-            if (i.Length < 8) return "";
-            return "https://wa.me/" + i + "?text=" + Uri.EscapeDataString(text ?? "");
+            return JobText.WhatsAppLink(phone, text, country);
         }
 
         /// <summary>The near-expiry board as a sheet.</summary>

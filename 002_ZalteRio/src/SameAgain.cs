@@ -67,10 +67,7 @@ namespace ZalteRio
             foreach (SaleLine l in lines)
             {
                 if (l == null || l.Qty <= 0) continue;
-                Product p = null;
-                if (products != null)
-                    foreach (Product q in products)
-                        if (q != null && q.Id == l.ProductId) { p = q; break; }
+                Product p = ProductRules.FindById(products, l.ProductId);
                 if (p == null || !p.Active)
                 {
                     string nm = string.IsNullOrEmpty(l.Name) ? l.ProductId : l.Name;

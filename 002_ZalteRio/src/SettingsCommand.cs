@@ -58,8 +58,8 @@ namespace ZalteRio
         {
             Payload p = Read(token);
             if (p == null) return null;
-            if (TrialExtension.ParseRequestCode(p.RequestCode) == null
-                || TrialExtension.ParseRequestCode(p.RequestCode) != TrialExtension.ParseRequestCode(requestCode)) return null;
+            string code = TrialExtension.ParseRequestCode(p.RequestCode);
+            if (code == null || code != TrialExtension.ParseRequestCode(requestCode)) return null;
             // The signature cannot be checked here, and an unchecked command must not count.
             return Verified(token) ? p : null;
         }

@@ -150,18 +150,12 @@ namespace ZalteRio
             string settings = pk.Text("settings.txt");
             if (settings != null)
             {
-                foreach (string raw in settings.Split('\n'))
+                foreach (KeyValuePair<string, string> kv in SettingsStore.Pairs(settings.Split('\n')))
                 {
-                    string line = raw.TrimEnd('\r');
-                    if (line.Trim().Length == 0 || line.StartsWith("#", StringComparison.Ordinal)) continue;
-                    int eq = line.IndexOf('=');
-                    if (eq <= 0) continue;
-                    string key = line.Substring(0, eq).Trim();
-                    string value = line.Substring(eq + 1).Replace('\u2028', '\n');
-                    if (key.Length == 0) continue;
+                    string key = kv.Key, value = kv.Value;
                     if (CloudSettings.LocalOnly(key) || key == "mode") { plan.Skipped[key] = "local"; continue; }
                     if (CloudBackup.IsSecret(key)) { plan.Skipped[key] = "secret"; continue; }
-                    if (key.StartsWith("feat_", StringComparison.Ordinal) && IsOn(value) && !LicenseKeys.Allows(tier, key))
+                    if (key.StartsWith("feat_", StringComparison.Ordinal) && SettingsStore.Bool(value, false) && !LicenseKeys.Allows(tier, key))
                     { plan.Skipped[key] = "tier"; continue; }
                     plan.Set[key] = value;
                     AddGroup(plan, GroupOf(key));
@@ -191,12 +185,6 @@ namespace ZalteRio
             }
             plan.Groups.Sort(delegate(string a, string b) { return Array.IndexOf(GroupOrder, a).CompareTo(Array.IndexOf(GroupOrder, b)); });
             return plan;
-        }
-
-        private static bool IsOn(string v)
-        {
-            string s = (v ?? "").Trim().ToLowerInvariant();
-            return s == "true" || s == "1" || s == "yes" || s == "on";
         }
 
         private static void AddGroup(Plan plan, string g)

@@ -238,7 +238,7 @@ namespace ZalteRio
             return (answer ?? "").Length > 80 ? answer.Substring(0, 80) : answer ?? "";
         }
 
-        static void Field(MemoryStream ms, string boundary, string name, string value)
+        internal static void Field(MemoryStream ms, string boundary, string name, string value)
         {
             byte[] b = Encoding.UTF8.GetBytes("--" + boundary + "\r\nContent-Disposition: form-data; name=\"" + name + "\"\r\n\r\n" + value + "\r\n");
             ms.Write(b, 0, b.Length);

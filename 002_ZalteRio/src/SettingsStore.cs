@@ -31,17 +31,25 @@ namespace ZalteRio
         void Load()
         {
             if (string.IsNullOrEmpty(_path) || !File.Exists(_path)) return;
-            foreach (string raw in DurableFiles.ReadAllLinesShared(_path))
+            foreach (KeyValuePair<string, string> kv in Pairs(DurableFiles.ReadAllLinesShared(_path)))
             {
-                string line = raw.TrimStart('\uFEFF');
+                if (!_values.ContainsKey(kv.Key)) _order.Add(kv.Key);
+                _values[kv.Key] = kv.Value;
+            }
+        }
+
+        /// <summary>The key and value of each line of a settings file, as Load reads them.</summary>
+        public static IEnumerable<KeyValuePair<string, string>> Pairs(IEnumerable<string> lines)
+        {
+            foreach (string raw in lines)
+            {
+                string line = raw.TrimStart('\uFEFF').TrimEnd('\r');
                 if (line.Trim().Length == 0 || line.StartsWith("#", StringComparison.Ordinal)) continue;
                 int eq = line.IndexOf('=');
                 if (eq <= 0) continue;
                 string key = line.Substring(0, eq).Trim();
                 if (key.Length == 0) continue;
-                string value = line.Substring(eq + 1).Replace(LineMark, '\n');
-                if (!_values.ContainsKey(key)) _order.Add(key);
-                _values[key] = value;
+                yield return new KeyValuePair<string, string>(key, line.Substring(eq + 1).Replace(LineMark, '\n'));
             }
         }
 
@@ -79,10 +87,12 @@ namespace ZalteRio
         public void Set(string key, bool value) { Set(key, value ? "true" : "false"); }
 
         /// <summary>true/false, also 1/0, yes/no and on/off; anything else gives the default.</summary>
-        public bool GetBool(string key, bool def)
+        public bool GetBool(string key, bool def) { return Bool(Get(key, null), def); }
+
+        /// <summary>A setting's text read as <see cref="GetBool"/> reads it.</summary>
+        public static bool Bool(string v, bool def)
         {
-            string v = (Get(key, null) ?? "").Trim().ToLowerInvariant();
-            switch (v)
+            switch ((v ?? "").Trim().ToLowerInvariant())
             {
                 case "true": case "1": case "yes": case "on": return true;
                 case "false": case "0": case "no": case "off": return false;

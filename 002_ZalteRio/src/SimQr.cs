@@ -57,10 +57,11 @@ namespace ZalteRio
             JsonObj q = _store.Change(delegate (JsonObj o)
             {
                 JsonObj qrs = FileSimStore.Obj(o, "qr");
+                string k = IdOf(qrs, id);
                 object v;
-                if (!qrs.TryGetValue(IdOf(qrs, id), out v)) return null;
+                if (!qrs.TryGetValue(k, out v)) return null;
                 JsonObj one = v as JsonObj ?? new JsonObj((Dictionary<string, object>)v);
-                qrs[IdOf(qrs, id)] = one;
+                qrs[k] = one;
                 DateTimeOffset until;
                 if (JsonText.Str(one, "state") == "pending" && Stamps.TryParseIso(JsonText.Str(one, "expires"), out until) && Host.Clock.NowOffset >= until)
                     one["state"] = "expired";

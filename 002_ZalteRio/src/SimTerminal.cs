@@ -182,8 +182,7 @@ namespace ZalteRio
             t["done_at"] = Stamps.Iso(Host.Clock.NowOffset);
             if (state == "approved" && !t.ContainsKey("ref"))
             {
-                byte[] b = new byte[8];
-                using (System.Security.Cryptography.RandomNumberGenerator rng = System.Security.Cryptography.RandomNumberGenerator.Create()) rng.GetBytes(b);
+                byte[] b = TillSigning.RandomBytes(8);
                 ulong n = BitConverter.ToUInt64(b, 0);
                 t["ref"] = "SIM" + (n % 100000000UL).ToString("D8", CultureInfo.InvariantCulture);
                 t["auth"] = ((n / 100000000UL) % 1000000UL).ToString("D6", CultureInfo.InvariantCulture);

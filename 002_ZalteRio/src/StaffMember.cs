@@ -48,24 +48,23 @@ namespace ZalteRio
         /// <summary>Stores a salted hash of the PIN; the PIN itself is never kept.</summary>
         public void SetPin(string pin)
         {
-            byte[] salt = new byte[16];
-            using (var rng = RandomNumberGenerator.Create()) rng.GetBytes(salt);
-            PinSalt = Hex(salt);
+            byte[] salt = TillSigning.RandomBytes(16);
+            PinSalt = TillSigning.Hex(salt);
             PinHash = HashPin(pin ?? "", salt);
         }
 
         public bool CheckPin(string pin)
         {
             if (!HasPin || pin == null) return false;
-            byte[] salt = FromHex(PinSalt);
-            if (salt == null) return false;
-            return SameText(HashPin(pin, salt), PinHash);
+            byte[] salt;
+            try { salt = TillSigning.FromHex(PinSalt); } catch (FormatException) { return false; }
+            return TillSigning.SameHex(HashPin(pin, salt), PinHash);
         }
 
         static string HashPin(string pin, byte[] salt)
         {
             using (var k = new Rfc2898DeriveBytes(Encoding.UTF8.GetBytes(pin), salt, PinRounds))
-                return Hex(k.GetBytes(32));
+                return TillSigning.Hex(k.GetBytes(32));
         }
 
         /// <summary>The hash a card is kept under: the scope ("desk") in front of the normalized
@@ -155,31 +154,6 @@ namespace ZalteRio
         {
             foreach (ScheduleDay s in Schedule) if (s.Day == (int)d) return s;
             return null;
-        }
-
-        static string Hex(byte[] b)
-        {
-            var sb = new StringBuilder(b.Length * 2);
-            foreach (byte x in b) sb.Append(x.ToString("x2", CultureInfo.InvariantCulture));
-            return sb.ToString();
-        }
-
-        static byte[] FromHex(string s)
-        {
-            if (s == null || s.Length % 2 != 0) return null;
-            var b = new byte[s.Length / 2];
-            for (int i = 0; i < b.Length; i++)
-                if (!byte.TryParse(s.Substring(i * 2, 2), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out b[i])) return null;
-            return b;
-        }
-
-        // Compares in time that does not depend on where the texts differ.
-        static bool SameText(string a, string b)
-        {
-            if (a == null || b == null || a.Length != b.Length) return false;
-            int diff = 0;
-            for (int i = 0; i < a.Length; i++) diff |= a[i] ^ b[i];
-            return diff == 0;
         }
     }
 }

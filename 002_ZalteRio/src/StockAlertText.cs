@@ -9,11 +9,7 @@ namespace ZalteRio
     /// summary, the slow-stock export table and the list cells.</summary>
     public static class StockAlertText
     {
-        static string F(Func<string, string> t, string key, params object[] args)
-        {
-            string raw = t(key);
-            try { return string.Format(Fmt.Inv, raw, args); } catch (FormatException) { return raw; }
-        }
+        static string F(Func<string, string> t, string key, params object[] args) { return RemText.F(t, key, args); }
 
         /// <summary>A percent as shown: at most one decimal.</summary>
         public static string Pct(decimal v)

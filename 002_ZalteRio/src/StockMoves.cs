@@ -27,15 +27,15 @@ namespace ZalteRio
         public static string Line(Stamp stamp, string productId, decimal delta, decimal after, string kind, string reference, string user)
         {
             StringBuilder sb = new StringBuilder();
-            sb.Append(Clean(stamp != null ? stamp.At : "")).Append('\t')
-              .Append(Clean(stamp != null ? stamp.Till : "")).Append('\t')
+            sb.Append(Tsv.Clean(stamp != null ? stamp.At : "")).Append('\t')
+              .Append(Tsv.Clean(stamp != null ? stamp.Till : "")).Append('\t')
               .Append(stamp != null && stamp.Seq > 0 ? stamp.Seq.ToString(Inv) : "").Append('\t')
-              .Append(Clean(productId)).Append('\t')
+              .Append(Tsv.Clean(productId)).Append('\t')
               .Append(Num(delta)).Append('\t')
               .Append(Num(after)).Append('\t')
-              .Append(Clean(kind)).Append('\t')
-              .Append(Clean(reference)).Append('\t')
-              .Append(Clean(user)).Append("\r\n");
+              .Append(Tsv.Clean(kind)).Append('\t')
+              .Append(Tsv.Clean(reference)).Append('\t')
+              .Append(Tsv.Clean(user)).Append("\r\n");
             return sb.ToString();
         }
 
@@ -181,11 +181,5 @@ namespace ZalteRio
         }
 
         static string Num(decimal v) { return v.ToString(Inv); }
-
-        static string Clean(string s)
-        {
-            if (string.IsNullOrEmpty(s)) return "";
-            return s.Replace("\r\n", " ").Replace('\r', ' ').Replace('\n', ' ').Replace('\t', ' ');
-        }
     }
 }

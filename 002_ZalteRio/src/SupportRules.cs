@@ -53,14 +53,14 @@ namespace ZalteRio
             string what = string.IsNullOrEmpty(item) ? (field ?? "") : (field ?? "") + " · " + item;
             string t = SupportText.T("sup_toast", what, b.Length == 0 ? "—" : b, a.Length == 0 ? "—" : a);
             // With no text for the key, L hands the key back: the plain line is used instead.
-            if (t == "sup_toast" || t.StartsWith("sup_toast", StringComparison.Ordinal))
+            if (t.StartsWith("sup_toast", StringComparison.Ordinal))
                 t = what + ": " + (b.Length == 0 ? "—" : b) + " → " + (a.Length == 0 ? "—" : a);
             return t;
         }
 
         private static string Short(string v)
         {
-            string s = OneLine(v);
+            string s = Tsv.Clean(v);
             return s.Length > 60 ? s.Substring(0, 57) + "..." : s;
         }
 
@@ -72,14 +72,9 @@ namespace ZalteRio
             return string.Join("\t", new string[]
             {
                 at.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture),
-                OneLine(admin), OneLine(code), OneLine(what), OneLine(itemId), OneLine(item),
-                OneLine(field), OneLine(before), OneLine(after),
+                Tsv.Clean(admin), Tsv.Clean(code), Tsv.Clean(what), Tsv.Clean(itemId), Tsv.Clean(item),
+                Tsv.Clean(field), Tsv.Clean(before), Tsv.Clean(after),
             });
-        }
-
-        private static string OneLine(string v)
-        {
-            return (v ?? "").Replace("\r\n", " ").Replace('\r', ' ').Replace('\n', ' ').Replace('\t', ' ');
         }
     }
 }

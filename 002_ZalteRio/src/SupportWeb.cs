@@ -73,21 +73,16 @@ namespace ZalteRio
 
         // ------------------------------------------------------------ answers
 
-        private static WebServer.LinkResponse Json(int status, string json)
-        {
-            WebServer.LinkResponse r = new WebServer.LinkResponse();
-            r.Status = status;
-            r.ContentType = "application/json; charset=utf-8";
-            r.Body = Encoding.UTF8.GetBytes(json ?? "{}");
-            return r;
-        }
+        private static WebServer.LinkResponse Json(int status, string json) { return Reply(status, "application/json", json ?? "{}"); }
 
-        private static WebServer.LinkResponse Text(int status, string text)
+        private static WebServer.LinkResponse Text(int status, string text) { return Reply(status, "text/plain", text ?? ""); }
+
+        private static WebServer.LinkResponse Reply(int status, string type, string text)
         {
             WebServer.LinkResponse r = new WebServer.LinkResponse();
             r.Status = status;
-            r.ContentType = "text/plain; charset=utf-8";
-            r.Body = Encoding.UTF8.GetBytes(text ?? "");
+            r.ContentType = type + "; charset=utf-8";
+            r.Body = Encoding.UTF8.GetBytes(text);
             return r;
         }
 
@@ -290,11 +285,7 @@ namespace ZalteRio
                 .Replace("__TITLE__", Html(BrandPack.Name + " · " + SupportText.T("sup_title")))
                 .Replace("__CSRF__", SupportSession.Csrf)
                 .Replace("__DIR__", L.IsRtl ? "rtl" : "ltr");
-            WebServer.LinkResponse r = new WebServer.LinkResponse();
-            r.Status = 200;
-            r.ContentType = "text/html; charset=utf-8";
-            r.Body = Encoding.UTF8.GetBytes(html);
-            return r;
+            return Reply(200, "text/html", html);
         }
 
         private static string Html(string s)

@@ -138,13 +138,7 @@ namespace ZalteRio
                 byte[] key;
                 try { key = TillSigning.FromHex(Secret); } catch (FormatException) { key = new byte[0]; }
                 if (key.Length < 16) throw new CloudException(0, "no_group", L.Get("ds_removed", true), L.Get("ds_removed", false));
-                string ts = DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString(CultureInfo.InvariantCulture);
-                string nonce = TillSigning.Hex(TillSigning.RandomBytes(16));
-                r.Headers["X-Sync-Group"] = Get("group");
-                r.Headers["X-Sync-Member"] = Get("member");
-                r.Headers["X-Sync-Ts"] = ts;
-                r.Headers["X-Sync-Nonce"] = nonce;
-                r.Headers["X-Sync-Sig"] = CloudClient.Signature(key, method, path, ts, nonce, r.Body);
+                Sign(r, key);
             }
             CloudResponse resp;
             try { resp = _transport.Send(_api, r); }
@@ -164,20 +158,25 @@ namespace ZalteRio
             CloudRequest r = new CloudRequest();
             r.Method = "GET";
             r.Path = path;
-            byte[] key = TillSigning.FromHex(Secret);
-            string ts = DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString(CultureInfo.InvariantCulture);
-            string nonce = TillSigning.Hex(TillSigning.RandomBytes(16));
-            r.Headers["X-Sync-Group"] = Get("group");
-            r.Headers["X-Sync-Member"] = Get("member");
-            r.Headers["X-Sync-Ts"] = ts;
-            r.Headers["X-Sync-Nonce"] = nonce;
-            r.Headers["X-Sync-Sig"] = CloudClient.Signature(key, "GET", path, ts, nonce, r.Body);
+            Sign(r, TillSigning.FromHex(Secret));
             CloudResponse resp;
             try { resp = _transport.Send(_api, r); }
             catch (CloudTransportException t) { throw CloudException.FromTransport(t); }
             if (resp.Status != 200) throw CloudException.FromAnswer(resp.Status, resp.Body);
             // Pictures travel base64 in a JSON answer, because the transport reads text.
             return Convert.FromBase64String(JsonText.Str(JsonText.Parse(resp.Body), "b64"));
+        }
+
+        /// <summary>Stamps the group, member, time, nonce and signature headers on a request.</summary>
+        private void Sign(CloudRequest r, byte[] key)
+        {
+            string ts = DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString(CultureInfo.InvariantCulture);
+            string nonce = TillSigning.Hex(TillSigning.RandomBytes(16));
+            r.Headers["X-Sync-Group"] = Get("group");
+            r.Headers["X-Sync-Member"] = Get("member");
+            r.Headers["X-Sync-Ts"] = ts;
+            r.Headers["X-Sync-Nonce"] = nonce;
+            r.Headers["X-Sync-Sig"] = CloudClient.Signature(key, r.Method, r.Path, ts, nonce, r.Body);
         }
 
         private JsonObj Licence()
@@ -916,7 +915,7 @@ namespace ZalteRio
             foreach (object it in items) if (!JsonText.Bool(it, "deleted")) Count(counts, "pushed");
             for (int i = 0; i < stock.Count; i += Batch)
                 Call("POST", "/v1/sync/stock", JsonText.Obj().Set("items", stock.GetRange(i, Math.Min(Batch, stock.Count - i))), true);
-            if (stock.Count > 0) counts["stock_out"] = (counts.ContainsKey("stock_out") ? counts["stock_out"] : 0) + stock.Count;
+            if (stock.Count > 0) Count(counts, "stock_out", stock.Count);
         }
 
         /// <summary>This PC's new sales go to the group's history.</summary>
@@ -935,7 +934,7 @@ namespace ZalteRio
                 Call("POST", "/v1/sync/sales", JsonText.Obj().Set("items", items.GetRange(i, Math.Min(Batch, items.Count - i))), true);
                 foreach (string k in keys.GetRange(i, Math.Min(Batch, keys.Count - i))) _files.Append(SentFile, k + "\r\n");
             }
-            counts["sales_out"] = (counts.ContainsKey("sales_out") ? counts["sales_out"] : 0) + items.Count;
+            Count(counts, "sales_out", items.Count);
             // The sent list keeps only what the next passes still look at.
             string text = _files.Read(SentFile);
             if (text != null)
@@ -952,11 +951,11 @@ namespace ZalteRio
             Put("sales_from", DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
         }
 
-        private static void Count(Dictionary<string, long> counts, string key)
+        private static void Count(Dictionary<string, long> counts, string key, long more = 1)
         {
             long n;
             counts.TryGetValue(key, out n);
-            counts[key] = n + 1;
+            counts[key] = n + more;
         }
     }
 }

@@ -27,6 +27,9 @@ namespace ZalteRio
         /// it cancels, a return names it in RefNo.</summary>
         public int Original { get { return Kind == "VOID" ? ReceiptNo : Kind == "RETURN" ? RefNo : 0; } }
 
+        /// <summary>A void or a return: it takes back what a sale brought in.</summary>
+        public bool Back { get { return Kind == "VOID" || Kind == "RETURN"; } }
+
         public static TaxEntry Of(Sale s)
         {
             TaxEntry e = new TaxEntry();

@@ -52,9 +52,9 @@ namespace ZalteRio
                     TaxTotals c;
                     if (!Categories.TryGetValue(kv.Key, out c)) Categories[kv.Key] = c = new TaxTotals();
                     c.Records++;
-                    c.Add(e.Kind == "VOID" || e.Kind == "RETURN", kv.Value[0], kv.Value[1], kv.Value[2]);
+                    c.Add(e.Back, kv.Value[0], kv.Value[1], kv.Value[2]);
                 }
-            if (e.Kind == "VOID" || e.Kind == "RETURN") _back.Add(e);
+            if (e.Back) _back.Add(e);
             else _sold.Add(e.ReceiptNo);
             if (e.Eta != null)
             {

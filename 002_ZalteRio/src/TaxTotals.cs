@@ -29,7 +29,7 @@ namespace ZalteRio
             if (e.Kind == "VOID") Voids++;
             else if (e.Kind == "RETURN") Returns++;
             else Receipts++;
-            Add(e.Kind == "VOID" || e.Kind == "RETURN", e.Base, e.Vat, e.Service);
+            Add(e.Back, e.Base, e.Vat, e.Service);
         }
 
         /// <summary>Adds amounts without counting a receipt: signed amounts as a receipt holds

@@ -40,23 +40,15 @@ namespace ZalteRio
                 r.Cost = l.Cost;
                 r.Qty = -l.Qty;
                 r.Discount = -l.Discount;
-                r.PromoOff = -l.PromoOff;
                 r.Modifiers = l.Modifiers;
                 r.Unit = l.Unit;
                 r.Cook = l.Cook;
                 r.Lot = l.Lot ?? "";
-                r.Promo = l.Promo ?? "";
                 v.Lines.Add(r);
             }
             // Promotion amounts are flipped the same way, so the void nets the original to zero.
             ZalteRio.Promotions.Negate(original, v);
-            foreach (SalePayment p in original.Pay)
-            {
-                if (p == null) continue;
-                SalePayment n = p.Copy();
-                n.Amount = -p.Amount;
-                v.Pay.Add(n);
-            }
+            v.Pay.AddRange(DeskPay.Negated(original));
             return v;
         }
     }

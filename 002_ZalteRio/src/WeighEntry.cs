@@ -219,7 +219,7 @@ namespace ZalteRio
         /// <summary>A line's modifiers with notes added (", " between them, "، " in Arabic).</summary>
         public static string WithNotes(string mods, IEnumerable<string> notes, string locale)
         {
-            string sep = (locale ?? "").StartsWith("ar", StringComparison.OrdinalIgnoreCase) ? "، " : ", ";
+            string sep = ModifierChoice.SeparatorFor(locale);
             List<string> parts = new List<string>();
             if (!Fmt.IsBlank(mods)) parts.Add(mods.Trim());
             if (notes != null)

@@ -31,12 +31,7 @@ namespace ZalteRio
                     if (!WeighUnits.Convert(qty, l.Unit, "g", units, out g) || WeighUnits.Dimension(l.Unit, units) != "mass") { l.Error = "wgt_err_unit"; return l; }
                     value = (long)Math.Round(g, 0, MidpointRounding.AwayFromZero);
                 }
-                else
-                {
-                    decimal minor = l.Total;
-                    for (int i = 0; i < Money.MinorDigits; i++) minor *= 10m;
-                    value = (long)Math.Round(minor, 0, MidpointRounding.AwayFromZero);
-                }
+                else value = Money.ToMinor(l.Total);
                 string code = layout.Build(plu, value);
                 if (code == null) { l.Error = "wgt_err_label_value"; return l; }
                 l.Code = code;
