@@ -94,12 +94,12 @@ namespace ZalteRio
 
             s.Days = Clamp(Int(g("job_days"), s.Template.Days), 0, 90);
             s.WarrantyDays = Clamp(Int(g("job_warranty_days"), s.Template.WarrantyDays), 0, 730);
-            s.PieceTags = Bool(g("job_piece_tags"), s.Template.PieceTags);
+            s.PieceTags = SettingsStore.Bool(g("job_piece_tags"), s.Template.PieceTags);
             s.ExpressPct = Clamp(Int(g("job_express_pct"), 50), 0, MaxExpressPct);
             s.Unit = g("job_unit") == "in" ? "in" : "cm";
             s.Terms = g("job_terms").Replace("\r", "");
             if (s.Terms.Length > 600) s.Terms = s.Terms.Substring(0, 600);
-            s.ShopCopy = Bool(g("job_shop_copy"), false);
+            s.ShopCopy = SettingsStore.Bool(g("job_shop_copy"), false);
             return s;
         }
 
@@ -224,16 +224,6 @@ namespace ZalteRio
         {
             int n;
             return int.TryParse(v, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out n) ? n : def;
-        }
-
-        static bool Bool(string v, bool def)
-        {
-            switch ((v ?? "").Trim().ToLowerInvariant())
-            {
-                case "1": case "true": case "yes": case "on": return true;
-                case "0": case "false": case "no": case "off": return false;
-                default: return def;
-            }
         }
 
         static int Clamp(int v, int lo, int hi) { return v < lo ? lo : v > hi ? hi : v; }

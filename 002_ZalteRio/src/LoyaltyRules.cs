@@ -55,7 +55,7 @@ namespace ZalteRio
         static LoyaltyRules Read(Func<string, string> get)
         {
             LoyaltyRules r = new LoyaltyRules();
-            r.On = Bool(get("loyalty_enabled"), false);
+            r.On = SettingsStore.Bool(get("loyalty_enabled"), false);
             r.EarnPoints = Math.Max(0, Int(get("loyalty_earn_points"), r.EarnPoints));
             r.EarnPer = Math.Max(0m, Dec(get("loyalty_earn_per"), r.EarnPer));
             r.PointValue = Math.Max(0m, Dec(get("loyalty_point_value"), r.PointValue));
@@ -111,16 +111,6 @@ namespace ZalteRio
         }
 
         // The readers of a setting's text (StampRules reads its settings with them too).
-        internal static bool Bool(string v, bool def)
-        {
-            switch ((v ?? "").Trim().ToLowerInvariant())
-            {
-                case "true": case "1": case "yes": case "on": return true;
-                case "false": case "0": case "no": case "off": return false;
-                default: return def;
-            }
-        }
-
         internal static int Int(string v, int def)
         {
             decimal d;

@@ -27,7 +27,7 @@ namespace ZalteRio
             PaySetup p = new PaySetup();
             string driver = Text(s, overrides, "pay_card_driver", "manual");
             p.CardDriver = driver.Length == 0 ? "manual" : driver;
-            p.CardAskLast4 = Flag(Text(s, overrides, "pay_card_ask_last4", "0"), false);
+            p.CardAskLast4 = SettingsStore.Bool(Text(s, overrides, "pay_card_ask_last4", "0"), false);
             string mode = Text(s, overrides, "pay_qr_mode", "off").ToLowerInvariant();
             p.QrMode = mode == "static" || mode == "live" ? mode : "off";
             string provider = Text(s, overrides, "pay_qr_provider", "");
@@ -35,7 +35,7 @@ namespace ZalteRio
             int minutes;
             if (!int.TryParse(Text(s, overrides, "pay_qr_expiry_min", "5"), System.Globalization.NumberStyles.Integer, Fmt.Inv, out minutes)) minutes = 5;
             p.QrExpirySec = Math.Max(1, Math.Min(30, minutes)) * 60;
-            p.QrPrintRef = Flag(Text(s, overrides, "pay_qr_print_ref", "1"), true);
+            p.QrPrintRef = SettingsStore.Bool(Text(s, overrides, "pay_qr_print_ref", "1"), true);
             return p;
         }
 
@@ -45,14 +45,6 @@ namespace ZalteRio
             if (overrides != null && overrides.TryGetValue(key, out v) && v != null) return v.Trim();
             if (s == null) return def;
             return (s.Get(key, def) ?? def).Trim();
-        }
-
-        static bool Flag(string v, bool def)
-        {
-            string t = (v ?? "").Trim().ToLowerInvariant();
-            if (t == "1" || t == "true" || t == "yes" || t == "on") return true;
-            if (t == "0" || t == "false" || t == "no" || t == "off") return false;
-            return def;
         }
     }
 }

@@ -35,14 +35,14 @@ namespace ZalteRio
         {
             StampRules r = new StampRules();
             if (get == null) return r;
-            r.On = LoyaltyRules.Bool(get("stamp_enabled"), false);
+            r.On = SettingsStore.Bool(get("stamp_enabled"), false);
             r.Needed = Math.Max(1, Math.Min(1000, LoyaltyRules.Int(get("stamp_needed"), r.Needed)));
             r.ItemMode = (get("stamp_earn") ?? "").Trim().ToLowerInvariant() == "item";
             r.Min = Math.Max(0m, LoyaltyRules.Dec(get("stamp_min"), r.Min));
             r.Max = Math.Max(0, Math.Min(1000, LoyaltyRules.Int(get("stamp_max"), r.Max)));
             r.Reward = (get("stamp_reward") ?? "").Trim();
             r.ExpiryDays = Math.Max(0, Math.Min(3650, LoyaltyRules.Int(get("stamp_expiry_days"), r.ExpiryDays)));
-            r.Receipt = LoyaltyRules.Bool(get("stamp_receipt"), r.Receipt);
+            r.Receipt = SettingsStore.Bool(get("stamp_receipt"), r.Receipt);
             r.Categories = LoyaltyRules.SplitList(get("stamp_cats"));
             r.Products = LoyaltyRules.SplitList(get("stamp_pids"));
             return r;
