@@ -105,6 +105,29 @@ public class BackupTests
     }
 
     [Fact]
+    public void RestoreFromTheTopBarShowsTheRestoredShopOnTheTill()
+    {
+        string backup = ShopBackedUp();
+        Store.Settings.Set("users_nudge_shown", true);
+        Put("Milk", "6221000000028", 25m);
+        Func<MainForm, bool> milkTile = m => All(m).OfType<Button>().Any(b => b.Visible && (b.Tag as Product)?.Name == "Milk");
+        using (MainForm main = Till())
+        {
+            Assert.True(milkTile(main));
+            // Ctrl+B, the top bar's Backup: the backup made before the milk is restored, the window closed.
+            var m = new Message();
+            Answer(() => typeof(MainForm).GetMethod("ProcessCmdKey", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                .Invoke(main, new object[] { m, Keys.Control | Keys.B }), f =>
+            {
+                All(f).OfType<ListView>().Single().Items.Cast<ListViewItem>().Single(it => ((BackupInfo)it.Tag).Path == backup).Selected = true;
+                Answer(() => Btn(f, "bk_restore").PerformClick(), Click("yes"));
+                f.Close();
+            });
+            Assert.False(milkTile(main));   // issue 31: the tiles are those of the restored shop
+        }
+    }
+
+    [Fact]
     public void ABackupFileIsUnpackedAndRestoredAndADamagedOneRefused()
     {
         string backup = ShopBackedUp();

@@ -69,6 +69,26 @@ public class CatalogTests
         Assert.Equal("undone", Store.ImportStore().LoadBatches().Single().Status);
     }
 
+    [Fact]
+    public void StockCountsImportedThroughTheWizardEngineAreSaved()
+    {
+        TestShop.Fresh();
+        TestShop.Owner();
+        Product beans = Shelf("Beans", 5m, 12m);
+        beans.Barcode = "6221000000035";
+        Store.SaveProducts();
+        byte[] bytes = System.Text.Encoding.UTF8.GetBytes("Barcode,Counted\r\n6221000000035,9\r\n6229999999995,4\r\n");
+        var ctx = new ImpContext { Country = Host.Country, Locale = L.Locale, Today = Host.Clock.Today, Catalog = code => CatalogIndex.Find(code) };
+        ImpBook book = ImpReader.Read(bytes, "count.csv", null);
+        ImpSession s = ImpEngine.Start(book, "stock", ctx);
+        ImpResult r = ImpEngine.Check(book, s, Store.ImportExisting(), ctx);
+        ImpBatch b = ImpApply.Run(s, r, Store.ImportStore(), Session.Name, book.FileName, book.Hash, L.Locale, (d, t) => { });
+        Assert.Equal(new object[] { "done", 1, 1 }, new object[] { b.Status, b.Updated, b.Skipped });
+        // A new start reads the count from the products file (issue 32).
+        TestShop.Restart();
+        Assert.Equal(9m, Store.FindByBarcode("6221000000035").Stock);
+    }
+
     static string TempFile(string name)
     {
         return System.IO.Path.Combine(TempDir(), name);

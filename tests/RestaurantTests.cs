@@ -323,6 +323,28 @@ public class RestaurantTests
     }
 
     [Fact]
+    public void ADishOfUntrackedIngredientsIsSavedFromTheEditor()
+    {
+        TestShop.Fresh(); TestShop.Owner();
+        Store.Settings.Set("feat_recipes", true);
+        Store.Settings.Save();
+        Product salt = new Product { Id = Store.NewProductId(), Name = "Salt", Unit = "kg", Ingredient = true };   // no par: not stock-tracked
+        Store.Products.Add(salt);
+        Product soup = Dish("Soup", 10m);
+        soup.Recipe = salt.Id + ":0.01:kg";
+        Store.SaveProducts();
+        // The stock box shows "-" for such a dish; saving it is not refused as a bad number (issue 31).
+        bool saved = false;
+        Answer(() => saved = ProductEditForm.Edit(null, soup), f =>
+        {
+            Field<TextBox>(f, "price").Text = "12";
+            Btn(f, "save").PerformClick();
+        });
+        Assert.True(saved);
+        Assert.Equal(12m, soup.Price);
+    }
+
+    [Fact]
     public void AccountingExportWritesABalancedJournalOfTheDaysSales()
     {
         TestShop.Fresh(); TestShop.Owner();
@@ -366,6 +388,7 @@ public class RestaurantTests
         string t1 = floor[0].Label, t2 = floor[1].Label, t3 = floor[2].Label;
         HeldOrder a = WaiterDesk.Send(t1, 2, new List<WaiterLine> { new WaiterLine { P = soup } }, "a");
         HeldOrder b = WaiterDesk.Send(t2, 3, new List<WaiterLine> { new WaiterLine { P = fish } }, "b");
+        string moved = null;
 
         Answer((typeof(TablesForm), f =>
             {
@@ -377,10 +400,11 @@ public class RestaurantTests
                 f.Close();
             }),
             PickTable(t2), Dismiss,
-            PickTable(t3), Dismiss,
+            PickTable(t3), (typeof(Form), f => { moved = TextOf(f); f.Close(); }),
             PickTable(t2), (typeof(Form), f => Find(f, L.T("yes")).PerformClick()), Dismiss);
         bool payOff;
         Assert.Null(TablesForm.Pick(null, a.No, out payOff));
+        Assert.Contains(L.T("tb_moved_ok", a.No, t1, t3), moved);   // from the table it was on (issue 31)
 
         HeldOrder one = Store.LoadHeld().Single();
         Assert.Equal((b.No, t2, 5, "b / a", 40m), (one.No, one.Table, one.Guests, one.KitchenNote, one.Total));

@@ -281,6 +281,33 @@ public class StartTests
     }
 
     [Fact]
+    public void TheNewVersionNoticeShowsOnTheMainWindowByItselfButNotOverADialog()
+    {
+        TestShop.Fresh();
+        TestShop.Owner();
+        Store.Settings.Set("users_nudge_shown", true);
+        string folder = TempDir();
+        File.WriteAllText(Path.Combine(folder, "99.1.0.exe"), "setup");
+        using (var feed = new UpdateFeed(folder))
+        {
+            Store.Settings.Set("brand_update_url", feed.FeedUrl);
+            typeof(UpdateWatch).GetMethod("Reset", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
+            using (MainForm main = Till())
+            {
+                Until(() => UpdateWatch.Latest != null);   // the check the window starts when shown
+                // The window's 30-second timer, ticking once a dialog covers it and once it does not (issue 30).
+                Action tick = () => typeof(MainForm).GetMethod("UpdateTick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(main, null);
+                Func<bool> notice = () => Application.OpenForms.OfType<UpdateToast>().Any(t => t.Visible);
+                bool overDialog = true;
+                Answer(() => new Form().ShowDialog(main), f => { tick(); overDialog = notice(); f.Close(); });
+                Assert.False(overDialog);
+                tick();
+                Assert.True(notice());
+            }
+        }
+    }
+
+    [Fact]
     public void UpdateCheckRefusesAnUnsafeDownloadAndAnUnverifiedPendingSetup()
     {
         string sha = new string('a', 64);

@@ -155,7 +155,8 @@ public class StoreTests
         Assert.Throws<InvalidOperationException>(() => Store.VoidSale(other));
 
         ShiftSummary day = Shifts.Summarize(null, false);
-        Assert.Equal(new object[] { 2, 1, 1, 100m, 31.82m }, new object[] { day.Receipts, day.Voids, day.Returns, day.Sales, day.Refunds });
+        // The voided receipt is no longer counted, as the reports count it (issue 29).
+        Assert.Equal(new object[] { 1, 1, 1, 100m, 31.82m }, new object[] { day.Receipts, day.Voids, day.Returns, day.Sales, day.Refunds });
         Assert.Equal(68.18m, day.CashSales - day.Refunds);
     }
 

@@ -71,6 +71,8 @@ namespace ZalteRio
                     b.Stock.TryGetValue(m.Key.Id, out had);
                     b.Stock[m.Key.Id] = had + m.Value;
                 }
+                // The moves change the products' stock figures: those are saved too.
+                if (moves.Count > 0) store.SaveProducts();
                 foreach (KeyValuePair<Customer, decimal> c in credit)
                 {
                     store.AppendCredit(c.Key, c.Value, note, opening);

@@ -1107,6 +1107,7 @@ namespace ZalteRio
                     {
                         form.ShowDialog(this);
                     }
+                    BuildUi();
                 })));
             }
 

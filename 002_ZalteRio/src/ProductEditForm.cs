@@ -1973,7 +1973,7 @@ namespace ZalteRio
             }
             // Quantities go through the money parser too. This step only rejects text that does
             // not read as a number.
-            foreach (TextBox b in new TextBox[] { _price, _cost, _stock, _par, _salePrice, _price2, _unitsPerPack })
+            foreach (TextBox b in new TextBox[] { _price, _cost, DishNow ? null : _stock, _par, _salePrice, _price2, _unitsPerPack })
                 if (b != null && !Fmt.IsBlank(b.Text) && Fmt.ParseMoney(b.Text, decimal.MinValue) == decimal.MinValue)
                 { BigMsg.Info(this, L.T("bad_number", b.Text.Trim())); b.Focus(); b.SelectAll(); return; }
             // the product as it stood before this save - see KeepUntouched below

@@ -124,7 +124,7 @@ namespace ZalteRio
                     // A void carries the original's figures with their signs flipped, so adding
                     // it takes the voided receipt back out.
                     if (x.Kind == "SALE") s.Receipts++;
-                    else if (x.Kind == "VOID") s.Voids++;
+                    else if (x.Kind == "VOID") { s.Voids++; s.Receipts--; }
                     s.Items += x.ItemCount;
                     s.Sales += x.Total;
                     s.CashSales += x.CashPart;

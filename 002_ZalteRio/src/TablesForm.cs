@@ -238,8 +238,9 @@ namespace ZalteRio
             if (why == TableBoard.MoveCheck.Taken) { BigMsg.Info(this, L.T("tb_target_busy")); return; }
             try
             {
+                string from = h.Table;
                 TableOps.Move(h, pick);
-                BigMsg.Info(this, L.T("tb_moved_ok", h.No, h.Table == pick ? pick : h.Table, pick));
+                BigMsg.Info(this, L.T("tb_moved_ok", h.No, from, pick));
             }
             catch (Exception ex)
             {
