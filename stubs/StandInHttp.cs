@@ -2,6 +2,7 @@
 // on a background thread one request at a time, the request's body, and the answer written whole;
 // and, for the plain TCP stand-ins, a listener that talks with each connection on its own thread.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -10,14 +11,21 @@ using System.Threading;
 
 static class StandInHttp
 {
-    /// <summary>A port no one listens on now, on 127.0.0.1.</summary>
+    /// <summary>Ports handed out before: a client may still hold connections to an earlier
+    /// stand-in there (its pooled keep-alive connections), so none is handed out twice.</summary>
+    static readonly HashSet<int> Given = new HashSet<int>();
+
+    /// <summary>A port no one listens on now, on 127.0.0.1, and none handed out before.</summary>
     public static int FreePort()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
+        while (true)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            lock (Given) if (Given.Add(port)) return port;
+        }
     }
 
     /// <summary>Listens at root ("http://127.0.0.1:port/") and serves each request on a background

@@ -346,7 +346,7 @@ public class CatalogTests
             server.Publish("2025.01.15", Sample("Lipton tea 100g"), new List<byte[]> { Jpeg(System.Drawing.Color.Red) }, Host.Country.Code);
             Store.Settings.Set("brand_portal_url", server.Url);
             CatalogAccess.TurnOn();
-            using (var till = new MainForm())
+            using (var till = Track(new MainForm()))
             {
                 // The till opens maximised; with no window manager here it is given the screen.
                 till.Show();

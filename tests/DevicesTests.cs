@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using SolsaTec.Devices;
@@ -24,16 +23,8 @@ public class DevicesTests
 
     static int RunHelper(string args, out string stderr)
     {
-        string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SolsaTecDevicesHelper.exe");
-        var start = new ProcessStartInfo(Type.GetType("Mono.Runtime") != null ? "mono" : exe,
-            (Type.GetType("Mono.Runtime") != null ? "\"" + exe + "\" " : "") + args)
-        { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true };
-        using (var p = Process.Start(start))
-        {
-            stderr = p.StandardError.ReadToEnd();
-            p.WaitForExit();
-            return p.ExitCode;
-        }
+        string output;
+        return TestUi.Exec(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SolsaTecDevicesHelper.exe"), args, 60, out output, out stderr);
     }
 
     [Fact]

@@ -141,7 +141,7 @@ public class InstalmentTests
         InsDesk.TakeDeposit(c, 5000, "CASH", "order 7", "");
         Assert.True(InsDesk.Dvt.NeedsConfirm);             // deposits were taken before the question
 
-        using (var main = new MainForm())
+        using (var main = Track(new MainForm()))
             Assert.Contains(L.T("ins_btn"), All(main).OfType<Button>().Select(x => x.Text).Concat(main.TopMoreTexts()));
 
         int due = -1, plans = -1, deps = -1; string report = "";

@@ -168,7 +168,7 @@ public class JobTests
         Job j = JobDesk.Take(Draft(c, 3, false), c, 1500, "CASH");
         JobDesk.Move(j.Id, "ready", "C2");
 
-        var main = new MainForm();
+        var main = Track(new MainForm());
         // The till offers the desk in its top bar and taking in and collecting beside the cart.
         List<string> buttons = All(main).OfType<Button>().Select(x => x.Text).Concat(main.TopMoreTexts()).ToList();
         Assert.Contains(L.T("job_nav"), buttons);

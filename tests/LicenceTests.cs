@@ -53,7 +53,7 @@ public class LicenceTests : IDisposable
             foreach (Form f in new System.Collections.ArrayList(Application.OpenForms))
                 if (f is ActivationForm) { seen = f; f.Close(); }
         };
-        using (var main = new MainForm())
+        using (var main = TestUi.Track(new MainForm()))
         {
             t.Start();
             var check = typeof(MainForm).GetMethod("CheckLicense", BindingFlags.Instance | BindingFlags.NonPublic);

@@ -141,16 +141,22 @@ public class PaymentTests
         var never = new ManualResetEvent(false);
         DeskPay.SimDelayMs = 1;
         DeskPay.Wait = ms => never.WaitOne();
-        ICardTerminal t = DeskPay.Terminal();
         var charge = PayMoney.Request(DeskPay.Engine.NextKey(key, PaymentKind.Sale), s.Due, key);
-        new Thread(() => DeskPay.Engine.Card(t, charge, key, cart)) { IsBackground = true }.Start();
-        for (int i = 0; i < 100 && DeskPay.Engine.Journal.Find(charge.Key) == null; i++) Thread.Sleep(50);
-        Assert.Equal(AttemptState.Running, DeskPay.Engine.Journal.Find(charge.Key).State);
-
-        // The next start: the store and the payment engine read their files again.
-        DeskPay.Restart();
-        DeskPay.SimDelayMs = 0;
-        DeskPay.Wait = ms => { };
+        try
+        {
+            ICardTerminal t = DeskPay.Terminal();
+            new Thread(() => DeskPay.Engine.Card(t, charge, key, cart)) { IsBackground = true }.Start();
+            Until(() => DeskPay.Engine.Journal.Find(charge.Key) != null);
+            Assert.Equal(AttemptState.Running, DeskPay.Engine.Journal.Find(charge.Key).State);
+        }
+        finally
+        {
+            // The next start: the store and the payment engine read their files again, and the
+            // terminal's pause no longer waits for ever (for this test's later steps and the tests after).
+            DeskPay.Restart();
+            DeskPay.SimDelayMs = 0;
+            DeskPay.Wait = ms => { };
+        }
         TestShop.Restart();
         string note = DeskPay.RecoverAtStart(null);
 

@@ -42,7 +42,7 @@ public class RestaurantTests
 
     static MainForm Till()
     {
-        MainForm till = new MainForm();
+        MainForm till = Track(new MainForm());
         till.Show(); till.Size = new System.Drawing.Size(1366, 768);
         Application.DoEvents();
         return till;

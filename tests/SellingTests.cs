@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -16,18 +15,12 @@ public class SellingTests
     [Fact]
     public void SelfTestRunsItsChecksAndExitsWithTheirResult()
     {
-        string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ZalteRio.exe");
-        bool mono = Type.GetType("Mono.Runtime") != null;
-        var psi = new ProcessStartInfo(mono ? "mono" : exe, (mono ? "\"" + exe + "\" " : "") + "--selftest")
-        { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, CreateNoWindow = true };
-        using (Process p = Process.Start(psi))
-        {
-            string output = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
-            Assert.True(p.WaitForExit(60000));
-            Assert.True(p.ExitCode == 0, "exit " + p.ExitCode + ": " + output);
-            Assert.Contains(" 0 failed", output);
-            Assert.Contains("ok    sale money", output);
-        }
+        string output, errors;
+        int exit = Exec(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ZalteRio.exe"), "--selftest", 60, out output, out errors);
+        output += errors;
+        Assert.True(exit == 0, "exit " + exit + ": " + output);
+        Assert.Contains(" 0 failed", output);
+        Assert.Contains("ok    sale money", output);
     }
 
     [Fact]
@@ -41,7 +34,7 @@ public class SellingTests
         Product tea = Shelf("Mint tea", 12.5m, 10m);
         Shelf("Coffee", 30m, 10m);
 
-        using (var main = new MainForm())
+        using (var main = Track(new MainForm()))
         {
             main.Show();
             Application.DoEvents();
@@ -185,6 +178,7 @@ public class SellingTests
         Directory.Delete(Store.DataDir, true);   // a new installation: no data folder yet
         var exit = On(f => f is MainForm, f =>
         {
+            Track((MainForm)f);
             Assert.Equal("Owner", Session.Name);
             Btn(f, "exit").PerformClick();
         });

@@ -47,7 +47,7 @@ public class SendTests
             Store.Settings.Save();
             try
             {
-                using (var main = new MainForm())
+                using (var main = Track(new MainForm()))
                 {
                     main.Show();
                     Application.DoEvents();

@@ -34,7 +34,7 @@ public class SerialTests
 
     static MainForm Till()
     {
-        var main = new MainForm();
+        var main = TestUi.Track(new MainForm());
         main.Show();
         Application.DoEvents();
         return main;

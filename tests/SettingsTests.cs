@@ -134,7 +134,7 @@ public class SettingsTests : IDisposable
     {
         Func<bool> tablesShown = () =>
         {
-            using (var main = new MainForm())
+            using (var main = Track(new MainForm()))
                 return All<Button>(main).Any(b => b.Text.StartsWith(L.T("tables"), StringComparison.Ordinal));
         };
         Assert.False(tablesShown());

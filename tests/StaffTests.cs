@@ -64,9 +64,9 @@ public class StaffTests
         // The clock and staff buttons carry no caption of their own (L.T("") in MainForm.AddStaffButtons).
         Func<MainForm, int> blank = main => All(main).OfType<Button>().Select(b => b.Text).Concat(main.TopMoreTexts()).Count(t => t == "");
         int withStaff;
-        using (var main = new MainForm()) withStaff = blank(main);
+        using (var main = Track(new MainForm())) withStaff = blank(main);
         Store.Settings.Set("feat_staff", false);
-        using (var main = new MainForm()) Assert.True(withStaff >= blank(main) + 2);
+        using (var main = Track(new MainForm())) Assert.True(withStaff >= blank(main) + 2);
     }
 
     [Fact]

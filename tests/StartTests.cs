@@ -204,7 +204,7 @@ public class StartTests
     {
         TestShop.Fresh();
         TestShop.Owner();
-        using (var main = new MainForm())
+        using (var main = Track(new MainForm()))
         using (Form sheet = main.HelpForm())
         {
             var texts = All<Label>(sheet).Select(l => l.Text).ToList();
@@ -215,7 +215,7 @@ public class StartTests
         TestShop.Fresh();
         User cashier = Store.CreateUser("Sara", "cashier", "pw1234");
         Session.Current = cashier;
-        using (var main = new MainForm())
+        using (var main = Track(new MainForm()))
         using (Form sheet = main.HelpForm())
             Assert.DoesNotContain("F10", All<Label>(sheet).Select(l => l.Text));
     }

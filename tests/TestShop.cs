@@ -1,10 +1,66 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
 using ZalteRio;
 using Xunit;
+using Xunit.Sdk;
 
 // The program keeps its data in static state (Store), so tests run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: TestTimeLimit]
+
+/// <summary>A test that runs past its limit is stopped: its thread is interrupted, so a wait it is
+/// stuck in throws, and the windows left open are closed, so a modal one no step answers ends; the
+/// test then fails, naming itself and the windows, and the run goes on to the next test.</summary>
+[AttributeUsage(AttributeTargets.Assembly)]
+public sealed class TestTimeLimit : BeforeAfterTestAttribute
+{
+    const int Seconds = 300;
+    readonly object _gate = new object();
+    bool _ended;
+    string _late;
+    System.Threading.Timer _limit, _abort;
+
+    public override void Before(MethodInfo test)
+    {
+        Thread runner = Thread.CurrentThread;
+        _ended = false;
+        _late = null;
+        _limit = new System.Threading.Timer(delegate
+        {
+            lock (_gate)
+            {
+                if (_ended) return;
+                _late = test.DeclaringType.Name + "." + test.Name + " ran past " + Seconds + " s";
+                Form top = null;
+                try { foreach (Form f in Application.OpenForms) { top = f; _late += "; open: " + TestUi.Texts(f); } }
+                catch (InvalidOperationException) { }
+                Console.Error.WriteLine(_late);
+                runner.Interrupt();
+                if (top != null) top.BeginInvoke((MethodInvoker)delegate
+                {
+                    foreach (Form f in Application.OpenForms.Cast<Form>().Reverse().ToList()) f.Close();
+                });
+            }
+        }, null, Seconds * 1000, Timeout.Infinite);
+        // A wait no interruption ends (a blocking socket read) ends by aborting the thread, which After takes back.
+        _abort = new System.Threading.Timer(delegate { lock (_gate) { if (!_ended) runner.Abort(); } }, null, Seconds * 1000 + 10000, Timeout.Infinite);
+    }
+
+    public override void After(MethodInfo test)
+    {
+        lock (_gate) _ended = true;
+        _limit.Dispose();
+        _abort.Dispose();
+        // An interruption that came as the test ended is not left for the next one.
+        try { Thread.Sleep(0); } catch (ThreadInterruptedException) { }
+        if ((Thread.CurrentThread.ThreadState & ThreadState.AbortRequested) != 0) Thread.ResetAbort();
+        if (_late != null) throw new TimeoutException(_late);
+    }
+}
 
 /// <summary>Starts the program's store on a fresh data folder, as Program.Main does.</summary>
 public static class TestShop
@@ -12,6 +68,7 @@ public static class TestShop
     public static void Fresh()
     {
         Environment.SetEnvironmentVariable(HarnessGuard.Variable, "1");
+        TestUi.EndMains();
         // A new start of the program: switches a test may have set are off again.
         Receipt.RasterDryRun = false;
         // Tests move the program's clock (Host.Clock) to other dates: the machine's own trial record in

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using ZalteRio;
 using Xunit;
@@ -394,10 +395,27 @@ public static class TestUi
         return f;
     }
 
+    /// <summary>The main windows the tests made. The program makes one a process, and its timers end
+    /// with the process; here a new start (TestShop.Fresh) ends those of the tests before.</summary>
+    static readonly List<MainForm> Mains = new List<MainForm>();
+
+    public static MainForm Track(MainForm main) { Mains.Add(main); return main; }
+
+    public static void EndMains()
+    {
+        foreach (MainForm m in Mains)
+        {
+            foreach (var f in typeof(MainForm).GetFields(BindingFlags.Instance | BindingFlags.NonPublic).Where(f => f.FieldType == typeof(Timer)))
+                ((Timer)f.GetValue(m))?.Stop();
+            m.Dispose();
+        }
+        Mains.Clear();
+    }
+
     /// <summary>The till, given the whole screen as its maximised window would have.</summary>
     public static MainForm Till()
     {
-        var till = new MainForm();
+        var till = Track(new MainForm());
         till.Show();
         till.Bounds = Screen.PrimaryScreen.WorkingArea;
         Application.DoEvents();
@@ -458,6 +476,32 @@ public static class TestUi
         public DateTime Now { get { return At.LocalDateTime; } }
         public DateTime Today { get { return At.LocalDateTime.Date; } }
         public DateTimeOffset NowOffset { get { return At; } }
+    }
+
+    /// <summary>Runs a program (under Mono when this is Mono and the file is a .exe) to its end, its
+    /// output and errors read as they come; one that has not ended within the seconds given is
+    /// killed, and the test fails naming it.</summary>
+    public static int Exec(string file, string args, int seconds, out string output, out string errors)
+    {
+        if (Type.GetType("Mono.Runtime") != null && file.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
+        {
+            args = "\"" + file + "\" " + args;
+            file = "mono";
+        }
+        var psi = new System.Diagnostics.ProcessStartInfo(file, args)
+        { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, CreateNoWindow = true };
+        using (var p = System.Diagnostics.Process.Start(psi))
+        {
+            var read = new[] { p.StandardOutput.ReadToEndAsync(), p.StandardError.ReadToEndAsync() };
+            if (!p.WaitForExit(seconds * 1000) || !System.Threading.Tasks.Task.WaitAll(read, 10000))
+            {
+                try { p.Kill(); } catch (InvalidOperationException) { }
+                throw new TimeoutException(file + " " + args + " did not end within " + seconds + " s");
+            }
+            output = read[0].Result;
+            errors = read[1].Result;
+            return p.ExitCode;
+        }
     }
 
     /// <summary>A new empty folder under the temp folder.</summary>

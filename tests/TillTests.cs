@@ -35,7 +35,7 @@ public class TillTests
 
     static MainForm Till()
     {
-        var main = new MainForm();
+        var main = Track(new MainForm());
         main.Show();
         Application.DoEvents();
         return main;

@@ -4,7 +4,6 @@
 // <name>" - with the openssl tool, as a password-protected .pfx the till is then pointed at
 // (web_cert_file / web_cert_pass).
 using System;
-using System.Diagnostics;
 using System.IO;
 
 public static class TillCertificate
@@ -25,9 +24,7 @@ public static class TillCertificate
 
     static void Run(string args)
     {
-        var p = Process.Start(new ProcessStartInfo("openssl", args) { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true });
-        string err = p.StandardError.ReadToEnd();
-        p.WaitForExit();
-        if (p.ExitCode != 0) throw new InvalidOperationException("openssl " + args.Split(' ')[0] + ": " + err);
+        string output, err;
+        if (TestUi.Exec("openssl", args, 60, out output, out err) != 0) throw new InvalidOperationException("openssl " + args.Split(' ')[0] + ": " + err);
     }
 }
