@@ -138,15 +138,18 @@ public class PaymentTests
         string key = DeskPay.NewSaleKey();
         string cart = DeskPay.CartOf(s, 0, false);
         // The terminal takes the card and the till stops before its answer comes back.
+        // (Waited for: the card at the terminal, the charge on its books; not just the journal's line,
+        // or the next start finds a charge the terminal does not know and asks the cashier.)
         var never = new ManualResetEvent(false);
+        var atTerminal = new ManualResetEvent(false);
         DeskPay.SimDelayMs = 1;
-        DeskPay.Wait = ms => never.WaitOne();
+        DeskPay.Wait = ms => { atTerminal.Set(); never.WaitOne(); };
         var charge = PayMoney.Request(DeskPay.Engine.NextKey(key, PaymentKind.Sale), s.Due, key);
         try
         {
             ICardTerminal t = DeskPay.Terminal();
             new Thread(() => DeskPay.Engine.Card(t, charge, key, cart)) { IsBackground = true }.Start();
-            Until(() => DeskPay.Engine.Journal.Find(charge.Key) != null);
+            Until(() => atTerminal.WaitOne(0));
             Assert.Equal(AttemptState.Running, DeskPay.Engine.Journal.Find(charge.Key).State);
         }
         finally
