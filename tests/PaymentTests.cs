@@ -139,7 +139,7 @@ public class PaymentTests
         string cart = DeskPay.CartOf(s, 0, false);
         // The terminal takes the card and the till stops before its answer comes back.
         // (Waited for: the card at the terminal, the charge on its books; not just the journal's line,
-        // or the next start finds a charge the terminal does not know and asks the cashier.)
+        // or the next start may come before the terminal has recorded the charge.)
         var never = new ManualResetEvent(false);
         var atTerminal = new ManualResetEvent(false);
         DeskPay.SimDelayMs = 1;
