@@ -49,14 +49,15 @@ public class PaymentTests
     }
 
     // Presses a button of the open payment window once it shows (the cashier's click).
-    static System.Windows.Forms.Timer Press<T>(Func<string> text, Action<T> first = null) where T : Form
+    // Presses the button once the window of type T shows it and is ready (its answer may come later on a slow machine).
+    static System.Windows.Forms.Timer Press<T>(Func<string> text, Action<T> first = null, Func<T, bool> ready = null) where T : Form
     {
         var t = new System.Windows.Forms.Timer { Interval = 100 };
         t.Tick += delegate
         {
             foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
             {
-                if (!(f is T)) continue;
+                if (!(f is T) || (ready != null && !ready((T)f))) continue;
                 Button b = All(f).OfType<Button>().FirstOrDefault(x => x.Visible && x.Enabled && x.Text == text());
                 if (b == null) continue;
                 t.Stop();
@@ -183,7 +184,8 @@ public class PaymentTests
         Sale s = Cart(1, 15m);
         Assert.True(DeskPay.QrLive);
         // The customer pays on the simulator (its window's Pay button).
-        using (Press<QrPayForm>(() => L.T("pdk_sim_pay")))
+        // Pressed once the provider has started the QR (before that the simulator's buttons do nothing).
+        using (Press<QrPayForm>(() => L.T("pdk_sim_pay"), ready: f => f.Result.Attempt != null))
         {
             PayTake take = DeskPay.TakeQr(null, s.Due, DeskPay.NewSaleKey(), DeskPay.CartOf(s, 0, false));
             Assert.True(take.Ok);
@@ -203,7 +205,7 @@ public class PaymentTests
 
         // A QR the customer never pays is cancelled at the provider: nothing is taken.
         Sale unpaid = Cart(1, 15m);
-        using (Press<QrPayForm>(() => L.T("pay_qr_cancel")))
+        using (Press<QrPayForm>(() => L.T("pay_qr_cancel"), ready: f => f.Result.Attempt != null))
         {
             PayTake none = DeskPay.TakeQr(null, unpaid.Due, DeskPay.NewSaleKey(), DeskPay.CartOf(unpaid, 0, false));
             Assert.False(none.Ok);
