@@ -18,8 +18,9 @@ public class LicenceTests : IDisposable
     public LicenceTests()
     {
         // A fresh start keeps the trial out of this machine's registry (TestShop sets License.NoRegistry).
-        TestShop.Fresh();
-        Host.Clock = _clock;
+        // The trial starts by this test's clock: under License's state lock, so that a licence read of an
+        // earlier test's thread (a main window's background work) cannot start it by the machine's clock.
+        lock (StateGate) TestShop.Fresh(_clock);
         License.ForgetTier();
     }
 
@@ -30,9 +31,10 @@ public class LicenceTests : IDisposable
         // The moved trial goes with its data folder, under License's own state lock, so a licence
         // read still under way on another thread (a timer of the main window) finishes first and
         // nothing later finds the moved dates.
-        lock (typeof(License).GetField("StateGate", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null))
-            TestShop.Fresh();
+        lock (StateGate) TestShop.Fresh();
     }
+
+    static readonly object StateGate = typeof(License).GetField("StateGate", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
 
     sealed class ShiftedClock : IClock
     {

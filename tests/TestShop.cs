@@ -65,7 +65,9 @@ public sealed class TestTimeLimit : BeforeAfterTestAttribute
 /// <summary>Starts the program's store on a fresh data folder, as Program.Main does.</summary>
 public static class TestShop
 {
-    public static void Fresh()
+    /// <param name="clock">The program's clock for the new start (the machine's when null), set before the
+    /// data folder is emptied so that nothing starts the new trial by another clock.</param>
+    public static void Fresh(IClock clock = null)
     {
         Environment.SetEnvironmentVariable(HarnessGuard.Variable, "1");
         TestUi.EndMains();
@@ -75,7 +77,7 @@ public static class TestShop
         // the registry must not take those dates, so the store's licence keeps its trial in the data
         // folder only (License.NoRegistry, the licence's own switch for this). The trial stays in force.
         typeof(License).GetField("NoRegistry", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, true);
-        Host.Clock = new SystemClock();
+        Host.Clock = clock ?? new SystemClock();
         string data = Path.Combine(Store.AppDir, "data");
         // A thread of the test before (a log line, a timer) may still be writing there: try again.
         for (int i = 0; Directory.Exists(data); i++)
