@@ -26,6 +26,9 @@ public sealed class TestTimeLimit : BeforeAfterTestAttribute
 
     public override void Before(MethodInfo test)
     {
+        // The earlier tests' drawing objects are finalized here, while nothing draws (see Tests.csproj).
+        GC.Collect();
+        GC.WaitForPendingFinalizers();
         Thread runner = Thread.CurrentThread;
         _ended = false;
         _late = null;
