@@ -48,8 +48,7 @@ public class PaymentTests
         DeskPay.Committed(take, s);
     }
 
-    // Presses a button of the open payment window once it shows (the cashier's click).
-    // Presses the button once the window of type T shows it and is ready (its answer may come later on a slow machine).
+    // Presses a button of the open payment window once it shows and the window is ready (the cashier's click).
     static System.Windows.Forms.Timer Press<T>(Func<string> text, Action<T> first = null, Func<T, bool> ready = null) where T : Form
     {
         var t = new System.Windows.Forms.Timer { Interval = 100 };
