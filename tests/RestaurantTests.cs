@@ -345,6 +345,49 @@ public class RestaurantTests
     }
 
     [Fact]
+    public void ADishGivenItsRecipeInTheProductsWindowIsSavedWithItsEditsAfterTheTillLooksForChanges()
+    {
+        TestShop.Fresh(); TestShop.Owner();
+        Store.Settings.Set("feat_recipes", true);
+        Store.Settings.Save();
+        Store.Products.Add(new Product { Id = Store.NewProductId(), Name = "Onion", Ingredient = true, Stock = 10, Par = 5 });
+        Product fish = Dish("Fish", 30m);
+        Product rice = Dish("Rice bowl", 20m);
+        using (MainForm till = Till())
+        {
+            Timer external = (Timer)typeof(MainForm).GetField("_externalTimer", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(till);
+            Answer(() => Find(till, L.T("products")).PerformClick(), settings =>
+            {
+                Select(settings, o => o == Store.FindById(fish.Id));
+                // A duplicate-name question would be a window no step answers, and fail the test.
+                Answer(() => Btn(settings, "edit").PerformClick(), edit =>
+                {
+                    Field<TextBox>(edit, "price").Text = "33";
+                    Answer(() => Btn(edit, "manage").PerformClick(), recipe =>
+                    {
+                        Answer(() => Find(recipe, L.T("recipe_add")).PerformClick(), line =>
+                        {
+                            All<TextBox>(line)[0].Text = "Onion";
+                            All<TextBox>(line)[1].Text = "1";
+                            Find(line, L.T("ok")).PerformClick();
+                        });
+                        Find(recipe, L.T("save")).PerformClick();
+                    });
+                    // The main window's look for changes comes while the editor is open.
+                    typeof(Timer).GetMethod("OnTick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(external, new object[] { EventArgs.Empty });
+                    Btn(edit, "save").PerformClick();
+                });
+                Select(settings, o => o == Store.FindById(rice.Id));
+                Answer(() => Btn(settings, "edit").PerformClick(), edit => { Assert.Equal(L.T("edit"), edit.Text); edit.Close(); });
+                settings.Close();
+            });
+        }
+        TestShop.Restart();
+        Assert.Equal(33m, Store.FindById(fish.Id).Price);
+        Assert.True(Recipes.HasRecipe(Store.FindById(fish.Id)));
+    }
+
+    [Fact]
     public void AccountingExportWritesABalancedJournalOfTheDaysSales()
     {
         TestShop.Fresh(); TestShop.Owner();

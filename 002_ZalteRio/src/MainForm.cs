@@ -200,7 +200,8 @@ namespace ZalteRio
             _externalTimer = new System.Windows.Forms.Timer { Interval = 1000 };
             _externalTimer.Tick += (sender, args) =>
             {
-                if (!Store.ExternalChange)
+                // An open window may hold the products being replaced; the reload waits until it closes.
+                if (!Store.ExternalChange || UpdateWatch.DialogOpen(this))
                 {
                     return;
                 }
