@@ -355,7 +355,6 @@ public class RestaurantTests
         Product rice = Dish("Rice bowl", 20m);
         using (MainForm till = Till())
         {
-            Timer external = (Timer)typeof(MainForm).GetField("_externalTimer", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(till);
             Answer(() => Find(till, L.T("products")).PerformClick(), settings =>
             {
                 Select(settings, o => o == Store.FindById(fish.Id));
@@ -374,7 +373,7 @@ public class RestaurantTests
                         Find(recipe, L.T("save")).PerformClick();
                     });
                     // The main window's look for changes comes while the editor is open.
-                    typeof(Timer).GetMethod("OnTick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(external, new object[] { EventArgs.Empty });
+                    Set<Timer>(till, "_externalTimer", t => typeof(Timer).GetMethod("OnTick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(t, new object[] { EventArgs.Empty }));
                     Btn(edit, "save").PerformClick();
                 });
                 Select(settings, o => o == Store.FindById(rice.Id));
