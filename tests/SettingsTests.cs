@@ -256,4 +256,25 @@ public class SettingsTests : IDisposable
         }
         Assert.Empty(_faults);
     }
+
+    [Fact]
+    public void SavesOfTheSettingsFromTwoThreadsAtOnceBothCompleteAndLeaveTheFileWhole()
+    {
+        Store.Settings.Set("shop_name", "Two savers");
+        Store.Settings.Set("footer", "line one\nline two");
+        var before = Store.Settings.Snapshot();
+        Exception fault = null;
+        ThreadStart saves = () =>
+        {
+            try { for (int i = 0; i < 200; i++) Store.Settings.Save(); }
+            catch (Exception e) { fault = e; }
+        };
+        var other = new Thread(saves);
+        other.Start();
+        saves();
+        Assert.True(other.Join(TimeSpan.FromSeconds(120)));
+        Assert.Null(fault);
+        TestShop.Restart();
+        foreach (var kv in before) Assert.Equal(kv.Value, Store.Settings.Get(kv.Key, null));
+    }
 }

@@ -19,8 +19,16 @@ namespace ZalteRio
     {
         public const string TempSuffix = ".tmp";
         const string PartSuffix = ".part";
+        // Every write goes through the same .tmp.part and .tmp names: two threads saving one file
+        // at once take turns.
+        static readonly object Writing = new object();
 
         public static void Write(string path, byte[] content)
+        {
+            lock (Writing) WriteNow(path, content);
+        }
+
+        static void WriteNow(string path, byte[] content)
         {
             string dir = Path.GetDirectoryName(Path.GetFullPath(path));
             if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
