@@ -202,6 +202,7 @@ namespace ZalteRio
             _source = new ComboBox { DropDownStyle = ComboBoxStyle.DropDown, Font = Ui.F(12f),
                 Dock = DockStyle.Fill, RightToLeft = RightToLeft.No, Margin = new Padding(0, 4, 6, 4) };
             _source.SelectedIndexChanged += delegate { ListBackups(); };
+            _source.TextUpdate += delegate { ListBackups(); };
             t.Controls.Add(_source, 0, 2);
             Button browse = Ui.Btn(L.T("bk_browse"), 11f, Ui.LightGray, Ui.Text, delegate { Browse(); });
             browse.Dock = DockStyle.Fill; browse.Margin = new Padding(0, 4, 0, 4);
