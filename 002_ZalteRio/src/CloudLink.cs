@@ -910,7 +910,7 @@ namespace ZalteRio
                 // bundle can bring the till up to date.
                 if (ex.Code == "too_old")
                 {
-                    try { Post(delegate { LoadBundle(); }); }
+                    try { RefreshBundle(); }
                     catch (Exception e2) { Store.Log(e2); }
                 }
                 else Store.Log("cloud catch-up: " + ex.Message);
@@ -1387,7 +1387,7 @@ namespace ZalteRio
             {
                 // The request that was already built is queued as it stood, so a replay sends the
                 // same body.
-                if (ex.Network || ex.ServerSide) return CloudOffline.QueueSale(s, Api.LastRequest);
+                if (ex.Network || ex.ServerSide) return CloudOffline.QueueSale(s, Api.LastRequest, saleKey);
                 throw;
             }
             if (r.Receipt != null)
@@ -1772,6 +1772,7 @@ namespace ZalteRio
                         lock (_lock)
                             if (_pictures.Remove(p.Id)) _pictures[back.Id] = true;
                         p.Id = back.Id;
+                        seen[p.Id] = true;
                     }
                     if (back != null)
                     {
