@@ -333,6 +333,9 @@ public class CloudTests : IDisposable
         Store.SaveProducts();
         Assert.Null(_cloud.ProductRow(cake.Id));
         Store.Settings.Set("receipt_footer", "Thank you");
+        // A bundle read before the save keeps the edit that waits to go up.
+        CloudLink.RefreshBundle();
+        Assert.Equal("Thank you", Store.Settings.Get("receipt_footer", ""));
         Store.Settings.Save();
         Assert.Equal("Thank you", _cloud.Setting("receipt_footer"));
     }

@@ -83,6 +83,9 @@ namespace ZalteRio
                     _cloud = new Dictionary<string, string>(kv);
                     if (keep != null && !_cloud.ContainsKey("cat_noprint"))
                         _cloud["cat_noprint"] = keep;
+                    // Edits still queued for Save stay on top of the new copy.
+                    foreach (KeyValuePair<string, object> p in _pending)
+                        _cloud[p.Key] = (string)p.Value;
                 }
                 if (noPrint != null)
                     _cloud["cat_noprint"] = string.Join(";", noPrint.ToArray());
