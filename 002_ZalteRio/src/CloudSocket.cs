@@ -18,6 +18,7 @@ namespace ZalteRio
         readonly Action<string> _onMessage;    // one text frame = one event JSON
         readonly Action<string> _onLog;
         Thread _thread;
+        Thread _prev;                          // a stopped loop that may still be winding down
         volatile bool _stop;
         ClientWebSocket _ws;
         volatile bool _kicked;
@@ -36,6 +37,9 @@ namespace ZalteRio
         public void Start()
         {
             if (_thread != null) return;
+            Thread prev = _prev; _prev = null;
+            if (prev != null && prev != Thread.CurrentThread) prev.Join();
+            _wake.Reset();
             _stop = false;
             _thread = new Thread(Run); _thread.IsBackground = true;
             _thread.Name = "solsatec-cloud-socket"; _thread.Start();
@@ -47,6 +51,8 @@ namespace ZalteRio
         {
             _stop = true;
             var w = _ws; if (w != null) { try { w.Abort(); } catch (Exception) { } }
+            _wake.Set();
+            if (_thread != null) _prev = _thread;
             _thread = null;
         }
 
