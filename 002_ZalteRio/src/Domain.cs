@@ -277,6 +277,7 @@ namespace ZalteRio
                 }
                 // The cached shift is cleared only after the server accepts the close; a queued
                 // close keeps it.
+                _closedShift = cs;
                 CloudLink.Shift = null;
                 return;
             }
@@ -288,6 +289,9 @@ namespace ZalteRio
         /// <summary>Set when the last cloud close was only queued (no network at close time) -
         /// the Z-report then marks itself provisional.</summary>
         public static bool LastCloseOffline;
+
+        /// <summary>The cloud shift as cached just before its online close, for the closing Z.</summary>
+        private static CloudShift _closedShift;
 
         /// <summary>
         /// Make sure somebody can be sold to: if no shift is open, ask for the
@@ -410,14 +414,15 @@ namespace ZalteRio
 
             // Instalments this shift. In cloud mode the figures are the
             // shift's own server totals; local mode reads the local files.
+            CloudShift cloudShift = CloudLink.Shift ?? (closing ? _closedShift : null);
             if (!Store.CloudMode)
             {
                 // Amounts are held in minor units and turned back into money for printing.
                 foreach (var kv in InsDesk.ShiftTotals(s.Shift.Start, s.End).Rows())
                     Row(d, L.T(kv.Key), Fmt.Money(Money.FromMinor(kv.Value)), false);
             }
-            else if (CloudLink.Shift != null)
-                foreach (var kv in CloudLink.Shift.Ins.Rows())
+            else if (cloudShift != null)
+                foreach (var kv in cloudShift.Ins.Rows())
                     Row(d, L.T(kv.Key), Fmt.Money(Money.FromMinor(kv.Value)), false);
 
             // The drawer maths.
