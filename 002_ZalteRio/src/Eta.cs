@@ -238,6 +238,7 @@ namespace ZalteRio {
     /* ===== posting =====
      * Run in the background, never blocking the shop. */
     static readonly object _lock = new object();
+    static readonly object _tokenLock = new object();
     static string _token = ""; static DateTime _tokenUntil = DateTime.MinValue;
     static bool _sending;
     public static string LastError = "";
@@ -276,7 +277,7 @@ namespace ZalteRio {
     }
 
     public static string Token(bool force) {
-      lock (_lock) {
+      lock (_tokenLock) {
         // force skips the cached token; it is used after the server answers 401.
         if (!force && _token.Length > 0 && DateTime.Now < _tokenUntil) return _token;
 
