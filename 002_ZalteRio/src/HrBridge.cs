@@ -36,8 +36,9 @@ namespace ZalteRio
             try
             {
                 // The file can only be decrypted on this machine with the same entropy bytes; if
-                // reading or parsing fails, an empty list comes back and the failure is logged, so
-                // the next save replaces the file.
+                // decrypting or parsing fails, an empty list comes back and the failure is logged,
+                // so the next save replaces the file. A failed read is rethrown, so no caller
+                // writes an empty list over a file that reads again next time.
                 var doc = JsonText.Parse(Encoding.UTF8.GetString(
                     ProtectedData.Unprotect(File.ReadAllBytes(f), Entropy,
                         DataProtectionScope.LocalMachine)));
@@ -49,7 +50,7 @@ namespace ZalteRio
                     if (b != null) list.Add(b);
                 }
             }
-            catch (Exception ex) { Store.Log("hr bridge: att-bridge.dat: " + ex.Message); }
+            catch (Exception ex) { Store.Log("hr bridge: att-bridge.dat: " + ex.Message); if (ex is IOException) throw; }
             return list;
         }
 

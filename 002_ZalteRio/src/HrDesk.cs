@@ -133,7 +133,8 @@ namespace ZalteRio
                             if (x != null) list.Add(x);
                         }
                 }
-                catch (Exception ex) { Store.Log("hr: " + file + ": " + ex.Message); }
+                // A failed read is rethrown, so no save writes a shorter list over the file.
+                catch (Exception ex) { Store.Log("hr: " + file + ": " + ex.Message); if (ex is IOException) throw; }
             }
             return list;
         }
