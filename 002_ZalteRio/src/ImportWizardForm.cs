@@ -539,6 +539,7 @@ namespace ZalteRio
             catch (Exception ex)
             {
                 Store.Log(ex);
+                _r = null;
                 _summary.Text = L.T("import_failed", ex.Message);
                 _summary.ForeColor = Ui.Red;
                 _run.Enabled = false;
@@ -573,6 +574,7 @@ namespace ZalteRio
             }
             _bar.Visible = true;
             _bar.Value = 0;
+            _map.Enabled = false;
             // The run button is disabled before the import starts. DoEvents in the progress
             // callback handles clicks, and this keeps a second import from starting while one is
             // running.
@@ -594,7 +596,7 @@ namespace ZalteRio
                         Application.DoEvents();
                     });
             }
-            finally { Cursor = Cursors.Default; _bar.Visible = false; }
+            finally { Cursor = Cursors.Default; _bar.Visible = false; _map.Enabled = true; }
             string msg = b.Status == "done"
                 ? L.T("imp_done", b.Added, b.Updated, b.Skipped)
                 : L.T("imp_failed", b.Error);
