@@ -177,8 +177,9 @@ namespace ZalteRio
             {
                 o.Tags = Lines(_tags);
                 o.Accessories = Lines(_acc);
-                // Lines are joined with ";" for ParseGarments.
-                o.Garments = JobSettings.ParseGarments(string.Join(";", Lines(_garments).ToArray()).Replace("\r", ""));
+                // ParseGarments reads the lines as typed: a garment with many measurements is
+                // longer than the 60 characters that Lines keeps.
+                o.Garments = JobSettings.ParseGarments(_garments.Text);
                 // Off and Names are rebuilt from the step rows, so dropping a rename restores the
                 // default name.
                 o.Off.Clear();
