@@ -462,7 +462,7 @@ namespace ZalteRio
             float w = Mm(st.Get("label_w", "38"), 38f);
             float h = Mm(st.Get("label_h", "25"), 25f);
             int cols = Math.Max(1, st.GetInt("label_cols", 1));
-            float g = Mm(st.Get("label_gap", "2"), 2f);
+            decimal gd = Fmt.ParseMoney(st.Get("label_gap", "2"), 2m); float g = gd >= 0 ? (float)gd : 2f;
             LabelSize s = new LabelSize("custom", "label_custom", w, h, cols, g, st.GetBool("label_rotate", false));
             s.Rows = Math.Max(1, Math.Min(2, st.GetInt("label_rows", 1)));
             s.SplitRows = st.GetBool("label_split", false);
