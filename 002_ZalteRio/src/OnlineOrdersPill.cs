@@ -36,7 +36,7 @@ namespace ZalteRio
             Cursor = Cursors.Hand;
             Visible = false;
             // Changed is a process-wide static event; the pill unsubscribes
-            // when its handle is destroyed.
+            // when it is disposed or its handle is destroyed for good.
             Changed += OnChanged;
             Click += (a, b) =>
             {
@@ -84,8 +84,14 @@ namespace ZalteRio
         // capture of this pill and its whole till form stays alive.
         protected override void OnHandleDestroyed(EventArgs e)
         {
-            Changed -= OnChanged;
+            if (!RecreatingHandle) Changed -= OnChanged;
             base.OnHandleDestroyed(e);
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing) Changed -= OnChanged;
+            base.Dispose(disposing);
         }
 
         // Rounds the label's corners into a pill shape.
