@@ -223,6 +223,9 @@ public class RestaurantTests
                 Find(f, L.T("ok")).PerformClick();
             }));
             Handler(till, "PhoneOrder");
+            // Opened again and confirmed as it stands, the order adds neither Mona nor her address twice.
+            Answer((typeof(PhoneOrderForm), f => Find(f, L.T("ok")).PerformClick()));
+            Handler(till, "PhoneOrder");
             Find(till, b => b.Text.StartsWith("Pizza")).PerformClick();
             Find(till, L.T("hold")).PerformClick();
 

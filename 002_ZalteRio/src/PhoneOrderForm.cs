@@ -162,7 +162,9 @@ namespace ZalteRio
             if (o == null) return;
             _due.Load(o.Due);
             foreach (RadioButton r in _types) r.Checked = (string)r.Tag == o.Type;
-            Pick(_ch, o.Channel); _phone.Text = o.Phone; _name.Text = o.Name;
+            // The customer and address are looked up as the find button does, so confirming the
+            // edit does not add them a second time; the order's own values are filled in after.
+            Pick(_ch, o.Channel); _phone.Text = o.Phone; Find(); _name.Text = o.Name;
             _text.Text = o.Address; _mark.Text = o.Landmark; _dnote.Text = o.DriverNote; _knote.Text = o.KitchenNote; _ext.Text = o.Ext;
             Pick(_area, o.Area); Pick(_drv, o.DriverId);
         }
@@ -177,7 +179,7 @@ namespace ZalteRio
             List<Customer> a = DeliveryStore.ByPhone(_phone.Text);
             _addr.Items.Clear(); _addr.Items.Add(new Item("", L.T("dlv_addr_new")));
             _cust = a.Count > 0 ? a[0] : null;
-            if (_cust == null) { _hist.Text = L.T("dlv_found_new"); _addr.SelectedIndex = 0; _name.Focus(); return; }
+            if (_cust == null) { _last = null; _hist.Text = L.T("dlv_found_new"); _addr.SelectedIndex = 0; _name.Focus(); return; }
             _name.Text = _cust.Name;
             foreach (CustomerAddress x in _cust.Addresses)
                 _addr.Items.Add(new Item(x.Id, (x.Label.Length > 0 ? x.Label + ": " : "") + CustomerAddress.OneLine(x.AreaName, x.Text, x.Landmark)));
