@@ -178,6 +178,28 @@ public class SerialTests
     }
 
     [Fact]
+    public void AnLedPoleDropsTheDecimalsOfATotalLongerThanItsEightCharacters()
+    {
+        Shop();
+        Product set = Shelf("Dining set", 123456.78m);
+        using (var pole = new PoleDisplayPanel())
+        {
+            Store.Settings.Set("feat_cust_display", true);
+            Store.Settings.Set("cust_display_type", "led");
+            Store.Settings.Set("cust_pole_port", pole.Path);
+            try
+            {
+                using (MainForm main = Till())
+                {
+                    Tap(main, set);
+                    Assert.True(pole.WaitFor("\x1bs\x02\x1bQA123456\r"), pole.Text);
+                }
+            }
+            finally { PoleDisplay.Shutdown(); }
+        }
+    }
+
+    [Fact]
     public void OpenDrawerPulsesTheSerialDrawer()
     {
         Shop();

@@ -313,7 +313,7 @@ namespace ZalteRio
             // Example: 1234567.89 gives "1234567.89" (10 characters), which becomes "1234567", and
             // 123456789 becomes "23456789".
             string s = v.ToString("0.00", Fmt.Inv);
-            if (s.Length > 9) s = Math.Truncate(v).ToString("0", Fmt.Inv);
+            if (s.Length > 8) s = Math.Truncate(v).ToString("0", Fmt.Inv);
             if (s.Length > 8) s = s.Substring(s.Length - 8);
             return s;
         }
