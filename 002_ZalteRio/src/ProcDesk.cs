@@ -391,7 +391,7 @@ namespace ZalteRio
                             Store.AppendPayable(amt > 0 ? "INVOICE" : "CREDIT", sup,
                                 Money.FromMinor(Math.Abs(amt)),
                                 inv.Number + " · " + inv.PoNumber + " · " + inv.Ref, UserName);
-                        } catch (Exception e) { Store.Log(e); }
+                        } catch (Exception e) { Store.Log(e); return "ledger"; }
                     }
                     note = L.T("pcd_posted_ledger", (amt > 0 ? "+" : amt < 0 ? "−" : "")
                         + Fmt.MoneyCur(Money.FromMinor(Math.Abs(amt))));
@@ -427,6 +427,12 @@ namespace ZalteRio
                 string why = DeskInvFlow.ReturnGoods(inv, take, amount, CanMatch,
                     UserId, UserName, note, NowIso);
                 if (why.Length > 0) return why;
+                var sup = Store.FindSupplier(inv.Supplier);
+                // The credit is written only when there is a positive amount, a known supplier and
+                // payables switched on.
+                if (amount > 0 && sup != null && Store.Feature("feat_payables"))
+                    try { Store.AppendPayable("CREDIT", sup, Money.FromMinor(amount), L.T("pcd_return_note", inv.Ref, inv.Number)); }
+                    catch (Exception e) { Store.Log(e); return "ledger"; }
                 Save(inv);
             }
             // The stock moves out of the desk's own lock, under Host.Stock.Lock.
@@ -450,12 +456,6 @@ namespace ZalteRio
                 }
             }
             try { Store.SaveProducts(); } catch (Exception e) { Store.Log(e); }
-            var sup = Store.FindSupplier(inv.Supplier);
-            // The credit is written only when there is a positive amount, a known supplier and
-            // payables switched on.
-            if (amount > 0 && sup != null && Store.Feature("feat_payables"))
-                try { Store.AppendPayable("CREDIT", sup, Money.FromMinor(amount), L.T("pcd_return_note", inv.Ref, inv.Number)); }
-                catch (Exception e) { Store.Log(e); }
             Store.Log("procurement: " + inv.Ref + " returned to " + inv.SupplierName + ", "
                 + take.Count + " product(s), " + Fmt.Money(Money.FromMinor(amount)));
             return "";
