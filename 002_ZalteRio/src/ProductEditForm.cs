@@ -1759,7 +1759,7 @@ namespace ZalteRio
             if (_multi) { _imageSrc = file; _image.Text = Path.GetFileName(file); return; }
             try
             {
-                _image.Text = SaveProductImage(file, _p.Id);
+                _imageSrc = file; _image.Text = Path.GetFileName(file);
                 // A chosen picture marks the product hand-picked and drops any pending catalogue
                 // picture, so one arriving late cannot take its place.
                 _handPicked = true;   // SHELF 32 - OUR picture, not the catalogue's
@@ -2033,7 +2033,12 @@ namespace ZalteRio
             }
             if (_modifiers != null) _p.Modifiers = _modifiers.Text.Trim();
             // a catalogue picture, when there is one, is saved below instead
-            if (_image != null && _catPic == null) _p.Image = _image.Text.Trim();
+            if (_image != null && _catPic == null && _imageSrc == null) _p.Image = _image.Text.Trim();
+            else if (_image != null && _catPic == null)
+            {
+                try { _p.Image = SaveProductImage(_imageSrc, _p.Id); }
+                catch (Exception ex) { Store.Log(ex); BigMsg.Error(this, ex.Message, ex); }
+            }
             // shelf 6 - a picture chosen here is noted, so the shop's copy of
             // the catalogue does not put another back over it
             if (_handPicked) CloudLink.NotePicture(_p.Id);
