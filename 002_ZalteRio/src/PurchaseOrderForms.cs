@@ -506,13 +506,14 @@ namespace ZalteRio
             if (why.Length > 0) { BigMsg.Info(this, L.T("po_err_" + why)); return; }
             if (Store.LotsOn && Store.FieldOn("feat_expiry"))
             {
-                // Only the first line with a quantity decides here. If it has no expiry the user
-                // is asked once, and declining stops the booking. If it has an expiry the loop
-                // breaks, so later lines are not asked about.
+                // The first line with a quantity and no expiry decides here. The user is asked
+                // once, and declining stops the booking; later lines are not asked about.
                 foreach (PoDelivery d in list)
-                    if (d.Qty > 0 && d.Expiry == DateTime.MinValue && !BigMsg.Confirm(this, L.T("po_no_expiry_confirm")))
-                        return;
-                    else if (d.Qty > 0) break;
+                    if (d.Qty > 0 && d.Expiry == DateTime.MinValue)
+                    {
+                        if (!BigMsg.Confirm(this, L.T("po_no_expiry_confirm"))) return;
+                        break;
+                    }
             }
             try
             {
