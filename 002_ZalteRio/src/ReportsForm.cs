@@ -1284,6 +1284,11 @@ namespace ZalteRio
             }
             if (keyData == Keys.Escape)
             {
+                if (_receiptSearch != null && _receiptSearch.Focused && _receiptSearch.Text.Length > 0)
+                {
+                    _receiptSearch.Clear();
+                    return true;
+                }
                 Close();
                 return true;
             }
