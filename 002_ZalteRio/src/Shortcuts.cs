@@ -177,6 +177,9 @@ namespace ZalteRio
         /// <summary>The hint placement of every hinted button.</summary>
         internal static readonly ConditionalWeakTable<Button, int[]> Placements = new ConditionalWeakTable<Button, int[]>();
 
+        // Detaches the handlers of a button's current hint and gives back its own font and padding.
+        private static readonly ConditionalWeakTable<Button, Action> Unhooks = new ConditionalWeakTable<Button, Action>();
+
         /// <summary>Shows the shortcut key on the button and keeps its text clear of
         /// it whenever the button's size, text, font or direction changes.</summary>
         public static void Hint(Button b, string key)
@@ -188,11 +191,14 @@ namespace ZalteRio
             bool[] busy = new bool[1];
             // Add throws on an existing key, so a re-declared hint is removed first.
             Placements.Remove(b);   // a re-declared hint replaces the old one
+            Action old;
+            if (Unhooks.TryGetValue(b, out old)) { Unhooks.Remove(b); old(); }
             Placements.Add(b, mode);
             Font[] own = new Font[] { b.Font };   // ...and the size the designer set on it
             Padding ownPad = b.Padding;
 
-            b.Paint += (s, e) => DrawHint(b, e.Graphics, k, mode[0]);
+            PaintEventHandler paint = (s, e) => DrawHint(b, e.Graphics, k, mode[0]);
+            b.Paint += paint;
 
             EventHandler relay = (a, c) =>
             {
@@ -207,9 +213,18 @@ namespace ZalteRio
                 finally { busy[0] = false; }
             };
             // A font set by the screen after this call becomes the button's own size.
-            b.FontChanged += (a, c) => { if (!busy[0]) own[0] = b.Font; };
+            EventHandler track = (a, c) => { if (!busy[0]) own[0] = b.Font; };
+            b.FontChanged += track;
             b.Resize += relay; b.TextChanged += relay; b.FontChanged += relay;
             b.RightToLeftChanged += relay; b.HandleCreated += relay;
+            Unhooks.Add(b, () =>
+            {
+                b.Paint -= paint; b.FontChanged -= track;
+                b.Resize -= relay; b.TextChanged -= relay; b.FontChanged -= relay;
+                b.RightToLeftChanged -= relay; b.HandleCreated -= relay;
+                if (!ReferenceEquals(b.Font, own[0])) b.Font = own[0];
+                if (b.Padding != ownPad) b.Padding = ownPad;
+            });
 
             // HandleCreated and the other events only cover later changes.
             relay(b, EventArgs.Empty);     // covers a control already laid out
