@@ -197,7 +197,11 @@ namespace ZalteRio
                 _open.Location = new Point(L.IsRtl ? wa.Right - _open.Width - 12 : wa.Left + 12, wa.Bottom - _open.Height - 12);
                 _open.Show();
             }
-            else _open.SetText(text);
+            else
+            {
+                _open.SetText(text);
+                if (L.IsRtl) _open.Left = Screen.PrimaryScreen.WorkingArea.Right - _open.Width - 12;
+            }
         }
 
         public SupportToast()
