@@ -461,7 +461,7 @@ namespace ZalteRio
             + "function card(k,v,cls){return '<div class=\"card '+(cls||'')+'\"><div class=\"k\">'+e(k)+'</div><div class=\"v\">'+v+'</div></div>'}"
             + "function tab(i){cur=i;for(var k=0;k<3;k++){var p=document.getElementById('p'+k),b=document.getElementById('tb'+k);"
             + "if(p)p.hidden=k!=i;if(b)b.className=k==i?'on':''}if(i==0&&!R)loadR();if(i==1)loadC();if(i==2)loadP()}"
-            + "function iso(d){return d.toISOString().slice(0,10)}"
+            + "function iso(d){return d.getFullYear()+'-'+('0'+(d.getMonth()+1)).slice(-2)+'-'+('0'+d.getDate()).slice(-2)}"
             + "function quick(n){var t=new Date();var f=new Date();f.setDate(f.getDate()-n);document.getElementById('from').value=iso(f);"
             + "document.getElementById('to').value=iso(t);loadR()}"
             + "function loadR(){var f=document.getElementById('from').value,t=document.getElementById('to').value;if(!f||!t){quick(0);return}"
