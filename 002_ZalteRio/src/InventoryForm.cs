@@ -389,9 +389,9 @@ namespace ZalteRio {
 
         // Supplier chooser shared by the buttons; picking none is a legitimate answer.
         bool PickSupplier() {
-            bool cancelled;
-            Supplier s = SupplierPickForm.Pick(this, out cancelled);
-            if (s == null && !cancelled) return false;
+            bool none;
+            Supplier s = SupplierPickForm.Pick(this, out none);
+            if (s == null && !none) return false;
             _supplier = s;
             ShowSupplier();
             return true;
