@@ -33,7 +33,7 @@ namespace ZalteRio
             return Edit(owner, p, out openInstead, out addAnother);
         }
 
-        // shelf 26 - dialling a brand-new code's price offers "save & next"
+        // dialling a brand-new code's price offers "save & next"
         public static bool EditOrNext(IWin32Window owner, Product p, out Product openInstead, out bool goNext)
         {
             // The flag is static and read only inside the constructor, so it is raised just for
@@ -86,7 +86,7 @@ namespace ZalteRio
             return new ProductEditForm(Common(products, null), products);
         }
 
-        // SHELF 26 - the same editor, one product - for pickers that change a
+        // the same editor, one product - for pickers that change a
         // single product's details without leaving the screen they are on
         public static ProductEditForm ForOne(Product p)
         {
@@ -97,7 +97,7 @@ namespace ZalteRio
         private ProductEditForm(Product p, List<Product> many)
         {
             _p = p;
-            // shelf 26 - remembered as shown, so an untouched field is not
+            // remembered as shown, so an untouched field is not
             // saved back as a "change"
             _shown = _p != null && many == null ? CloudMap.CopyProduct(p) : null;
             _many = many;
@@ -108,7 +108,7 @@ namespace ZalteRio
             // ADD - a product no one has saved yet - it opens on an empty form;
             // EVERYTHING else keeps being an EDIT
             _addMode = !_multi && !Store.Products.Contains(p);
-            // shelf 26 - a NEW CODE's price offers "save & next" as well as
+            // a NEW CODE's price offers "save & next" as well as
             // Save. Only when the price screen itself opened this editor.
             _offerNext = _offerNextOnce && !_addMode && !_multi;
 
@@ -173,7 +173,7 @@ namespace ZalteRio
             if (_multi) Row(L.T("barcode"), _barcode);
             else
             {
-                // SHELF 25 - ONE PRODUCT gets the app's own code right beside
+                // ONE PRODUCT gets the app's own code right beside
                 // the barcode - the cashier no longer has to scan an existing
                 // code to give this product one
                 Control bcRow = WithButton(_barcode, L.T("bcgen_btn"),
@@ -183,22 +183,22 @@ namespace ZalteRio
                 new ToolTip().SetToolTip(_genButton, L.T("bcgen_tip"));
                 Row(L.T("barcode"), bcRow);
             }
-            // SHELF 30 - the catalogue panel right under the barcode: scan a
+            // the catalogue panel right under the barcode: scan a
             // barcode that is not on this device and it turns into a product
             // while you are still looking at your own row
             if (!_multi) BuildCatalogStrip();
-            // SHELF 34 - a product that the shared catalogue has lately
+            // a product that the shared catalogue has lately
             // changed gets a panel of its own
             if (!_multi && !_addMode) BuildUpdatesRow();
             if (useCost)
             {
                 _cost = Num(Fmt.Money(p.Cost)); Row(L.T("cost"), WithPad(_cost, true, L.T("cost")));
 
-                // SHELF 16 - a kitchen dish COSTS what it needs
+                // a kitchen dish COSTS what it needs
                 if (_recipesOn && !_multi && Recipes.HasRecipe(p)) ShowRecipeCost();
             }
 
-            // SHELF 2122 - THREE box kinds, only one at a time:
+            // THREE box kinds, only one at a time:
             //   1. a sold product made of ingredients - a DISH
             //   2. an ingredient
             //   3. the product, sold as it is        - NOT an ingredient
@@ -266,7 +266,7 @@ namespace ZalteRio
                 _preparedAhead.Checked = p.PreparedAhead;
                 _preparedAhead.Dock = DockStyle.Fill;
                 Row("", _preparedAhead);
-                // SHELF 31 - with purchasing on, the stock units show further
+                // with purchasing on, the stock units show further
                 // down, beside the pack code
                 if (!Store.PurchasingOn || _multi)
                 {
@@ -274,7 +274,7 @@ namespace ZalteRio
                     Row(L.T("units_per_pack"), WithPad(_unitsPerPack, false, L.T("units_per_pack")));
                 }
             }
-            // SHELF 40 - with purchasing on, the stock units and the pack's
+            // with purchasing on, the stock units and the pack's
             // own code sit here - for ONE product only
             if (Store.PurchasingOn && !_multi)
             { _unitsPerPack = Num(p.UnitsPerPack > 0 ? Fmt.Qty(p.UnitsPerPack) : "");
@@ -312,7 +312,7 @@ namespace ZalteRio
                 _stockShown = _stock.Text.Trim();
                 // The numpad offers decimals only for a product sold by weight.
                 Row(L.T("stock"), WithPad(_stock, useByWeight && p.ByWeight, L.T("stock")));
-                // SHELF 22 - while the box is a DISH the stock is what the
+                // while the box is a DISH the stock is what the
                 // ingredients make: a note under it says so
                 if (_recipesOn && !_multi)
                 {
@@ -324,12 +324,12 @@ namespace ZalteRio
                 // The numpad here follows the same by-weight rule as the stock.
                 _par = Num(Fmt.Qty(p.Par)); Row(L.T("par"), WithPad(_par, useByWeight && p.ByWeight, L.T("par")));
             }
-            // SHELF 40 - computed AFTER the stock BOXES exist, so a box that
+            // computed AFTER the stock BOXES exist, so a box that
             // is a DISH is made read-only the moment the editor opens.
             ShowDish();
             if (useExpiry)
             {
-                // SHELF 28 - the date can still be typed; the button beside
+                // the date can still be typed; the button beside
                 // the box opens a date picker
                 TableLayoutPanel er = Ui.Table(2, 1);
                 Ui.Cols(er, new float[] { -100, 150 });
@@ -379,13 +379,13 @@ namespace ZalteRio
             if (Store.Feature("feat_images"))
             {
                 _image = Box(p.Image, 12);
-                // SHELF 22 - the box is READ-ONLY: the picture is CHOSEN with the
+                // the box is READ-ONLY: the picture is CHOSEN with the
                 // button - a typed name with no file behind it certified nothing.
                 _image.ReadOnly = true;
                 Control imRow = WithButton(_image, L.T("choose_image"), new EventHandler(delegate { ChooseImage(); }));
                 OptionIcons.OnButton((Button)((TableLayoutPanel)imRow).GetControlFromPosition(1, 0), "image");
                 Row(L.T("image"), imRow);
-                // SHELF 21 - TAKE A PHOTO - and the note SAYS whether the
+                // TAKE A PHOTO - and the note SAYS whether the
                 // device has a camera at all
                 _camNote = Ui.Lbl(L.T("cam_checking"), 10.5f, false, ContentAlignment.MiddleLeft);
                 _camNote.ForeColor = Ui.Gray;
@@ -397,7 +397,7 @@ namespace ZalteRio
                 // its answer.
                 CameraCheck.Start(this, _camNote);
             }
-            // SHELF 37 - ETA: the code the electronic receipt carries for the
+            // ETA: the code the electronic receipt carries for the
             // line - shown ONLY while ETA is on
             if (Eta.Enabled)
             {
@@ -416,7 +416,7 @@ namespace ZalteRio
                 // outside itself. Otherwise it has nothing to reach.
                 if (Store.Feature("feat_variants") && VariantsOf(many).Count > 0)
                 {
-                    // SHELF 35 - ONLY WHEN the selection owns variants: the price goes to them too when ticked.
+                    // ONLY WHEN the selection owns variants: the price goes to them too when ticked.
                     _priceVariants = new CheckBox(); _priceVariants.Text = L.T("multi_price_variants");
                     _priceVariants.Font = Ui.F(12); _priceVariants.Dock = DockStyle.Fill;
                     Row("", _priceVariants);
@@ -472,7 +472,7 @@ namespace ZalteRio
 
             ToolTip tips = new ToolTip();
 
-            // SHELF 26 - 'SAVE & ADD ANOTHER': a NEW product gets a second
+            // 'SAVE & ADD ANOTHER': a NEW product gets a second
             // button beside Save - it saves, and the caller opens a new
             // product with the same category. The '#code' price screen gets
             // 'save & next' there instead. Three buttons split the row in
@@ -536,7 +536,7 @@ namespace ZalteRio
         private readonly Product _p;
         private readonly Product _shown;   // the product as it opened - see SaveClicked
         private Product _openInstead;      // a duplicate the cashier chose to open instead
-        // SHELF 34 - THE CATALOGUE UPDATES, inline: a panel of its own, and ONE
+        // THE CATALOGUE UPDATES, inline: a panel of its own, and ONE
         // row the table grows while there are any - a product no change has
         // reached keeps the form exactly as it was.
         private TableLayoutPanel _updPanel;
@@ -567,22 +567,22 @@ namespace ZalteRio
         private TextBox _unit;            // decimal quantity
         private TextBox _modifiers;       // modifiers
         private TextBox _image;           // images
-        private TextBox _etaCode;         // SHELF 37 - ETA electronic tax
+        private TextBox _etaCode;         // ETA electronic tax
         private TextBox _price2;          // price tiers
         private TextBox _modSummary;      // modifiers - the rules as words, read-only
-        private Label _camNote;           // SHELF 21 - does the device have a camera
+        private Label _camNote;           // does the device have a camera
         private TextBox _packBarcode;     // purchasing - the pack's own code
         private CheckBox _byWeight;
         private TextBox _unitsPerPack;    // purchasing tab
-        private TextBox _recipeBox;       // shelf 21 - the ingredient list, read-only
-        private CheckBox _ingredient;     // shelf 21 - the ingredient tick
+        private TextBox _recipeBox;       // the ingredient list, read-only
+        private CheckBox _ingredient;     // the ingredient tick
         private bool _kindNormalAsked;    // the 'remove the recipe?' question - once per KIND change
-        private CheckBox _preparedAhead;  // shelf 30 - a dish the kitchen makes before the rush
+        private CheckBox _preparedAhead;  // a dish the kitchen makes before the rush
         // THE BOX KIND - THREE radios make the wrong combinations unreachable,
         // and the line under them says what the dish's stock now shows.
         private RadioButton _kindIng, _kindDish, _kindNormal;
         private Label _dishLine;           // the calculated COOKED stock
-        private Label _dishStockNote;      // SHELF 23 - 'a DISH's stock comes from its ingredients'
+        private Label _dishStockNote;      // 'a DISH's stock comes from its ingredients'
         // the barcode generator button - exposed so a caller can press it
         // from code instead of a mouse click
         private Button _genButton;
@@ -616,7 +616,7 @@ namespace ZalteRio
         // single
         private byte[] _catPic;        // a picture the catalogue supplied, applied on save
 
-        // SHELF 30 - THE CATALOGUE PANEL, under the barcode box
+        // THE CATALOGUE PANEL, under the barcode box
         private CatalogStrip _catStrip;
         private int _catRow = -1;
         private Timer _catTimer;
@@ -634,11 +634,11 @@ namespace ZalteRio
         /// While set, CatalogLookup and ShowUpdatesInline return at once. Nothing in the shown code
         /// lowers it again.
         /// </summary>
-        private bool _catPreview;     // SHELF 31 - a preview's panel is not overwritten by
+        private bool _catPreview;     // a preview's panel is not overwritten by
         // the search that follows as the cashier leaves the box
         private const int Slot = 150;
 
-        // SHELF 34 - the row for the catalogue's updates to this product,
+        // the row for the catalogue's updates to this product,
         // empty until there are any
         private void BuildUpdatesRow()
         {
@@ -646,7 +646,7 @@ namespace ZalteRio
             // A zero height hides the row without removing it. ShowUpdates sets its real height.
             _t.RowStyles.Add(new RowStyle(SizeType.Absolute, 0));   // none visible
             _updPanel = Ui.Table(1, 1);
-            _updPanel.Visible = false;   // SHELF 35 - the FIRST Show FILLS it before it appears, so the row is
+            _updPanel.Visible = false;   // the FIRST Show FILLS it before it appears, so the row is
                                         // never showing an empty yellow panel
             _updPanel.BackColor = Color.FromArgb(255, 248, 225);
             _updPanel.Margin = new Padding(0, 4, 0, 4);
@@ -655,7 +655,7 @@ namespace ZalteRio
             _t.SetColumnSpan(_updPanel, 2);
         }
 
-        // SHELF 34 - the updates need the catalogue index: one that is not
+        // the updates need the catalogue index: one that is not
         // loaded yet loads from the cached file and shows the panel when it
         // is done; a computer that never downloaded the catalogue has no
         // suggestions at all.
@@ -715,7 +715,7 @@ namespace ZalteRio
                 // the panel.
                 _t.RowStyles[_updRow].Height = 0;
                 _updPanel.ResumeLayout();
-                FitHeight();   // shelf 35 - put the window back to the same height it had WITHOUT the catalogue panel
+                FitHeight();   // put the window back to the same height it had WITHOUT the catalogue panel
                 return false;
             }
             _updPanel.ColumnCount = 1;
@@ -847,7 +847,7 @@ namespace ZalteRio
             pick.Fields.AddRange(ticked);
             // n is the count Dismiss returns. It is shown in the note after the rebuild.
             int n = CatalogUpdateDesk.Dismiss(new List<CatalogUpdateDesk.Pick> { pick });
-            // SHELF 35 - rebuilt from what is still on offer, so the fields
+            // rebuilt from what is still on offer, so the fields
             // that were not ignored stay and can be ignored in turn
             ShowUpdates(CatalogUpdateDesk.Available ? CatalogUpdateDesk.For(_p) : null);
             if (_updNote != null && !_updNote.IsDisposed) { _updNote.ForeColor = Ui.Gray; _updNote.Text = L.T("catupd_ignored", n); }
@@ -922,11 +922,11 @@ namespace ZalteRio
         protected override void OnShown(EventArgs e)
         {
             base.OnShown(e);
-            // SHELF 35 - THE SUGGESTIONS FIRST: the search would replace the
+            // THE SUGGESTIONS FIRST: the search would replace the
             // panel the suggestions left
             if (_catStrip != null && !_addMode && !ShowUpdatesInline() && _barcode.Text.Trim().Length > 0)
                 CatalogLookup(WhyOpened, false);
-            // shelf 26 - arriving from the '#code' price screen, the cursor
+            // arriving from the '#code' price screen, the cursor
             // starts on the price. Only when the price is still blank - an
             // EXISTING product must keep showing what it was saved with.
             if (_offerNext && _p.Price <= 0 && _price != null && _price.Visible)
@@ -1002,7 +1002,7 @@ namespace ZalteRio
                 _catWhy = why;
                 _catWaited = false;
             }
-            bool quiet = why == WhyOpened;   // SHELF 34 - a box that opens shows the strip only when the catalogue has something for it
+            bool quiet = why == WhyOpened;   // a box that opens shows the strip only when the catalogue has something for it
 
             // Codes under 3 characters, and restricted ranges, are never looked up.
             if (now.Length < 3 || BarcodeGen.IsRestricted(now)) { ClearStrip(); return; }
@@ -1010,7 +1010,7 @@ namespace ZalteRio
             // new product for the catalogue to fill in
             if (ProductIO.BarcodeOwner(now, Store.Products, _p) != null) { ClearStrip(); return; }
 
-            // SHELF 28 - THE CATALOGUE-NOT-SHARING SIGN: the shop owner's word, never the software's own guess
+            // THE CATALOGUE-NOT-SHARING SIGN: the shop owner's word, never the software's own guess
             if (!CatalogAccess.Sharing)
             {
                 // Runs on every lookup while sharing is off, even a quiet one.
@@ -1033,7 +1033,7 @@ namespace ZalteRio
             {
                 // Set only by the callback below. Reaching here with the index still not loaded
                 // means the load failed.
-                if (_catWaited)   // SHELF 33 - already waited for: the index failed to load
+                if (_catWaited)   // already waited for: the index failed to load
                 {
                     if (quiet) { ClearStrip(); return; }
                     string failed = CatalogIndex.LastError;
@@ -1117,7 +1117,7 @@ namespace ZalteRio
             return eng + cat;
         }
 
-        // SHELF 34 - whether the catalogue has something this product lacks:
+        // whether the catalogue has something this product lacks:
         // another name, an alternative name, a picture or a description
         private bool CatalogDiffers(CatalogItem it)
         {
@@ -1318,7 +1318,7 @@ namespace ZalteRio
                 // clearing, so only a typed value counts as a change.
                 c.Text = "";
                 _mixed.Add(c);
-                // SHELF 35 - A BOX SAYS 'SEVERAL VALUES', 'PRICES' ONLY
+                // A BOX SAYS 'SEVERAL VALUES', 'PRICES' ONLY
                 // FOR A PRICE
                 string cue = L.T(price ? "multi_prices" : "multi_values");
                 if (c is TextBox) MainForm.SetCue((TextBox)c, cue); else SetComboCue(c, cue);
@@ -1485,7 +1485,7 @@ namespace ZalteRio
                 foreach (Product p in list) { p.Image = _image.Text.Trim(); Touch(touched, p); }
             if (stockNow)
                 foreach (Product p in list)
-                    if (!DishDesk.IsDish(p))   // a DISH keeps the INGREDIENTS' stock - one number never holds both (SHELF 23)
+                    if (!DishDesk.IsDish(p))   // a DISH keeps the INGREDIENTS' stock - one number never holds both
                     Store.SetStock(p, p.ByWeight ? newStock : Math.Truncate(newStock), "edit", "editor: several products");
             foreach (Product p in list)
                 if (!p.IsVariant && touched.Contains(p)) Store.SyncVariants(p);
@@ -1586,7 +1586,7 @@ namespace ZalteRio
             ShowDish();
         }
 
-        // SHELF 40 - the DISH: the kind of the box and, WITH A RECIPE, the
+        // the DISH: the kind of the box and, WITH A RECIPE, the
         // stock the ingredients can make.
         // WHILE the box IS A DISH the stock field shows that calculated
         // number and is LOCKED - one value with two copies would have no
@@ -1762,14 +1762,14 @@ namespace ZalteRio
                 _imageSrc = file; _image.Text = Path.GetFileName(file);
                 // A chosen picture marks the product hand-picked and drops any pending catalogue
                 // picture, so one arriving late cannot take its place.
-                _handPicked = true;   // SHELF 32 - OUR picture, not the catalogue's
+                _handPicked = true;   // OUR picture, not the catalogue's
                 _catPic = null;    // a chosen picture replaces any catalogue one
                 _catPicWanted = false;   // a late catalogue picture must not come back and replace this one
             }
             catch (Exception ex) { Store.Log(ex); BigMsg.Error(this, ex.Message, ex); }
         }
 
-        // SHELF 21 - take a picture with the device's own camera: the Windows
+        // take a picture with the device's own camera: the Windows
         // Camera app is opened, and the LATEST PHOTO IT SAVED is what the
         // product takes.
         private void TakePhoto()
@@ -1933,7 +1933,7 @@ namespace ZalteRio
                 { _openInstead = dupName; DialogResult = DialogResult.Cancel; }
                 return;
             }
-            // SHELF 30 - THE PACK CODE: empty is fine; another product's pack
+            // THE PACK CODE: empty is fine; another product's pack
             // code or barcode is not, and neither is this product's own barcode
             string pc = _packBarcode != null ? _packBarcode.Text.Trim() : "";
             if (pc.Length > 0)
@@ -1950,14 +1950,14 @@ namespace ZalteRio
                 if (pc == code)
                 { BigMsg.Info(this, L.T("pack_barcode_same")); return; }
             }
-            // SHELF 30 - the units per pack only when the box was filled in:
+            // the units per pack only when the box was filled in:
             // text that does NOT read as a number is refused
             if (_unitsPerPack != null && !Fmt.IsBlank(_unitsPerPack.Text)
                 && Fmt.ParseQty(_unitsPerPack.Text, -1) < 0)
             { BigMsg.Info(this, L.T("bad_number", _unitsPerPack.Text.Trim())); return; }
             string variant = _modifiers != null ? Modifiers.Validate(_modifiers.Text) : null;
             if (variant != null) { BigMsg.Info(this, variant); return; }
-            // SHELF 37 - the ETA CODE: typed, OR taken from a GS1 barcode when
+            // the ETA CODE: typed, OR taken from a GS1 barcode when
             // left blank; only while the box is on the screen - with ETA off
             // the saved code is kept
             string eta = null;
@@ -1986,7 +1986,7 @@ namespace ZalteRio
             _p.Barcode = _barcode.Text.Trim();
             // A product with a recipe always saves its recipe cost, whatever the box says.
             if (_cost != null) _p.Cost = _recipesOn && Recipes.HasRecipe(_p) ? Recipes.CostOf(Store.Products, _p) : Fmt.ParseMoney(_cost.Text, 0);
-            // shelf 21/2122 - THE BOX KIND: 'ingredient' marks an ingredient,
+            // THE BOX KIND: 'ingredient' marks an ingredient,
             // and 'sold as it is' removes the recipe - the question for that
             // was already asked when the radio was pressed
             if (_ingredient != null) _p.Ingredient = _ingredient.Checked;
@@ -2005,9 +2005,9 @@ namespace ZalteRio
                     if (_preparedAhead != null) _preparedAhead.Checked = false;
                 }
             }
-            // SHELF 30 - PREPARED AHEAD, as ticked
+            // PREPARED AHEAD, as ticked
             if (_preparedAhead != null) _p.PreparedAhead = _preparedAhead.Checked;
-            // SHELF 33 - blank and '0' both mean NO pack
+            // blank and '0' both mean NO pack
             if (_unitsPerPack != null)
                 _p.UnitsPerPack = Math.Max(0, Fmt.ParseQty(_unitsPerPack.Text, 0));
             // the pack's OWN code - only with a pack measure
@@ -2039,7 +2039,7 @@ namespace ZalteRio
                 try { _p.Image = SaveProductImage(_imageSrc, _p.Id); }
                 catch (Exception ex) { Store.Log(ex); BigMsg.Error(this, ex.Message, ex); }
             }
-            // shelf 6 - a picture chosen here is noted, so the shop's copy of
+            // a picture chosen here is noted, so the shop's copy of
             // the catalogue does not put another back over it
             if (_handPicked) CloudLink.NotePicture(_p.Id);
             if (eta != null) _p.EtaCode = eta;
@@ -2056,12 +2056,12 @@ namespace ZalteRio
                 }
                 catch (Exception ex) { Store.Log(ex); }
             }
-            // SHELF 26 - fields left as they were shown are not saved back as a change
+            // fields left as they were shown are not saved back as a change
             if (before != null) CloudMap.KeepUntouched(_p, _shown, before);
             // The stock goes through SetStock last, so its movement is recorded with its reason.
             if (stockTouched) Store.SetStock(_p, newStock, "edit", _addMode ? "editor: new product" : "editor");
             _again = addAnother && _addMode;   // save & add another - the category stays
-            _goNext = addAnother && _offerNext;   // shelf 26 - save & next, ONLY on the '#code' price screen
+            _goNext = addAnother && _offerNext;   // save & next, ONLY on the '#code' price screen
             DialogResult = DialogResult.OK;   // the caller reloads the grid
         }
         private bool _again;
