@@ -123,7 +123,7 @@ public class BackupTests
                 Answer(() => Btn(f, "bk_restore").PerformClick(), Click("yes"));
                 f.Close();
             });
-            Assert.False(milkTile(main));   // issue 31: the tiles are those of the restored shop
+            Assert.False(milkTile(main));   // the tiles are those of the restored shop
         }
     }
 

@@ -7,7 +7,7 @@ using System.Threading;
 using ZalteRio;
 using Xunit;
 
-/// <summary>Issue 3: the formats, texts and line formats the screens and files rest on.</summary>
+/// <summary>The formats, texts and line formats the screens and files rest on.</summary>
 public class BaseTests
 {
     [Fact]

@@ -84,7 +84,7 @@ public class CatalogTests
         ImpResult r = ImpEngine.Check(book, s, Store.ImportExisting(), ctx);
         ImpBatch b = ImpApply.Run(s, r, Store.ImportStore(), Session.Name, book.FileName, book.Hash, L.Locale, (d, t) => { });
         Assert.Equal(new object[] { "done", 1, 1 }, new object[] { b.Status, b.Updated, b.Skipped });
-        // A new start reads the count from the products file (issue 32).
+        // A new start reads the count from the products file.
         TestShop.Restart();
         Assert.Equal(9m, Store.FindByBarcode("6221000000035").Stock);
     }

@@ -7,7 +7,7 @@ using ZalteRio;
 using Xunit;
 using static TestUi;
 
-/// <summary>Cloud mode (issue 21) against the cloud stand-ins (stubs/cloud): pairing, the switch back
+/// <summary>Cloud mode against the cloud stand-ins (stubs/cloud): pairing, the switch back
 /// to local mode, the bundle and sign-in, selling, voiding and returning online, customers and their
 /// points, selling offline and the replay, a start from the cached bundle, a server change arriving
 /// on the live feed, the portal's commands, and two local tills sharing their catalogue through a

@@ -10,7 +10,7 @@ using Xunit;
 using static StaffTests;
 using static TestUi;
 
-/// <summary>Issue 19: the HR desk's jobs, reached from the staff screen's HR button and driven
+/// <summary>The HR desk's jobs, reached from the staff screen's HR button and driven
 /// through its tabs and dialogs (the screen helpers live in StaffTests).</summary>
 public class HrTests
 {

@@ -6,7 +6,7 @@ using ZalteRio;
 using Xunit;
 using static TestUi;
 
-/// <summary>Instalments and deposits (issue 13): selling on a plan, the desk, collecting and
+/// <summary>Instalments and deposits: selling on a plan, the desk, collecting and
 /// rescheduling, deposits with their VAT, the one-time question and the settings screen.</summary>
 public class InstalmentTests
 {

@@ -10,7 +10,7 @@ using ZalteRio;
 using Xunit;
 using static TestUi;
 
-/// <summary>The jobs desk (issue 12): taking work in, its steps, the estimate, cancelling with the
+/// <summary>The jobs desk: taking work in, its steps, the estimate, cancelling with the
 /// deposit paid back, collecting at the till as a sale, the desk's papers and its settings.</summary>
 public class JobTests
 {

@@ -9,7 +9,7 @@ using ZalteRio;
 using Xunit;
 using static TestUi;
 
-/// <summary>Issue 7: printing through PrintDocument to a real queue, the printer-help panel and the
+/// <summary>Printing through PrintDocument to a real queue, the printer-help panel and the
 /// Devices tab. The host's CUPS with a cups-pdf queue named "Receipt" (added by .ci/run) stands in for
 /// the shop's receipt printer, so each job comes out as a PDF file that can be looked at.</summary>
 public class PrintingTests

@@ -336,7 +336,7 @@ public class RestaurantTests
         Product soup = Dish("Soup", 10m);
         soup.Recipe = salt.Id + ":0.01:kg";
         Store.SaveProducts();
-        // The stock box shows "-" for such a dish; saving it is not refused as a bad number (issue 31).
+        // The stock box shows "-" for such a dish; saving it is not refused as a bad number.
         bool saved = false;
         Answer(() => saved = ProductEditForm.Edit(null, soup), f =>
         {
@@ -449,7 +449,7 @@ public class RestaurantTests
             PickTable(t2), (typeof(Form), f => Find(f, L.T("yes")).PerformClick()), Dismiss);
         bool payOff;
         Assert.Null(TablesForm.Pick(null, a.No, out payOff));
-        Assert.Contains(L.T("tb_moved_ok", a.No, t1, t3), moved);   // from the table it was on (issue 31)
+        Assert.Contains(L.T("tb_moved_ok", a.No, t1, t3), moved);   // from the table it was on
 
         HeldOrder one = Store.LoadHeld().Single();
         Assert.Equal((b.No, t2, 5, "b / a", 40m), (one.No, one.Table, one.Guests, one.KitchenNote, one.Total));

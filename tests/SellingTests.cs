@@ -7,7 +7,7 @@ using ZalteRio;
 using Xunit;
 using static TestUi;
 
-/// <summary>Issue 23: the program starts and sells. Program.Main, the main window, the reports and
+/// <summary>The program starts and sells. Program.Main, the main window, the reports and
 /// the return screen run here under Xvfb, driven as a cashier drives them: each window an action
 /// opens is answered as the cashier would.</summary>
 public class SellingTests

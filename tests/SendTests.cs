@@ -6,7 +6,7 @@ using ZalteRio;
 using Xunit;
 using static TestUi;
 
-/// <summary>Issue 23: what the till sends out. The shift-close Z report goes by e-mail through the
+/// <summary>What the till sends out. The shift-close Z report goes by e-mail through the
 /// shop's mail server (the SMTP stand-in) and the day's summary goes to the owner's Telegram chat
 /// (the Bot API stand-in), each started on 127.0.0.1 with the program's setting pointed at it.</summary>
 public class SendTests

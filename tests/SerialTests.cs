@@ -5,7 +5,7 @@ using System.Windows.Forms;
 using ZalteRio;
 using Xunit;
 
-/// <summary>Issues 9 and 7, serial devices: the scale, the pole display and the cash drawer on
+/// <summary>Serial devices: the scale, the pole display and the cash drawer on
 /// pseudo-terminal pairs with a stand-in device on the far end (stubs/serial), driven from the till.</summary>
 public class SerialTests
 {

@@ -7,7 +7,7 @@ using ZalteRio;
 using Xunit;
 using static TestUi;
 
-/// <summary>Issue 18: the staff jobs, driven through the clock, staff, seller and settings
+/// <summary>The staff jobs, driven through the clock, staff, seller and settings
 /// screens as a cashier or a manager uses them (TestUi drives the screens). The helpers at the
 /// top serve HrTests too.</summary>
 public class StaffTests

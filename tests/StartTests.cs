@@ -295,7 +295,7 @@ public class StartTests
             using (MainForm main = Till())
             {
                 Until(() => UpdateWatch.Latest != null);   // the check the window starts when shown
-                // The window's 30-second timer, ticking once a dialog covers it and once it does not (issue 30).
+                // The window's 30-second timer, ticking once a dialog covers it and once it does not.
                 Action tick = () => typeof(MainForm).GetMethod("UpdateTick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(main, null);
                 Func<bool> notice = () => Application.OpenForms.OfType<UpdateToast>().Any(t => t.Visible);
                 bool overDialog = true;

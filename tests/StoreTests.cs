@@ -5,7 +5,7 @@ using System.Linq;
 using ZalteRio;
 using Xunit;
 
-/// <summary>Issue 4: the shop's data kept through Store, driven as the main window drives it,
+/// <summary>The shop's data kept through Store, driven as the main window drives it,
 /// each test on a fresh data folder.</summary>
 public class StoreTests
 {
@@ -155,7 +155,7 @@ public class StoreTests
         Assert.Throws<InvalidOperationException>(() => Store.VoidSale(other));
 
         ShiftSummary day = Shifts.Summarize(null, false);
-        // The voided receipt is no longer counted, as the reports count it (issue 29).
+        // The voided receipt is no longer counted, as the reports count it.
         Assert.Equal(new object[] { 1, 1, 1, 100m, 31.82m }, new object[] { day.Receipts, day.Voids, day.Returns, day.Sales, day.Refunds });
         Assert.Equal(68.18m, day.CashSales - day.Refunds);
     }

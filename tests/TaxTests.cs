@@ -9,7 +9,7 @@ using ZalteRio;
 using Xunit;
 using static TestUi;
 
-/// <summary>Tax (issue 15): the tax report for a period and its papers and files, settlements,
+/// <summary>Tax: the tax report for a period and its papers and files, settlements,
 /// and the ETA e-receipts the till queues for each sale.</summary>
 public class TaxTests
 {

@@ -20,7 +20,7 @@ public class TextsTests
             .Where(k => !L.Has(k.Substring(0, k.IndexOf(' '))))
             .Distinct().ToList();
         Assert.True(missing.Count == 0, "No text for: " + string.Join(", ", missing.Take(40)));
-        // The rights the users panel lists are labelled through keys it builds (issue 28).
+        // The rights the users panel lists are labelled through keys it builds.
         Assert.Empty(Perms.DesktopRights.Concat(HrDesk.DeskRights).Where(r => !L.Has(HrDesk.RightLabel(r))));
     }
 

@@ -7,7 +7,7 @@ using ZalteRio;
 using Xunit;
 using static TestUi;
 
-/// <summary>Issue 23: the main window's other jobs, driven through its own buttons as a cashier
+/// <summary>The main window's other jobs, driven through its own buttons as a cashier
 /// drives them (card, on account, hold and resume, void last, reprint, open drawer); each window an
 /// action opens is answered as the cashier would.</summary>
 public class TillTests
