@@ -970,9 +970,9 @@ namespace ZalteRio
         // the strip's button and F2: the catalogue's values into this window
         private void ApplyCatalog()
         {
-            // Mode 3 is the strip state that carries an Item. Any other state has nothing to
+            // Found is the strip state that carries an Item. Any other state has nothing to
             // apply.
-            if (_catStrip == null || _catStrip.Mode != 3 || _catStrip.Item == null) return;
+            if (_catStrip == null || _catStrip.Mode != CatalogStrip.Found || _catStrip.Item == null) return;
             CatalogItem it = _catStrip.Item;
             // apply=true lets the catalogue picture replace a picture the cashier picked by hand.
             FillFromCatalog(it, true);
@@ -1516,7 +1516,7 @@ namespace ZalteRio
                         CatalogLookup(WhyScanned, false);
                         // The strip filled a new product itself and offers no apply, so the
                         // cashier moves straight on to the price.
-                        if (_addMode && _catStrip.Mode == 3 && !_catStrip.ApplyShown)
+                        if (_addMode && _catStrip.Mode == CatalogStrip.Found && !_catStrip.ApplyShown)
                         {
                             // the catalogue filled the product in - the cursor
                             // goes to the price he still has to put next to it
