@@ -150,31 +150,37 @@ public class SerialTests
         }
     }
 
+    /// <summary>The till with a customer pole of this type on a stand-in panel.</summary>
+    static void OnPole(string type, Action<MainForm, PoleDisplayPanel> run)
+    {
+        using (var pole = new PoleDisplayPanel())
+        {
+            Store.Settings.Set("feat_cust_display", true);
+            Store.Settings.Set("cust_display_type", type);
+            Store.Settings.Set("cust_pole_port", pole.Path);
+            try
+            {
+                using (MainForm main = Till()) run(main, pole);
+            }
+            finally { PoleDisplay.Shutdown(); }
+        }
+    }
+
     [Fact]
     public void ThePoleDisplayShowsTheLineTappedAndTheTotal()
     {
         Shop();
         Product tea = Shelf("Mint tea", 12.5m);
-        using (var pole = new PoleDisplayPanel())
+        OnPole("pole", (main, pole) =>
         {
-            Store.Settings.Set("feat_cust_display", true);
-            Store.Settings.Set("cust_display_type", "pole");
-            Store.Settings.Set("cust_pole_port", pole.Path);
-            try
-            {
-                using (MainForm main = Till())
-                {
-                    Tap(main, tea);
-                    Tap(main, tea);
-                    string line = "Mint tea", qty = "2x" + Fmt.Money(12.5m), total = Fmt.Money(25m);
-                    string item = line + new string(' ', 20 - line.Length - qty.Length) + qty;
-                    string sum = "TOTAL" + new string(' ', 15 - total.Length) + total;
-                    Assert.True(pole.WaitFor("\x1bl\x01\x01" + item + "\x1bl\x01\x02" + sum + "\v"), pole.Text);
-                    Assert.StartsWith("\x1b@\x1f\x01\f", pole.Text);
-                }
-            }
-            finally { PoleDisplay.Shutdown(); }
-        }
+            Tap(main, tea);
+            Tap(main, tea);
+            string line = "Mint tea", qty = "2x" + Fmt.Money(12.5m), total = Fmt.Money(25m);
+            string item = line + new string(' ', 20 - line.Length - qty.Length) + qty;
+            string sum = "TOTAL" + new string(' ', 15 - total.Length) + total;
+            Assert.True(pole.WaitFor("\x1bl\x01\x01" + item + "\x1bl\x01\x02" + sum + "\v"), pole.Text);
+            Assert.StartsWith("\x1b@\x1f\x01\f", pole.Text);
+        });
     }
 
     [Fact]
@@ -182,21 +188,11 @@ public class SerialTests
     {
         Shop();
         Product set = Shelf("Dining set", 123456.78m);
-        using (var pole = new PoleDisplayPanel())
+        OnPole("led", (main, pole) =>
         {
-            Store.Settings.Set("feat_cust_display", true);
-            Store.Settings.Set("cust_display_type", "led");
-            Store.Settings.Set("cust_pole_port", pole.Path);
-            try
-            {
-                using (MainForm main = Till())
-                {
-                    Tap(main, set);
-                    Assert.True(pole.WaitFor("\x1bs\x02\x1bQA123456\r"), pole.Text);
-                }
-            }
-            finally { PoleDisplay.Shutdown(); }
-        }
+            Tap(main, set);
+            Assert.True(pole.WaitFor("\x1bs\x02\x1bQA123456\r"), pole.Text);
+        });
     }
 
     [Fact]
