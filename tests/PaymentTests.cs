@@ -128,6 +128,13 @@ public class PaymentTests
             Assert.False(slip.Pay.Single().Verified);
             Assert.Equal("Owner", DeskPay.Engine.Journal.Find(slip.PayKey).ConfirmedBy);
         }
+
+        // 10.54: the terminal cannot be reached; the window offers to take the slip by hand.
+        Sale away = Cart(1, 10.54m);
+        bool byHand = false;
+        using (Press<CardTerminalForm>(() => L.T("ok"), f => byHand = Find(f, L.T("pdk_confirm_by_hand")) != null))
+            Assert.False(DeskPay.TakeCard(null, away.Due, DeskPay.NewSaleKey(), DeskPay.CartOf(away, 0, false), true).Ok);
+        Assert.True(byHand);
     }
 
     [Fact]

@@ -198,7 +198,7 @@ namespace ZalteRio
             // a refund's mistake is confirmed or declined, never keyed.
             var msg = a.MessageKey.Length > 0 ? a.MessageKey : "pay_msg_declined";
             Show_(msg);
-            _byHand.Visible = a.State == AttemptState.Declined && _r.Kind == PaymentKind.Sale;
+            _byHand.Visible = (_byHand.Visible || a.State == AttemptState.Declined) && _r.Kind == PaymentKind.Sale;
         }
 
         void Answer(bool approved)
