@@ -280,6 +280,17 @@ public class RestaurantTests
             Assert.Equal("Ali", driver.Text);
             Assert.Equal(Fmt.Money(5m), driver.SubItems[4].Text);
         }
+
+        // A channel the shop added, deleted in the delivery setup, is gone once saved.
+        Store.Settings.Set("dlv_channels", "[{\"code\":\"myapp\",\"name\":\"My App\",\"app\":true}]");
+        using (DeliverySetupForm setup = new DeliverySetupForm())
+        {
+            setup.Show();
+            DataGridView channels = All<DataGridView>(setup).First();
+            channels.Rows.Remove(channels.Rows.Cast<DataGridViewRow>().Single(r => (string)r.Tag == "myapp"));
+            Find(setup, L.T("save")).PerformClick();
+        }
+        Assert.Null(OrderChannels.Find(DeliveryStore.Channels(), "myapp"));
     }
 
     [Fact]

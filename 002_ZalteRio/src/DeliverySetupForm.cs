@@ -129,6 +129,7 @@ namespace ZalteRio
 
         void Save()
         {
+            List<OrderChannel> kept = new List<OrderChannel>();
             foreach (DataGridViewRow row in _ch.Rows)
             {
                 if (row.IsNewRow) continue;
@@ -146,6 +147,7 @@ namespace ZalteRio
                 ch.Commission = OrderInfo.Pct(Str(row.Cells[2].Value));
                 ch.AppCollects = ch.App && On(row.Cells[3].Value);
                 ch.Active = On(row.Cells[4].Value);
+                kept.Add(ch);
             }
             List<DeliveryArea> areas = new List<DeliveryArea>();
             foreach (DataGridViewRow row in _ar.Rows)
@@ -161,7 +163,7 @@ namespace ZalteRio
                 });
             }
 
-            Store.Settings.Set("dlv_channels", OrderChannels.ToSetting(Host.Country, _channels));
+            Store.Settings.Set("dlv_channels", OrderChannels.ToSetting(Host.Country, kept));
             Store.Settings.Set("dlv_areas", DeliveryArea.ToJson(areas));
             Store.Settings.Set("dlv_min_order", Math.Max(0, Fmt.ParseMoney(_min.Text, 0)).ToString("0.##", Fmt.Inv));
             ZoneItem zone = _tz.SelectedItem as ZoneItem;
