@@ -223,7 +223,7 @@ public class HrTests
                 Answer(() => Click(run, L.T("hr_step_approve")), msg => { Says(msg, L.T("hr_err_same_person")); Ok(msg); });
                 Session.Current = second;
                 Click(run, L.T("hr_step_approve"));
-                Answer(() => Click(run, L.T("hr_finalise")), Yes, Ok, Ok);
+                Answer(() => Click(run, L.T("hr_finalise")), Yes, pick => { Boxes(pick)[0].Text = Fmt.Date(DateTime.Today.AddDays(-1)); Ok(pick); }, Ok);
 
                 // the salary file needs the employer's WPS numbers first
                 Answer(() => Click(run, L.T("hr_wps_file")), msg => { Assert.Contains(All(msg).OfType<Label>(), l => l.Text.Contains(L.T("hr_sif_employer"))); Ok(msg); });
@@ -247,8 +247,8 @@ public class HrTests
         string[] lines = File.ReadAllLines(sif);
         Assert.StartsWith("EDR,12345678901234,123456789,AE070331234567890123456", lines[0]);
         Assert.StartsWith("SCR,1234567890123,987654321", lines.Last());
-        // finalising paid the salaries out as the month's expense
-        Assert.Contains(Store.LoadExpenses(), x => x.Category == "salaries" && x.Amount == 4500m);
+        // finalising paid the salaries out as an expense of the pay day
+        Assert.Contains(Store.LoadExpenses(), x => x.Category == "salaries" && x.Amount == 4500m && x.Time.Date == DateTime.Today.AddDays(-1));
         // a finalised run is not changed again
         Assert.Equal("hr_err_locked", HrDesk.Adjust(done, ali.Id, new PayAdjust { Kind = "bonus", Amount = 100 }, null));
     }

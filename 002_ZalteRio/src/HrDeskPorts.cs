@@ -193,7 +193,7 @@ namespace ZalteRio
                                             string category, string note, string byUser, string byName)
             {
                 Store.AppendExpense(category ?? "salaries", Money.FromMinor(amount),
-                    note ?? "", byName ?? StaffDesk.Who());
+                    note ?? "", byName ?? StaffDesk.Who(), day);
                 // The returned id is new each time and is not stored with the expense, so a
                 // repeated call posts the expense again.
                 return Done(Ids.New());

@@ -394,15 +394,15 @@ namespace ZalteRio
             AppendExpense(category, amount, note, Session.Name);
         }
 
-        /// <summary>An expense line, paid by <paramref name="who"/>.</summary>
-        public static void AppendExpense(string category, decimal amount, string note, string who)
+        /// <summary>An expense line, paid by <paramref name="who"/>, booked on <paramref name="day"/> (today when none).</summary>
+        public static void AppendExpense(string category, decimal amount, string note, string who, DateTime? day = null)
         {
             if (CloudMode) throw CloudOnlyWeb("web_only");
             System.DateTimeOffset at;
             Stamp st = Events.Take(out at);
             lock (_lock)
             {
-                string line = Tsv.ExpenseLine(Events.Local(at), category, amount, note, who, st);
+                string line = Tsv.ExpenseLine(day.HasValue ? day.Value.Date + Events.Local(at).TimeOfDay : Events.Local(at), category, amount, note, who, st);
                 DurableFiles.Append(ExpensesPath, line);
             }
         }
