@@ -302,6 +302,16 @@ public class HrTests
                     key.Text = "4321";
                     Click(dev, L.T("save"));
                 });
+                // a port out of range is refused, but the name saved with it shows on the list
+                Select(hr, x => x is AttDevice);
+                Answer(() => Click(hr, L.T("edit")), dev =>
+                {
+                    Fill(dev, "att_f_name", "Front door");
+                    Fill(dev, "att_br_port", "99999");
+                    Click(dev, L.T("save"));
+                    Click(dev, L.T("cancel"));
+                });
+                Assert.Contains(All<ListView>(hr).SelectMany(l => l.Items.Cast<ListViewItem>()), i => i.Text == "Front door");
                 Select(hr, x => x is AttDevice);
                 Answer(() => Click(hr, L.T("att_br_test")), msg => { Assert.Contains(All(msg).OfType<Label>(), l => l.Text.Contains(zk.Serial)); Ok(msg); });
 

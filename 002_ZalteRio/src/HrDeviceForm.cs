@@ -119,6 +119,7 @@ namespace ZalteRio {
             _d.Status = _blocked.Checked ? "blocked" : "ok";
             string bad = HrDesk.PutDevice(_d);
             if (bad.Length > 0) { _err.Text = L.T(bad); return; }
+            Saved = true;
             if (_d.Route == "bridge") {
                 int port = 0;
                 if (_port.Text.Trim().Length > 0 && (!int.TryParse(_port.Text.Trim(), System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out port) || port < 1 || port > 65535)) {
