@@ -32,6 +32,7 @@ namespace ZalteRio {
             foreach (AttDevice d in devs) _dev.Items.Add(new HrItem(d.Id, d.Name));
             if (devs.Count == 0) _dev.Items.Add(new HrItem("", L.T("")));
             HrItem.Pick(_dev, selected != null ? selected.Id : "");
+            _dev.SelectedIndexChanged += delegate { Preview(); };
             line.Controls.Add(_dev, 1, 0);
             line.Controls.Add(StaffUi.Btn("hr_dk_choose_file", Ui.Blue, delegate { Choose(); }), 2, 0);
             t.Controls.Add(line, 0, 1);
