@@ -35,6 +35,7 @@ namespace ZalteRio
             _timer = new System.Windows.Forms.Timer { Interval = 1500 };
             _timer.Tick += delegate { Refresh2(); };
             _timer.Start();
+            FormClosed += delegate { _timer.Dispose(); };
             Refresh2();
         }
 
