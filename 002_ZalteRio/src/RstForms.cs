@@ -369,6 +369,7 @@ namespace ZalteRio
 
             decimal done = 0;
             int lots = 0;
+            bool ok = true;
             foreach (XpRow r in rows)
             {
                 Product p = Store.FindById(r.Pid);
@@ -377,9 +378,9 @@ namespace ZalteRio
                 if (was > 0 || (l != null && l.Qty == 0)) { done += was; lots++; }
             }
             try { Store.SaveProducts(); }
-            catch (Exception e) { Store.Log(e); }
+            catch (Exception e) { Store.Log(e); BigMsg.Error(this, e.Message, e); ok = false; }
             Store.Log("expiry control: " + lots + " expired lot(s) written off, " + Fmt.Money(done) + " at cost");
-            BigMsg.Info(this, L.T("rst_d_writeoff_done", lots, Fmt.MoneyCur(done)));
+            if (ok) BigMsg.Info(this, L.T("rst_d_writeoff_done", lots, Fmt.MoneyCur(done)));
             Fill();
         }
 
@@ -418,15 +419,16 @@ namespace ZalteRio
             if (!Ui.Require(this, "inventory")) return;
 
             decimal done = 0;
+            bool ok = true;
             foreach (XpRow r in lines)
                 done += ExpiryMath.Post(Store.FindById(r.Pid), Lots.Find(Store.Lots, r.LotId), r.Qty, ExpiryMath.ReturnRef(sid, config.RMode, ""), Session.Name);
             try { Store.SaveProducts(); }
-            catch (Exception e) { Store.Log(e); }
+            catch (Exception e) { Store.Log(e); BigMsg.Error(this, e.Message, e); ok = false; }
             if (credit && done > 0 && sup != null)
                 try { Store.AppendPayable("CREDIT", sup, done, RstDesk.ReturnNote(lines)); }
-                catch (Exception e) { Store.Log(e); }
+                catch (Exception e) { Store.Log(e); BigMsg.Error(this, e.Message, e); ok = false; }
             Store.Log("expiry control: " + lines.Count + " lot(s) returned to " + (sup != null ? sup.Name : sid) + ", " + Fmt.Money(done) + " at cost (" + config.RMode + ")");
-            BigMsg.Info(this, L.T("rst_d_return_done", lines.Count, sup != null ? sup.Name : sid, Fmt.MoneyCur(done)));
+            if (ok) BigMsg.Info(this, L.T("rst_d_return_done", lines.Count, sup != null ? sup.Name : sid, Fmt.MoneyCur(done)));
             Fill();
         }
 
