@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using ZalteRio;
@@ -118,6 +119,22 @@ public class SerialTests
                 Assert.Equal(new object[] { 650m, "g", "0.75 kg, − Jar" }, new object[] { line.Qty, line.Unit, line.Modifiers });
             }
         }
+    }
+
+    [Fact]
+    public void ABlendFormulaSavedWhileTheFileIsBusyLeavesTheSavedOnesAlone()
+    {
+        Shop();
+        Func<string, BlendFormula> formula = name =>
+        {
+            var f = new BlendFormula { Name = name, Size = 100m };
+            f.Parts.Add(new BlendPart { Pid = Shelf("Oud", 2m, "ml").Id, Percent = 100m });
+            return f;
+        };
+        Assert.Equal("", WeighDesk.Save(formula("House")));
+        using (new FileStream(WeighDesk.FormulasPath, FileMode.Open, FileAccess.Read, FileShare.None))
+            Assert.Throws<IOException>(() => WeighDesk.Save(formula("Rose")));
+        Assert.Equal(new[] { "House" }, WeighDesk.Formulas().Select(f => f.Name));
     }
 
     [Fact]

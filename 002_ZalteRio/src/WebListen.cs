@@ -224,7 +224,7 @@ namespace ZalteRio
         public static WeighConfig Cfg { get { return WeighConfig.FromHost(); } }
         public static string FormulasPath { get { return Path.Combine(Store.DataDir, FormulasFile); } }
 
-        public static List<BlendFormula> Formulas()
+        public static List<BlendFormula> Formulas(bool forSave = false)
         {
             var list = new List<BlendFormula>();
             try
@@ -239,7 +239,8 @@ namespace ZalteRio
                     list.Add(f);
                 }
             }
-            catch (Exception ex) { Store.Log(ex); }
+            // A file that cannot be read now is not written over by a save.
+            catch (Exception ex) { Store.Log(ex); if (forSave && ex is IOException) throw; }
             return list;
         }
 
@@ -249,7 +250,7 @@ namespace ZalteRio
         {
             string bad = f.Check();
             if (bad.Length > 0) return bad;
-            List<BlendFormula> all = Formulas();
+            List<BlendFormula> all = Formulas(true);
             if (Fmt.IsBlank(f.Id)) f.Id = "F" + Guid.NewGuid().ToString("N").Substring(0, 16);
             var old = all.Find(delegate(BlendFormula x) { return x.Id == f.Id; });
             if (old != null) { f.No = old.No; all.Remove(old); }
