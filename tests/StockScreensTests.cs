@@ -200,6 +200,15 @@ public class StockScreensTests
             var buttons = RstDesk.Buttons(null).ToDictionary(b => b.Key, b => b.Value);
             Assert.Equal(new[] { "Oil", "Rice" }, ListOf<RstReorderForm>(buttons[L.T("rst_d_reorder")], 1).OrderBy(n => n));
             Assert.Equal(new[] { "R-old", "R-5" }, ListOf<RstExpiryForm>(buttons[L.T("rst_d_expiry")], 1));
+
+            // An item's own rule stays with its product when another product has the same name.
+            Product milk = Add("Milk", 5m, 1), milk2 = Add("Milk", 5m, 1);
+            Dictionary<string, string> map = RstDesk.Settings().ToMap();
+            map["rst_p:" + milk2.Id] = "cover=21";
+            RstDesk.Save(RstSettings.From(map));
+            Answer(() => RstSettingsForm.Open(null), f => Click(f, L.T("rst_d_save")));
+            Assert.Equal(21, RstDesk.Settings().Product(milk2.Id).Cover);
+            Assert.False(RstDesk.Settings().ToMap().ContainsKey("rst_p:" + milk.Id));
         }
         finally { Host.Clock = new SystemClock(); }
     }

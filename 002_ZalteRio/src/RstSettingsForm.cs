@@ -96,7 +96,8 @@ namespace ZalteRio
                 {
                     string id = kv.Key.Substring("rst_p:".Length);
                     Product pr = Store.FindById(id);
-                    _over.Rows.Add("item", pr != null ? pr.Name : id, kv.Value);
+                    int r = _over.Rows.Add("item", pr != null ? pr.Name : id, kv.Value);
+                    _over.Rows[r].Tag = pr;
                 }
             }
             root.Controls.Add(_over, 0, 3);
@@ -174,7 +175,8 @@ namespace ZalteRio
                 string k;
                 if (kind == "item")
                 {
-                    Product pr = Store.FindById(key);
+                    // The row's own product while it still shows that product's name; two may share a name.
+                    Product pr = r.Tag is Product && ((Product)r.Tag).Name.Trim() == key ? (Product)r.Tag : Store.FindById(key);
                     if (pr == null) foreach (Product p in Store.Products)
                             if (ProductRules.NormName(p.Name) == ProductRules.NormName(key)) { pr = p; break; }
                     if (pr == null) { _err.Text = L.T("rst_d_unknown", key); return; }
