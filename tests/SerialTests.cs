@@ -125,10 +125,11 @@ public class SerialTests
     public void ABlendFormulaSavedWhileTheFileIsBusyLeavesTheSavedOnesAlone()
     {
         Shop();
+        string oud = Shelf("Oud", 2m, "ml").Id;
         Func<string, BlendFormula> formula = name =>
         {
             var f = new BlendFormula { Name = name, Size = 100m };
-            f.Parts.Add(new BlendPart { Pid = Shelf("Oud", 2m, "ml").Id, Percent = 100m });
+            f.Parts.Add(new BlendPart { Pid = oud, Percent = 100m });
             return f;
         };
         Assert.Equal("", WeighDesk.Save(formula("House")));

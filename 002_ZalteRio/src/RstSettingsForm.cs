@@ -176,7 +176,7 @@ namespace ZalteRio
                 if (kind == "item")
                 {
                     // The row's own product while it still shows that product's name; two may share a name.
-                    Product pr = r.Tag is Product && ((Product)r.Tag).Name.Trim() == key ? (Product)r.Tag : Store.FindById(key);
+                    Product pr = r.Tag is Product own && own.Name.Trim() == key ? own : Store.FindById(key);
                     if (pr == null) foreach (Product p in Store.Products)
                             if (ProductRules.NormName(p.Name) == ProductRules.NormName(key)) { pr = p; break; }
                     if (pr == null) { _err.Text = L.T("rst_d_unknown", key); return; }
